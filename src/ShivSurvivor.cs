@@ -95,6 +95,8 @@ namespace ShivMod.Survivors.Shiv
 
         public override void InitializeCharacter()
         {
+            // Debug logging is bound first, so the setup lines below can already print.
+            ShivDebug.Init();
             // Unlockables are registered before base initialization and before skins, since the
             // mastery skin reads masterySkinUnlockableDef.
             ShivUnlockables.Init();
@@ -117,7 +119,6 @@ namespace ShivMod.Survivors.Shiv
             ShivModelLook.ScaleInGame(bodyPrefab);
             Log.Info("[Shiv] Hid " + glassesHidden + " glasses mesh(es); in-game model scale " + 1.15f + ".");
 
-            ShivDebug.Init();
             ShivHudSettings.Init();
             ShivStates.Init();
             ShivTokens.Init();
@@ -435,8 +436,9 @@ namespace ShivMod.Survivors.Shiv
                 cancelSprintingOnActivation = false,
                 forceSprintDuringState = false
             });
-            // Each alt-fire shot draws one round from the clip on top of its 1.26 s cooldown.
-            bustedFlushAltFire.ammoCost = 1;
+            // The alt fire is ready only with its full cost (ShivWeaponClip.altFireCost rounds) in
+            // the clip, on top of its 1.26 s cooldown.
+            bustedFlushAltFire.ammoCost = ShivWeaponClip.altFireCost;
             bustedFlushAltFire.stepCount = 1;
             Modules.Skills.AddSkillsToFamily(firstFamily.skillFamily, bustedFlushAltFire);
             extraSkillLocator.extraFirst = firstFamily;

@@ -15,7 +15,7 @@ namespace ShivMod.Survivors.Shiv
 
         public static void AddShivTokens()
         {
-            string prefix = ShivSurvivor.ShivPrefix;
+            string prefix = ShivSurvivor.SHIV_PREFIX;
 
             // Doubled NewLine calls put a blank line between bullets.
             string desc = "Shiv is an aggressive close-range fighter who combines gunfire, blades, and brutal mobility.<color=#CCD3E0>" + System.Environment.NewLine
@@ -42,8 +42,8 @@ namespace ShivMod.Survivors.Shiv
 
             // Achievement tokens are keyed by the mastery achievement name rather than the prefix.
             // ShivUnlockables builds the same name token.
-            Language.Add(Tokens.GetAchievementNameToken(ShivAchievements.masteryAchievementName), "Shiv: Mastery");
-            Language.Add(Tokens.GetAchievementDescriptionToken(ShivAchievements.masteryAchievementName), "As Shiv, beat the game or obliterate on Monsoon.");
+            Language.Add(Tokens.GetAchievementNameToken(Achievements.ShivMasteryAchievement.identifier), "Shiv: Mastery");
+            Language.Add(Tokens.GetAchievementDescriptionToken(Achievements.ShivMasteryAchievement.identifier), "As Shiv, beat the game or obliterate on Monsoon.");
 
             Language.Add(prefix + "PASSIVE_NAME", "Rage");
             Language.Add(prefix + "PASSIVE_DESCRIPTION", "Dealing damage builds <style=cIsDamage>Rage</style>. " +

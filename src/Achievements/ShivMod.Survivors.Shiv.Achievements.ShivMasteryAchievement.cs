@@ -1,3 +1,4 @@
+using RoR2;
 using ShivMod.Modules.Achievements;
 
 namespace ShivMod.Survivors.Shiv.Achievements

@@ -245,13 +245,13 @@ namespace ShivMod.Survivors.Shiv.Components
             {
                 // With a complete deferral setting, no hit can resolve immediately,
                 // so the entire pre-hit health+shield+barrier pool becomes the bounded mark.
-                float deferredDamage = Mathf.Min(rawDamage, protectionBefore);
-                controller.AddDeferredDamage(deferredDamage);
+                float markedDamage = Mathf.Min(rawDamage, protectionBefore);
+                controller.AddDeferredDamage(markedDamage);
 
                 if (debugLogging)
                 {
                     ShivDebug.Log(
-                        $"[Shiv Bloodletting] LETHAL GUARD | Raw={rawDamage:F2} | Immediate=0.00 | Deferred={deferredDamage:F2} | Pending={controller.totalDeferredDamage:F2} | HP={self.health:F2}");
+                        $"[Shiv Bloodletting] LETHAL GUARD | Raw={rawDamage:F2} | Immediate=0.00 | Deferred={markedDamage:F2} | Pending={controller.totalDeferredDamage:F2} | HP={self.health:F2}");
                 }
 
                 return;

@@ -258,6 +258,10 @@ namespace ShivMod.Survivors.Shiv.Components {
         private void OnEnable() {
             if (motor != null) active[motor] = this;
             byObject[gameObject] = this;
+            // Subscribed again per body, after the body's other components have hooked in, so it
+            // wraps the extra skill slots' hook and sees the claims that hook writes.
+            On.EntityStates.GenericCharacterMain.PerformInputs -= GenericCharacterMain_PerformInputs;
+            On.EntityStates.GenericCharacterMain.PerformInputs += GenericCharacterMain_PerformInputs;
         }
 
         private void OnDisable() {
@@ -1435,7 +1439,8 @@ namespace ShivMod.Survivors.Shiv.Components {
                 button.PushState(!inMenu && Input.GetKey(mappedKeys[i].Value));
             }
             // The Q-bound melee and alt fire go to extra skill slots; ability 3 lands on
-            // extraSkill2 rather than a stock skill slot.
+            // extraSkill2 rather than a stock skill slot. The copies carry the press claims kept
+            // by KeepPressClaims.
             inputBank.skill2 = mappedButtons[0];
             inputBank.skill3 = mappedButtons[1];
             inputBank.skill4 = mappedButtons[3];
@@ -1447,6 +1452,34 @@ namespace ShivMod.Survivors.Shiv.Components {
                 extraInputs.extraSkill2 = mappedButtons[2];
                 extraInputs.extraSkill3 = mappedButtons[5];
             }
+        }
+
+        // The skill system claims a must-press skill's press on the bank's button. The claim is
+        // kept on the mapped button until its key is released, because the stock and extra-slot
+        // inputs push their own keys over the bank's buttons every tick and would clear it while
+        // the mapped key is still held: a held key fires its must-press skill once.
+        private static void GenericCharacterMain_PerformInputs(On.EntityStates.GenericCharacterMain.orig_PerformInputs orig, EntityStates.GenericCharacterMain self) {
+            orig(self);
+            if (KeyMapActive() && byObject.TryGetValue(self.outer.gameObject, out ShivDeadlockMovement move) && move.inputBank != null && move.IsLocalPlayer()) {
+                move.KeepPressClaims();
+            }
+        }
+
+        private void KeepPressClaims() {
+            KeepPressClaim(ref mappedButtons[0], inputBank.skill2);
+            KeepPressClaim(ref mappedButtons[1], inputBank.skill3);
+            KeepPressClaim(ref mappedButtons[3], inputBank.skill4);
+            if (extraInputs != null) {
+                KeepPressClaim(ref mappedButtons[4], extraInputs.extraSkill1);
+                KeepPressClaim(ref mappedButtons[2], extraInputs.extraSkill2);
+                KeepPressClaim(ref mappedButtons[5], extraInputs.extraSkill3);
+            }
+        }
+
+        // Only a held key keeps a claim (a bank button another component replaced, such as the
+        // Killing Blow aim's, can carry one of its own).
+        private static void KeepPressClaim(ref InputBankTest.ButtonState mapped, InputBankTest.ButtonState bank) {
+            mapped.hasPressBeenClaimed |= mapped.down && bank.hasPressBeenClaimed;
         }
 
         // Whether the mapped melee key is held; known is false when the key map doesn't apply.

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using BepInEx.Configuration;
+using RoR2;
 using ShivMod.Modules.Config;
 using UnityEngine;
 

@@ -61,8 +61,8 @@ public sealed class ShivMeleeFx : ShivParticleFx
         var centre = body.footPosition + Vector3.up * 1.27f;
         var fx = Create("LightSwing", centre, null);
         fx.lifetime = 0.25f;
-        var facingMaterial = ShivKbFx.Material("shiv_melee_wave.png", false);
-        var flatMaterial = ShivKbFx.Material("shiv_melee_wave.png", false);
+        var facingMaterial = ShivKbFx.Material("shiv_melee_wave.png", false, 1f);
+        var flatMaterial = ShivKbFx.Material("shiv_melee_wave.png", false, 1f);
         // Both materials are needed; on failure the new effect object is torn down at once rather
         // than left empty for its lifetime.
         if (facingMaterial == null || flatMaterial == null)

@@ -1,0 +1,183 @@
+// The host's part, and no more: the loader, the game's content loading, a run with Shiv for the local player,
+// then one script command a line (from a file or standard input), printing what the game shows.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx.Bootstrap;
+using RoR2;
+using RoR2.UI;
+using UnityEngine;
+
+static class Program
+{
+    static readonly CultureInfo inv = CultureInfo.InvariantCulture;
+
+    static int Main(string[] args)
+    {
+        bool withOptions = !args.Contains("--no-riskofoptions");
+        var difficulty = DifficultyIndex.Rainstorm;
+        string config = Path.Combine(Directory.GetCurrentDirectory(), "config"), script = null;
+        for (int i = 0; i < args.Length; i++)
+        {
+            if (args[i] == "--difficulty") difficulty = Enum.Parse<DifficultyIndex>(args[++i], true);
+            else if (args[i] == "--config") config = args[++i];
+            else if (!args[i].StartsWith("--")) script = args[i];
+        }
+        Directory.CreateDirectory(config);
+        Console.WriteLine("config folder: " + config);
+
+        StubGame.Boot();
+        Chainloader.Start(AppContext.BaseDirectory, config, withOptions ? new string[0] : new[] { "com.rune580.riskofoptions" });
+        StubGame.LoadContent();
+        CharacterBody shiv = StubGame.StartRun("DeadlockShivBody", difficulty);
+        if (shiv == null) return 1;
+        StubEngine.Step();
+        Console.WriteLine($"run started: {shiv.name} on {difficulty}");
+
+        TextReader input = script != null ? new StreamReader(script) : Console.In;
+        string line;
+        while ((line = input.ReadLine()) != null)
+        {
+            string[] w = line.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0) continue;
+            Console.WriteLine("> " + string.Join(" ", w));
+            try { Command(w); }
+            catch (Exception e) { Console.WriteLine("error: " + e.Message); }
+        }
+        return 0;
+    }
+
+    static float F(string s) => float.Parse(s, inv);
+    static Vector3 V(string[] w, int at) => new Vector3(F(w[at]), F(w[at + 1]), F(w[at + 2]));
+
+    static void Command(string[] w)
+    {
+        switch (w[0])
+        {
+            case "spawn":
+            case "boss":
+                CharacterBody m = StubGame.SpawnMonster(w[1], V(w, 2), w[0] == "boss");
+                Console.WriteLine(m != null ? $"spawned {m.name}" : "no such body");
+                break;
+            case "box":
+                var box = new GameObject("Box");
+                box.layer = LayerIndex.world.intVal;
+                box.transform.position = V(w, 1);
+                box.AddComponent<BoxCollider>().size = V(w, 4);
+                break;
+            case "key":
+                Input.StubSetKey(Enum.Parse<KeyCode>(w[1], true), w[2] == "down");
+                StubEngine.Step();
+                break;
+            case "aim":
+                StubGame.Aim(V(w, 1) - StubGame.localBody.inputBank.aimOrigin);
+                break;
+            case "move":
+                Input.StubSetAxis("Horizontal", F(w[1]));
+                Input.StubSetAxis("Vertical", F(w[2]));
+                break;
+            case "wait":
+                StubEngine.Run(F(w[1]));
+                break;
+            case "hit":
+                Hit(F(w[1]));
+                break;
+            case "status": Status(); break;
+            case "hud": Hud(); break;
+            case "sounds": Sounds(); break;
+            case "end":
+                RunReport report = StubGame.EndRun(w[1] == "win");
+                Console.WriteLine("game over: " + (report != null && report.gameEnding.isWin ? "win" : "loss"));
+                foreach (string a in StubGame.grantedAchievements) Console.WriteLine("achievement granted: " + a);
+                break;
+            case "lobby":
+                GameObject display = StubGame.Lobby("DeadlockShivBody");
+                StubEngine.Step();
+                Console.WriteLine(display != null ? "lobby shows " + display.name : "no display");
+                Sounds();
+                break;
+            default: Console.WriteLine("unknown command"); break;
+        }
+    }
+
+    // A monster hits Shiv: the nearest living monster is the attacker.
+    static void Hit(float amount)
+    {
+        CharacterBody shiv = StubGame.localBody;
+        CharacterBody attacker = CharacterBody.readOnlyInstancesList
+            .Where(b => b != shiv && b.healthComponent.alive)
+            .OrderBy(b => (b.transform.position - shiv.transform.position).sqrMagnitude).FirstOrDefault();
+        shiv.healthComponent.TakeDamage(new DamageInfo
+        {
+            damage = amount,
+            attacker = attacker != null ? attacker.gameObject : null,
+            inflictor = attacker != null ? attacker.gameObject : null,
+            position = shiv.corePosition,
+            procCoefficient = 1f,
+        });
+        StubEngine.Step();
+    }
+
+    static void Status()
+    {
+        foreach (CharacterBody b in CharacterBody.readOnlyInstancesList.ToList())
+        {
+            HealthComponent h = b.healthComponent;
+            var sb = new StringBuilder();
+            sb.Append($"{b.name} [{b.teamComponent.teamIndex}] at {b.transform.position}: health {h.health:0.#}/{h.fullHealth:0.#}");
+            if (h.shield > 0f) sb.Append($" shield {h.shield:0.#}");
+            if (h.barrier > 0f) sb.Append($" barrier {h.barrier:0.#}");
+            if (!h.alive) sb.Append(" DEAD");
+            string buffs = string.Join(", ", BuffCatalog.buffDefs.Where(d => d != null && b.GetBuffCount(d) > 0).Select(d => $"{d.name} x{b.GetBuffCount(d)}"));
+            if (buffs.Length > 0) sb.Append(" buffs: " + buffs);
+            Console.WriteLine(sb);
+            if (b.skillLocator != null)
+                foreach (GenericSkill s in b.skillLocator.allSkills)
+                    if (s != null && s.skillDef != null)
+                        Console.WriteLine($"    {s.skillName ?? s.skillDef.skillName}: stock {s.stock}/{s.maxStock} cooldown {s.cooldownRemaining:0.0}");
+            foreach (var line in ShivLines(b)) Console.WriteLine("    " + line);
+        }
+    }
+
+    static System.Collections.Generic.IEnumerable<string> ShivLines(CharacterBody b)
+    {
+        var clip = b.GetComponent<ShivMod.Survivors.Shiv.Components.ShivWeaponClip>();
+        if (clip != null) yield return $"ammo {clip.Ammo}/{ShivMod.Survivors.Shiv.Components.ShivWeaponClip.clipSize}";
+        var move = b.GetComponent<ShivMod.Survivors.Shiv.Components.ShivDeadlockMovement>();
+        if (move != null) yield return $"stamina {move.Stamina:0.##}/{ShivMod.Survivors.Shiv.Components.ShivDeadlockMovement.maxStamina}";
+        var rage = b.GetComponent<ShivMod.Survivors.Shiv.Components.ShivRageController>();
+        if (rage != null) yield return $"rage {rage.RageFraction:P0}{(rage.IsEnraged ? " FULL" : "")}";
+        var blood = b.GetComponent<ShivMod.Survivors.Shiv.Components.ShivBloodlettingController>();
+        if (blood != null) yield return $"deferred damage {blood.CurrentDeferredDamage:0.#}";
+    }
+
+    static void Hud()
+    {
+        HUD hud = StubGame.localHud;
+        if (hud == null) { Console.WriteLine("no HUD"); return; }
+        Walk(hud.transform, "");
+    }
+
+    static void Walk(Transform t, string path)
+    {
+        if (!t.gameObject.activeInHierarchy) return;
+        path = path.Length == 0 ? t.name : path + "/" + t.name;
+        var parts = new System.Collections.Generic.List<string>();
+        var text = t.GetComponent<UnityEngine.UI.Text>();
+        if (text != null && !string.IsNullOrEmpty(text.text)) parts.Add("text \"" + text.text + "\"");
+        var tmp = t.GetComponent<TMPro.TextMeshProUGUI>();
+        if (tmp != null && !string.IsNullOrEmpty(tmp.text)) parts.Add("text \"" + tmp.text + "\"");
+        var image = t.GetComponent<UnityEngine.UI.Image>();
+        if (image != null && image.type == UnityEngine.UI.Image.Type.Filled) parts.Add($"fill {image.fillAmount:0.##}");
+        if (parts.Count > 0) Console.WriteLine(path + ": " + string.Join(", ", parts));
+        for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), path);
+    }
+
+    static void Sounds()
+    {
+        foreach (var posted in AkSoundEngine.StubPosted) Console.WriteLine("sound " + posted);
+        AkSoundEngine.StubPosted.Clear();
+    }
+}

@@ -1,0 +1,94 @@
+using System.IO;
+using System.Linq;
+using R2API;
+using RoR2;
+using UnityEngine;
+
+namespace ShivMod.Survivors.Shiv
+{
+    /// <summary>
+    /// Busted Flush gunshots: three primary and two alt-fire variants, posted straight to Wwise.
+    /// The skill states call it on every machine, so each one plays the shot for itself. A shot
+    /// never repeats the variant its set played just before.
+    /// </summary>
+    public static class ShivBustedFlushAudio
+    {
+        private const int primaryCount = 3, altCount = 2;
+        private static uint[] primary;
+        private static uint[] alt;
+        private static readonly int[] previous = { -1, -1 };
+        private static int reports;
+        public static bool Ready => primary != null;
+
+        [System.Serializable]
+        private sealed class Clip
+        {
+            public string name;
+            public uint eventId;
+            public int group;
+            public float duration;
+        }
+
+        [System.Serializable]
+        private sealed class Manifest { public Clip[] clips; }
+
+        public static void Init()
+        {
+            if (Ready) return;
+            try
+            {
+                var assembly = typeof(ShivBustedFlushAudio).Assembly;
+                var resourceNames = assembly.GetManifestResourceNames();
+                using var manifestReader = new StreamReader(assembly.GetManifestResourceStream(resourceNames
+                    .Single(n => n.EndsWith("ShivBustedFlushAudioManifest.json"))));
+                var manifest = JsonUtility.FromJson<Manifest>(manifestReader.ReadToEnd());
+                // Slots 0-2 are the primary shots (group 0), 3-4 the alt-fire shots (group 1).
+                if (manifest == null || manifest.clips == null || manifest.clips.Length != primaryCount + altCount)
+                    throw new InvalidDataException("Expected three primary and two alt-fire shots.");
+
+                var ids = new uint[manifest.clips.Length];
+                for (var i = 0; i < ids.Length; i++)
+                {
+                    var group = i < primaryCount ? 0 : 1;
+                    var optional = (group == 0 ? i + 1 : i - primaryCount + 1).ToString("00");
+                    var eventName = group == 0 ? "Play_Shiv_BustedFlush_Fire_" + optional : "Play_Shiv_BustedFlush_AltFire_" + optional;
+                    var expected = group == 0 ? "shiv_shotgun_fire_" + optional : "shiv_shotgun_alt_fire_" + optional;
+                    var clip = manifest.clips[i];
+                    if (clip == null || clip.name != expected || clip.group != group ||
+                        clip.duration <= 0f || float.IsNaN(clip.duration) || float.IsInfinity(clip.duration) ||
+                        clip.eventId != ShivVoiceEventId.FromName(eventName))
+                        throw new InvalidDataException("Busted Flush sound identity mismatch at " + i);
+                    ids[i] = clip.eventId;
+                }
+
+                using (var bank = assembly.GetManifestResourceStream(resourceNames
+                    .Single(n => n.EndsWith("ShivBustedFlushAudio.bnk"))))
+                using (var bytes = new MemoryStream())
+                {
+                    bank.CopyTo(bytes);
+                    SoundAPI.SoundBanks.Add(bytes.ToArray());
+                }
+                alt = ids.Skip(primaryCount).ToArray();
+                // Set last, so Ready turns true only once everything loaded.
+                primary = ids.Take(primaryCount).ToArray();
+                ShivDebug.Log("[Shiv Busted Flush Audio] Registered three primary and two alt-fire shots.");
+            }
+            catch (System.Exception exception) { Debug.LogError("[Shiv Busted Flush Audio] Setup failed: " + exception); }
+        }
+
+        public static void OnShotFired(CharacterBody body, bool altFire)
+        {
+            if (!Ready || body == null) return;
+            var set = altFire ? alt : primary;
+            var group = altFire ? 1 : 0;
+            // Picks among the variants other than the last one of this set.
+            var last = previous[group];
+            var selected = Random.Range(0, set.Length - (last >= 0 ? 1 : 0));
+            if (last >= 0 && selected >= last) selected++;
+            previous[group] = selected;
+            var playingId = AkSoundEngine.PostEvent(set[selected], body.gameObject);
+            if (reports++ < 6)
+                ShivDebug.Log("[Shiv Busted Flush Audio] Posted " + (altFire ? "alt-fire" : "primary") + " shot " + (selected + 1) + "; playing=" + playingId);
+        }
+    }
+}

@@ -1,0 +1,86 @@
+// Stand-in for the Wwise audio engine (AkSoundEngine): records posted events and stops so the host can read them.
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum AKRESULT { AK_NotImplemented = 0, AK_Success = 1, AK_Fail = 2, AK_InvalidParameter = 31 }
+public enum AkActionOnEventType { AkActionOnEventType_Stop = 0, AkActionOnEventType_Pause = 1, AkActionOnEventType_Resume = 2, AkActionOnEventType_Break = 3, AkActionOnEventType_ReleaseEnvelope = 4 }
+public enum AkCurveInterpolation { AkCurveInterpolation_Log3 = 0, AkCurveInterpolation_Sine = 1, AkCurveInterpolation_Log1 = 2, AkCurveInterpolation_InvSCurve = 3, AkCurveInterpolation_Linear = 4, AkCurveInterpolation_SCurve = 5, AkCurveInterpolation_Exp1 = 6, AkCurveInterpolation_SineRecip = 7, AkCurveInterpolation_Exp3 = 8 }
+
+// One posted event or one stop: the host reads these from AkSoundEngine.StubPosted / StubStopped.
+public partial class AkStubSound
+{
+    public uint playingId;
+    public uint eventId;
+    public string eventName;
+    public GameObject gameObject;
+    public string action;
+    public int fadeMs;
+    public float time;
+    public override string ToString() => (eventName ?? eventId.ToString()) + " on " + (gameObject != null ? gameObject.name : "null") + (action != null ? " (" + action + ")" : "");
+}
+
+public static partial class AkSoundEngine
+{
+    public static readonly List<AkStubSound> StubPosted = new List<AkStubSound>();
+    public static readonly List<AkStubSound> StubStopped = new List<AkStubSound>();
+    public static readonly List<AkStubSound> StubPlaying = new List<AkStubSound>();
+    public static readonly Dictionary<string, uint> StubBanks = new Dictionary<string, uint>();
+    public static readonly Dictionary<string, float> StubRTPC = new Dictionary<string, float>();
+    static uint nextPlayingId = 1;
+
+    static AkSoundEngine() { StubEngine.OnReset += StubClear; }
+
+    public static void StubClear()
+    {
+        StubPosted.Clear(); StubStopped.Clear(); StubPlaying.Clear(); StubRTPC.Clear();
+    }
+
+    static uint Post(uint eventId, string eventName, GameObject gameObject)
+    {
+        var s = new AkStubSound { playingId = nextPlayingId++, eventId = eventId, eventName = eventName, gameObject = gameObject, time = Time.time };
+        StubPosted.Add(s);
+        StubPlaying.Add(s);
+        return s.playingId;
+    }
+
+    public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID) => Post(in_eventID, null, in_gameObjectID);
+    public static uint PostEvent(string in_pszEventName, GameObject in_gameObjectID) => Post(0, in_pszEventName, in_gameObjectID);
+
+    static void Stop(System.Predicate<AkStubSound> match, string action, int fadeMs)
+    {
+        foreach (var s in StubPlaying.FindAll(match))
+        {
+            StubPlaying.Remove(s);
+            StubStopped.Add(new AkStubSound { playingId = s.playingId, eventId = s.eventId, eventName = s.eventName, gameObject = s.gameObject, action = action, fadeMs = fadeMs, time = Time.time });
+        }
+    }
+
+    public static void StopPlayingID(uint in_playingID, int in_uTransitionDuration, AkCurveInterpolation in_eFadeCurve) =>
+        Stop(s => s.playingId == in_playingID, "StopPlayingID", in_uTransitionDuration);
+    public static void StopPlayingID(uint in_playingID) => StopPlayingID(in_playingID, 0, AkCurveInterpolation.AkCurveInterpolation_Linear);
+
+    public static AKRESULT ExecuteActionOnEvent(uint in_eventID, AkActionOnEventType in_ActionType, GameObject in_gameObjectID, int in_uTransitionDuration, AkCurveInterpolation in_eFadeCurve)
+    {
+        if (in_ActionType == AkActionOnEventType.AkActionOnEventType_Stop)
+            Stop(s => s.eventId == in_eventID && (in_gameObjectID == null || s.gameObject == in_gameObjectID), "Stop", in_uTransitionDuration);
+        else
+            StubStopped.Add(new AkStubSound { eventId = in_eventID, gameObject = in_gameObjectID, action = in_ActionType.ToString(), fadeMs = in_uTransitionDuration, time = Time.time });
+        return AKRESULT.AK_Success;
+    }
+
+    public static void StopAll() => Stop(s => true, "StopAll", 0);
+    public static void StopAll(GameObject in_gameObjectID) => Stop(s => s.gameObject == in_gameObjectID, "StopAll", 0);
+
+    public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value) { StubRTPC[in_pszRtpcName] = in_value; return AKRESULT.AK_Success; }
+    public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value, GameObject in_gameObjectID) => SetRTPCValue(in_pszRtpcName, in_value);
+
+    public static AKRESULT LoadBank(string in_pszString, out uint out_bankID)
+    {
+        if (!StubBanks.TryGetValue(in_pszString, out out_bankID)) StubBanks[in_pszString] = out_bankID = (uint)StubBanks.Count + 1;
+        return AKRESULT.AK_Success;
+    }
+    public static AKRESULT UnloadBank(string in_pszString, System.IntPtr in_pInMemoryBankPtr) => StubBanks.Remove(in_pszString) ? AKRESULT.AK_Success : AKRESULT.AK_Fail;
+}
+
+// Wwise listener component: marks the object that hears global sounds.
+public partial class AkAudioListener : MonoBehaviour { }

@@ -1,0 +1,149 @@
+// Stand-in for the engine's networking (UnityEngine.Networking, UNet): a byte buffer that really round-trips with NetworkReader.
+using System;
+using System.IO;
+using System.Text;
+
+namespace UnityEngine.Networking
+{
+    public partial class NetworkWriter
+    {
+        readonly MemoryStream stream = new MemoryStream();
+        readonly BinaryWriter w;
+
+        public NetworkWriter() { w = new BinaryWriter(stream, Encoding.UTF8); }
+        public NetworkWriter(byte[] buffer) : this() { stream.Write(buffer, 0, buffer.Length); stream.Position = 0; }
+
+        public short Position => (short)stream.Position;
+        public int Length => (int)stream.Length;
+        public void SeekZero() { stream.Position = 0; }
+        public byte[] ToArray() => stream.ToArray();
+        public byte[] AsArray() => stream.ToArray();
+
+        public void Write(byte value) => w.Write(value);
+        public void Write(sbyte value) => w.Write(value);
+        public void Write(bool value) => w.Write(value);
+        public void Write(char value) => w.Write((ushort)value);
+        public void Write(short value) => w.Write(value);
+        public void Write(ushort value) => w.Write(value);
+        public void Write(int value) => w.Write(value);
+        public void Write(uint value) => w.Write(value);
+        public void Write(long value) => w.Write(value);
+        public void Write(ulong value) => w.Write(value);
+        public void Write(float value) => w.Write(value);
+        public void Write(double value) => w.Write(value);
+        public void Write(decimal value) => w.Write(value);
+        public void Write(string value) { Write(value != null); if (value != null) w.Write(value); }
+        public void Write(Vector2 value) { Write(value.x); Write(value.y); }
+        public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
+        public void Write(Vector4 value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
+        public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
+        public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
+        public void Write(Color32 value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
+        public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
+
+        // Objects travel as their identity's netId and are looked up again on read.
+        public void Write(NetworkIdentity value) => Write(value != null ? value.netId : NetworkInstanceId.Zero);
+        public void Write(GameObject value)
+        {
+            var identity = value != null ? value.GetComponent<NetworkIdentity>() : null;
+            Write(identity != null ? identity.netId : NetworkInstanceId.Zero);
+        }
+        public void Write(Transform value) => Write(value != null ? value.gameObject : null);
+
+        public void Write(byte[] buffer, int count) => w.Write(buffer, 0, count);
+        public void Write(byte[] buffer, int offset, int count) => w.Write(buffer, offset, count);
+        public void WriteBytesFull(byte[] buffer) { WriteBytesAndSize(buffer, buffer?.Length ?? 0); }
+        public void WriteBytesAndSize(byte[] buffer, int count)
+        {
+            if (buffer == null) { WritePackedUInt32(0); return; }
+            WritePackedUInt32((uint)count);
+            w.Write(buffer, 0, count);
+        }
+
+        // Variable-length unsigned integers: 7 bits a byte, high bit set while more follow.
+        public void WritePackedUInt32(uint value) => WritePackedUInt64(value);
+        public void WritePackedUInt64(ulong value)
+        {
+            do
+            {
+                byte b = (byte)(value & 0x7F);
+                value >>= 7;
+                if (value != 0) b |= 0x80;
+                w.Write(b);
+            } while (value != 0);
+        }
+        public void WritePackedIndex32(uint value) => WritePackedUInt32(value + 1);
+    }
+
+    public partial class NetworkReader
+    {
+        readonly BinaryReader r;
+        readonly MemoryStream stream;
+
+        public NetworkReader() : this(new byte[0]) { }
+        public NetworkReader(byte[] buffer) { stream = new MemoryStream(buffer ?? new byte[0], false); r = new BinaryReader(stream, Encoding.UTF8); }
+        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
+
+        public uint Position => (uint)stream.Position;
+        public int Length => (int)stream.Length;
+        public void SeekZero() { stream.Position = 0; }
+
+        void Need(int count)
+        {
+            if (stream.Position + count > stream.Length)
+                throw new IndexOutOfRangeException("NetworkReader: read past the end (" + stream.Position + "+" + count + " > " + stream.Length + ")");
+        }
+
+        public byte ReadByte() { Need(1); return r.ReadByte(); }
+        public sbyte ReadSByte() { Need(1); return r.ReadSByte(); }
+        public bool ReadBoolean() { Need(1); return r.ReadBoolean(); }
+        public char ReadChar() { Need(2); return (char)r.ReadUInt16(); }
+        public short ReadInt16() { Need(2); return r.ReadInt16(); }
+        public ushort ReadUInt16() { Need(2); return r.ReadUInt16(); }
+        public int ReadInt32() { Need(4); return r.ReadInt32(); }
+        public uint ReadUInt32() { Need(4); return r.ReadUInt32(); }
+        public long ReadInt64() { Need(8); return r.ReadInt64(); }
+        public ulong ReadUInt64() { Need(8); return r.ReadUInt64(); }
+        public float ReadSingle() { Need(4); return r.ReadSingle(); }
+        public double ReadDouble() { Need(8); return r.ReadDouble(); }
+        public decimal ReadDecimal() { Need(16); return r.ReadDecimal(); }
+        public string ReadString() { if (!ReadBoolean()) return null; try { return r.ReadString(); } catch (EndOfStreamException e) { throw new IndexOutOfRangeException(e.Message); } }
+        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
+        public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
+        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
+        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
+        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
+        public Color32 ReadColor32() => new Color32(ReadByte(), ReadByte(), ReadByte(), ReadByte());
+        public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
+
+        public GameObject ReadGameObject()
+        {
+            var id = ReadNetworkId();
+            return NetworkServer.active ? NetworkServer.FindLocalObject(id) : ClientScene.FindLocalObject(id);
+        }
+        public NetworkIdentity ReadNetworkIdentity() { var go = ReadGameObject(); return go != null ? go.GetComponent<NetworkIdentity>() : null; }
+        public Transform ReadTransform() { var go = ReadGameObject(); return go != null ? go.transform : null; }
+
+        public byte[] ReadBytes(int count) { Need(count); return r.ReadBytes(count); }
+        public byte[] ReadBytesAndSize() { uint count = ReadPackedUInt32(); return count == 0 ? null : ReadBytes((int)count); }
+
+        public uint ReadPackedUInt32()
+        {
+            ulong value = ReadPackedUInt64();
+            if (value > uint.MaxValue) throw new IndexOutOfRangeException("NetworkReader: packed value does not fit 32 bits");
+            return (uint)value;
+        }
+        public ulong ReadPackedUInt64()
+        {
+            ulong value = 0;
+            for (int shift = 0; shift < 64; shift += 7)
+            {
+                byte b = ReadByte();
+                value |= (ulong)(b & 0x7F) << shift;
+                if ((b & 0x80) == 0) return value;
+            }
+            throw new IndexOutOfRangeException("NetworkReader: packed value too long");
+        }
+        public uint ReadPackedIndex32() => ReadPackedUInt32() - 1;
+    }
+}
