@@ -354,6 +354,7 @@ namespace UnityEngine
         }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object
         {
+            if (typeof(T).IsAssignableFrom(typeof(Shader))) Shader.LoadBuiltIns();
             var r = new List<T>();
             foreach (var o in new List<Object>(Object.s_Live.Values)) if (o is T t && !o.m_Destroyed) r.Add(t);
             return r.ToArray();

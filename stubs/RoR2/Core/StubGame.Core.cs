@@ -24,6 +24,8 @@ namespace RoR2
             if (!resetHooked) { StubEngine.OnReset += ClearCore; resetHooked = true; }
             Physics.gravity = new Vector3(0f, -30f, 0f);
             RegisterStockAssets();
+            // The game's shaders are loaded from the start, so Shader.Find answers them.
+            foreach (string key in new[] { "Shaders/Deferred/HGStandard", "Shaders/FX/HGCloudRemap" }) StubEngine.LoadAsset(key);
             hiddenInvincibility = LegacyResourcesAPI.Load<BuffDef>("BuffDefs/HiddenInvincibility");
             slow50 = LegacyResourcesAPI.Load<BuffDef>("BuffDefs/Slow50");
             bleeding = LegacyResourcesAPI.Load<BuffDef>("BuffDefs/Bleeding");

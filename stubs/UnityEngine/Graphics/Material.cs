@@ -13,7 +13,17 @@ namespace UnityEngine
         public bool isSupported => true;
 
         public Shader() { }
-        public Shader(string name, params string[] properties) { this.name = name; propertyNames.AddRange(properties); }
+        // A named shader is known to Find from its creation on (the game's own shaders are created when it boots).
+        public Shader(string name, params string[] properties)
+        {
+            this.name = name;
+            propertyNames.AddRange(properties);
+            if (name != null && !byName.ContainsKey(name)) byName[name] = this;
+        }
+
+        // The engine's built-in shaders, always loaded.
+        static readonly string[] builtIns = { "Legacy Shaders/Particles/Additive", "Legacy Shaders/Particles/Alpha Blended", "Particles/Standard Unlit", "Sprites/Default", "UI/Default", "Standard" };
+        public static void LoadBuiltIns() { foreach (string n in builtIns) Find(n); }
 
         static Shader() { StubEngine.OnReset += () => byName.Clear(); }
 
