@@ -140,8 +140,8 @@ namespace ShivMod.Survivors.Shiv.Components
 
             orig(self, damageInfo);
 
-            // orig can destroy the object while resolving the hit. Mended: a hit that killed her
-            // (death already resolved) was refunded here too, leaving a dead Shiv with health.
+            // orig can destroy the object while resolving the hit; a hit that killed her gets no
+            // refund.
             if (self == null || !self.alive)
             {
                 return;
