@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using R2API;
 using RoR2;
 using UnityEngine;
 
@@ -37,11 +36,7 @@ namespace ShivMod.Survivors.Shiv
             if (Ready) return;
             try
             {
-                var assembly = typeof(ShivBustedFlushAudio).Assembly;
-                var resourceNames = assembly.GetManifestResourceNames();
-                using var manifestReader = new StreamReader(assembly.GetManifestResourceStream(resourceNames
-                    .Single(n => n.EndsWith("ShivBustedFlushAudioManifest.json"))));
-                var manifest = JsonUtility.FromJson<Manifest>(manifestReader.ReadToEnd());
+                var manifest = ShivSoundResources.ReadManifest<Manifest>("ShivBustedFlushAudioManifest.json");
                 // Slots 0-2 are the primary shots (group 0), 3-4 the alt-fire shots (group 1).
                 if (manifest == null || manifest.clips == null || manifest.clips.Length != primaryCount + altCount)
                     throw new InvalidDataException("Expected three primary and two alt-fire shots.");
@@ -61,13 +56,7 @@ namespace ShivMod.Survivors.Shiv
                     ids[i] = clip.eventId;
                 }
 
-                using (var bank = assembly.GetManifestResourceStream(resourceNames
-                    .Single(n => n.EndsWith("ShivBustedFlushAudio.bnk"))))
-                using (var bytes = new MemoryStream())
-                {
-                    bank.CopyTo(bytes);
-                    SoundAPI.SoundBanks.Add(bytes.ToArray());
-                }
+                ShivSoundResources.AddBank("ShivBustedFlushAudio.bnk");
                 alt = ids.Skip(primaryCount).ToArray();
                 // Set last, so Ready turns true only once everything loaded.
                 primary = ids.Take(primaryCount).ToArray();

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using R2API;
 using RoR2;
 using RoR2.Audio;
 using UnityEngine;
@@ -35,11 +34,7 @@ namespace ShivMod.Survivors.Shiv
             if (Ready) return;
             try
             {
-                var assembly = typeof(ShivDashSfx).Assembly;
-                var resourceNames = assembly.GetManifestResourceNames();
-                using var manifestReader = new StreamReader(assembly.GetManifestResourceStream(resourceNames
-                    .Single(n => n.EndsWith("ShivDashSfxManifest.json"))));
-                var manifest = JsonUtility.FromJson<Manifest>(manifestReader.ReadToEnd());
+                var manifest = ShivSoundResources.ReadManifest<Manifest>("ShivDashSfxManifest.json");
                 // Slot order is fixed: the dash in 0, enemy hits in 1-3, the echo in 4.
                 if (manifest == null || manifest.clips == null || manifest.clips.Length != 5)
                     throw new InvalidDataException("Expected one dash, three enemy-hit and one echo clip.");
@@ -64,13 +59,7 @@ namespace ShivMod.Survivors.Shiv
                         throw new InvalidDataException("Dash sound identity mismatch at " + i);
                 }
 
-                using (var bank = assembly.GetManifestResourceStream(resourceNames
-                    .Single(n => n.EndsWith("ShivDashSfx.bnk"))))
-                using (var bytes = new MemoryStream())
-                {
-                    bank.CopyTo(bytes);
-                    SoundAPI.SoundBanks.Add(bytes.ToArray());
-                }
+                ShivSoundResources.AddBank("ShivDashSfx.bnk");
 
                 var registered = new NetworkSoundEventDef[5];
                 for (var i = 0; i < registered.Length; i++)

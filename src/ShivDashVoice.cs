@@ -1,6 +1,4 @@
 using System.IO;
-using System.Linq;
-using R2API;
 using RoR2;
 using RoR2.Audio;
 using UnityEngine;
@@ -38,11 +36,7 @@ namespace ShivMod.Survivors.Shiv
             if (Ready) return;
             try
             {
-                var assembly = typeof(ShivDashVoice).Assembly;
-                var resourceNames = assembly.GetManifestResourceNames();
-                using var manifestReader = new StreamReader(assembly.GetManifestResourceStream(resourceNames
-                    .Single(n => n.EndsWith("ShivDashVoiceManifest.json"))));
-                var manifest = JsonUtility.FromJson<Manifest>(manifestReader.ReadToEnd());
+                var manifest = ShivSoundResources.ReadManifest<Manifest>("ShivDashVoiceManifest.json");
                 if (manifest == null || manifest.clips == null || manifest.clips.Length != lineCount)
                     throw new InvalidDataException("Expected the eight Slice and Dice responses.");
 
@@ -58,13 +52,7 @@ namespace ShivMod.Survivors.Shiv
                         throw new InvalidDataException("Dash voice identity mismatch at " + i);
                 }
 
-                using (var bank = assembly.GetManifestResourceStream(resourceNames
-                    .Single(n => n.EndsWith("ShivDashVoice.bnk"))))
-                using (var bytes = new MemoryStream())
-                {
-                    bank.CopyTo(bytes);
-                    SoundAPI.SoundBanks.Add(bytes.ToArray());
-                }
+                ShivSoundResources.AddBank("ShivDashVoice.bnk");
 
                 var registered = new NetworkSoundEventDef[lineCount];
                 durations = new float[lineCount];
