@@ -82,7 +82,7 @@ namespace RoR2
         public float radius => capsule != null ? capsule.radius * Mathf.Abs(transform.lossyScale.x) : 1f;
         public float bestFitRadius => capsule != null ? Mathf.Max(capsule.radius, capsule.height * 0.5f) * Mathf.Abs(transform.lossyScale.x) : 1f;
         public bool isPlayerControlled => master != null && master.GetComponent<PlayerCharacterMasterController>() != null;
-        public bool hasEffectiveAuthority => netIdentity.hasAuthority || NetworkServer.active;
+        public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(netIdentity);
 
         public GameObject masterObject;
         public CharacterMaster master => masterObject != null ? masterObject.GetComponent<CharacterMaster>() : null;

@@ -24,6 +24,9 @@ namespace RoR2
             if (!resetHooked) { StubEngine.OnReset += ClearCore; resetHooked = true; }
             Physics.gravity = new Vector3(0f, -30f, 0f);
             RegisterStockAssets();
+            // The engine's built-in particle shaders are loaded in the game (its materials use them).
+            Shader.Find("Legacy Shaders/Particles/Additive");
+            Shader.Find("Legacy Shaders/Particles/Alpha Blended");
             hiddenInvincibility = LegacyResourcesAPI.Load<BuffDef>("BuffDefs/HiddenInvincibility");
             slow50 = LegacyResourcesAPI.Load<BuffDef>("BuffDefs/Slow50");
             bleeding = LegacyResourcesAPI.Load<BuffDef>("BuffDefs/Bleeding");

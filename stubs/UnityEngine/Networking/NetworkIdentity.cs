@@ -33,7 +33,8 @@ namespace UnityEngine.Networking
 
         public bool isServer => NetworkServer.active;
         public bool isClient => NetworkClient.active;
-        public bool hasAuthority => NetworkServer.active || clientAuthorityOwner == NetworkServer.localConnection;
+        // An object given to another connection is that client's, not the host's.
+        public bool hasAuthority => clientAuthorityOwner != null ? clientAuthorityOwner == NetworkServer.localConnection : NetworkServer.active;
         public bool isLocalPlayer => StubIsLocalPlayer;
         public short playerControllerId => (short)(StubIsLocalPlayer ? 0 : -1);
 
