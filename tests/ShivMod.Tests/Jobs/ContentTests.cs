@@ -205,8 +205,8 @@ namespace ShivMod.Tests.Jobs
             Host.AimAt(shiv.corePosition + new Vector3(0f, 0f, 30f));
             Press(KeyCode.Alpha4, 0.3f, 1.5f);
             Press(KeyCode.R, 0.05f, 3.5f);
-            shiv.healthComponent.TakeDamage(new DamageInfo { damage = shiv.healthComponent.fullHealth * 1.3f, position = shiv.corePosition });
-            Run(2.5f);   // the deferred part drains health below 30%
+            shiv.healthComponent.TakeDamage(new DamageInfo { damage = shiv.healthComponent.fullHealth * 0.9f, position = shiv.corePosition });
+            Run(4f);   // the deferred part drains health below 30%
             StubGame.Lobby("DeadlockShivBody");
             Run(0.1f);
             made.UnionWith(EffectManager.StubSpawned.Select(e => e.name));
