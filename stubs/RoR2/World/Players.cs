@@ -63,7 +63,7 @@ namespace RoR2
         public string userName = "Player";
         public LocalUser localUser;
         public GameObject masterObject;
-        public bool isLocalPlayer => localUser != null;
+        public new bool isLocalPlayer => localUser != null;
         public CharacterMaster master => masterObject != null ? masterObject.GetComponent<CharacterMaster>() : null;
         public PlayerCharacterMasterController masterController => masterObject != null ? masterObject.GetComponent<PlayerCharacterMasterController>() : null;
 

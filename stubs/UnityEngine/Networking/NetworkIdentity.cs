@@ -15,7 +15,7 @@ namespace UnityEngine.Networking
         public static void StubClear() { registry.Clear(); nextId = 1; }
 
         uint m_NetId;
-        bool m_Started;
+        bool m_Spawned;
 
         public bool localPlayerAuthority;
         public bool serverOnly;
@@ -59,8 +59,8 @@ namespace UnityEngine.Networking
         // Runs the start callbacks of this object's NetworkBehaviours once: server, then host client.
         public void StubStart()
         {
-            if (m_Started) return;
-            m_Started = true;
+            if (m_Spawned) return;
+            m_Spawned = true;
             foreach (var behaviour in GetComponents<NetworkBehaviour>()) behaviour.OnStartServer();
             foreach (var behaviour in GetComponents<NetworkBehaviour>())
             {

@@ -130,7 +130,7 @@ namespace ShivMod.Tests.Rules
             Assert.Equal(1, AkSoundEngine.StubPosted.Count(p => p.eventId == heartbeat));
             Host.Step(0.3f);
             Assert.Equal(2, AkSoundEngine.StubPosted.Count(p => p.eventId == heartbeat));
-            Assert.Empty(AkSoundEngine.StubStopped.Where(p => p.eventId == heartbeat));
+            Assert.DoesNotContain(AkSoundEngine.StubStopped, p => p.eventId == heartbeat);
         }
     }
 }
