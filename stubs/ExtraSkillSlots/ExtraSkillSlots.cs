@@ -94,6 +94,12 @@ namespace ExtraSkillSlots
                 icon.AddComponent<SkillIcon>();
             }
             icon.name = name;
+            // The copy shows the extra slot's own key, not the stock slot's.
+            foreach (var binding in icon.GetComponentsInChildren<InputBindingDisplayController>(true))
+            {
+                binding.actionName = "ExtraSkill" + (index + 1);
+                binding.defaultText = ExtraInputBankTest.StubKeys[index].ToString().Replace("Alpha", "");
+            }
             return icon.GetComponent<SkillIcon>();
         }
 
