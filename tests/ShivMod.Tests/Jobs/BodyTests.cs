@@ -30,6 +30,14 @@ namespace ShivMod.Tests.Jobs
             return monster;
         }
 
+        // The event id that a sound module's embedded manifest gives its only clip.
+        internal static uint ManifestEvent(string manifest)
+        {
+            var assembly = typeof(ShivPlugin).Assembly;
+            using var reader = new System.IO.StreamReader(assembly.GetManifestResourceStream(assembly.GetManifestResourceNames().Single(n => n.EndsWith(manifest))));
+            return uint.Parse(System.Text.RegularExpressions.Regex.Match(reader.ReadToEnd(), "\"eventId\"\\s*:\\s*(\\d+)").Groups[1].Value);
+        }
+
         internal static uint SoundEvent(string name) =>
             NetworkSoundEventCatalog.GetAkIdFromNetworkSoundEventIndex(NetworkSoundEventCatalog.FindNetworkSoundEventIndex(name));
 
@@ -161,6 +169,7 @@ namespace ShivMod.Tests.Jobs
             Assert.Equal(stamina - 1f, move.Stamina, 1);
             Assert.True(motor.velocity.y > 11.6f && motor.velocity.z > 20f);
             Assert.True(Host.Spawned("FeatherEffect"));
+            Assert.True(Host.Posted(ManifestEvent("ShivDashJumpSfxManifest.json")));
             Host.Step(12f);
 
             // Air jump: a second press in the air costs a charge.

@@ -10,7 +10,7 @@ using Move = ShivMod.Survivors.Shiv.Components.ShivMovementMath;
 
 namespace ShivMod.Tests.Rules
 {
-    // The rules under Shiv's body jobs: movement math, the Bloodletting lethal paths, Rage sync and decay, the heartbeat loop.
+    // The rules under Shiv's body jobs: movement math, the Bloodletting lethal paths, Rage sync and decay, the heartbeat loop, the relic pin.
     public class BodyRulesTests
     {
         [Fact]
@@ -131,6 +131,22 @@ namespace ShivMod.Tests.Rules
             Host.Step(0.3f);
             Assert.Equal(2, AkSoundEngine.StubPosted.Count(p => p.eventId == heartbeat));
             Assert.DoesNotContain(AkSoundEngine.StubStopped, p => p.eventId == heartbeat);
+        }
+
+        [Fact]
+        public void RelicPinHoldsTheReliquaryAtItsRestPoseWhileAliveAndFreesItOnDeath()
+        {
+            CharacterBody shiv = Host.NewRun();
+            Transform relic = shiv.modelLocator.modelTransform.Find(ShivModelBones.AnimatedSkeleton + "/pelvis/reliquary_0");
+            Vector3 rest = relic.localPosition;
+            relic.localPosition = rest + Vector3.up;
+            Host.Step(0.05f);
+            Assert.Equal(rest, relic.localPosition);
+            shiv.healthComponent.Suicide();
+            Host.Step(0.05f);
+            relic.localPosition = rest + Vector3.up;
+            Host.Step(0.05f);
+            Assert.Equal(rest + Vector3.up, relic.localPosition);
         }
     }
 }
