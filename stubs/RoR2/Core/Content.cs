@@ -72,7 +72,6 @@ namespace RoR2.ContentManagement
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
         // Raised after every pack is loaded and the catalogs are filled (other host parts fill their catalogs here).
-        public static event Action<ContentPack[]> onContentPacksAssigned;
 
         public static readonly List<ContentPack> allLoadedContentPacks = new List<ContentPack>();
         public static readonly List<IContentPackProvider> providers = new List<IContentPackProvider>();
@@ -132,8 +131,9 @@ namespace RoR2.ContentManagement
             UnlockableCatalog.Init(unlockableDefs);
             RoR2.Projectile.ProjectileCatalog.Init(projectilePrefabs);
             EntityStateCatalog.Init(entityStateTypes);
+            EffectCatalog.SetEntries(effectDefs);
+            RoR2.Audio.NetworkSoundEventCatalog.SetNetworkSoundEvents(networkSoundEventDefs);
             loaded = true;
-            onContentPacksAssigned?.Invoke(allLoadedContentPacks.ToArray());
         }
 
         public static void StubClear() { allLoadedContentPacks.Clear(); providers.Clear(); loaded = false; }

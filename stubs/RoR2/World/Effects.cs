@@ -16,9 +16,8 @@ namespace RoR2
         public VFXAttributes prefabVfxAttributes;
         public string spawnSoundEventName;
 
-        // Touching the catalog makes it listen for the content load that numbers the defs.
-        public EffectDef() { EffectCatalog.Touch(); }
-        public EffectDef(GameObject prefab) : this() { this.prefab = prefab; }
+        public EffectDef() { }
+        public EffectDef(GameObject prefab) { this.prefab = prefab; }
 
         public GameObject prefab
         {
@@ -37,28 +36,12 @@ namespace RoR2
     public static partial class EffectCatalog
     {
         static readonly List<EffectDef> entries = new List<EffectDef>();
-        static bool synced;
-        static EffectCatalog()
-        {
-            StubEngine.OnReset += () => { entries.Clear(); synced = false; };
-            RoR2.ContentManagement.ContentManager.onContentPacksAssigned += packs => { synced = false; Sync(); };
-        }
+        static EffectCatalog() { StubEngine.OnReset += entries.Clear; }
 
-        public static void Touch() { }
-
-        // Filled from the loaded content packs the first time it is asked after loading.
-        static void Sync()
-        {
-            if (synced || !RoR2.ContentManagement.ContentManager.loaded) return;
-            synced = true;
-            SetEntries(RoR2.ContentManagement.ContentManager.effectDefs);
-        }
-
-        public static int effectCount { get { Sync(); return entries.Count; } }
+        public static int effectCount => entries.Count;
 
         public static void SetEntries(EffectDef[] defs)
         {
-            synced = true;
             entries.Clear();
             if (defs != null)
                 foreach (var def in defs)
@@ -76,13 +59,11 @@ namespace RoR2
 
         public static EffectDef GetEffectDef(EffectIndex index)
         {
-            Sync();
             return index >= 0 && (int)index < entries.Count ? entries[(int)index] : null;
         }
 
         public static EffectIndex FindEffectIndexFromPrefab(GameObject prefab)
         {
-            Sync();
             if (prefab == null) return EffectIndex.Invalid;
             for (int i = 0; i < entries.Count; i++) if (entries[i].prefab == prefab) return (EffectIndex)i;
             return EffectIndex.Invalid;

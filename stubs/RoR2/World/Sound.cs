@@ -9,8 +9,6 @@ namespace RoR2
         public string eventName;
         public uint akId;
         public Audio.NetworkSoundEventIndex index = Audio.NetworkSoundEventIndex.Invalid;
-        // Touching the catalog makes it listen for the content load that numbers the defs.
-        public NetworkSoundEventDef() { Audio.NetworkSoundEventCatalog.Touch(); }
     }
 }
 
@@ -22,28 +20,12 @@ namespace RoR2.Audio
     public static partial class NetworkSoundEventCatalog
     {
         static readonly List<NetworkSoundEventDef> entries = new List<NetworkSoundEventDef>();
-        static bool synced;
-        static NetworkSoundEventCatalog()
-        {
-            StubEngine.OnReset += () => { entries.Clear(); synced = false; };
-            RoR2.ContentManagement.ContentManager.onContentPacksAssigned += packs => { synced = false; Sync(); };
-        }
+        static NetworkSoundEventCatalog() { StubEngine.OnReset += entries.Clear; }
 
-        public static void Touch() { }
-
-        // Filled from the loaded content packs the first time it is asked after loading.
-        static void Sync()
-        {
-            if (synced || !RoR2.ContentManagement.ContentManager.loaded) return;
-            synced = true;
-            SetNetworkSoundEvents(RoR2.ContentManagement.ContentManager.networkSoundEventDefs);
-        }
-
-        public static int count { get { Sync(); return entries.Count; } }
+        public static int count => entries.Count;
 
         public static void SetNetworkSoundEvents(NetworkSoundEventDef[] defs)
         {
-            synced = true;
             entries.Clear();
             if (defs != null) foreach (var def in defs) AddEntry(def);
         }
@@ -57,20 +39,17 @@ namespace RoR2.Audio
 
         public static NetworkSoundEventDef GetNetworkSoundEventDef(NetworkSoundEventIndex index)
         {
-            Sync();
             return index >= 0 && (int)index < entries.Count ? entries[(int)index] : null;
         }
 
         public static NetworkSoundEventIndex FindNetworkSoundEventIndex(string eventName)
         {
-            Sync();
             for (int i = 0; i < entries.Count; i++) if (entries[i].eventName == eventName) return (NetworkSoundEventIndex)i;
             return NetworkSoundEventIndex.Invalid;
         }
 
         public static NetworkSoundEventIndex FindNetworkSoundEventIndex(uint akId)
         {
-            Sync();
             for (int i = 0; i < entries.Count; i++) if (entries[i].akId == akId) return (NetworkSoundEventIndex)i;
             return NetworkSoundEventIndex.Invalid;
         }
