@@ -2,9 +2,9 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public enum AKRESULT { AK_NotImplemented = 0, AK_Success = 1, AK_Fail = 2, AK_InvalidParameter = 31 }
-public enum AkActionOnEventType { AkActionOnEventType_Stop = 0, AkActionOnEventType_Pause = 1, AkActionOnEventType_Resume = 2, AkActionOnEventType_Break = 3, AkActionOnEventType_ReleaseEnvelope = 4 }
-public enum AkCurveInterpolation { AkCurveInterpolation_Log3 = 0, AkCurveInterpolation_Sine = 1, AkCurveInterpolation_Log1 = 2, AkCurveInterpolation_InvSCurve = 3, AkCurveInterpolation_Linear = 4, AkCurveInterpolation_SCurve = 5, AkCurveInterpolation_Exp1 = 6, AkCurveInterpolation_SineRecip = 7, AkCurveInterpolation_Exp3 = 8 }
+public enum AKRESULT { AK_Success = 1 }
+public enum AkActionOnEventType { AkActionOnEventType_Stop = 0 }
+public enum AkCurveInterpolation { AkCurveInterpolation_Linear = 4 }
 
 // One posted event or one stop: the host reads these from AkSoundEngine.StubPosted / StubStopped.
 public partial class AkStubSound
@@ -24,7 +24,6 @@ public static partial class AkSoundEngine
     public static readonly List<AkStubSound> StubPosted = new List<AkStubSound>();
     public static readonly List<AkStubSound> StubStopped = new List<AkStubSound>();
     public static readonly List<AkStubSound> StubPlaying = new List<AkStubSound>();
-    public static readonly Dictionary<string, uint> StubBanks = new Dictionary<string, uint>();
     public static readonly Dictionary<string, float> StubRTPC = new Dictionary<string, float>();
     static uint nextPlayingId = 1;
 
@@ -73,13 +72,6 @@ public static partial class AkSoundEngine
 
     public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value) { StubRTPC[in_pszRtpcName] = in_value; return AKRESULT.AK_Success; }
     public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value, GameObject in_gameObjectID) => SetRTPCValue(in_pszRtpcName, in_value);
-
-    public static AKRESULT LoadBank(string in_pszString, out uint out_bankID)
-    {
-        if (!StubBanks.TryGetValue(in_pszString, out out_bankID)) StubBanks[in_pszString] = out_bankID = (uint)StubBanks.Count + 1;
-        return AKRESULT.AK_Success;
-    }
-    public static AKRESULT UnloadBank(string in_pszString, System.IntPtr in_pInMemoryBankPtr) => StubBanks.Remove(in_pszString) ? AKRESULT.AK_Success : AKRESULT.AK_Fail;
 }
 
 // Wwise listener component: marks the object that hears global sounds.

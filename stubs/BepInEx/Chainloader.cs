@@ -16,7 +16,6 @@ namespace BepInEx.Bootstrap
         static Chainloader() { StubEngine.OnReset += () => PluginInfos.Clear(); }
 
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Select(p => p.Instance).Where(p => p != null).ToList();
 
         // Loads every [BepInPlugin] class from the DLLs in pluginFolder (and the library stand-ins of this
         // assembly) in dependency order; each becomes a component on its own GameObject so its Awake runs.

@@ -65,7 +65,6 @@ namespace EntityStates
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
-        public virtual void ModifyNextState(EntityState nextState) { }
         public virtual void Update() { age += Time.deltaTime; }
         public virtual void FixedUpdate() { fixedAge += Time.fixedDeltaTime; }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
@@ -82,7 +81,6 @@ namespace EntityStates
             : transform != null ? new Ray(transform.position, transform.forward) : new Ray(Vector3.zero, Vector3.forward);
 
         public Transform GetModelTransform() => modelLocator != null ? modelLocator.modelTransform : null;
-        public Transform GetModelBaseTransform() => modelLocator != null ? modelLocator.modelBaseTransform : null;
         public Animator GetModelAnimator() { var m = GetModelTransform(); return m != null ? m.GetComponent<Animator>() : null; }
         public ChildLocator GetModelChildLocator() { var m = GetModelTransform(); return m != null ? m.GetComponent<ChildLocator>() : null; }
         public Transform FindModelChild(string childName) { var l = GetModelChildLocator(); return l != null ? l.FindChild(childName) : null; }
@@ -167,32 +165,12 @@ namespace EntityStates
             var p = cameraTargetParams;
             if (p != null) p.recoil += new Vector2(UnityEngine.Random.Range(horizontalMin, horizontalMax), UnityEngine.Random.Range(verticalMin, verticalMax));
         }
-
-        public void SmallHop(CharacterMotor motor, float verticalVelocity)
-        {
-            if (motor == null) return;
-            motor.Motor.ForceUnground();
-            motor.velocity = new Vector3(motor.velocity.x, Mathf.Max(motor.velocity.y, verticalVelocity), motor.velocity.z);
-        }
     }
 
-    // A state entered from a skill: knows its slot and whether its key is still held.
+    // A state entered from a skill: knows its slot.
     public partial class BaseSkillState : BaseState, ISkillState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-
-        public bool IsKeyDownAuthority()
-        {
-            if (skillLocator == null || inputBank == null || activatorSkillSlot == null) return false;
-            switch (skillLocator.FindSkillSlot(activatorSkillSlot))
-            {
-                case SkillSlot.Primary: return inputBank.skill1.down;
-                case SkillSlot.Secondary: return inputBank.skill2.down;
-                case SkillSlot.Utility: return inputBank.skill3.down;
-                case SkillSlot.Special: return inputBank.skill4.down;
-                default: return false;
-            }
-        }
     }
 
     public partial class Uninitialized : EntityState { }
@@ -253,7 +231,6 @@ namespace RoR2
         public EntityStates.SerializableEntityStateType mainStateType;
         public EntityStates.EntityState state { get; private set; }
         public EntityStates.EntityState nextState;
-        public int networkIndex = -1;
         public CommonComponentCache commonComponents;
 
         public partial class CommonComponentCache
@@ -351,7 +328,6 @@ namespace RoR2
 
         public bool HasPendingState() => nextState != null;
         public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
-        public bool IsInInitialState() => state != null && state.GetType() == initialStateType.stateType;
 
         public static EntityStateMachine FindByCustomName(GameObject gameObject, string customName)
         {

@@ -112,8 +112,5 @@ namespace EntityStates
         }
     }
 
-    public partial class BaseCharacterMain : BaseState
-    {
-        public bool useRootMotion;
-    }
+    public partial class BaseCharacterMain : BaseState { }
 }

@@ -13,8 +13,6 @@ namespace ExtraSkillSlots
         public GenericSkill extraThird;
         public GenericSkill extraFourth;
 
-        public GenericSkill StubSlot(int index) => index switch { 0 => extraFirst, 1 => extraSecond, 2 => extraThird, 3 => extraFourth, _ => null };
-
         void Awake()
         {
             ExtraSkillSlotsPlugin.StubInstall();

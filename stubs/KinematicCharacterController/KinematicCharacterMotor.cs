@@ -9,7 +9,6 @@ namespace KinematicCharacterController
     {
         public bool FoundAnyGround;
         public bool IsStableOnGround;
-        public bool SnappingPrevented;
         public Vector3 GroundNormal;
         public Vector3 InnerGroundNormal;
         public Vector3 OuterGroundNormal;
@@ -22,12 +21,7 @@ namespace KinematicCharacterController
     {
         public KinematicCharacterMotor Motor { get; private set; }
         public void SetupCharacterMotor(KinematicCharacterMotor motor) { Motor = motor; if (motor != null) motor.CharacterController = this; }
-        public virtual void BeforeCharacterUpdate(float deltaTime) { }
         public abstract void UpdateVelocity(ref Vector3 currentVelocity, float deltaTime);
-        public virtual void UpdateRotation(ref Quaternion currentRotation, float deltaTime) { }
-        public virtual void PostGroundingUpdate(float deltaTime) { }
-        public virtual void AfterCharacterUpdate(float deltaTime) { }
-        public virtual bool IsColliderValidForCollisions(Collider coll) => true;
         public virtual void OnMovementHit(Collider hitCollider, Vector3 hitNormal, Vector3 hitPoint) { }
     }
 
@@ -50,9 +44,6 @@ namespace KinematicCharacterController
         const float Skin = 0.02f;
 
         public Vector3 CharacterUp => transform.up;
-        public Vector3 CharacterForward => transform.forward;
-        public Vector3 TransientPosition => transform.position;
-        public Quaternion TransientRotation => transform.rotation;
         public int WorldMask => CollidableLayers.value != 0 ? CollidableLayers.value : RoR2.LayerIndex.world.mask;
 
         void Awake()
@@ -71,16 +62,9 @@ namespace KinematicCharacterController
             GroundingStatus.IsStableOnGround = false;
             GroundingStatus.FoundAnyGround = false;
         }
-        public bool MustUnground() => mustUngroundTimer > 0f;
 
         public void SetPosition(Vector3 position, bool bypassInterpolation = true) { transform.position = position; }
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true) { transform.rotation = rotation; }
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true) { transform.position = position; transform.rotation = rotation; }
-        public void SetCapsuleDimensions(float radius, float height, float yOffset)
-        {
-            if (Capsule == null) return;
-            Capsule.radius = radius; Capsule.height = height; Capsule.center = new Vector3(0f, yOffset, 0f);
-        }
 
         public Vector3 GetDirectionTangentToSurface(Vector3 direction, Vector3 surfaceNormal)
         {

@@ -59,8 +59,6 @@ namespace R2API.Networking
             return registered.Add(typeof(TMessage));
         }
 
-        public static bool StubIsRegistered(Type type) => registered.Contains(type);
-
         public static void StubDeliver(INetMessage message, NetworkDestination destination, NetworkConnection target)
         {
             if (message == null) throw new ArgumentNullException(nameof(message));

@@ -74,14 +74,7 @@ namespace R2API
         }
 
         public static bool AddProjectile(GameObject projectilePrefab) => Add(R2APIContentManager.StubPack.projectilePrefabs, projectilePrefab);
-        public static bool AddBody(GameObject bodyPrefab) => Add(R2APIContentManager.StubPack.bodyPrefabs, bodyPrefab);
-        public static bool AddMaster(GameObject masterPrefab) => Add(R2APIContentManager.StubPack.masterPrefabs, masterPrefab);
         public static bool AddNetworkedObject(GameObject prefab) => Add(R2APIContentManager.StubPack.networkedObjectPrefabs, prefab);
-        public static bool AddEffect(GameObject effectPrefab)
-        {
-            foreach (var def in R2APIContentManager.StubPack.effectDefs) if (def.prefab == effectPrefab) return false;
-            return Add(R2APIContentManager.StubPack.effectDefs, new EffectDef(effectPrefab));
-        }
         public static bool AddBuffDef(BuffDef buffDef) => Add(R2APIContentManager.StubPack.buffDefs, buffDef);
         public static bool AddSkillDef(RoR2.Skills.SkillDef skillDef) => Add(R2APIContentManager.StubPack.skillDefs, skillDef);
         public static bool AddSkillFamily(RoR2.Skills.SkillFamily skillFamily) => Add(R2APIContentManager.StubPack.skillFamilies, skillFamily);

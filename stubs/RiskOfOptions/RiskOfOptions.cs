@@ -11,7 +11,6 @@ namespace RiskOfOptions
         public string guid;
         public string name;
         public string description;
-        public UnityEngine.Sprite icon;
         public readonly List<BaseOption> options = new List<BaseOption>();
     }
 
@@ -30,7 +29,6 @@ namespace RiskOfOptions
         }
 
         public static void SetModDescription(string description, string modGuid, string modName) => StubMod(modGuid, modName).description = description;
-        public static void SetModIcon(UnityEngine.Sprite iconSprite, string modGuid, string modName) => StubMod(modGuid, modName).icon = iconSprite;
 
         public static void AddOption(BaseOption option, string modGuid, string modName)
         {
@@ -47,7 +45,6 @@ namespace RiskOfOptions.OptionConfigs
     {
         public string name = "";
         public string description = "";
-        public string category = "";
         public bool restartRequired;
     }
 
@@ -71,7 +68,6 @@ namespace RiskOfOptions.Options
         public abstract ConfigEntryBase Entry { get; }
         public abstract BaseOptionConfig Config { get; }
         public string Name => Entry.Definition.Key;
-        public string Category => Entry.Definition.Section;
         public object Value { get => Entry.BoxedValue; set => Entry.BoxedValue = value; }
 
         // The menu setting the option: the value goes to the entry.

@@ -65,7 +65,6 @@ namespace UnityEngine
 
         sealed class Entry { public string name; public string type; public JObject json; public Object loaded; }
         readonly List<Entry> m_Entries = new List<Entry>();
-        string m_Path;
 
         internal static void StubReset() => s_Loaded.Clear();
 
@@ -76,7 +75,6 @@ namespace UnityEngine
             if (s_Loaded.TryGetValue(full, out var existing)) return existing;
             var bundle = Parse(File.ReadAllText(full), Path.GetFileName(full));
             if (bundle == null) return null;
-            bundle.m_Path = full;
             s_Loaded[full] = bundle;
             return bundle;
         }
@@ -92,8 +90,6 @@ namespace UnityEngine
                         bundle.m_Entries.Add(new Entry { name = (string)o["name"] ?? "", type = (string)o["type"] ?? "Object", json = o });
             return bundle;
         }
-
-        public string[] GetAllAssetNames() => m_Entries.ConvertAll(e => e.name).ToArray();
 
         static bool NameMatches(string entry, string query)
         {
@@ -130,11 +126,6 @@ namespace UnityEngine
             var r = new List<Object>();
             foreach (var e in m_Entries) if (TypeFits(e.type, type)) { var o = Load(e); if (o != null && type.IsInstanceOfType(o)) r.Add(o); }
             return r.ToArray();
-        }
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (m_Path != null) s_Loaded.Remove(m_Path);
-            if (unloadAllLoadedObjects) foreach (var e in m_Entries) if (e.loaded != null) DestroyImmediate(e.loaded);
         }
 
         Object Load(Entry e)
@@ -440,11 +431,9 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal TObject m_Result;
         internal bool m_Valid;
         public TObject Result => m_Result;
-        public bool IsDone => true;
         public AsyncOperationStatus Status => m_Result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
         public bool IsValid() => m_Valid;
         public TObject WaitForCompletion() => m_Result;
-        public event Action<AsyncOperationHandle<TObject>> Completed { add => value?.Invoke(this); remove { } }
     }
 }
 

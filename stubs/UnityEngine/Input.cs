@@ -28,12 +28,12 @@ namespace UnityEngine
         JoystickButton5 = 335, JoystickButton6 = 336, JoystickButton7 = 337, JoystickButton8 = 338, JoystickButton9 = 339,
     }
 
-    // Key state set by the host side (StubSetKey/StubSetAxis/StubSetMouse*); GetKeyDown/Up hold for the frame after a change.
+    // Key state set by the host side (StubSetKey/StubSetAxis); GetKeyDown holds for the frame after a change.
     public static partial class Input
     {
         static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
-        static HashSet<KeyCode> s_Down = new HashSet<KeyCode>(), s_Up = new HashSet<KeyCode>();
-        static HashSet<KeyCode> s_PendingDown = new HashSet<KeyCode>(), s_PendingUp = new HashSet<KeyCode>();
+        static HashSet<KeyCode> s_Down = new HashSet<KeyCode>();
+        static HashSet<KeyCode> s_PendingDown = new HashSet<KeyCode>();
         static readonly Dictionary<string, float> s_Axes = new Dictionary<string, float>();
 
         public static Vector3 mousePosition { get; set; }
@@ -41,30 +41,23 @@ namespace UnityEngine
         public static void StubSetKey(KeyCode key, bool down)
         {
             if (down) { if (s_Held.Add(key)) s_PendingDown.Add(key); }
-            else if (s_Held.Remove(key)) s_PendingUp.Add(key);
+            else s_Held.Remove(key);
         }
-        public static void StubSetMouseButton(int button, bool down) => StubSetKey(KeyCode.Mouse0 + button, down);
-        public static void StubSetMousePosition(Vector3 position) { mousePosition = position; }
         public static void StubSetAxis(string axisName, float value) { s_Axes[axisName] = value; }
 
         internal static void StubBeginFrame()
         {
-            s_Down = s_PendingDown; s_Up = s_PendingUp;
-            s_PendingDown = new HashSet<KeyCode>(); s_PendingUp = new HashSet<KeyCode>();
+            s_Down = s_PendingDown;
+            s_PendingDown = new HashSet<KeyCode>();
         }
         internal static void StubReset()
         {
-            s_Held.Clear(); s_Down.Clear(); s_Up.Clear(); s_PendingDown.Clear(); s_PendingUp.Clear(); s_Axes.Clear();
+            s_Held.Clear(); s_Down.Clear(); s_PendingDown.Clear(); s_Axes.Clear();
             mousePosition = Vector3.zero;
         }
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key) || s_PendingDown.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key) || s_PendingUp.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
         public static float GetAxis(string axisName) => s_Axes.TryGetValue(axisName, out var v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => s_Axes.TryGetValue(axisName, out var v) ? (v > 0f ? 1f : v < 0f ? -1f : 0f) : 0f;
     }
 }

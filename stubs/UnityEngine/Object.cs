@@ -7,7 +7,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public partial class Object
     {
@@ -164,8 +164,6 @@ namespace UnityEngine
             copy.name = original.name + "(Clone)";
             return copy;
         }
-
-        internal static GameObject CloneAsAsset(GameObject source) => CloneTree(source, null, false, null, null, out _, true);
 
         static GameObject CloneTree(GameObject source, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation, out Dictionary<object, object> map, bool asAsset = false)
         {

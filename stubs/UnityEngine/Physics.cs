@@ -5,32 +5,14 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
 
     [Serializable]
     public partial struct LayerMask
     {
         int m_Mask;
-        static readonly string[] s_Names = new string[32];
-        static LayerMask() { StubDefaultNames(); }
-        static void StubDefaultNames()
-        {
-            Array.Clear(s_Names, 0, 32);
-            s_Names[0] = "Default"; s_Names[1] = "TransparentFX"; s_Names[2] = "Ignore Raycast"; s_Names[4] = "Water"; s_Names[5] = "UI";
-        }
         public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
-        public static int NameToLayer(string layerName) => Array.IndexOf(s_Names, layerName);
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
-        // Stand-in only: names a layer (the host game's layer table).
-        public static void StubSetLayerName(int layer, string name) { if (layer >= 0 && layer < 32) s_Names[layer] = name; }
         public override string ToString() => m_Mask.ToString();
     }
 
@@ -48,8 +30,6 @@ namespace UnityEngine
     {
         public PhysicMaterial() { }
         public PhysicMaterial(string name) { this.name = name; }
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
     }
 
     // World-space shape of a collider: a capsule (segment a-b, radius; a sphere when a == b) or an oriented box.
@@ -161,7 +141,6 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public bool useGravity { get; set; } = true;
@@ -169,22 +148,12 @@ namespace UnityEngine
         public int solverIterations { get; set; } = 6;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-
-        // Forces change the velocity plainly (one fixed step for Force and Acceleration).
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float dt = Time.fixedDeltaTime;
-            velocity += mode == ForceMode.Force ? force / mass * dt : mode == ForceMode.Acceleration ? force * dt : mode == ForceMode.Impulse ? force / mass : force;
-        }
     }
 
     [Serializable]
     public partial struct SoftJointLimit
     {
         public float limit { get; set; }
-        public float bounciness { get; set; }
-        public float contactDistance { get; set; }
     }
 
     public partial class Joint : Component
@@ -208,7 +177,6 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -217,7 +185,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static void SyncTransforms() { }
 
         internal static void StubReset()
         {
@@ -233,8 +200,6 @@ namespace UnityEngine
             var key = Key(collider1.GetInstanceID(), collider2.GetInstanceID());
             if (ignore) s_Ignored.Add(key); else s_Ignored.Remove(key);
         }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
-            => collider1 != null && collider2 != null && s_Ignored.Contains(Key(collider1.GetInstanceID(), collider2.GetInstanceID()));
         static (int, int) Key(int a, int b) => a < b ? (a, b) : (b, a);
 
         // Colliders that queries see: alive, enabled, active in the scene, on a layer of the mask, triggers as asked.

@@ -41,22 +41,6 @@ namespace UnityEngine
             Lifecycle.Sync(go);
         }
 
-        // A new prefab template: an asset GameObject whose components get no life-cycle calls until instantiated.
-        public static GameObject CreatePrefab(string name, params Type[] components)
-        {
-            var go = new GameObject(name ?? "", typeof(Transform), false) { m_IsAsset = true };
-            foreach (var t in components) go.AddComponent(t);
-            return go;
-        }
-
-        // Copies a GameObject tree as a new prefab template (no Awake/OnEnable on the copy), e.g. for a prefab clone API.
-        public static GameObject ClonePrefab(GameObject original, string name = null)
-        {
-            var copy = Cloner.CloneAsAsset(original);
-            if (name != null) copy.name = name;
-            return copy;
-        }
-
         public static void Step(float deltaTime = 1f / 60f)
         {
             if (deltaTime < 0f) deltaTime = 0f;
@@ -80,6 +64,7 @@ namespace UnityEngine
             Coroutines.Tick(Coroutines.When.Update);
             RunStarts();
             Run(Lifecycle.Phase.LateUpdate);
+            Canvas.StubWillRender();
             Coroutines.Tick(Coroutines.When.EndOfFrame);
             ProcessDestroys();
         }
@@ -348,7 +333,6 @@ namespace UnityEngine
         internal int m_WaitFrame;
         internal float m_ResumeTime;
         internal bool m_Done;
-        internal IEnumerator m_Root;
     }
 
     internal static class Coroutines
@@ -359,7 +343,7 @@ namespace UnityEngine
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
             if (routine == null) return null;
-            var co = new Coroutine { m_Owner = owner, m_Root = routine };
+            var co = new Coroutine { m_Owner = owner };
             co.m_Stack.Push(routine);
             s_All.Add(co);
             Advance(co);
@@ -418,10 +402,8 @@ namespace UnityEngine
             }
         }
 
-        internal static void Stop(Coroutine co) { if (co != null && !co.m_Done) Finish(co); }
         internal static void StopAll(Component owner) { foreach (var co in s_All.ToArray()) if (ReferenceEquals(co.m_Owner, owner)) Finish(co); }
         internal static void StopAll(GameObject go) { foreach (var co in s_All.ToArray()) if (co.m_Owner is object && ReferenceEquals(co.m_Owner.m_GameObject, go)) Finish(co); }
-        internal static void StopRoutine(MonoBehaviour owner, IEnumerator routine) { foreach (var co in s_All.ToArray()) if (ReferenceEquals(co.m_Owner, owner) && ReferenceEquals(co.m_Root, routine)) Finish(co); }
         internal static void Clear() => s_All.Clear();
     }
 
@@ -437,8 +419,6 @@ namespace UnityEngine
             }
             return Coroutines.Start(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(routine);
-        public void StopCoroutine(IEnumerator routine) => Coroutines.StopRoutine(this, routine);
         public void StopAllCoroutines() => Coroutines.StopAll(this);
     }
 
@@ -477,7 +457,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)s_UnscaledTime;
 
         internal static void BeginFrame(float dt)
         {

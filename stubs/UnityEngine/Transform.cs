@@ -50,7 +50,6 @@ namespace UnityEngine
                 return m_Parent != null ? m_Parent.localToWorldMatrix * local : local;
             }
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.rotation = rotation; this.position = position; }
 
@@ -139,10 +138,6 @@ namespace UnityEngine
             for (var t = this; t != null; t = t.m_Parent) if (t == parent) return true;
             return false;
         }
-        public void DetachChildren()
-        {
-            foreach (var c in m_Children.ToArray()) c.SetParent(null, true);
-        }
         public int GetSiblingIndex() => m_Parent != null ? m_Parent.m_Children.IndexOf(this) : 0;
         public void SetSiblingIndex(int index)
         {
@@ -219,11 +214,6 @@ namespace UnityEngine
         public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
         public Vector2 sizeDelta { get => m_SizeDelta; set => m_SizeDelta = value; }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z);
-            set { m_AnchoredPosition = value; m_LocalPosition.z = value.z; }
-        }
         public Vector2 offsetMin
         {
             get => m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);

@@ -7,7 +7,7 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }
+    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf }
 
     public static partial class AttackUtil
     {
@@ -35,7 +35,6 @@ namespace RoR2
     public partial class BlastAttack
     {
         public enum FalloffModel { None, Linear, SweetSpot }
-        public enum LoSType { None, NearestHit }
 
         public partial struct HitPoint { public HurtBox hurtBox; public Vector3 hitPosition; public Vector3 hitNormal; public float distanceSqr; }
         public partial struct Result { public int hitCount; public HitPoint[] hitPoints; }
@@ -55,7 +54,6 @@ namespace RoR2
         public DamageColorIndex damageColorIndex;
         public ProcChainMask procChainMask;
         public float procCoefficient = 1f;
-        public LoSType losType;
         public bool canRejectForce = true;
 
         public Result Fire()

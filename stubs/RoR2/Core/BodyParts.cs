@@ -11,36 +11,24 @@ namespace RoR2
         public int intVal;
         public LayerIndex(int value) { intVal = value; }
         public int mask => intVal >= 0 ? 1 << intVal : 0;
-        public LayerMask collisionMask => mask;
 
         public static readonly LayerIndex defaultLayer = new LayerIndex(0);
-        public static readonly LayerIndex transparentFX = new LayerIndex(1);
-        public static readonly LayerIndex ignoreRaycast = new LayerIndex(2);
-        public static readonly LayerIndex water = new LayerIndex(4);
-        public static readonly LayerIndex ui = new LayerIndex(5);
         public static readonly LayerIndex fakeActor = new LayerIndex(6);
         public static readonly LayerIndex noCollision = new LayerIndex(7);
         public static readonly LayerIndex ragdoll = new LayerIndex(8);
         public static readonly LayerIndex world = new LayerIndex(11);
-        public static readonly LayerIndex collideWithCharacterHullOnly = new LayerIndex(12);
-        public static readonly LayerIndex debris = new LayerIndex(13);
         public static readonly LayerIndex projectile = new LayerIndex(14);
         public static readonly LayerIndex pickups = new LayerIndex(15);
         public static readonly LayerIndex entityPrecise = new LayerIndex(17);
-        public static readonly LayerIndex triggerZone = new LayerIndex(18);
         public static readonly LayerIndex playerBody = new LayerIndex(19);
         public static readonly LayerIndex enemyBody = new LayerIndex(20);
-        public static readonly LayerIndex projectileWorldOnly = new LayerIndex(21);
 
         public static partial class CommonMasks
         {
             public static readonly LayerMask bullet = world.mask | entityPrecise.mask;
-            public static readonly LayerMask characterBodiesOrDefault = playerBody.mask | enemyBody.mask | defaultLayer.mask;
             public static readonly LayerMask interactable = world.mask | pickups.mask | defaultLayer.mask;
-            public static readonly LayerMask fakeActorLayers = fakeActor.mask | world.mask;
         }
 
-        public static LayerIndex GetAppropriateLayerForTeam(TeamIndex teamIndex) => teamIndex == TeamIndex.Player ? playerBody : enemyBody;
         public static LayerIndex GetAppropriateFakeLayerForTeam(TeamIndex teamIndex) => teamIndex == TeamIndex.Player ? fakeActor : defaultLayer;
     }
 
@@ -48,14 +36,6 @@ namespace RoR2
     {
         public Transform modelTransform;
         public Transform modelBaseTransform;
-        public bool autoUpdateModelTransform = true;
-        public bool dontDetatchFromParent;
-        public bool noCorpse;
-        public bool dontReleaseModelOnDeath;
-        public bool preserveModel;
-        public bool normalizeToFloor;
-        public event Action<Transform> onModelChanged;
-        public void ChangeModel(Transform newModel) { modelTransform = newModel; onModelChanged?.Invoke(newModel); }
     }
 
     // Named children of a model, looked up by name or index.
@@ -71,9 +51,6 @@ namespace RoR2
         public int FindChildIndex(Transform childTransform) => Array.FindIndex(transformPairs, p => p.transform == childTransform);
         public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
         public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
-        public GameObject FindChildGameObject(string childName) { var t = FindChild(childName); return t != null ? t.gameObject : null; }
-        public T FindChildComponent<T>(string childName) where T : Component { var t = FindChild(childName); return t != null ? t.GetComponent<T>() : null; }
-        public string FindChildName(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].name : null;
     }
 
     // A collider on the entityPrecise layer that passes hits to its body's health.
@@ -84,7 +61,6 @@ namespace RoR2
         public HurtBoxGroup hurtBoxGroup;
         public int indexInGroup = -1;
         public bool isBullseye;
-        public bool isSniperTarget;
         public DamageModifier damageModifier;
         public Collider collider { get; private set; }
         public TeamIndex teamIndex => healthComponent != null && healthComponent.body != null && healthComponent.body.teamComponent != null ? healthComponent.body.teamComponent.teamIndex : TeamIndex.None;
@@ -97,7 +73,6 @@ namespace RoR2
         public HurtBox[] hurtBoxes = new HurtBox[0];
         public HurtBox mainHurtBox;
         public int bullseyeCount;
-        public int hurtBoxesDeactivatorCounter;
         public void SetHurtboxesActive(bool active)
         {
             foreach (var h in hurtBoxes) if (h != null) h.gameObject.SetActive(active);
@@ -136,11 +111,6 @@ namespace RoR2
     {
         public EntityStateMachine targetStateMachine;
         public EntityStateMachine[] idleStateMachine = new EntityStateMachine[0];
-        public SerializableEntityStateType hurtState;
-        public float hitThreshold = 0.1f;
-        public bool canBeHitStunned = true;
-        public bool canBeStunned = true;
-        public bool canBeFrozen = true;
     }
 
     public partial class EquipmentSlot : NetworkBehaviour
@@ -159,28 +129,16 @@ namespace RoR2
         }
     }
 
-    public partial class Interactor : MonoBehaviour { public float maxInteractionDistance = 3f; }
-    public partial class InteractionDriver : MonoBehaviour { public bool highlightInteractor; }
-    public partial class SfxLocator : MonoBehaviour
-    {
-        public string deathSound, barkSound, openSound, landingSound, fallDamageSound, aliveLoopStart, aliveLoopStop, sprintLoopStart, sprintLoopStop;
-    }
+    public partial class Interactor : MonoBehaviour { }
+    public partial class InteractionDriver : MonoBehaviour { }
+    public partial class SfxLocator : MonoBehaviour { }
     public partial class AimAnimator : MonoBehaviour
     {
         public InputBankTest inputBank;
         public CharacterDirection directionComponent;
-        public float pitchRangeMin = -70f, pitchRangeMax = 70f, yawRangeMin = -90f, yawRangeMax = 90f;
-        public float pitchGiveupRange = 30f, yawGiveupRange = 10f, giveupDuration = 3f, raisedApproachSpeed = 720f, loweredApproachSpeed = 360f, smoothTime = 0.1f;
-        public bool fullYaw;
-        public bool enableAimWeight;
-        public void AimImmediate() { }
     }
-    public partial class FootstepHandler : MonoBehaviour { public string baseFootstepString = "Play_player_footstep"; public string sprintFootstepOverrideString; public bool enableFootstepDust; public GameObject footstepDustPrefab; }
-    public partial class CharacterEmoteDefinitions : MonoBehaviour
-    {
-        [Serializable] public partial struct EmoteDef { public string name; public string displayName; public SerializableEntityStateType state; }
-        public EmoteDef[] emoteDefs = new EmoteDef[0];
-    }
-    public partial class CharacterNetworkTransform : NetworkBehaviour { public float interpolationFactor = 1f; }
-    public partial class DeathRewards : MonoBehaviour { public uint goldReward, expReward; }
+    public partial class FootstepHandler : MonoBehaviour { }
+    public partial class CharacterEmoteDefinitions : MonoBehaviour { }
+    public partial class CharacterNetworkTransform : NetworkBehaviour { }
+    public partial class DeathRewards : MonoBehaviour { public uint expReward; }
 }

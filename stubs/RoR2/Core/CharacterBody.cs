@@ -7,17 +7,8 @@ using UnityEngine.Networking;
 
 namespace RoR2
 {
-    public enum HullClassification { Human, Golem, BeetleQueen, Count }
-
     public partial class CharacterBody : NetworkBehaviour
     {
-        [Flags]
-        public enum BodyFlags : uint
-        {
-            None = 0, IgnoreFallDamage = 1, Mechanical = 2, Masterless = 4, ImmuneToGoo = 8, ImmuneToExecutes = 16,
-            SprintAnyDirection = 32, ResistantToAOE = 64, HasBackstabPassive = 128, ImmuneToVoidDeath = 256, Void = 1024, OverheatImmune = 2048
-        }
-
         static readonly List<CharacterBody> instancesList = new List<CharacterBody>();
         public static readonly ReadOnlyCollection<CharacterBody> readOnlyInstancesList = instancesList.AsReadOnly();
         public static event Action<CharacterBody> onBodyAwakeGlobal, onBodyStartGlobal, onBodyDestroyGlobal;
@@ -31,12 +22,7 @@ namespace RoR2
         public GameObject defaultCrosshairPrefab { get => _defaultCrosshairPrefab; set => _defaultCrosshairPrefab = value; }
         public bool hideCrosshair;
         public GameObject preferredPodPrefab;
-        public EntityStates.SerializableEntityStateType preferredInitialStateType;
-        public BodyFlags bodyFlags;
-        public HullClassification hullClassification;
         public bool isChampion;
-        public bool rootMotionInMainState;
-        public float mainRootSpeed;
         public BodyIndex bodyIndex = BodyIndex.None;
         public uint skinIndex;
         public Transform coreTransform;
@@ -46,7 +32,6 @@ namespace RoR2
         public float baseDamage = 12f, baseAttackSpeed = 1f, baseCrit = 1f, baseArmor;
         public int baseJumpCount = 1;
         public float sprintingSpeedMultiplier = 1.45f;
-        public bool autoCalculateLevelStats = true;
         public float levelMaxHealth, levelRegen, levelMaxShield, levelMoveSpeed, levelJumpPower, levelDamage, levelAttackSpeed, levelCrit, levelArmor;
 
         public float maxHealth { get; private set; }
@@ -73,7 +58,6 @@ namespace RoR2
         public bool isSprinting { get => _isSprinting; set { if (_isSprinting != value) { _isSprinting = value; statsDirty = true; } } }
         public bool isElite { get; set; }
         public bool isBoss => master != null && master.isBoss;
-        public bool outOfCombat => Time.fixedTime - lastCombatTime >= 5f;
         public float lastCombatTime = float.NegativeInfinity;
         public bool statsDirty;
         float lastMasterLevel;
@@ -288,8 +272,6 @@ namespace RoR2
         public void OnSkillActivated(GenericSkill skill) { if (skill != null && skill.isCombatSkill) lastCombatTime = Time.fixedTime; }
 
         public string GetDisplayName() => Language.GetString(baseNameToken);
-        public string GetSubtitle() => Language.GetString(subtitleNameToken);
-        public string GetUserName() => GetDisplayName();
         public static void StubClear() { instancesList.Clear(); }
     }
 }

@@ -14,7 +14,6 @@ namespace RoR2
     {
         readonly Dictionary<ItemIndex, int> items = new Dictionary<ItemIndex, int>();
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
-        public EquipmentIndex currentEquipmentIndex = EquipmentIndex.None;
         public event Action onInventoryChanged;
         public int GetItemCount(ItemIndex itemIndex) => items.TryGetValue(itemIndex, out var n) ? n : 0;
         public void GiveItem(ItemIndex itemIndex, int count = 1)
@@ -22,13 +21,6 @@ namespace RoR2
             if (itemIndex == ItemIndex.None || count <= 0) return;
             if (!itemAcquisitionOrder.Contains(itemIndex)) itemAcquisitionOrder.Add(itemIndex);
             items[itemIndex] = GetItemCount(itemIndex) + count;
-            onInventoryChanged?.Invoke();
-        }
-        public void RemoveItem(ItemIndex itemIndex, int count = 1)
-        {
-            int n = Math.Max(0, GetItemCount(itemIndex) - count);
-            items[itemIndex] = n;
-            if (n == 0) itemAcquisitionOrder.Remove(itemIndex);
             onInventoryChanged?.Invoke();
         }
     }
@@ -48,7 +40,6 @@ namespace RoR2
     public partial class MinionOwnership : NetworkBehaviour
     {
         public CharacterMaster ownerMaster { get; private set; }
-        public void SetOwner(CharacterMaster master) { ownerMaster = master; }
     }
 
     public partial class CharacterMaster : NetworkBehaviour
@@ -59,15 +50,12 @@ namespace RoR2
 
         public GameObject bodyPrefab;
         public TeamIndex teamIndex = TeamIndex.Monster;
-        public bool spawnOnStart;
         public bool destroyOnBodyDeath = true;
         public bool isBoss;
         public MasterCatalog.MasterIndex masterIndex = MasterCatalog.MasterIndex.none;
         public Loadout loadout = new Loadout();
         public ulong experience;
-        public uint money;
         public GameObject bodyInstanceObject { get; private set; }
-        public bool hasBody => bodyInstanceObject != null;
         public bool lostBodyToDeath { get; private set; }
         public event Action<CharacterBody> onBodyStart;
         public event Action onBodyDeath;
@@ -131,12 +119,6 @@ namespace RoR2
             if (destroyOnBodyDeath && playerCharacterMasterController == null) Destroy(gameObject, 1f);
         }
 
-        public void TrueKill()
-        {
-            var body = GetBody();
-            if (body != null && body.healthComponent != null) body.healthComponent.Suicide();
-        }
-
         public static void StubClear() { instancesList.Clear(); }
     }
 }
@@ -149,31 +131,27 @@ namespace RoR2.CharacterAI
         public enum TargetType { CurrentEnemy, NearestFriendlyInSkillRange, CurrentLeader, Custom }
         public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
         public enum AimType { None, AtMoveTarget, AtCurrentEnemy, AtCurrentLeader, MoveDirection }
-        public enum ButtonPressType { Hold, Abstain, TapContinuous }
+        public enum ButtonPressType { Hold, Abstain }
 
         public string customName;
         public SkillSlot skillSlot = SkillSlot.None;
         public Skills.SkillDef requiredSkill;
         public bool requireSkillReady;
-        public bool requireEquipmentReady;
         public float minUserHealthFraction = float.NegativeInfinity, maxUserHealthFraction = float.PositiveInfinity;
         public float minTargetHealthFraction = float.NegativeInfinity, maxTargetHealthFraction = float.PositiveInfinity;
         public float minDistance, maxDistance = float.PositiveInfinity;
-        public bool selectionRequiresTargetLoS, selectionRequiresOnGround, selectionRequiresAimTarget;
+        public bool selectionRequiresTargetLoS, selectionRequiresOnGround;
         public int maxTimesSelected = -1;
         public TargetType moveTargetType;
-        public bool activationRequiresTargetLoS, activationRequiresAimTargetLoS, activationRequiresAimConfirmation;
+        public bool activationRequiresTargetLoS, activationRequiresAimConfirmation;
         public MovementType movementType = MovementType.ChaseMoveTarget;
         public float moveInputScale = 1f;
         public AimType aimType = AimType.AtMoveTarget;
-        public bool ignoreNodeGraph;
         public bool shouldSprint;
         public bool shouldFireEquipment;
         public ButtonPressType buttonPressType;
         public float driverUpdateTimerOverride = -1f;
-        public bool resetCurrentEnemyOnNextDriverSelection;
         public bool noRepeat;
-        public AISkillDriver nextHighPriorityOverride;
         public int timesSelected;
     }
 
@@ -181,10 +159,6 @@ namespace RoR2.CharacterAI
     public partial class BaseAI : MonoBehaviour
     {
         public bool fullVision;
-        public bool neverRetaliateFriendlies = true;
-        public float enemyAttentionDuration = 5f;
-        public float aimVectorDampTime = 0.05f;
-        public float aimVectorMaxSpeed = 180f;
         public float visionRange = 100f;
 
         public CharacterMaster master { get; private set; }

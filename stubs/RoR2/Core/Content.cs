@@ -25,7 +25,6 @@ namespace RoR2.ContentManagement
     public partial class GetContentPackAsyncArgs
     {
         public ContentPack output;
-        public int retriesRemaining;
         public float progress;
         public GetContentPackAsyncArgs(ContentPack output) { this.output = output; }
         public void ReportProgress(float fraction) { progress = fraction; }
@@ -71,7 +70,6 @@ namespace RoR2.ContentManagement
     {
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
-        // Raised after every pack is loaded and the catalogs are filled (other host parts fill their catalogs here).
 
         public static readonly List<ContentPack> allLoadedContentPacks = new List<ContentPack>();
         public static readonly List<IContentPackProvider> providers = new List<IContentPackProvider>();
@@ -196,7 +194,6 @@ namespace RoR2
     public static partial class BodyCatalog
     {
         public static GameObject[] bodyPrefabs = new GameObject[0];
-        public static int bodyCount => bodyPrefabs.Length;
         public static void Init(GameObject[] prefabs)
         {
             bodyPrefabs = prefabs;
@@ -212,10 +209,7 @@ namespace RoR2
             var body = bodyObject != null ? bodyObject.GetComponent<CharacterBody>() : null;
             return body != null ? body.bodyIndex : BodyIndex.None;
         }
-        public static BodyIndex FindBodyIndexCaseInsensitive(string bodyName) =>
-            (BodyIndex)Array.FindIndex(bodyPrefabs, p => string.Equals(p.name, bodyName, StringComparison.OrdinalIgnoreCase));
         public static GameObject GetBodyPrefab(BodyIndex index) => (int)index >= 0 && (int)index < bodyPrefabs.Length ? bodyPrefabs[(int)index] : null;
-        public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex index) { var p = GetBodyPrefab(index); return p != null ? p.GetComponent<CharacterBody>() : null; }
         public static string GetBodyName(BodyIndex index) { var p = GetBodyPrefab(index); return p != null ? p.name : null; }
         public static GameObject FindBodyPrefab(string bodyName) => GetBodyPrefab(FindBodyIndex(bodyName));
     }
@@ -263,33 +257,22 @@ namespace RoR2
             for (int i = 0; i < defs.Length; i++) defs[i].buffIndex = (BuffIndex)i;
         }
         public static BuffDef GetBuffDef(BuffIndex index) => (int)index >= 0 && (int)index < buffDefs.Length ? buffDefs[(int)index] : null;
-        public static BuffIndex FindBuffIndex(string name) { var d = Array.Find(buffDefs, b => b.name == name); return d != null ? d.buffIndex : BuffIndex.None; }
     }
 
     public static partial class SurvivorCatalog
     {
         public static SurvivorDef[] survivorDefs = new SurvivorDef[0];
         public static IEnumerable<SurvivorDef> allSurvivorDefs => survivorDefs;
-        public static int survivorCount => survivorDefs.Length;
         public static void Init(SurvivorDef[] defs)
         {
             survivorDefs = defs;
             for (int i = 0; i < defs.Length; i++) defs[i].survivorIndex = (SurvivorIndex)i;
         }
-        public static SurvivorDef GetSurvivorDef(SurvivorIndex index) => (int)index >= 0 && (int)index < survivorDefs.Length ? survivorDefs[(int)index] : null;
-        public static SurvivorDef FindSurvivorDef(string cachedName) => Array.Find(survivorDefs, s => s.cachedName == cachedName || s.name == cachedName);
-        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex)
-        {
-            var def = Array.Find(survivorDefs, s => s.bodyPrefab != null && BodyCatalog.FindBodyIndex(s.bodyPrefab) == bodyIndex);
-            return def != null ? def.survivorIndex : SurvivorIndex.None;
-        }
-        public static SurvivorDef FindSurvivorDefFromBody(GameObject bodyPrefab) => Array.Find(survivorDefs, s => s.bodyPrefab == bodyPrefab);
     }
 
     public static partial class UnlockableCatalog
     {
         public static UnlockableDef[] unlockableDefs = new UnlockableDef[0];
-        public static int unlockableCount => unlockableDefs.Length;
         public static void Init(UnlockableDef[] defs)
         {
             unlockableDefs = defs;
@@ -303,7 +286,6 @@ namespace RoR2
     {
         public static Type[] stateTypes = new Type[0];
         public static void Init(Type[] types) { stateTypes = types; }
-        public static EntityStateIndex GetStateIndex(Type type) => (EntityStateIndex)Array.IndexOf(stateTypes, type);
         public static Type GetStateType(EntityStateIndex index) => (int)index >= 0 && (int)index < stateTypes.Length ? stateTypes[(int)index] : null;
         public static EntityStates.EntityState InstantiateState(Type type) => type != null ? (EntityStates.EntityState)Activator.CreateInstance(type) : null;
         public static EntityStates.EntityState InstantiateState(EntityStateIndex index) => InstantiateState(GetStateType(index));
@@ -317,14 +299,12 @@ namespace RoR2
         public Color buffColor = Color.white;
         public bool canStack;
         public bool isDebuff;
-        public bool isCooldown;
         public bool isHidden;
         public bool ignoreGrowthNectar;
         public bool isDOT;
         public EliteDef eliteDef;
         public Flags flags;
         [System.Flags] public enum Flags { None = 0, DisabledForItemRoll = 1, ExcludeFromNoxiousThorns = 2 }
-        public NetworkSoundEventDef startSfx;
         public string iconPath;
     }
 
@@ -352,9 +332,6 @@ namespace RoR2
         public string cachedName;
         public string nameToken;
         public bool hidden;
-        public Func<string> getHowToUnlockString;
-        public Func<string> getUnlockedString;
         public Sprite achievementIcon;
-        public int sortScore;
     }
 }

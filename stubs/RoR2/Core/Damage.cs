@@ -9,16 +9,15 @@ namespace RoR2
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0, NonLethal = 1, BypassArmor = 2, ResetCooldownsOnKill = 4, SlowOnHit = 8, BypassOneShotProtection = 16,
-        BleedOnHit = 1024, Stun1s = 32, IgniteOnHit = 128, Freeze2s = 256, SuperBleedOnCrit = 2048, BypassBlock = 4096,
-        Silent = 8192, AOE = 1u << 20, DoT = 1u << 21, FallDamage = 1u << 22
+        Generic = 0, NonLethal = 1, BypassArmor = 2, SlowOnHit = 8,
+        BleedOnHit = 1024, AOE = 1u << 20, DoT = 1u << 21
     }
 
     [Flags]
     public enum DamageTypeExtended : uint { Generic = 0 }
 
     [Flags]
-    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, DOT = 64 }
+    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
 
     // A damage type with its extended flags and the skill slot that caused it; ORs like the flags enum.
     public partial struct DamageTypeCombo : IEquatable<DamageTypeCombo>
@@ -35,8 +34,6 @@ namespace RoR2
         public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.NoneSpecified);
         public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.Primary);
         public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.Secondary);
-        public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.Utility);
-        public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.Special);
 
         public static implicit operator DamageTypeCombo(DamageType t) => new DamageTypeCombo(t, 0, DamageSource.NoneSpecified);
         public static explicit operator DamageType(DamageTypeCombo c) => c.damageType;
@@ -58,14 +55,9 @@ namespace RoR2
         Default, Poison, Bleed, CritHeal, Heal, Item, WeakPoint, DeathMark, Fragile, Void, Sniper, Count
     }
 
-    public enum ProcType { Behemoth, BleedOnHit, Count = 64 }
-
     public partial struct ProcChainMask
     {
         public ulong mask;
-        public void AddProc(ProcType proc) { mask |= 1ul << (int)proc; }
-        public void RemoveProc(ProcType proc) { mask &= ~(1ul << (int)proc); }
-        public bool HasProc(ProcType proc) => (mask & (1ul << (int)proc)) != 0;
     }
 
     public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4, Count = 5 }
@@ -77,10 +69,8 @@ namespace RoR2
         public static readonly TeamMask all = new TeamMask { a = 0x1F };
         public static readonly TeamMask allButNeutral = new TeamMask { a = 0x1E };
         public bool HasTeam(TeamIndex team) => team >= 0 && team < TeamIndex.Count && (a & (1 << (int)team)) != 0;
-        public void AddTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a |= (byte)(1 << (int)team); }
         public void RemoveTeam(TeamIndex team) { if (team >= 0 && team < TeamIndex.Count) a &= (byte)~(1 << (int)team); }
         public static TeamMask GetEnemyTeams(TeamIndex team) { var m = allButNeutral; m.RemoveTeam(team); return m; }
-        public static TeamMask AllExcept(TeamIndex team) { var m = all; m.RemoveTeam(team); return m; }
     }
 
     public partial class DamageInfo
@@ -99,9 +89,6 @@ namespace RoR2
         public bool canRejectForce = true;
         public DotController.DotIndex dotIndex = DotController.DotIndex.None;
         public HurtBox inflictedHurtbox;
-
-        // Copies the kinds of a serialized hit; used by network messages that rebuild a hit.
-        public DamageInfo ShallowCopy() => (DamageInfo)MemberwiseClone();
     }
 
     // What one hit did, seen by the death and damage events.
@@ -121,7 +108,6 @@ namespace RoR2
         public float damageDealt;
         public float combinedHealthBeforeDamage;
         public DotController.DotIndex dotType = DotController.DotIndex.None;
-        public bool isFallDamage;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {
@@ -157,7 +143,6 @@ namespace RoR2
         static List<TeamComponent>[] NewLists() { var l = new List<TeamComponent>[(int)TeamIndex.Count]; for (int i = 0; i < l.Length; i++) l[i] = new List<TeamComponent>(); return l; }
 
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
-        public bool hideAllyCardDisplay;
         public CharacterBody body { get; private set; }
 
         public TeamIndex teamIndex

@@ -12,7 +12,6 @@ namespace RoR2
         public static GlobalEventManager instance;
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageReport> onCharacterDeathGlobal;
-        public static event Action<DamageReport> onServerCharacterExecuted;
         public static event Action<DamageInfo, GameObject> onHitEnemyServer;
 
         void Awake() { instance = this; }
@@ -66,7 +65,6 @@ namespace RoR2
             onCharacterDeathGlobal?.Invoke(damageReport);
         }
 
-        public static void ServerCharacterExecuted(DamageReport damageReport, float executionHealthLost) => onServerCharacterExecuted?.Invoke(damageReport);
         public static void StubClear() { instance = null; }
     }
 
@@ -192,7 +190,6 @@ namespace RoR2
         public static uint PlaySound(string soundString, GameObject gameObject) =>
             string.IsNullOrEmpty(soundString) ? 0u : AkSoundEngine.PostEvent(soundString, gameObject);
         public static uint PlaySound(string soundString, GameObject gameObject, string RTPCstring, float RTPCvalue) => PlaySound(soundString, gameObject);
-        public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => PlaySound(soundString, gameObject);
 
         public static GameObject FindNetworkObject(NetworkInstanceId networkInstanceId) => NetworkIdentity.StubFind(networkInstanceId);
 
@@ -216,37 +213,6 @@ namespace RoR2
             return body != null ? body.corePosition : gameObject != null ? gameObject.transform.position : Vector3.zero;
         }
 
-        public static string GetBestBodyName(GameObject bodyObject)
-        {
-            if (bodyObject == null) return "???";
-            var body = bodyObject.GetComponent<CharacterBody>();
-            return body != null ? body.GetDisplayName() : bodyObject.name;
-        }
-
-        // A raycast that skips the caster's own colliders.
-        public static bool CharacterRaycast(GameObject bodyObject, Ray ray, out RaycastHit hitInfo, float maxDistance, LayerMask layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            foreach (var hit in Physics.RaycastAll(ray, maxDistance, layerMask, queryTriggerInteraction))
-            {
-                if (bodyObject != null && IsOwnCollider(bodyObject, hit.collider)) continue;
-                hitInfo = hit;
-                return true;
-            }
-            hitInfo = default;
-            return false;
-        }
-
-        public static bool IsOwnCollider(GameObject bodyObject, Collider collider)
-        {
-            if (collider == null) return false;
-            var hurtBox = collider.GetComponent<HurtBox>();
-            if (hurtBox != null && hurtBox.healthComponent != null) return hurtBox.healthComponent.gameObject == bodyObject;
-            for (var t = collider.transform; t != null; t = t.parent) if (t.gameObject == bodyObject) return true;
-            return false;
-        }
-
-        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) =>
-            outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
         public static bool IsValid(UnityEngine.Object o) => o != null;
     }
 
@@ -270,15 +236,7 @@ namespace RoR2
             if (lang.strings.TryGetValue(token, out var s) || english.strings.TryGetValue(token, out s)) return s;
             return token;
         }
-        public static string GetStringFormatted(string token, params object[] args)
-        {
-            try { return string.Format(GetString(token), args); } catch (FormatException) { return GetString(token); }
-        }
-        public static bool IsTokenInvalid(string token) => !english.strings.ContainsKey(token ?? "");
         public void SetStringByToken(string token, string localizedString) { if (token != null) strings[token] = localizedString; }
-        public bool TokenIsRegistered(string token) => token != null && strings.ContainsKey(token);
-        public string GetLocalizedStringByToken(string token) => strings.TryGetValue(token ?? "", out var s) ? s : token;
-        public static void SetCurrentLanguage(string language) { currentLanguage = language == english.name ? english : new Language(language); onCurrentLanguageChanged?.Invoke(); }
     }
 
     public static partial class LegacyResourcesAPI

@@ -12,8 +12,6 @@ namespace RoR2
         public float shield;
         public float barrier;
         public bool godMode;
-        public bool dontShowHealthbar;
-        public float globalDeathEventChanceCoefficient = 1f;
         public GameObject lastHitAttacker { get; private set; }
         public float lastHitTime = float.NegativeInfinity;
         public DamageTypeCombo killingDamageType;
@@ -29,10 +27,7 @@ namespace RoR2
         public float combinedHealth => health + shield + barrier;
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
-        public float missingCombinedHealth => fullCombinedHealth - (health + shield);
-        public bool isHealthLow => (health + shield) / Mathf.Max(1f, fullCombinedHealth) <= 0.25f;
         public float timeSinceLastHit => Time.fixedTime - lastHitTime;
-        public bool isInFrozenState { get; set; }
 
         public static event Action<HealthComponent, float, ProcChainMask> onCharacterHealServer;
 

@@ -20,8 +20,6 @@ namespace RoR2
         public float airControl = 0.25f;
         public float walkSpeedPenaltyCoefficient = 1f;
         public bool disableAirControlUntilCollision;
-        public bool muteWalkMotion;
-        public bool generateParametersOnAwake = true;
         public CharacterDirection characterDirection;
         public bool useGravity { get; set; } = true;
         public bool isFlying { get; set; }
@@ -30,7 +28,6 @@ namespace RoR2
         public CharacterBody body { get; private set; }
         public CapsuleCollider capsuleCollider { get; private set; }
         public bool isGrounded => Motor != null && Motor.GroundingStatus.IsStableOnGround;
-        public bool isAirControlForced => false;
         public float walkSpeed => body != null ? body.moveSpeed * walkSpeedPenaltyCoefficient : 7f;
         public float acceleration => body != null ? body.acceleration : 80f;
 
@@ -110,9 +107,6 @@ namespace RoR2
             if (velocity.y > 0f && Motor != null) Motor.ForceUnground();
             if (disableAirControlUntilCollision) this.disableAirControlUntilCollision = true;
         }
-
-        public void Jump(float horizontalMultiplier, float verticalMultiplier, bool vault = false) =>
-            EntityStates.GenericCharacterMain.ApplyJumpVelocity(this, body, horizontalMultiplier, verticalMultiplier, vault);
     }
 
     // Turns the body's model toward where it moves or aims.
@@ -120,7 +114,6 @@ namespace RoR2
     {
         public Vector3 moveVector;
         public Transform targetTransform;
-        public Transform overrideAnimatorForwardTransform;
         public float turnSpeed = 720f;
         public Animator modelAnimator;
         float yaw;
@@ -156,7 +149,6 @@ namespace RoR2
             public bool down;
             public bool wasDown;
             public bool hasPressBeenClaimed;
-            public bool justReleased => !down && wasDown;
             public bool justPressed => down && !wasDown;
             public void PushState(bool newState)
             {
@@ -168,7 +160,6 @@ namespace RoR2
 
         public ButtonState skill1, skill2, skill3, skill4, interact, jump, sprint, activateEquipment, ping;
         public Vector3 moveVector;
-        public int emoteRequest = -1;
         public float lookPitch, lookYaw;
         Vector3 _aimDirection = Vector3.forward;
         CharacterBody body;
@@ -193,8 +184,5 @@ namespace RoR2
         }
 
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
-        public bool GetAimRaycast(float maxDistance, out RaycastHit hitInfo) =>
-            Util.CharacterRaycast(gameObject, GetAimRay(), out hitInfo, maxDistance, LayerIndex.world.mask | LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Ignore);
-        public bool CheckAnyButtonDown() => skill1.down || skill2.down || skill3.down || skill4.down || interact.down || jump.down || sprint.down || activateEquipment.down || ping.down;
     }
 }

@@ -94,12 +94,9 @@ namespace RoR2.Projectile
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public string startSound;
-        public bool cannotBeDeleted;
-        public bool canImpactOnTrigger;
         public int catalogIndex = -1;
         public TeamFilter teamFilter { get; private set; }
         public bool hasAuthority => Util.HasEffectiveAuthority(gameObject);
-        public GameObject Networkowner { get => owner; set => owner = value; }
         Vector3 lastPosition;
         bool impacted;
 
@@ -172,8 +169,6 @@ namespace RoR2.Projectile
         public float force;
         public DamageColorIndex damageColorIndex;
         public DamageTypeCombo damageType;
-        public bool useDotMaxStacksFromAttacker;
-        public uint dotMaxStacksFromAttacker;
     }
 
     // Flies straight along its forward at desiredForwardSpeed; gone after lifetime.
@@ -181,7 +176,6 @@ namespace RoR2.Projectile
     {
         public float desiredForwardSpeed;
         public float lifetime = 5f;
-        public bool updateAfterFiring;
         public bool enableVelocityOverLifetime;
         public AnimationCurve velocityOverLifetime;
         public GameObject lifetimeExpiredEffect;
@@ -202,18 +196,17 @@ namespace RoR2.Projectile
         }
     }
 
-    public partial class TeamFilter : NetworkBehaviour { public TeamIndex teamIndex = TeamIndex.None; public TeamIndex teamIndexInternal { get => teamIndex; set => teamIndex = value; } }
+    public partial class TeamFilter : NetworkBehaviour { public TeamIndex teamIndex = TeamIndex.None; }
     public partial class ProjectileTargetComponent : MonoBehaviour { public Transform target; }
-    public partial class ProjectileDirectionalTargetFinder : MonoBehaviour { public float lookRange = 20f; public float lookCone = 30f; public bool allowTargetLoss = true; }
-    public partial class ProjectileSteerTowardTarget : MonoBehaviour { public float rotationSpeed = 90f; public bool yAxisOnly; }
-    public partial class ProjectileNetworkTransform : NetworkBehaviour { public float positionTransmitInterval = 0.03333f; }
+    public partial class ProjectileDirectionalTargetFinder : MonoBehaviour { }
+    public partial class ProjectileSteerTowardTarget : MonoBehaviour { }
+    public partial class ProjectileNetworkTransform : NetworkBehaviour { }
 
     // On impact: damage to the struck body (if any), then gone.
     public partial class ProjectileSingleTargetImpact : MonoBehaviour, IProjectileImpactBehavior
     {
         public GameObject impactEffect;
         public bool destroyOnWorld = true;
-        public bool destroyWhenNotAlive = true;
         public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
         {
             var hurtBox = AttackUtil.HurtBoxOf(impactInfo.collider);
@@ -301,28 +294,9 @@ namespace RoR2.Projectile
         }
     }
 
-    public partial class ProjectileStickOnImpact : MonoBehaviour, IProjectileImpactBehavior
-    {
-        public bool ignoreWorld, ignoreCharacters;
-        public Transform stuckTransform { get; private set; }
-        public bool stuck => stuckTransform != null;
-        public void OnProjectileImpact(ProjectileImpactInfo impactInfo)
-        {
-            if (impactInfo.collider == null || stuck) return;
-            bool character = AttackUtil.HurtBoxOf(impactInfo.collider) != null;
-            if (character ? ignoreCharacters : ignoreWorld) return;
-            stuckTransform = impactInfo.collider.transform;
-            var simple = GetComponent<ProjectileSimple>();
-            if (simple != null) simple.desiredForwardSpeed = 0f;
-            transform.SetParent(stuckTransform, true);
-            transform.position = impactInfo.estimatedPointOfImpact;
-        }
-    }
-
     public static partial class ProjectileCatalog
     {
         public static GameObject[] projectilePrefabs = new GameObject[0];
-        public static int projectileCount => projectilePrefabs.Length;
         public static void Init(GameObject[] prefabs)
         {
             projectilePrefabs = prefabs;
@@ -332,8 +306,5 @@ namespace RoR2.Projectile
                 if (c != null) c.catalogIndex = i;
             }
         }
-        public static GameObject GetProjectilePrefab(int projectileIndex) => projectileIndex >= 0 && projectileIndex < projectilePrefabs.Length ? projectilePrefabs[projectileIndex] : null;
-        public static int GetProjectileIndex(GameObject projectileObject) { var c = projectileObject != null ? projectileObject.GetComponent<ProjectileController>() : null; return c != null ? c.catalogIndex : -1; }
-        public static int FindProjectileIndex(string projectileName) => Array.FindIndex(projectilePrefabs, p => p.name == projectileName);
     }
 }

@@ -51,7 +51,6 @@ namespace RoR2
         public bool mustKeyPress => skillDef != null && skillDef.mustKeyPress;
         public bool isCombatSkill => skillDef != null && skillDef.isCombatSkill;
         public bool beginSkillCooldownOnSkillEnd => skillDef != null && skillDef.beginSkillCooldownOnSkillEnd;
-        public bool isCooldownBasedSkill => baseRechargeInterval > 0f;
         public string skillNameToken => skillDef != null ? skillDef.skillNameToken : "";
         public string skillDescriptionToken => skillDef != null ? skillDef.skillDescriptionToken : "";
         public Sprite icon => skillDef != null ? skillDef.icon : null;
@@ -75,19 +74,6 @@ namespace RoR2
             baseSkill = newSkillDef;
             OnSkillChanged();
         }
-
-        public void SetSkillOverride(object source, SkillDef newSkillDef, SkillOverridePriority priority)
-        {
-            skillOverride = newSkillDef;
-            OnSkillChanged();
-        }
-
-        public void UnsetSkillOverride(object source, SkillDef oldSkillDef, SkillOverridePriority priority)
-        {
-            if (skillOverride == oldSkillDef) { skillOverride = null; OnSkillChanged(); }
-        }
-
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual, Network }
 
         void OnSkillChanged()
         {
@@ -135,10 +121,6 @@ namespace RoR2
         }
 
         public void OnExecute() => skillDef.OnExecute(this);
-        public void DeductStock(int count) { stock = Mathf.Max(0, stock - count); }
-        public void AddOneStock() { stock = Mathf.Min(maxStock, stock + 1); if (stock >= maxStock) rechargeStopwatch = 0f; }
-        public void Reset() { stock = maxStock; rechargeStopwatch = 0f; }
-        public void RecalculateMaxStock() { stock = Mathf.Min(stock, maxStock); }
         public bool IsInSkillState() => stateMachine != null && skillDef != null && stateMachine.state != null
             && stateMachine.state.GetType() == skillDef.activationState.stateType;
     }
@@ -154,12 +136,10 @@ namespace RoR2
             public bool enabled;
             public string skillNameToken;
             public string skillDescriptionToken;
-            public string keywordToken;
             public Sprite icon;
         }
 
         public GenericSkill[] allSkills => GetComponents<GenericSkill>();
-        public int skillSlotCount => allSkills.Length;
 
         public GenericSkill GetSkill(SkillSlot slot)
         {
@@ -172,23 +152,6 @@ namespace RoR2
                 default: return null;
             }
         }
-
-        public SkillSlot FindSkillSlot(GenericSkill skill)
-        {
-            if (skill == null) return SkillSlot.None;
-            if (skill == primary) return SkillSlot.Primary;
-            if (skill == secondary) return SkillSlot.Secondary;
-            if (skill == utility) return SkillSlot.Utility;
-            if (skill == special) return SkillSlot.Special;
-            return SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName) => Array.Find(allSkills, s => s.skillName == skillName);
-        public GenericSkill FindSkillByFamilyName(string familyName) => Array.Find(allSkills, s => s.skillFamily != null && s.skillFamily.name == familyName);
-        public GenericSkill FindSkillByDef(SkillDef skillDef) => Array.Find(allSkills, s => s.skillDef == skillDef);
-        public int GetSkillSlotIndex(GenericSkill skill) => Array.IndexOf(allSkills, skill);
-        public GenericSkill GetSkillAtIndex(int index) { var all = allSkills; return index >= 0 && index < all.Length ? all[index] : null; }
-        public void ResetSkills() { foreach (var s in allSkills) s.Reset(); }
     }
 
     public partial class SkillCatalog
@@ -202,10 +165,6 @@ namespace RoR2
             for (int i = 0; i < defs.Length; i++) defs[i].skillIndex = i;
             for (int i = 0; i < families.Length; i++) families[i].catalogIndex = i;
         }
-        public static SkillDef GetSkillDef(int skillDefIndex) => skillDefIndex >= 0 && skillDefIndex < allSkillDefs.Length ? allSkillDefs[skillDefIndex] : null;
-        public static int FindSkillIndexByName(string skillName) => Array.FindIndex(allSkillDefs, s => s.skillName == skillName);
-        public static SkillFamily GetSkillFamily(int index) => index >= 0 && index < allSkillFamilies.Length ? allSkillFamilies[index] : null;
-        public static string GetSkillName(int skillDefIndex) { var d = GetSkillDef(skillDefIndex); return d != null ? d.skillName : ""; }
     }
 }
 
@@ -235,14 +194,11 @@ namespace RoR2.Skills
         public bool canceledFromSprinting;
         public bool cancelSprintingOnActivation = true;
         public bool forceSprintDuringState;
-        public bool attackSpeedBuffsRestockSpeed;
-        public float attackSpeedBuffsRestockSpeed_Multiplier = 1f;
         public int skillIndex = -1;
 
         public partial class BaseSkillInstanceData { }
 
         public virtual BaseSkillInstanceData OnAssigned(GenericSkill skillSlot) => null;
-        public virtual void OnUnassigned(GenericSkill skillSlot) { }
 
         public virtual void OnFixedUpdate(GenericSkill skillSlot, float deltaTime)
         {
@@ -280,7 +236,6 @@ namespace RoR2.Skills
     {
         public int stepCount = 2;
         public float stepGraceDuration = 0.1f;
-        public bool resetStepsOnIdle;
 
         public partial class InstanceData : BaseSkillInstanceData { public int step; public float graceTimer; }
         public partial interface IStepSetter { void SetStep(int i); }
@@ -323,26 +278,11 @@ namespace RoR2.Skills
             public SkillDef skillDef;
             public UnlockableDef unlockableDef;
             public string unlockableName;
-            public ViewablesCatalog.Node viewableNode;
         }
 
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
         public int catalogIndex = -1;
         public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
-        public int GetVariantIndex(string skillName) => Array.FindIndex(variants, v => v.skillDef != null && v.skillDef.skillName == skillName);
-    }
-}
-
-namespace RoR2
-{
-    public static partial class ViewablesCatalog
-    {
-        public partial class Node
-        {
-            public string name;
-            public bool shouldShowUnviewed;
-            public Node(string name, bool isFolder, Node parent = null) { this.name = name; }
-        }
     }
 }

@@ -78,17 +78,6 @@ namespace RoR2
             };
         }
 
-        public static int achievementCount { get { Collect(); return achievementDefs.Count; } }
-
-        public static AchievementDef GetAchievementDef(string identifier)
-        {
-            Collect();
-            return achievementDefs.Find(d => d.identifier == identifier);
-        }
-
-        public static UserAchievementManager GetUserAchievementManager(LocalUser user) =>
-            user != null && managers.TryGetValue(user, out var m) ? m : null;
-
         // Listens for run start and end; called by the game's start-up.
         public static void Init()
         {

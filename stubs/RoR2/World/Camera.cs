@@ -16,7 +16,6 @@ namespace RoR2
         public BlendableVector3 idealLocalCameraPos;
         public BlendableFloat fov;
         public BlendableBool isFirstPerson;
-        public float overrideFirstPersonFadeDuration;
 
         public static readonly CharacterCameraParamsData basic = new CharacterCameraParamsData
         {
@@ -89,7 +88,6 @@ namespace RoR2
         public CharacterCameraParams cameraParams;
         public Transform cameraPivotTransform;
         public Vector2 recoil;
-        public bool dontRaycastToPivot;
         public readonly List<CameraParamsOverride> cameraParamsOverrides = new List<CameraParamsOverride>();
 
         public CharacterCameraParamsData currentCameraParamsData
@@ -177,7 +175,6 @@ namespace RoR2
             }
         }
         public CharacterBody targetBody => _target != null ? _targetBody : null;
-        public CameraTargetParams targetParams => _target != null ? _targetParams : null;
         public Quaternion aimRotation => Quaternion.Euler(pitch, yaw, 0f);
         public Vector3 aimDirection => aimRotation * Vector3.forward;
 

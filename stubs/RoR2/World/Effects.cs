@@ -142,9 +142,7 @@ namespace RoR2
     public partial class VFXAttributes : MonoBehaviour
     {
         public enum VFXPriority { Low, Medium, Always }
-        public enum VFXIntensity { Low, Medium, High }
         public VFXPriority vfxPriority;
-        public VFXIntensity vfxIntensity;
     }
 
     public partial class DestroyOnTimer : MonoBehaviour

@@ -138,7 +138,6 @@ namespace RoR2.UI
     public partial class ItemIcon : MonoBehaviour
     {
         public Image image;
-        public TMPro.TextMeshProUGUI stackText;
         public ItemIndex itemIndex = ItemIndex.None;
         public int itemCount;
     }
@@ -150,7 +149,6 @@ namespace RoR2.UI
         public float maxIconWidth = 36f;
         public float verticalMargin = 4f;
         public float itemIconPrefabWidth = 64f;
-        public GameObject itemIconPrefab;
         public Inventory inventory { get; private set; }
         readonly List<ItemIcon> itemIcons = new List<ItemIcon>();
 
@@ -206,7 +204,6 @@ namespace RoR2.UI
     {
         public RectTransform standardChatboxRect;
         public RectTransform expandedChatboxRect;
-        public bool showInput;
     }
 
     public partial class DifficultyBarController : MonoBehaviour

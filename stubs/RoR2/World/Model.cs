@@ -19,7 +19,6 @@ namespace RoR2
             public ShadowCastingMode defaultShadowCastingMode;
             public bool ignoreOverlays;
             public bool hideOnDeath;
-            public bool ignoresMaterialOverrides;
         }
 
         [Serializable]
@@ -87,24 +86,9 @@ namespace RoR2
     public partial class ItemDisplayRuleSet : ScriptableObject
     {
         [Serializable]
-        public partial struct KeyAssetRuleGroup
-        {
-            public UnityEngine.Object keyAsset;
-            public DisplayRuleGroup displayRuleGroup;
-        }
+        public partial struct KeyAssetRuleGroup { }
 
         public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
-    }
-
-    [Serializable]
-    public partial struct DisplayRuleGroup { public ItemDisplayRule[] rules; }
-
-    [Serializable]
-    public partial struct ItemDisplayRule
-    {
-        public GameObject followerPrefab;
-        public string childName;
-        public Vector3 localPos, localAngles, localScale;
     }
 
     // A timed material layered over a character model (the game's pooled overlay).
@@ -236,8 +220,6 @@ namespace RoR2
     {
         [Serializable] public partial struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
         [Serializable] public partial struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public partial struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
-        [Serializable] public partial struct ProjectileGhostReplacement { public GameObject projectilePrefab; public GameObject projectileGhostReplacementPrefab; }
 
         public SkinDef[] baseSkins = new SkinDef[0];
         public Sprite icon;
@@ -247,8 +229,6 @@ namespace RoR2
         public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
         public GameObjectActivation[] gameObjectActivations = new GameObjectActivation[0];
         public MeshReplacement[] meshReplacements = new MeshReplacement[0];
-        public MinionSkinReplacement[] minionSkinReplacements = new MinionSkinReplacement[0];
-        public ProjectileGhostReplacement[] projectileGhostReplacements = new ProjectileGhostReplacement[0];
         public SkinDefParams skinDefParams;
 
         // Applies base skins, then this skin's renderers, activations and meshes to a model
@@ -326,8 +306,6 @@ namespace RoR2
         public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
         public SkinDef.GameObjectActivation[] gameObjectActivations = new SkinDef.GameObjectActivation[0];
         public SkinDef.MeshReplacement[] meshReplacements = new SkinDef.MeshReplacement[0];
-        public SkinDef.MinionSkinReplacement[] minionSkinReplacements = new SkinDef.MinionSkinReplacement[0];
-        public SkinDef.ProjectileGhostReplacement[] projectileGhostReplacements = new SkinDef.ProjectileGhostReplacement[0];
 
         public static SkinDefParams FromSkinDef(SkinDef skinDef)
         {
@@ -337,8 +315,6 @@ namespace RoR2
             p.rendererInfos = (CharacterModel.RendererInfo[])(skinDef.rendererInfos ?? new CharacterModel.RendererInfo[0]).Clone();
             p.gameObjectActivations = (SkinDef.GameObjectActivation[])(skinDef.gameObjectActivations ?? new SkinDef.GameObjectActivation[0]).Clone();
             p.meshReplacements = (SkinDef.MeshReplacement[])(skinDef.meshReplacements ?? new SkinDef.MeshReplacement[0]).Clone();
-            p.minionSkinReplacements = (SkinDef.MinionSkinReplacement[])(skinDef.minionSkinReplacements ?? new SkinDef.MinionSkinReplacement[0]).Clone();
-            p.projectileGhostReplacements = (SkinDef.ProjectileGhostReplacement[])(skinDef.projectileGhostReplacements ?? new SkinDef.ProjectileGhostReplacement[0]).Clone();
             return p;
         }
     }
@@ -368,49 +344,8 @@ namespace RoR2
     }
 }
 
+// src only imports this namespace (using RoR2.HudOverlay); its overlay manager holds it in the assembly.
 namespace RoR2.HudOverlay
 {
-    public partial struct OverlayCreationParams
-    {
-        public GameObject prefab;
-        public string childLocatorEntry;
-    }
-
-    // One overlay request: an instance of the prefab in each HUD that watches the target.
-    public partial class OverlayController
-    {
-        public GameObject owner;
-        public OverlayCreationParams creationParams;
-        public readonly List<GameObject> instancesList = new List<GameObject>();
-        public event Action<OverlayController, GameObject> onInstanceAdded;
-        public event Action<OverlayController, GameObject> onInstanceRemove;
-
-        internal void Add(GameObject instance) { instancesList.Add(instance); onInstanceAdded?.Invoke(this, instance); }
-        internal void Clear()
-        {
-            foreach (var instance in instancesList) { onInstanceRemove?.Invoke(this, instance); if (instance != null) UnityEngine.Object.Destroy(instance); }
-            instancesList.Clear();
-        }
-    }
-
-    public static partial class HudOverlayManager
-    {
-        public static OverlayController AddOverlay(GameObject target, OverlayCreationParams overlayCreationParams)
-        {
-            var controller = new OverlayController { owner = target, creationParams = overlayCreationParams };
-            if (overlayCreationParams.prefab == null) return controller;
-            foreach (var hud in UI.HUD.readOnlyInstanceList)
-            {
-                if (hud == null || hud.targetBodyObject != target || hud.mainContainer == null) continue;
-                Transform parent = hud.mainContainer.transform;
-                var locator = hud.GetComponent<ChildLocator>();
-                if (locator != null && !string.IsNullOrEmpty(overlayCreationParams.childLocatorEntry))
-                    parent = locator.FindChild(overlayCreationParams.childLocatorEntry) ?? parent;
-                controller.Add(UnityEngine.Object.Instantiate(overlayCreationParams.prefab, parent));
-            }
-            return controller;
-        }
-
-        public static void RemoveOverlay(OverlayController overlayController) { overlayController?.Clear(); }
-    }
+    public static partial class HudOverlayManager { }
 }

@@ -65,9 +65,6 @@ namespace RoR2
         public GameObject masterObject;
         public new bool isLocalPlayer => localUser != null;
         public CharacterMaster master => masterObject != null ? masterObject.GetComponent<CharacterMaster>() : null;
-        public PlayerCharacterMasterController masterController => masterObject != null ? masterObject.GetComponent<PlayerCharacterMasterController>() : null;
-
-        public CharacterBody GetCurrentBody() => master != null ? master.GetBody() : null;
 
         void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }
         void OnDisable() { instancesList.Remove(this); }
@@ -92,7 +89,6 @@ namespace RoR2
         public CharacterMaster master { get; private set; }
         public CharacterBody body => master != null ? master.GetBody() : null;
         public InputBankTest bodyInputs { get; private set; }
-        public bool isConnected => _networkUser != null;
         public NetworkUser networkUser
         {
             get => _networkUser;
@@ -155,10 +151,7 @@ namespace RoR2
         CharacterBody lastBody;
 
         public CharacterMaster cachedMaster => currentNetworkUser != null ? currentNetworkUser.master : null;
-        public GameObject cachedMasterObject => cachedMaster != null ? cachedMaster.gameObject : null;
-        public PlayerCharacterMasterController cachedMasterController => currentNetworkUser != null ? currentNetworkUser.masterController : null;
         public CharacterBody cachedBody => cachedMaster != null ? cachedMaster.GetBody() : null;
-        public GameObject cachedBodyObject => cachedBody != null ? cachedBody.gameObject : null;
 
         // Raises onBodyChanged when the body changed since the last look.
         public void Poll()
@@ -180,7 +173,6 @@ namespace RoR2
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = localUsersList.AsReadOnly();
         static LocalUserManager() { StubEngine.OnReset += () => localUsersList.Clear(); }
 
-        public static bool isAnyUserSignedIn => localUsersList.Count > 0;
         public static LocalUser GetFirstLocalUser() => localUsersList.Count > 0 ? localUsersList[0] : null;
 
         public static LocalUser AddUser(UserProfile profile = null)

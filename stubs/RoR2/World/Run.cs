@@ -9,7 +9,7 @@ namespace RoR2
     public enum DifficultyIndex
     {
         Invalid = -1, Easy, Normal, Hard, Eclipse1, Eclipse2, Eclipse3, Eclipse4, Eclipse5, Eclipse6, Eclipse7, Eclipse8, Count,
-        Drizzle = Easy, Rainstorm = Normal, Monsoon = Hard
+        Rainstorm = Normal, Monsoon = Hard
     }
 
     public partial class DifficultyDef
@@ -57,8 +57,6 @@ namespace RoR2
             return list;
         }
 
-        public static int difficultyCount => defs.Length;
-
         public static DifficultyDef GetDifficultyDef(DifficultyIndex difficultyIndex) =>
             difficultyIndex >= 0 && (int)difficultyIndex < defs.Length ? defs[(int)difficultyIndex] : null;
     }
@@ -67,15 +65,12 @@ namespace RoR2
     public partial class RuleBook
     {
         public DifficultyIndex difficulty = DifficultyIndex.Normal;
-        public DifficultyIndex FindDifficulty() => difficulty;
     }
 
     public partial class GameEndingDef : ScriptableObject
     {
         public bool isWin;
         public string endingTextToken;
-        public Color backgroundColor;
-        public Color foregroundColor;
         public bool showCredits;
         public uint lunarCoinReward;
         public string cachedName;
@@ -98,7 +93,6 @@ namespace RoR2
         public float runStopwatchValue;
         public int stageClearCount;
         public PlayerInfo[] playerInfos = new PlayerInfo[0];
-        public int playerInfoCount => playerInfos.Length;
 
         public static RunReport Generate(Run run, GameEndingDef gameEnding)
         {
@@ -156,7 +150,6 @@ namespace RoR2
         public int participatingPlayerCount => Mathf.Max(1, PlayerCharacterMasterController.instances.Count);
 
         public float GetRunStopwatch() => stopwatch;
-        public void SetRunStopwatch(float t) { stopwatch = t; RecalculateDifficultyCoefficent(); }
 
         void Awake() { instance = this; }
 
@@ -192,13 +185,6 @@ namespace RoR2
             ambientLevelFloor = Mathf.FloorToInt(ambientLevel);
         }
 
-        public void AdvanceStage(SceneDef nextScene)
-        {
-            stageClearCount++;
-            RecalculateDifficultyCoefficent();
-            Stage.Begin(nextScene);
-        }
-
         // Ends the run: the server's game over, then every client's with the report.
         public void BeginGameOver(GameEndingDef gameEndingDef)
         {
@@ -217,18 +203,15 @@ namespace RoR2
         }
     }
 
-    public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission, UntitledScene }
+    public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission }
 
     public partial class SceneDef : ScriptableObject
     {
         public string baseSceneNameOverride;
         public string cachedName;
         public SceneType sceneType = SceneType.Stage;
-        public bool isOfflineScene;
         public int stageOrder;
         public string nameToken;
-        public string subtitleToken;
-        public Texture previewTexture;
         public SceneIndex sceneDefIndex = SceneIndex.Invalid;
         public string baseSceneName => !string.IsNullOrEmpty(baseSceneNameOverride) ? baseSceneNameOverride : cachedName;
     }
@@ -271,8 +254,6 @@ namespace RoR2
             foreach (var def in defs) if (def.baseSceneName == sceneName) return def;
             return null;
         }
-
-        public static SceneDef GetSceneDef(SceneIndex index) { Stock(); return index >= 0 && (int)index < defs.Count ? defs[(int)index] : null; }
     }
 
     // The current stage of the run.

@@ -54,7 +54,6 @@ namespace RoR2.Audio
             return NetworkSoundEventIndex.Invalid;
         }
 
-        public static string GetEventNameFromNetworkIndex(NetworkSoundEventIndex index) => GetNetworkSoundEventDef(index)?.eventName;
         public static uint GetAkIdFromNetworkSoundEventIndex(NetworkSoundEventIndex index) => GetNetworkSoundEventDef(index)?.akId ?? 0;
     }
 

@@ -3,13 +3,12 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
+    public enum AnimatorCullingMode { AlwaysAnimate = 0 }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
     public partial class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 30f;
         // Poses the object at the given time; the stand-in has no curves, so nothing visible changes.
         public void SampleAnimation(GameObject go, float time) { }
     }
@@ -116,7 +115,6 @@ namespace UnityEngine
         }
 
         public int GetLayerIndex(string layerName) => layerNames.IndexOf(layerName);
-        public float GetLayerWeight(int layerIndex) => layerIndex >= 0 && layerIndex < layerNames.Count ? L.layers[layerIndex].weight : 0f;
         public void SetLayerWeight(int layerIndex, float weight) { if (layerIndex >= 0 && layerIndex < layerNames.Count) L.layers[layerIndex].weight = weight; }
 
         AnimatorControllerParameter Param(int hash) { foreach (var p in parameters) if (p != null && p.nameHash == hash) return p; return null; }
@@ -134,8 +132,6 @@ namespace UnityEngine
         public bool GetBool(int id) => L.bools.TryGetValue(id, out var v) ? v : Param(id)?.defaultBool ?? false;
         public void SetTrigger(string name) => SetBool(name, true);
         public void SetTrigger(int id) => SetBool(id, true);
-        public void ResetTrigger(string name) => SetBool(name, false);
-        public void ResetTrigger(int id) => SetBool(id, false);
 
         float Length(string state) => state != null && stateLengths.TryGetValue(state, out var s) && s > 0f ? s : 1f;
         // An unknown layer answers a blank one (the engine only warns).
@@ -154,11 +150,6 @@ namespace UnityEngine
             if (fixedTransitionDuration <= 0f) { PlayInFixedTime(stateName, layer, fixedTimeOffset); return; }
             var at = At(layer);
             at.next = stateName; at.nextTime = fixedTimeOffset; at.fade = fixedTransitionDuration; at.fadeTime = 0f;
-        }
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f)
-        {
-            var at = At(layer);
-            CrossFadeInFixedTime(stateName, normalizedTransitionDuration * Length(at.state), layer, normalizedTimeOffset * Length(stateName));
         }
 
         AnimatorStateInfo Info(int layer, string state, float time) => state == null ? default(AnimatorStateInfo) : new AnimatorStateInfo

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Disc = 4 }
+    public enum LightType { Spot = 0, Point = 2 }
 
     public static partial class Screen
     {
@@ -22,7 +22,6 @@ namespace UnityEngine
     {
         static readonly List<Camera> all = new List<Camera>();
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
 
         public Camera() { all.Add(this); }

@@ -1,8 +1,8 @@
 // Stand-in for the engine (UnityEngine): immediate-mode GUI data holders; drawing calls do nothing.
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
-    public enum ScaleMode { StretchToFill = 0, ScaleAndCrop = 1, ScaleToFit = 2 }
+    public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7 }
+    public enum ScaleMode { StretchToFill = 0 }
 
     public sealed partial class Event
     {

@@ -6,7 +6,6 @@ namespace UnityEngine
     public partial class Shader : Object
     {
         static readonly Dictionary<string, Shader> byName = new Dictionary<string, Shader>();
-        static readonly List<string> ids = new List<string>();
         // Properties this shader declares (Material.HasProperty answers them as well as what was set).
         public List<string> propertyNames = new List<string>();
         public int renderQueue = 2000;
@@ -39,13 +38,6 @@ namespace UnityEngine
             return byName[name] = s;
         }
 
-        public static int PropertyToID(string name)
-        {
-            int i = ids.IndexOf(name);
-            if (i < 0) { ids.Add(name); i = ids.Count - 1; }
-            return i + 1;
-        }
-        internal static string IDToName(int id) => id > 0 && id <= ids.Count ? ids[id - 1] : "#" + id;
     }
 
     public partial class Material : Object
@@ -75,21 +67,12 @@ namespace UnityEngine
 
         T Get<T>(string n, T fallback) => values.TryGetValue(n, out var v) && v is T t ? t : fallback;
         public bool HasProperty(string name) => values.ContainsKey(name) || (shader != null && shader.propertyNames.Contains(name));
-        public bool HasProperty(int nameID) => HasProperty(Shader.IDToName(nameID));
         public void SetFloat(string name, float value) => values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IDToName(nameID), value);
         public void SetColor(string name, Color value) => values[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IDToName(nameID), value);
-        public void SetVector(string name, Vector4 value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IDToName(nameID), value);
         public float GetFloat(string name) => Get(name, 0f);
-        public float GetFloat(int nameID) => GetFloat(Shader.IDToName(nameID));
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Vector4 q ? new Color(q.x, q.y, q.z, q.w) : Get(name, name == "_Color" || name == "_TintColor" ? Color.white : default(Color));
-        public Color GetColor(int nameID) => GetColor(Shader.IDToName(nameID));
-        public Vector4 GetVector(string name) => values.TryGetValue(name, out var v) && v is Color c ? new Vector4(c.r, c.g, c.b, c.a) : Get(name, default(Vector4));
         public Texture GetTexture(string name) { var t = Get<Texture>(name, null); return t != null ? t : null; }
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IDToName(nameID));
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
@@ -98,17 +81,12 @@ namespace UnityEngine
     public sealed partial class MaterialPropertyBlock
     {
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        public bool isEmpty => values.Count == 0;
         public void Clear() => values.Clear();
         public void SetFloat(string name, float value) => values[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IDToName(nameID), value);
         public void SetColor(string name, Color value) => values[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IDToName(nameID), value);
-        public void SetVector(string name, Vector4 value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
         public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
         public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default(Color);
-        public Vector4 GetVector(string name) => values.TryGetValue(name, out var v) && v is Vector4 c ? c : default(Vector4);
         public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         internal void CopyFrom(MaterialPropertyBlock other) { values.Clear(); foreach (var kv in other.values) values[kv.Key] = kv.Value; }
     }

@@ -4,11 +4,11 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 7, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
-    public enum ParticleSystemMeshShapeType { Vertex = 0, Edge = 1, Triangle = 2 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Mesh = 6, MeshRenderer = 13, SkinnedMeshRenderer = 14, Sprite = 19 }
+    public enum ParticleSystemMeshShapeType { Vertex = 0, Triangle = 2 }
 
     public partial class ParticleSystem : Component
     {
@@ -41,7 +41,7 @@ namespace UnityEngine
         {
             public ParticleSystemGradientMode mode;
             public Color color, colorMin, colorMax;
-            public Gradient gradient, gradientMin, gradientMax;
+            public Gradient gradient;
             public MinMaxGradient(Color color) : this() { this.color = color; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
@@ -110,8 +110,6 @@ namespace UnityEngine
             public EmissionModule(ParticleSystem system) { s = system; }
             public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
-            public int burstCount => s.bursts.Length;
-            public void SetBursts(Burst[] bursts) => s.bursts = (Burst[])bursts.Clone();
         }
 
         public partial struct ShapeModule
@@ -224,9 +222,6 @@ namespace UnityEngine
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
         public bool isPlaying { get { var m = Sync(); return m.playing && !m.paused; } }
-        public bool isEmitting { get { var m = Sync(); return m.emitting && !m.paused; } }
-        public bool isStopped => !Sync().playing;
-        public bool isPaused => Sync().paused;
         public int particleCount => Sync().live.Count;
 
         public void Play() => Play(true);
@@ -257,8 +252,6 @@ namespace UnityEngine
 
         public void Clear() => Clear(true);
         public void Clear(bool withChildren) { foreach (var s in Systems(withChildren)) { var m = s.Sync(); m.live.Clear(); if (!m.emitting) m.playing = false; } }
-
-        public void Emit(int count) { var m = Sync(); Spawn(m, count); if (m.live.Count > 0) m.playing = true; }
 
         // Advances by t seconds at once and leaves the system paused, as the engine does.
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)

@@ -1,9 +1,9 @@
 // Stand-in for the engine (UnityEngine): textures keep size and pixels, sprites keep their rectangle; PNG size read from the header.
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { Alpha8 = 1, RGBA32 = 4 }
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public partial class Texture : Object
     {
@@ -44,7 +44,6 @@ namespace UnityEngine
 
         Color[] Pixels => pixels ?? (pixels = new Color[width * height]);
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) Pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => pixels == null ? default(Color) : Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors) { if (colors.Length == width * height) pixels = (Color[])colors.Clone(); }
         public void SetPixels32(Color32[] colors) { if (colors.Length == width * height) pixels = System.Array.ConvertAll(colors, c => (Color)c); }
         public void Apply() { }

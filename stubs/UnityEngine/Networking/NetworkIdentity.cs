@@ -18,7 +18,6 @@ namespace UnityEngine.Networking
         bool m_Spawned;
 
         public bool localPlayerAuthority;
-        public bool serverOnly;
         public bool StubIsLocalPlayer;
         public NetworkConnection clientAuthorityOwner { get; private set; }
         public NetworkConnection connectionToClient { get; set; }
@@ -31,8 +30,6 @@ namespace UnityEngine.Networking
             get { StubEnsureId(); return new NetworkInstanceId(m_NetId); }
         }
 
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
         // An object given to another connection is that client's, not the host's.
         public bool hasAuthority => clientAuthorityOwner != null ? clientAuthorityOwner == NetworkServer.localConnection : NetworkServer.active;
         public bool isLocalPlayer => StubIsLocalPlayer;
@@ -76,7 +73,5 @@ namespace UnityEngine.Networking
             if (identity == null) { registry.Remove(id.Value); return null; }
             return identity.gameObject;
         }
-
-        public static IEnumerable<NetworkIdentity> StubAll => registry.Values;
     }
 }

@@ -15,9 +15,7 @@ namespace UnityEngine.Networking
 
         public short Position => (short)stream.Position;
         public int Length => (int)stream.Length;
-        public void SeekZero() { stream.Position = 0; }
         public byte[] ToArray() => stream.ToArray();
-        public byte[] AsArray() => stream.ToArray();
 
         public void Write(byte value) => w.Write(value);
         public void Write(sbyte value) => w.Write(value);
@@ -41,7 +39,7 @@ namespace UnityEngine.Networking
         public void Write(Color32 value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
         public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
 
-        // Objects travel as their identity's netId and are looked up again on read.
+        // Objects travel as their identity's netId.
         public void Write(NetworkIdentity value) => Write(value != null ? value.netId : NetworkInstanceId.Zero);
         public void Write(GameObject value)
         {
@@ -52,13 +50,6 @@ namespace UnityEngine.Networking
 
         public void Write(byte[] buffer, int count) => w.Write(buffer, 0, count);
         public void Write(byte[] buffer, int offset, int count) => w.Write(buffer, offset, count);
-        public void WriteBytesFull(byte[] buffer) { WriteBytesAndSize(buffer, buffer?.Length ?? 0); }
-        public void WriteBytesAndSize(byte[] buffer, int count)
-        {
-            if (buffer == null) { WritePackedUInt32(0); return; }
-            WritePackedUInt32((uint)count);
-            w.Write(buffer, 0, count);
-        }
 
         // Variable-length unsigned integers: 7 bits a byte, high bit set while more follow.
         public void WritePackedUInt32(uint value) => WritePackedUInt64(value);
@@ -72,7 +63,6 @@ namespace UnityEngine.Networking
                 w.Write(b);
             } while (value != 0);
         }
-        public void WritePackedIndex32(uint value) => WritePackedUInt32(value + 1);
     }
 
     public partial class NetworkReader
@@ -86,7 +76,6 @@ namespace UnityEngine.Networking
 
         public uint Position => (uint)stream.Position;
         public int Length => (int)stream.Length;
-        public void SeekZero() { stream.Position = 0; }
 
         void Need(int count)
         {
@@ -97,7 +86,6 @@ namespace UnityEngine.Networking
         public byte ReadByte() { Need(1); return r.ReadByte(); }
         public sbyte ReadSByte() { Need(1); return r.ReadSByte(); }
         public bool ReadBoolean() { Need(1); return r.ReadBoolean(); }
-        public char ReadChar() { Need(2); return (char)r.ReadUInt16(); }
         public short ReadInt16() { Need(2); return r.ReadInt16(); }
         public ushort ReadUInt16() { Need(2); return r.ReadUInt16(); }
         public int ReadInt32() { Need(4); return r.ReadInt32(); }
@@ -108,24 +96,8 @@ namespace UnityEngine.Networking
         public double ReadDouble() { Need(8); return r.ReadDouble(); }
         public decimal ReadDecimal() { Need(16); return r.ReadDecimal(); }
         public string ReadString() { if (!ReadBoolean()) return null; try { return r.ReadString(); } catch (EndOfStreamException e) { throw new IndexOutOfRangeException(e.Message); } }
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Vector4 ReadVector4() => new Vector4(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color32 ReadColor32() => new Color32(ReadByte(), ReadByte(), ReadByte(), ReadByte());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-
-        public GameObject ReadGameObject()
-        {
-            var id = ReadNetworkId();
-            return NetworkServer.active ? NetworkServer.FindLocalObject(id) : ClientScene.FindLocalObject(id);
-        }
-        public NetworkIdentity ReadNetworkIdentity() { var go = ReadGameObject(); return go != null ? go.GetComponent<NetworkIdentity>() : null; }
-        public Transform ReadTransform() { var go = ReadGameObject(); return go != null ? go.transform : null; }
-
-        public byte[] ReadBytes(int count) { Need(count); return r.ReadBytes(count); }
-        public byte[] ReadBytesAndSize() { uint count = ReadPackedUInt32(); return count == 0 ? null : ReadBytes((int)count); }
 
         public uint ReadPackedUInt32()
         {
@@ -144,6 +116,5 @@ namespace UnityEngine.Networking
             }
             throw new IndexOutOfRangeException("NetworkReader: packed value too long");
         }
-        public uint ReadPackedIndex32() => ReadPackedUInt32() - 1;
     }
 }

@@ -1,9 +1,8 @@
 // Stand-in for the engine (UnityEngine): canvases, canvas groups and renderers, fonts and text enums as data holders.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum TextAnchor { UpperLeft = 0, MiddleCenter = 4 }
+    public enum FontStyle { Normal = 0, Bold = 1 }
 
     public sealed partial class Font : Object
     {
@@ -14,15 +13,12 @@ namespace UnityEngine
     public sealed partial class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
-        // Raised before canvases would be drawn; the host calls Canvas.StubWillRender() once a frame if it wants it.
+        // Raised once a frame, after LateUpdate, where canvases would be drawn.
         public static event WillRenderCanvases willRenderCanvases;
-        public static void StubWillRender() => willRenderCanvases?.Invoke();
+        internal static void StubWillRender() => willRenderCanvases?.Invoke();
 
-        public RenderMode renderMode { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public int sortingOrder { get; set; }
 
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas
         {
             get
@@ -39,7 +35,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed partial class CanvasRenderer : Component

@@ -14,18 +14,14 @@ namespace UnityEngine.UI
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
     }
 
-    public abstract partial class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
+    public abstract partial class MaskableGraphic : Graphic { }
 
     public partial class Image : MaskableGraphic
     {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
-        public enum OriginHorizontal { Left = 0, Right = 1 }
+        public enum Type { Simple = 0, Filled = 3 }
+        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial360 = 4 }
         public enum OriginVertical { Bottom = 0, Top = 1 }
-        public enum Origin360 { Bottom = 0, Right = 1, Top = 2, Left = 3 }
+        public enum Origin360 { Bottom = 0, Right = 1, Top = 2 }
 
         float fill = 1f;
         public Sprite sprite { get; set; }
