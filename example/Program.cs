@@ -177,7 +177,13 @@ static class Program
 
     static void Sounds()
     {
-        foreach (var posted in AkSoundEngine.StubPosted) Console.WriteLine("sound " + posted);
+        foreach (var posted in AkSoundEngine.StubPosted)
+        {
+            // Names the events the game knows (its network sound events); the rest show their id.
+            var known = RoR2.Audio.NetworkSoundEventCatalog.FindNetworkSoundEventIndex(posted.eventId);
+            string name = known != RoR2.Audio.NetworkSoundEventIndex.Invalid ? " " + RoR2.Audio.NetworkSoundEventCatalog.GetNetworkSoundEventDef(known).eventName : "";
+            Console.WriteLine("sound " + posted + name);
+        }
         AkSoundEngine.StubPosted.Clear();
     }
 }
