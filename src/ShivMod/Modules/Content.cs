@@ -20,11 +20,6 @@ namespace ShivMod.Modules
             ContentPacks.masterPrefabs.Add(masterPrefab);
         }
 
-        public static void AddProjectilePrefab(GameObject projectilePrefab)
-        {
-            ContentPacks.projectilePrefabs.Add(projectilePrefab);
-        }
-
         public static void AddSurvivorDef(SurvivorDef survivorDef)
         {
             ContentPacks.survivorDefs.Add(survivorDef);
