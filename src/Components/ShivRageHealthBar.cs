@@ -7,16 +7,10 @@ namespace ShivMod.Survivors.Shiv.Components
 {
     public static class ShivRageHealthBar
     {
-        private static bool hooksInstalled = false;
-
+        // The shared health bar hook adds this overlay beside the Bloodletting one; it installs
+        // itself only once.
         public static void Init()
         {
-            if (hooksInstalled)
-            {
-                return;
-            }
-
-            hooksInstalled = true;
             ShivHealthBarOverlays.Init();
         }
     }
