@@ -12,17 +12,9 @@ namespace ShivMod.Survivors.Shiv
     /// </summary>
     public static class ShivAI
     {
-        public static GameObject masterPrefab;
-
         public static void Init(GameObject bodyPrefab, string masterName)
         {
             GameObject stockMaster = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/CommandoMonsterMaster");
-            if (stockMaster == null)
-            {
-                Log.Error("[Shiv] Stock master CommandoMonsterMaster not found; " + masterName + " was not created.");
-                return;
-            }
-
             GameObject master = PrefabAPI.InstantiateClone(stockMaster, masterName, true);
             master.GetComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
 
@@ -44,7 +36,6 @@ namespace ShivMod.Survivors.Shiv
             AddDriver(master, "Chase", SkillSlot.None, 0f, float.PositiveInfinity, AISkillDriver.MovementType.ChaseMoveTarget, true);
 
             Content.AddMasterPrefab(master);
-            masterPrefab = master;
         }
 
         private static AISkillDriver AddDriver(GameObject master, string customName, SkillSlot skillSlot, float minDistance, float maxDistance, AISkillDriver.MovementType movementType, bool shouldSprint)

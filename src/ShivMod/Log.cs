@@ -20,17 +20,5 @@ namespace ShivMod
             if (logSource != null) logSource.LogInfo(data);
             else UnityEngine.Debug.Log(data);
         }
-
-        public static void Warning(object data)
-        {
-            if (logSource != null) logSource.LogWarning(data);
-            else UnityEngine.Debug.LogWarning(data);
-        }
-
-        public static void Error(object data)
-        {
-            if (logSource != null) logSource.LogError(data);
-            else UnityEngine.Debug.LogError(data);
-        }
     }
 }

@@ -67,6 +67,14 @@ namespace ShivMod.Tests
 
         public static void AimAt(Vector3 point) => StubGame.Aim(point - Shiv.inputBank.aimOrigin);
 
+        // The sound engine's id of a named event (32-bit FNV-1 of the lower-cased name, as the mod posts them).
+        public static uint EventId(string name)
+        {
+            uint hash = 2166136261u;
+            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name.ToLowerInvariant())) hash = unchecked(hash * 16777619u) ^ b;
+            return hash;
+        }
+
         public static bool Posted(uint eventId) => AkSoundEngine.StubPosted.Any(p => p.eventId == eventId);
 
         public static bool Spawned(string effectName) => EffectManager.StubSpawned.Any(e => e.name == effectName);

@@ -18,34 +18,20 @@ namespace ShivMod.Modules
     {
         public static GameObject LoadCharacterModel(AssetBundle assetBundle, string modelName)
         {
-            GameObject model = assetBundle != null ? assetBundle.LoadAsset<GameObject>(modelName) : null;
-            if (model == null)
-            {
-                Log.Error("[Shiv] Model " + modelName + " is missing from the asset bundle.");
-            }
-            return model;
+            return assetBundle.LoadAsset<GameObject>(modelName);
         }
 
         /// <summary>
         /// Clones the stock body named by bodyInfo, swaps in an instance of modelPrefab, applies the
-        /// stats and registers the body. Null when the stock body can't be loaded.
+        /// stats and registers the body.
         /// </summary>
         public static GameObject CreateBodyPrefab(GameObject modelPrefab, BodyInfo bodyInfo)
         {
             GameObject stockBody = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/" + bodyInfo.bodyNameToClone + "Body");
-            if (stockBody == null)
-            {
-                Log.Error("[Shiv] Stock body " + bodyInfo.bodyNameToClone + "Body not found; " + bodyInfo.bodyName + " was not created.");
-                return null;
-            }
-
             GameObject newBodyPrefab = PrefabAPI.InstantiateClone(stockBody, bodyInfo.bodyName);
             CharacterBody body = newBodyPrefab.GetComponent<CharacterBody>();
 
-            if (modelPrefab != null)
-            {
-                AddModelToBody(newBodyPrefab, modelPrefab, bodyInfo);
-            }
+            AddModelToBody(newBodyPrefab, modelPrefab, bodyInfo);
 
             body.baseNameToken = bodyInfo.bodyNameToken;
             body.subtitleNameToken = bodyInfo.subtitleNameToken;
@@ -67,17 +53,6 @@ namespace ShivMod.Modules
             body.baseJumpPower = bodyInfo.jumpPower;
             body.baseJumpCount = bodyInfo.jumpCount;
 
-            // Per-level growth in the survivors' usual proportions.
-            body.levelMaxHealth = Mathf.Round(bodyInfo.maxHealth * 0.3f);
-            body.levelMaxShield = Mathf.Round(bodyInfo.shield * 0.3f);
-            body.levelRegen = bodyInfo.healthRegen * 0.2f;
-            body.levelDamage = bodyInfo.damage * 0.2f;
-            body.levelArmor = 0f;
-            body.levelAttackSpeed = 0f;
-            body.levelCrit = 0f;
-            body.levelMoveSpeed = 0f;
-            body.levelJumpPower = 0f;
-
             Content.AddCharacterBodyPrefab(newBodyPrefab);
             return newBodyPrefab;
         }
@@ -87,20 +62,7 @@ namespace ShivMod.Modules
         private static void AddModelToBody(GameObject bodyPrefab, GameObject modelPrefab, BodyInfo bodyInfo)
         {
             ModelLocator modelLocator = bodyPrefab.GetComponent<ModelLocator>();
-            if (modelLocator == null)
-            {
-                modelLocator = bodyPrefab.AddComponent<ModelLocator>();
-            }
-
-            Transform oldModelBase = bodyPrefab.transform.Find("ModelBase");
-            if (oldModelBase == null && modelLocator.modelTransform != null && modelLocator.modelTransform != bodyPrefab.transform)
-            {
-                oldModelBase = modelLocator.modelTransform;
-            }
-            if (oldModelBase != null)
-            {
-                UnityEngine.Object.DestroyImmediate(oldModelBase.gameObject);
-            }
+            UnityEngine.Object.DestroyImmediate(bodyPrefab.transform.Find("ModelBase").gameObject);
 
             Transform modelBase = new GameObject("ModelBase").transform;
             modelBase.SetParent(bodyPrefab.transform, false);
@@ -116,56 +78,26 @@ namespace ShivMod.Modules
             modelLocator.modelTransform = model.transform;
             modelLocator.modelBaseTransform = modelBase;
 
-            Transform cameraPivot = FindOrCreateChild(bodyPrefab.transform, "CameraPivot", bodyInfo.cameraPivotPosition);
-            Transform aimOrigin = FindOrCreateChild(bodyPrefab.transform, "AimOrigin", bodyInfo.aimOriginPosition);
+            Transform cameraPivot = bodyPrefab.transform.Find("CameraPivot");
+            cameraPivot.localPosition = bodyInfo.cameraPivotPosition;
+            Transform aimOrigin = bodyPrefab.transform.Find("AimOrigin");
+            aimOrigin.localPosition = bodyInfo.aimOriginPosition;
             bodyPrefab.GetComponent<CharacterBody>().aimOriginTransform = aimOrigin;
-
-            CameraTargetParams cameraTargetParams = bodyPrefab.GetComponent<CameraTargetParams>();
-            if (cameraTargetParams != null)
-            {
-                cameraTargetParams.cameraPivotTransform = cameraPivot;
-            }
+            bodyPrefab.GetComponent<CameraTargetParams>().cameraPivotTransform = cameraPivot;
 
             CharacterDirection direction = bodyPrefab.GetComponent<CharacterDirection>();
-            if (direction != null)
-            {
-                direction.targetTransform = modelBase;
-                direction.modelAnimator = model.GetComponentInChildren<Animator>();
-            }
-        }
-
-        private static Transform FindOrCreateChild(Transform parent, string childName, Vector3 localPosition)
-        {
-            Transform child = parent.Find(childName);
-            if (child == null)
-            {
-                child = new GameObject(childName).transform;
-                child.SetParent(parent, false);
-            }
-            child.localPosition = localPosition;
-            child.localRotation = Quaternion.identity;
-            return child;
+            direction.targetTransform = modelBase;
+            direction.modelAnimator = model.GetComponentInChildren<Animator>();
         }
 
         /// <summary>
-        /// The CharacterModel of the body's model: bound to the body, with its renderer set (the
-        /// model's own when it has one, else the custom infos) and the main hurt box.
+        /// The CharacterModel of the body's model: bound to the body, with its renderer set made of
+        /// the custom infos and the main hurt box.
         /// </summary>
         public static CharacterModel SetupCharacterModel(GameObject bodyPrefab, CustomRendererInfo[] customInfos)
         {
-            ModelLocator modelLocator = bodyPrefab != null ? bodyPrefab.GetComponent<ModelLocator>() : null;
-            if (modelLocator == null || modelLocator.modelTransform == null)
-            {
-                Log.Error("[Shiv] The body has no model; no CharacterModel was set up.");
-                return null;
-            }
-
-            GameObject model = modelLocator.modelTransform.gameObject;
-            CharacterModel characterModel = model.GetComponent<CharacterModel>();
-            if (characterModel == null)
-            {
-                characterModel = model.AddComponent<CharacterModel>();
-            }
+            GameObject model = bodyPrefab.GetComponent<ModelLocator>().modelTransform.gameObject;
+            CharacterModel characterModel = model.AddComponent<CharacterModel>();
             characterModel.body = bodyPrefab.GetComponent<CharacterBody>();
             characterModel.autoPopulateLightInfos = true;
 
@@ -180,84 +112,34 @@ namespace ShivMod.Modules
         /// </summary>
         public static GameObject CreateDisplayPrefab(AssetBundle assetBundle, string displayPrefabName, CustomRendererInfo[] customInfos)
         {
-            GameObject displayAsset = assetBundle != null ? assetBundle.LoadAsset<GameObject>(displayPrefabName) : null;
-            if (displayAsset == null)
-            {
-                Log.Error("[Shiv] Display prefab " + displayPrefabName + " is missing from the asset bundle.");
-                return null;
-            }
-
-            GameObject display = PrefabAPI.InstantiateClone(displayAsset, displayPrefabName, false);
-            CharacterModel characterModel = display.GetComponentInChildren<CharacterModel>(true);
-            if (characterModel == null)
-            {
-                characterModel = display.AddComponent<CharacterModel>();
-            }
-
-            ChildLocator childLocator = characterModel.GetComponent<ChildLocator>();
-            if (childLocator == null)
-            {
-                childLocator = display.GetComponentInChildren<ChildLocator>(true);
-            }
-            SetupRendererInfos(characterModel, childLocator, customInfos);
+            GameObject display = PrefabAPI.InstantiateClone(assetBundle.LoadAsset<GameObject>(displayPrefabName), displayPrefabName, false);
+            CharacterModel characterModel = display.AddComponent<CharacterModel>();
+            SetupRendererInfos(characterModel, display.GetComponent<ChildLocator>(), customInfos);
             return display;
         }
 
-        // Keeps a renderer set the model already carries (filling in missing default materials);
-        // otherwise builds one from the named children.
+        // The renderer set, from the named children.
         private static void SetupRendererInfos(CharacterModel characterModel, ChildLocator childLocator, CustomRendererInfo[] customInfos)
         {
-            CharacterModel.RendererInfo[] existing = characterModel.baseRendererInfos;
-            if (existing != null && existing.Length > 0)
-            {
-                for (int i = 0; i < existing.Length; i++)
-                {
-                    if (existing[i].defaultMaterial == null && existing[i].renderer != null)
-                    {
-                        existing[i].defaultMaterial = existing[i].renderer.sharedMaterial;
-                    }
-                }
-                characterModel.baseRendererInfos = existing;
-                return;
-            }
-
             List<CharacterModel.RendererInfo> rendererInfos = new List<CharacterModel.RendererInfo>();
-            if (customInfos != null)
+            foreach (CustomRendererInfo info in customInfos)
             {
-                foreach (CustomRendererInfo info in customInfos)
+                Renderer renderer = childLocator.FindChild(info.childName).GetComponent<Renderer>();
+                rendererInfos.Add(new CharacterModel.RendererInfo
                 {
-                    Transform child = childLocator != null ? childLocator.FindChild(info.childName) : null;
-                    Renderer renderer = child != null ? child.GetComponent<Renderer>() : null;
-                    if (renderer == null)
-                    {
-                        Log.Error("[Shiv] No renderer at child " + info.childName + " of " + characterModel.name + "; it is left out of the renderer set.");
-                        continue;
-                    }
-
-                    rendererInfos.Add(new CharacterModel.RendererInfo
-                    {
-                        renderer = renderer,
-                        defaultMaterial = info.material != null ? info.material : renderer.sharedMaterial,
-                        defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On,
-                        ignoreOverlays = info.ignoreOverlays
-                    });
-                }
+                    renderer = renderer,
+                    defaultMaterial = renderer.sharedMaterial,
+                    defaultShadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On
+                });
             }
             characterModel.baseRendererInfos = rendererInfos.ToArray();
         }
 
         // One bullseye hurt box on the model's MainHurtbox child (a capsule around the model is made
-        // when the model has none), grouped in the model's HurtBoxGroup.
+        // when it has no collider), grouped in the model's HurtBoxGroup.
         private static void SetupHurtBoxGroup(GameObject bodyPrefab, GameObject model)
         {
-            ChildLocator childLocator = model.GetComponent<ChildLocator>();
-            Transform hurtBoxTransform = childLocator != null ? childLocator.FindChild("MainHurtbox") : null;
-            if (hurtBoxTransform == null)
-            {
-                Log.Warning("[Shiv] The model has no MainHurtbox child; a capsule hurt box is made for it.");
-                hurtBoxTransform = new GameObject("MainHurtbox").transform;
-                hurtBoxTransform.SetParent(model.transform, false);
-            }
+            Transform hurtBoxTransform = model.GetComponent<ChildLocator>().FindChild("MainHurtbox");
             if (hurtBoxTransform.GetComponent<Collider>() == null)
             {
                 CapsuleCollider capsule = hurtBoxTransform.gameObject.AddComponent<CapsuleCollider>();
@@ -295,16 +177,11 @@ namespace ShivMod.Modules
         /// </summary>
         public static void SetupHitBoxGroup(GameObject modelPrefab, string hitBoxGroupName, params string[] hitboxChildNames)
         {
-            ChildLocator childLocator = modelPrefab != null ? modelPrefab.GetComponent<ChildLocator>() : null;
+            ChildLocator childLocator = modelPrefab.GetComponent<ChildLocator>();
             List<HitBox> hitBoxes = new List<HitBox>();
             foreach (string childName in hitboxChildNames)
             {
-                Transform child = childLocator != null ? childLocator.FindChild(childName) : null;
-                if (child == null)
-                {
-                    Log.Error("[Shiv] Hit box " + childName + " not found for group " + hitBoxGroupName + ".");
-                    continue;
-                }
+                Transform child = childLocator.FindChild(childName);
                 HitBox hitBox = child.GetComponent<HitBox>();
                 if (hitBox == null)
                 {
@@ -312,12 +189,6 @@ namespace ShivMod.Modules
                 }
                 child.gameObject.layer = LayerIndex.projectile.intVal;
                 hitBoxes.Add(hitBox);
-            }
-
-            if (hitBoxes.Count == 0)
-            {
-                Log.Error("[Shiv] No hit boxes found; group " + hitBoxGroupName + " was not set up.");
-                return;
             }
 
             HitBoxGroup hitBoxGroup = modelPrefab.AddComponent<HitBoxGroup>();
@@ -357,14 +228,14 @@ namespace ShivMod.Modules
         }
 
         /// <summary>
-        /// The body's main machine: runs mainStateType (GenericCharacterMain by default), starts in
-        /// initialStateType (the teleporter spawn by default) and takes the death and hurt states.
+        /// The body's main machine: runs mainStateType, starts in initialStateType and takes the
+        /// death and hurt states.
         /// </summary>
-        public static void AddMainEntityStateMachine(GameObject bodyPrefab, string machineName = "Body", Type mainStateType = null, Type initialStateType = null)
+        public static void AddMainEntityStateMachine(GameObject bodyPrefab, string machineName, Type mainStateType, Type initialStateType)
         {
             EntityStateMachine machine = GetOrAddEntityStateMachine(bodyPrefab, machineName);
-            machine.mainStateType = new SerializableEntityStateType(mainStateType ?? typeof(GenericCharacterMain));
-            machine.initialStateType = new SerializableEntityStateType(initialStateType ?? typeof(SpawnTeleporterState));
+            machine.mainStateType = new SerializableEntityStateType(mainStateType);
+            machine.initialStateType = new SerializableEntityStateType(initialStateType);
 
             AddToNetworkStateMachine(bodyPrefab, machine);
 
@@ -385,7 +256,7 @@ namespace ShivMod.Modules
         /// A further machine (Idle by default). addToHurt/addToDeath set it idle when the body is
         /// stunned or dies.
         /// </summary>
-        public static void AddEntityStateMachine(GameObject bodyPrefab, string machineName, Type mainStateType = null, Type initialStateType = null, bool addToHurt = true, bool addToDeath = true)
+        public static void AddEntityStateMachine(GameObject bodyPrefab, string machineName, Type mainStateType, Type initialStateType, bool addToHurt, bool addToDeath)
         {
             EntityStateMachine machine = GetOrAddEntityStateMachine(bodyPrefab, machineName);
             machine.mainStateType = new SerializableEntityStateType(mainStateType ?? typeof(Idle));

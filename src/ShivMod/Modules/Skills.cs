@@ -31,42 +31,23 @@ namespace ShivMod.Modules
             }
         }
 
-        public static void CreateSkillFamilies(GameObject targetPrefab)
-        {
-            CreateSkillFamilies(targetPrefab, SkillSlot.Primary, SkillSlot.Secondary, SkillSlot.Utility, SkillSlot.Special);
-        }
-
-        public static void CreateSkillFamilies(GameObject targetPrefab, params SkillSlot[] slots)
-        {
-            foreach (SkillSlot slot in slots)
-            {
-                CreateGenericSkillWithSkillFamily(targetPrefab, slot);
-            }
-        }
-
         /// <summary>
         /// A new slot with an empty family, assigned to the SkillLocator's matching slot.
         /// </summary>
-        public static GenericSkill CreateGenericSkillWithSkillFamily(GameObject targetPrefab, SkillSlot skillSlot, bool hidden = false)
+        public static GenericSkill CreateGenericSkillWithSkillFamily(GameObject targetPrefab, SkillSlot skillSlot)
         {
             SkillLocator skillLocator = targetPrefab.GetComponent<SkillLocator>();
-            if (skillLocator == null)
-            {
-                skillLocator = targetPrefab.AddComponent<SkillLocator>();
-            }
-
             switch (skillSlot)
             {
                 case SkillSlot.Primary:
-                    return skillLocator.primary = CreateGenericSkillWithSkillFamily(targetPrefab, "Primary", hidden);
+                    return skillLocator.primary = CreateGenericSkillWithSkillFamily(targetPrefab, "Primary");
                 case SkillSlot.Secondary:
-                    return skillLocator.secondary = CreateGenericSkillWithSkillFamily(targetPrefab, "Secondary", hidden);
+                    return skillLocator.secondary = CreateGenericSkillWithSkillFamily(targetPrefab, "Secondary");
                 case SkillSlot.Utility:
-                    return skillLocator.utility = CreateGenericSkillWithSkillFamily(targetPrefab, "Utility", hidden);
+                    return skillLocator.utility = CreateGenericSkillWithSkillFamily(targetPrefab, "Utility");
                 case SkillSlot.Special:
-                    return skillLocator.special = CreateGenericSkillWithSkillFamily(targetPrefab, "Special", hidden);
+                    return skillLocator.special = CreateGenericSkillWithSkillFamily(targetPrefab, "Special");
                 default:
-                    Log.Error("[Shiv] No SkillLocator slot for " + skillSlot + "; name the family instead.");
                     return null;
             }
         }
@@ -74,11 +55,10 @@ namespace ShivMod.Modules
         /// <summary>
         /// A new slot named familyName with an empty family, not tied to a SkillLocator slot.
         /// </summary>
-        public static GenericSkill CreateGenericSkillWithSkillFamily(GameObject targetPrefab, string familyName, bool hidden = false)
+        public static GenericSkill CreateGenericSkillWithSkillFamily(GameObject targetPrefab, string familyName)
         {
             GenericSkill skill = targetPrefab.AddComponent<GenericSkill>();
             skill.skillName = familyName;
-            skill.hideInCharacterSelect = hidden;
 
             SkillFamily newFamily = ScriptableObject.CreateInstance<SkillFamily>();
             newFamily.name = targetPrefab.name + familyName + "Family";
@@ -90,13 +70,12 @@ namespace ShivMod.Modules
             return skill;
         }
 
-        public static void AddSkillToFamily(SkillFamily skillFamily, SkillDef skillDef, UnlockableDef unlockableDef = null)
+        public static void AddSkillToFamily(SkillFamily skillFamily, SkillDef skillDef)
         {
             Array.Resize(ref skillFamily.variants, skillFamily.variants.Length + 1);
             skillFamily.variants[skillFamily.variants.Length - 1] = new SkillFamily.Variant
             {
-                skillDef = skillDef,
-                unlockableDef = unlockableDef
+                skillDef = skillDef
             };
         }
 

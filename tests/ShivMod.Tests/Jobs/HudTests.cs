@@ -42,14 +42,6 @@ namespace ShivMod.Tests.Jobs
             return entry;
         }
 
-        // Audiokinetic's event id for a name (FNV-1 over the lower-cased name), as the mod posts it.
-        static uint EventId(string name)
-        {
-            uint hash = 2166136261u;
-            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name.ToLowerInvariant())) hash = unchecked(hash * 16777619u) ^ b;
-            return hash;
-        }
-
         [Fact]
         public void Job19_HealthBarShowsFillsDigitsRageAndOneLowHealthAlertPerDip()
         {
@@ -83,7 +75,7 @@ namespace ShivMod.Tests.Jobs
             Assert.Equal(rage, FillOf("Shiv health bar HUD/Health/Rage/Fill"), 3);
 
             // Below 30%: red frame and one alert, however long the dip lasts.
-            uint alert = EventId("Play_Shiv_LowHealth_Alert");
+            uint alert = Host.EventId("Play_Shiv_LowHealth_Alert");
             for (int i = 0; i < 40 && (hc.health + hc.shield) / max >= 0.3f; i++) { Hurt(shiv, 0.05f * max, lemurian); Host.Step(0.05f); }
             Hurt(shiv, 0.02f * max, lemurian);
             Host.Step(0.5f);

@@ -26,16 +26,8 @@ namespace ShivMod.Tests.Jobs
                 reports.Where(r => r.victimBody == victim && r.attackerBody == Host.Shiv && r.dotType == DotController.DotIndex.None).ToList();
         }
 
-        // The sound engine's id of a named event (32-bit FNV-1 of the lower-cased name, as the mod posts them).
-        static uint EventId(string name)
-        {
-            uint hash = 2166136261u;
-            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name.ToLowerInvariant())) hash = unchecked(hash * 16777619u) ^ b;
-            return hash;
-        }
-
         static bool PostedAny(string prefix, int variants) =>
-            Enumerable.Range(1, variants).Any(i => Host.Posted(EventId(prefix + "_" + i.ToString("00"))));
+            Enumerable.Range(1, variants).Any(i => Host.Posted(Host.EventId(prefix + "_" + i.ToString("00"))));
 
         // A key pressed and released, then the game let run a moment.
         static void Tap(KeyCode key)
@@ -287,7 +279,7 @@ namespace ShivMod.Tests.Jobs
             Host.Step(1.5f);
 
             // Held for 3 s, the must-press melee swings once (one heavy).
-            uint[] heavy = Enumerable.Range(1, 5).Select(i => EventId("Play_Shiv_Melee_SwingCharged_0" + i)).ToArray();
+            uint[] heavy = Enumerable.Range(1, 5).Select(i => Host.EventId("Play_Shiv_Melee_SwingCharged_0" + i)).ToArray();
             AkSoundEngine.StubPosted.Clear();
             Host.Press(KeyCode.Q, 3f);
             Assert.Equal(1, AkSoundEngine.StubPosted.Count(p => heavy.Contains(p.eventId)));

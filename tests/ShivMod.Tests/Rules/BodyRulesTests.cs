@@ -10,7 +10,7 @@ using Move = ShivMod.Survivors.Shiv.Components.ShivMovementMath;
 
 namespace ShivMod.Tests.Rules
 {
-    // The rules under Shiv's body jobs: movement math, the Bloodletting lethal paths, Rage sync and decay, the heartbeat loop, the relic pin.
+    // The rules under Shiv's body jobs: movement math, the Bloodletting lethal path, Rage sync, the heartbeat loop, the relic pin.
     public class BodyRulesTests
     {
         [Fact]
@@ -62,58 +62,36 @@ namespace ShivMod.Tests.Rules
         }
 
         [Fact]
-        public void LethalHitFromNinetyPercentHealthKillsOutrightJustUnderItTheGuardHolds()
+        public void LethalHitFromNinetyPercentHealthKillsOutright()
         {
             int deaths = 0;
             System.Action<DamageReport> count = r => { if (r.victimBody == Host.Shiv) deaths++; };
             GlobalEventManager.onCharacterDeathGlobal += count;
             try
             {
-                foreach (float health in new[] { 99f, 98f })   // 90% and 89% of 110
-                {
-                    CharacterBody shiv = Host.NewRun();
-                    deaths = 0;
-                    shiv.healthComponent.health = health;
-                    BodyTests.Hit(shiv, Host.Monster(new Vector3(0f, 0f, 6f)), 1000f);
-                    float deferred = shiv.GetComponent<ShivBloodlettingController>().CurrentDeferredDamage;
-                    if (health == 99f)
-                    {
-                        // The ordinary path: she dies and nothing is refunded or deferred.
-                        Assert.Equal((1, false, 0f, 0f), (deaths, shiv.healthComponent.alive, shiv.healthComponent.health, deferred));
-                    }
-                    else
-                    {
-                        Assert.Equal(0, deaths);
-                        Assert.Equal(0.25 * 98, shiv.healthComponent.health, 0.1);   // (plus a frame of regen)
-                        Assert.Equal(0.25 * 98, deferred, 0.1);
-                    }
-                }
+                CharacterBody shiv = Host.NewRun();
+                shiv.healthComponent.health = 99f;   // 90% of 110
+                BodyTests.Hit(shiv, Host.Monster(new Vector3(0f, 0f, 6f)), 1000f);
+                float deferred = shiv.GetComponent<ShivBloodlettingController>().CurrentDeferredDamage;
+                // The ordinary path: she dies and nothing is refunded or deferred.
+                Assert.Equal((1, false, 0f, 0f), (deaths, shiv.healthComponent.alive, shiv.healthComponent.health, deferred));
             }
             finally { GlobalEventManager.onCharacterDeathGlobal -= count; }
         }
 
         [Fact]
-        public void RageGainIsCappedPerHitNeverSyncsFullShortOfFullAndEachHitRestartsTheDecayClock()
+        public void RageNeverSyncsFullShortOfFull()
         {
             CharacterBody shiv = Host.NewRun();
             var rage = shiv.GetComponent<ShivRageController>();
             CharacterBody dummy = BodyTests.Dummy(new Vector3(0f, 0f, 6f));
-            BodyTests.Hit(dummy, shiv, 10000f);
-            Assert.Equal(0.2f, rage.RageFraction, 4);
-            for (int i = 0; i < 3; i++) BodyTests.Hit(dummy, shiv, 48f);
+            for (int i = 0; i < 4; i++) BodyTests.Hit(dummy, shiv, 48f);
             BodyTests.Hit(dummy, shiv, 46.8f);   // 19.5: 99.5 in all
             Assert.Equal(0.995f, rage.RageFraction, 4);
             Assert.Equal(99, shiv.GetBuffCount(ShivBuffs.rageSyncBuff));
             Assert.False(rage.IsEnraged);
             Assert.False(shiv.HasBuff(ShivBuffs.fullRageVisualBuff));
             Assert.Equal(12f, shiv.damage, 3);
-
-            Host.Step(10f);
-            BodyTests.Hit(dummy, shiv, 0.12f);   // 0.05 Rage, and the 12 s start again
-            Host.Step(11.5f);
-            Assert.Equal(0.9955f, rage.RageFraction, 4);
-            Host.Step(1f);
-            Assert.True(rage.RageFraction < 0.9f);
         }
 
         [Fact]

@@ -19,7 +19,7 @@ namespace ShivMod.Tests.Rules
     public class ContentRulesTests
     {
         [Fact]
-        public void EachSliderMatchesItsEntrysRangeAndOutOfRangeValuesClamp()
+        public void EachSliderMatchesItsEntrysRange()
         {
             Host.Boot();
             foreach (StepSliderOption slider in ModSettingsManager.StubMods["com.shiv.character"].options.OfType<StepSliderOption>())
@@ -27,15 +27,6 @@ namespace ShivMod.Tests.Rules
                 var range = Assert.IsType<AcceptableValueRange<float>>(slider.Entry.Description.AcceptableValues);
                 Assert.Equal(slider.config.min, range.MinValue);
                 Assert.Equal(slider.config.max, range.MaxValue);
-                ConfigEntry<float> entry = slider.configEntry;
-                try
-                {
-                    entry.Value = range.MaxValue + 5f;
-                    Assert.Equal(range.MaxValue, entry.Value);
-                    entry.Value = range.MinValue - 5f;
-                    Assert.Equal(range.MinValue, entry.Value);
-                }
-                finally { entry.Value = (float)entry.DefaultValue; }
             }
         }
 

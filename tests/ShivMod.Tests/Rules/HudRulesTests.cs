@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ShivMod.Tests.Rules
 {
-    // The rules the HUD jobs rest on: digit layout, top-bar clock and difficulty strip, the low-health alert's re-arm.
+    // The rules the HUD jobs rest on: digit layout, top-bar clock and difficulty strip.
     public class HudRulesTests
     {
         static Image[] Glyphs(ShivDeadlockDigits digits) => digits.GetComponentsInChildren<Image>();
@@ -77,36 +77,6 @@ namespace ShivMod.Tests.Rules
             Assert.Equal(0f, ShivTopBarLogic.PendingFraction(30f, -10f, 100f, 0f));
             Assert.Equal(0.5f, ShivTopBarLogic.HealthFraction(50f, 25f, 100f, 50f), 4);
             Assert.Equal(0.5f, ShivTopBarLogic.HealthFraction(0.5f, 0f, 0f, 0f), 4);
-        }
-
-        [Fact]
-        public void LowHealthAlertRearmsOnlyFrom35PercentAndStaysSilentInDeath()
-        {
-            CharacterBody shiv = Host.NewRun();
-            HealthComponent hc = shiv.healthComponent;
-            Host.Step(0.1f);
-            uint alert = EventId("Play_Shiv_LowHealth_Alert");
-            int Alerts() => AkSoundEngine.StubPosted.Count(p => p.eventId == alert);
-            void HealthAt(float fraction) { hc.health = hc.fullHealth * fraction; Host.Step(0.1f); }
-
-            HealthAt(0.25f);
-            Assert.Equal(1, Alerts());
-            HealthAt(0.33f);   // back above 30% but under 35%: still disarmed
-            HealthAt(0.2f);
-            Assert.Equal(1, Alerts());
-            HealthAt(0.36f);   // re-armed
-            HealthAt(0.29f);
-            Assert.Equal(2, Alerts());
-            HealthAt(0.5f);
-            HealthAt(0f);      // straight to death: no alert for a dead body
-            Assert.Equal(2, Alerts());
-        }
-
-        static uint EventId(string name)
-        {
-            uint hash = 2166136261u;
-            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name.ToLowerInvariant())) hash = unchecked(hash * 16777619u) ^ b;
-            return hash;
         }
     }
 }

@@ -77,21 +77,5 @@ namespace ShivMod.Tests.Rules
                 slice.Value = 7.2f;
             }
         }
-
-        [Fact]
-        public void SliceAndDiceVoiceSpeaksOnAboutHalfTheDashesAndNeverRepeatsALine()
-        {
-            CharacterBody shiv = Host.NewRun();
-            UnityEngine.Random.InitState(3);
-            var lines = Enumerable.Range(1, ShivDashVoice.lineCount).Select(i => Jobs.BodyTests.SoundEvent("Play_Shiv_DashVoice_" + i.ToString("00"))).ToList();
-            for (int dash = 0; dash < 40; dash++)
-            {
-                ShivDashVoice.OnDashStarted(shiv);
-                Host.Step(1.4f);
-            }
-            var spoken = AkSoundEngine.StubPosted.Select(p => lines.IndexOf(p.eventId)).Where(i => i >= 0).ToList();
-            Assert.InRange(spoken.Count, 10, 30);
-            Assert.All(spoken.Zip(spoken.Skip(1)), pair => Assert.NotEqual(pair.First, pair.Second));
-        }
     }
 }

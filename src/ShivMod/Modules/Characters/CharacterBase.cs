@@ -5,7 +5,7 @@ namespace ShivMod.Modules.Characters
 {
     /// <summary>
     /// A character built from the mod's asset bundle: the body (a clone of a stock body given the
-    /// bundle's model), its CharacterModel and item displays. The subclass adds state machines,
+    /// bundle's model) and its CharacterModel. The subclass adds state machines,
     /// skills, skins and the AI master.
     /// </summary>
     public abstract class CharacterBase<T> where T : CharacterBase<T>
@@ -37,53 +37,27 @@ namespace ShivMod.Modules.Characters
         public abstract CharacterModel prefabCharacterModel { get; protected set; }
 
         /// <summary>
-        /// Loads the bundle and builds the character. Without the bundle nothing is built; the
-        /// error is logged.
+        /// Loads the bundle and builds the character.
         /// </summary>
         public virtual void Initialize()
         {
             instance = this as T;
             assetBundle = Asset.LoadAssetBundle(assetBundleName);
-            if (assetBundle == null)
-            {
-                Log.Error("[Shiv] " + bodyName + " was not set up: its asset bundle " + assetBundleName + " is missing.");
-                return;
-            }
-
             InitializeCharacter();
         }
 
         public virtual void InitializeCharacter()
         {
             InitializeCharacterBodyPrefab();
-            InitializeItemDisplays();
         }
 
         protected virtual void InitializeCharacterBodyPrefab()
         {
             GameObject modelPrefab = Prefabs.LoadCharacterModel(assetBundle, modelPrefabName);
             bodyPrefab = Prefabs.CreateBodyPrefab(modelPrefab, bodyInfo);
-            if (bodyPrefab == null)
-            {
-                return;
-            }
-
             prefabCharacterBody = bodyPrefab.GetComponent<CharacterBody>();
             prefabCharacterModel = Prefabs.SetupCharacterModel(bodyPrefab, customRendererInfos);
-            characterModelObject = prefabCharacterModel != null ? prefabCharacterModel.gameObject : null;
-        }
-
-        protected virtual void InitializeItemDisplays()
-        {
-            if (prefabCharacterModel == null || itemDisplays == null)
-            {
-                return;
-            }
-
-            ItemDisplayRuleSet itemDisplayRuleSet = ScriptableObject.CreateInstance<ItemDisplayRuleSet>();
-            itemDisplayRuleSet.name = "idrs" + bodyName;
-            itemDisplays.SetItemDisplays(itemDisplayRuleSet);
-            prefabCharacterModel.itemDisplayRuleSet = itemDisplayRuleSet;
+            characterModelObject = prefabCharacterModel.gameObject;
         }
 
         public abstract void InitializeEntityStateMachines();
@@ -133,13 +107,10 @@ namespace ShivMod.Modules.Characters
     }
 
     /// <summary>
-    /// A renderer of the model, named by its ChildLocator entry. Without a material the renderer's
-    /// own is kept.
+    /// A renderer of the model, named by its ChildLocator entry; it keeps its own material.
     /// </summary>
     public class CustomRendererInfo
     {
         public string childName;
-        public Material material = null;
-        public bool ignoreOverlays = false;
     }
 }

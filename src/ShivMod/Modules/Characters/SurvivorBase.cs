@@ -32,12 +32,6 @@ namespace ShivMod.Modules.Characters
 
         protected virtual void InitializeSurvivor()
         {
-            if (bodyPrefab == null)
-            {
-                Log.Error("[Shiv] " + bodyName + " has no body; its survivor was not registered.");
-                return;
-            }
-
             BodyInfo info = bodyInfo;
             Content.CreateSurvivor(bodyPrefab, displayPrefab, info.bodyColor, survivorTokenPrefix, characterUnlockableDef, info.sortPosition);
         }
