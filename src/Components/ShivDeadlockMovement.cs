@@ -226,6 +226,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             On.EntityStates.GenericCharacterMain.GatherInputs += GenericCharacterMain_GatherInputs;
             On.EntityStates.GenericCharacterMain.ApplyJumpVelocity += GenericCharacterMain_ApplyJumpVelocity;
             On.EntityStates.GenericCharacterMain.ProcessJump += GenericCharacterMain_ProcessJump;
+            On.EntityStates.GenericCharacterMain.PerformInputs += GenericCharacterMain_PerformInputs;
 
             groundMovement = MyConfig.Bind("Shiv Movement", "Deadlock ground movement", true, "Source-style ground friction/acceleration instead of RoR2's instant speed changes.");
             groundFriction = MyConfig.Bind("Shiv Movement", "Ground friction", 5f, "Source sv_friction equivalent; slide friction values are multipliers of this.");
@@ -258,10 +259,6 @@ namespace ShivMod.Survivors.Shiv.Components {
         private void OnEnable() {
             if (motor != null) active[motor] = this;
             byObject[gameObject] = this;
-            // Subscribed again per body, after the body's other components have hooked in, so it
-            // wraps the extra skill slots' hook and sees the claims that hook writes.
-            On.EntityStates.GenericCharacterMain.PerformInputs -= GenericCharacterMain_PerformInputs;
-            On.EntityStates.GenericCharacterMain.PerformInputs += GenericCharacterMain_PerformInputs;
         }
 
         private void OnDisable() {

@@ -54,6 +54,11 @@ namespace EntityStates
                 characterDirection.moveVector = aiming ? new Vector3(aimDirection.x, 0f, aimDirection.z) : moveVector;
             }
             ProcessJump();
+            if (characterBody == null || !isAuthority) return;
+            bool moving = moveVector.sqrMagnitude > 0.01f;
+            if (sprintInputReceived && moving) characterBody.isSprinting = true;
+            sprintInputReceived = false;
+            if (!moving) characterBody.isSprinting = false;
         }
 
         // A jump press while jumps remain: the jump velocity, then one more jump counted.
@@ -86,7 +91,7 @@ namespace EntityStates
             characterMotor.Motor.ForceUnground();
         }
 
-        // Skills from the held buttons (a must-press skill only on an unclaimed press), then sprinting.
+        // Skills from the held buttons (a must-press skill only on an unclaimed press).
         void OwnPerformInputs()
         {
             if (!isAuthority) return;
@@ -97,11 +102,6 @@ namespace EntityStates
                 HandleSkill(skillLocator.utility, ref inputBank.skill3);
                 HandleSkill(skillLocator.special, ref inputBank.skill4);
             }
-            if (characterBody == null) return;
-            bool moving = moveVector.sqrMagnitude > 0.01f;
-            if (sprintInputReceived && moving) characterBody.isSprinting = true;
-            sprintInputReceived = false;
-            if (!moving) characterBody.isSprinting = false;
         }
 
         public static void HandleSkill(GenericSkill skillSlot, ref InputBankTest.ButtonState buttonState)

@@ -15,7 +15,6 @@ namespace ExtraSkillSlots
 
         void Awake()
         {
-            ExtraSkillSlotsPlugin.StubInstall();
             if (GetComponent<ExtraInputBankTest>() == null) gameObject.AddComponent<ExtraInputBankTest>();
         }
 

@@ -8,15 +8,9 @@ namespace ExtraSkillSlots
     [BepInPlugin("com.KingEnderBrine.ExtraSkillSlots", "Extra Skill Slots", "1.6.2")]
     public partial class ExtraSkillSlotsPlugin : BaseUnityPlugin
     {
-        void Awake() { StubInstall(); }
-
         // The extra skills fire where the stock ones do: after the main state's PerformInputs, on the
         // body's authority, with the stock rule (button down; a must-press skill only on a fresh press).
-        public static void StubInstall()
-        {
-            On.EntityStates.GenericCharacterMain.PerformInputs -= PerformInputs;
-            On.EntityStates.GenericCharacterMain.PerformInputs += PerformInputs;
-        }
+        void Awake() { On.EntityStates.GenericCharacterMain.PerformInputs += PerformInputs; }
 
         static void PerformInputs(On.EntityStates.GenericCharacterMain.orig_PerformInputs orig, EntityStates.GenericCharacterMain self)
         {

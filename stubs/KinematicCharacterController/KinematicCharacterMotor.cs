@@ -130,12 +130,12 @@ namespace KinematicCharacterController
             return velocity;
         }
 
-        // Nearest wall along the move, checked at the lower body (above step height) and the upper body.
+        // Nearest wall along the move, checked at the lower body (on the ground, above step height) and the upper body.
         bool WallHit(Vector3 pos, Vector3 dir, float distance, float r, float core, out RaycastHit best)
         {
             best = default;
             bool found = false;
-            float lift = Mathf.Min(core, StepHandling == StepHandlingMethod.None ? 0f : MaxStepHeight);
+            float lift = Mathf.Min(core, StepHandling == StepHandlingMethod.None || !GroundingStatus.FoundAnyGround ? 0f : MaxStepHeight);
             foreach (var origin in new[] { pos + Vector3.down * (core - lift), pos + Vector3.up * core })
                 if (Physics.SphereCast(origin, r, dir, out RaycastHit hit, distance, WorldMask, QueryTriggerInteraction.Ignore)
                     && Vector3.Angle(hit.normal, Vector3.up) > MaxStableSlopeAngle && (!found || hit.distance < best.distance))

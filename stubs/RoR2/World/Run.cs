@@ -9,7 +9,7 @@ namespace RoR2
     public enum DifficultyIndex
     {
         Invalid = -1, Easy, Normal, Hard, Eclipse1, Eclipse2, Eclipse3, Eclipse4, Eclipse5, Eclipse6, Eclipse7, Eclipse8, Count,
-        Rainstorm = Normal, Monsoon = Hard
+        Drizzle = Easy, Rainstorm = Normal, Monsoon = Hard
     }
 
     public partial class DifficultyDef

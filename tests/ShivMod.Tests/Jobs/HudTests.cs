@@ -243,7 +243,7 @@ namespace ShivMod.Tests.Jobs
                 int seconds = Mathf.FloorToInt(run.GetRunStopwatch());
                 Assert.Equal((seconds / 60).ToString("00") + ":" + (seconds % 60).ToString("00"), Shown(bar + "Centre/Clock row/Clock"));
                 Assert.Equal("3", Shown(bar + "Centre/Team boss kills/Kills"));
-                Assert.Equal(Language.GetString("DIFFICULTY_BAR_0").ToUpperInvariant(), Shown(bar + "Centre/Difficulty strip/Tier"));
+                Assert.Equal("EASY", Shown(bar + "Centre/Difficulty strip/Tier"));
                 Assert.Equal((run.ambientLevel - 1f) / 3f, FillOf(bar + "Centre/Difficulty strip/Fill"), 3);
                 Assert.Equal("1", Shown(bar + "Centre/Living enemies/Count"));
 
