@@ -222,7 +222,7 @@ namespace RoR2
         // English carries the stock strings the stand-ins show: the HUD's difficulty-bar segments.
         public static Language english = new Language("en") { strings = {
             ["DIFFICULTY_BAR_0"] = "Easy", ["DIFFICULTY_BAR_1"] = "Medium", ["DIFFICULTY_BAR_2"] = "Hard", ["DIFFICULTY_BAR_3"] = "Very Hard", ["DIFFICULTY_BAR_4"] = "Insane",
-            ["DIFFICULTY_BAR_5"] = "Impossible", ["DIFFICULTY_BAR_6"] = "I SEE YOU", ["DIFFICULTY_BAR_7"] = "I'M COMING FOR YOU", ["DIFFICULTY_BAR_8"] = "HAHAHAHA" } };
+            ["DIFFICULTY_BAR_5"] = "Impossible", ["DIFFICULTY_BAR_6"] = "Extreme", ["DIFFICULTY_BAR_7"] = "Deadly", ["DIFFICULTY_BAR_8"] = "Endless" } };
         public static Language currentLanguage = english;
         public static event Action onCurrentLanguageChanged;
         public readonly string name;

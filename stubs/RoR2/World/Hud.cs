@@ -220,7 +220,7 @@ namespace RoR2.UI
 
         static SegmentDef[] Stock()
         {
-            string[] names = { "EASY", "MEDIUM", "HARD", "VERYHARD", "INSANE", "IMPOSSIBLE", "IMSORRY", "IMCOMINGFORYOU", "HAHAHAHA" };
+            string[] names = { "EASY", "MEDIUM", "HARD", "VERYHARD", "INSANE", "IMPOSSIBLE", "EXTREME", "DEADLY", "ENDLESS" };
             var list = new SegmentDef[names.Length];
             for (int i = 0; i < names.Length; i++)
                 list[i] = new SegmentDef { token = "DIFFICULTY_BAR_" + i, debugString = names[i], color = Color.Lerp(new Color(0.3f, 0.8f, 0.4f), new Color(0.6f, 0f, 0f), i / 8f) };

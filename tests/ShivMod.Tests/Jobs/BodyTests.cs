@@ -143,12 +143,14 @@ namespace ShivMod.Tests.Jobs
             Host.Step(6f);
             Assert.Equal(before + 1f, move.Stamina, 1);
 
-            // Crouch: the slide key held standing still; auto-sprint: moving.
+            // Crouch: the slide key held standing still, then walking crouched without sprint; auto-sprint: moving.
             Host.Key(KeyCode.LeftControl, true);
             Host.Step(0.1f);
             Assert.True(move.Crouching);
-            Host.Key(KeyCode.LeftControl, false);
             Host.Key(KeyCode.W, true);
+            Host.Step(0.3f);
+            Assert.False(shiv.isSprinting);
+            Host.Key(KeyCode.LeftControl, false);
             Host.Step(0.3f);
             Assert.True(shiv.isSprinting);
             Host.Key(KeyCode.W, false);
