@@ -13,6 +13,9 @@ namespace UnityEngine
         internal static readonly List<Component> s_Ticking = new List<Component>();
         static readonly List<(Object obj, float time)> s_Destroys = new List<(Object, float)>();
         static int s_DeadGameObjects;
+        static int s_Seen;
+        // The root objects created since the list was last cleared (the example's `effects` reads and clears it).
+        public static readonly List<GameObject> CreatedRoots = new List<GameObject>();
 
         public static event Action OnReset;
         // Stock assets by path (lazy factories; the result is cached on first load).
@@ -65,7 +68,11 @@ namespace UnityEngine
             RunStarts();
             Run(Lifecycle.Phase.LateUpdate);
             Canvas.StubWillRender();
+            GUI.StubDrawn.Clear();
+            Event.current.type = EventType.Repaint;
+            Run(Lifecycle.Phase.OnGUI);
             Coroutines.Tick(Coroutines.When.EndOfFrame);
+            NoteCreatedRoots();
             ProcessDestroys();
         }
 
@@ -87,6 +94,8 @@ namespace UnityEngine
             s_Ticking.Clear();
             s_Destroys.Clear();
             s_DeadGameObjects = 0;
+            s_Seen = 0;
+            CreatedRoots.Clear();
             s_AssetCache.Clear();
             Assets.Clear();
             Object.s_Live.Clear();
@@ -106,10 +115,21 @@ namespace UnityEngine
             foreach (var g in s_GameObjects.ToArray()) if (!g.m_Destroyed) yield return g;
         }
 
+        // Objects made since the last frame that are live scene roots at its end count as created roots.
+        static void NoteCreatedRoots()
+        {
+            for (; s_Seen < s_GameObjects.Count; s_Seen++)
+            {
+                var g = s_GameObjects[s_Seen];
+                if (!g.m_Destroyed && g.m_Transform.m_Parent == null && !g.StubIsAssetTree) CreatedRoots.Add(g);
+            }
+        }
+
         internal static void GameObjectDied()
         {
             if (++s_DeadGameObjects > 256 && s_DeadGameObjects > s_GameObjects.Count / 2)
             {
+                s_Seen -= s_GameObjects.GetRange(0, s_Seen).FindAll(g => g.m_Destroyed).Count;
                 s_GameObjects.RemoveAll(g => g.m_Destroyed);
                 s_Ticking.RemoveAll(c => c.m_Destroyed);
                 s_DeadGameObjects = 0;
@@ -169,7 +189,8 @@ namespace UnityEngine
             {
                 if (c.m_Destroyed || !c.m_Started || !c.m_OnEnableCalled) continue;
                 var info = Lifecycle.Info(c.GetType());
-                var m = phase == Lifecycle.Phase.Update ? info.Update : phase == Lifecycle.Phase.FixedUpdate ? info.FixedUpdate : info.LateUpdate;
+                var m = phase == Lifecycle.Phase.Update ? info.Update : phase == Lifecycle.Phase.FixedUpdate ? info.FixedUpdate
+                    : phase == Lifecycle.Phase.LateUpdate ? info.LateUpdate : info.OnGUI;
                 if (m != null) Lifecycle.Invoke(c, m);
             }
         }
@@ -178,13 +199,13 @@ namespace UnityEngine
     // Awake/OnEnable/Start/.../OnDestroy found by reflection and called as Unity does.
     internal static class Lifecycle
     {
-        internal enum Phase { Update, FixedUpdate, LateUpdate }
+        internal enum Phase { Update, FixedUpdate, LateUpdate, OnGUI }
 
         internal sealed class TypeInfo
         {
-            public MethodInfo Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnDisable, OnDestroy;
+            public MethodInfo Awake, OnEnable, Start, Update, FixedUpdate, LateUpdate, OnGUI, OnDisable, OnDestroy;
             public int Order;
-            public bool Ticks => Start != null || Update != null || FixedUpdate != null || LateUpdate != null;
+            public bool Ticks => Start != null || Update != null || FixedUpdate != null || LateUpdate != null || OnGUI != null;
         }
         static readonly Dictionary<Type, TypeInfo> s_Info = new Dictionary<Type, TypeInfo>();
         static readonly Dictionary<(Type, string), MethodInfo> s_Methods = new Dictionary<(Type, string), MethodInfo>();
@@ -209,7 +230,7 @@ namespace UnityEngine
             info = new TypeInfo
             {
                 Awake = Find(type, "Awake"), OnEnable = Find(type, "OnEnable"), Start = Find(type, "Start"),
-                Update = Find(type, "Update"), FixedUpdate = Find(type, "FixedUpdate"), LateUpdate = Find(type, "LateUpdate"),
+                Update = Find(type, "Update"), FixedUpdate = Find(type, "FixedUpdate"), LateUpdate = Find(type, "LateUpdate"), OnGUI = Find(type, "OnGUI"),
                 OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"),
             };
             var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true);

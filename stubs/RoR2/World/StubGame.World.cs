@@ -98,6 +98,9 @@ namespace RoR2
             World.Make("Teleporter").AddComponent<TeleporterInteraction>().transform.position = new Vector3(0f, 0f, 60f);
 
             BodyIndex bodyIndex = BodyCatalog.FindBodyIndex(bodyPrefab);
+            // As the game's loadout: a picked skin holds only while the local user's profile has its unlockable, else the default.
+            var skins = bodyPrefab.GetComponentInChildren<ModelSkinController>(true);
+            if (skins == null || skinIndex >= skins.skins.Length || !user.userProfile.HasUnlockable(skins.skins[skinIndex].unlockableDef)) skinIndex = 0;
             master.loadout.bodyLoadoutManager.SetSkinIndex(bodyIndex, skinIndex);
             CharacterBody body = master.SpawnBody(StandingAt(bodyPrefab, Vector3.zero), Quaternion.identity);
 

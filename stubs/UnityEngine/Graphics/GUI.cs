@@ -1,4 +1,4 @@
-// Stand-in for the engine (UnityEngine): immediate-mode GUI data holders; drawing calls do nothing.
+// Stand-in for the engine (UnityEngine): immediate-mode GUI data holders; drawing calls are recorded, nothing is drawn.
 namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7 }
@@ -50,11 +50,24 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new GUIStyle();
     }
 
+    // One thing drawn in a frame's OnGUI: a label's text or a texture, where, and in which colour.
+    public partial class StubGUIDrawing
+    {
+        public string text;
+        public Texture texture;
+        public Rect position;
+        public Color color;
+    }
+
     public partial class GUI
     {
         public static Color color { get; set; } = Color.white;
         public static GUISkin skin { get; set; } = new GUISkin();
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
+        // What Label and DrawTexture drew in the last frame (the engine clears it before each frame's OnGUI).
+        public static readonly System.Collections.Generic.List<StubGUIDrawing> StubDrawn = new System.Collections.Generic.List<StubGUIDrawing>();
+        public static void Label(Rect position, GUIContent content, GUIStyle style) =>
+            StubDrawn.Add(new StubGUIDrawing { text = content.text, position = position, color = color * style.normal.textColor });
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) =>
+            StubDrawn.Add(new StubGUIDrawing { texture = image, position = position, color = color });
     }
 }
