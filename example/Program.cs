@@ -4,6 +4,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using BepInEx.Bootstrap;
 using RoR2;
@@ -18,11 +19,13 @@ static class Program
     {
         bool withOptions = !args.Contains("--no-riskofoptions");
         var difficulty = DifficultyIndex.Rainstorm;
+        uint skin = 0;
         string config = Path.Combine(Directory.GetCurrentDirectory(), "config"), script = null;
         for (int i = 0; i < args.Length; i++)
         {
             if (args[i] == "--difficulty") difficulty = Enum.Parse<DifficultyIndex>(args[++i], true);
             else if (args[i] == "--config") config = args[++i];
+            else if (args[i] == "--skin") skin = uint.Parse(args[++i]);
             else if (!args[i].StartsWith("--")) script = args[i];
         }
         Directory.CreateDirectory(config);
@@ -31,9 +34,10 @@ static class Program
         StubGame.Boot();
         Chainloader.Start(AppContext.BaseDirectory, config, withOptions ? new string[0] : new[] { "com.rune580.riskofoptions" });
         StubGame.LoadContent();
-        CharacterBody shiv = StubGame.StartRun("DeadlockShivBody", difficulty);
+        CharacterBody shiv = StubGame.StartRun("DeadlockShivBody", difficulty, skin);
         if (shiv == null) return 1;
         StubEngine.Step();
+        StubEngine.CreatedRoots.Clear();
         Console.WriteLine($"run started: {shiv.name} on {difficulty}");
 
         TextReader input = script != null ? new StreamReader(script) : Console.In;
@@ -87,6 +91,34 @@ static class Program
             case "status": Status(); break;
             case "hud": Hud(); break;
             case "sounds": Sounds(); break;
+            case "token": Console.WriteLine(Language.GetString(w[1])); break;
+            case "options": Options(); break;
+            case "catalog": Catalog(); break;
+            case "find": Find(string.Join(" ", w.Skip(1))); break;
+            case "effects":
+                foreach (GameObject go in StubEngine.CreatedRoots)
+                    Console.WriteLine($"{go.name} at {go.transform.position}{(go ? "" : " (gone)")}");
+                StubEngine.CreatedRoots.Clear();
+                break;
+            case "camera":
+                foreach (var o in StubGame.localBody.GetComponent<CameraTargetParams>().cameraParamsOverrides)
+                    Console.WriteLine($"override priority {o.priority} alpha {o.alpha:0.##} fov {o.cameraParamsData.fov.value:0.#} position {o.cameraParamsData.idealLocalCameraPos.value}");
+                break;
+            case "ragdoll":
+                foreach (Rigidbody r in StubGame.localBody.modelLocator.modelTransform.GetComponentsInChildren<Rigidbody>(true))
+                {
+                    Joint joint = r.GetComponent<Joint>();
+                    Console.WriteLine($"{r.name}: collider {(r.GetComponent<Collider>().enabled ? "on" : "off")}, {(r.isKinematic ? "kinematic" : "dynamic")}, joint to {(joint != null && joint.connectedBody != null ? joint.connectedBody.name : "none")}");
+                }
+                break;
+            case "gui":
+                foreach (StubGUIDrawing d in GUI.StubDrawn)
+                    Console.WriteLine((d.texture != null ? $"texture {d.texture.width}x{d.texture.height}" : "label \"" + d.text + "\"") + $" at {d.position} colour {d.color}");
+                break;
+            case "net":
+                foreach (var sent in R2API.Networking.NetworkingAPI.StubSent) Console.WriteLine($"message {sent.type.Name}: {sent.bytes.Length} bytes");
+                R2API.Networking.NetworkingAPI.StubSent.Clear();
+                break;
             case "end":
                 RunReport report = StubGame.EndRun(w[1] == "win");
                 Console.WriteLine("game over: " + (report != null && report.gameEnding.isWin ? "win" : "loss"));
@@ -171,8 +203,68 @@ static class Program
         if (tmp != null && !string.IsNullOrEmpty(tmp.text)) parts.Add("text \"" + tmp.text + "\"");
         var image = t.GetComponent<UnityEngine.UI.Image>();
         if (image != null && image.type == UnityEngine.UI.Image.Type.Filled) parts.Add($"fill {image.fillAmount:0.##}");
+        // What the mod's HUDs change to show a value: glyph text, colour, group alpha, a bar's width or anchor span.
+        Component glyphs = (Component)t.GetComponent<ShivMod.Survivors.Shiv.Components.ShivDeadlockDigits>() ?? t.GetComponent<ShivMod.Survivors.Shiv.TopBar.ShivTopBarText>();
+        if (glyphs != null)
+        {
+            // The text the glyph component last laid out, and its tint.
+            var laidOut = (string)glyphs.GetType().GetField("shown", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(glyphs);
+            var tint = (Color)glyphs.GetType().GetField("color", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(glyphs);
+            if (laidOut != null) parts.Add("glyphs \"" + laidOut + "\"");
+            if (tint != Color.white) parts.Add("colour " + tint);
+        }
+        bool drawn = image != null && image.enabled;
+        if (drawn && image.color != Color.white) parts.Add("colour " + image.color);
+        var rect = (RectTransform)t;
+        if (drawn && rect.anchorMin.x != rect.anchorMax.x && (rect.anchorMin.x > 0f || rect.anchorMax.x < 1f)) parts.Add($"span {rect.anchorMin.x:0.##}-{rect.anchorMax.x:0.##}");
+        else if (rect.anchorMin.x == rect.anchorMax.x && (drawn && image.sprite == null || t.GetComponent<UnityEngine.UI.RectMask2D>() != null)) parts.Add($"width {rect.sizeDelta.x:0.#}");
+        if (drawn && parts.Count == 0) parts.Add("shown");
+        var group = t.GetComponent<CanvasGroup>();
+        if (group != null && group.alpha <= 0f) parts = new System.Collections.Generic.List<string> { "alpha 0" };
+        else if (group != null && group.alpha < 1f) parts.Add($"alpha {group.alpha:0.##}");
         if (parts.Count > 0) Console.WriteLine(path + ": " + string.Join(", ", parts));
+        // A glyph component's children are its glyphs; a hidden group hides its children.
+        if (glyphs != null || group != null && group.alpha <= 0f) return;
         for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i), path);
+    }
+
+    static void Options()
+    {
+        if (!RiskOfOptions.ModSettingsManager.StubMods.TryGetValue(ShivMod.ShivPlugin.MODUID, out var mod)) { Console.WriteLine("no options"); return; }
+        Console.WriteLine("description: " + mod.description);
+        foreach (var o in mod.options) Console.WriteLine($"{o.GetType().Name} [{o.Entry.Definition.Section}] {o.Name} = {o.Value}");
+    }
+
+    static void Catalog()
+    {
+        ContentPack pack = RoR2.ContentManagement.ContentManager.allLoadedContentPacks.Find(p => p.identifier == ShivMod.ShivPlugin.MODUID);
+        foreach (GameObject body in pack.bodyPrefabs)
+        {
+            Console.WriteLine($"body {body.name} #{(int)BodyCatalog.FindBodyIndex(body)}");
+            foreach (GenericSkill slot in body.GetComponents<GenericSkill>())
+                Console.WriteLine($"    {slot.skillName}: " + string.Join(", ", slot.skillFamily.variants.Select(v => $"{v.skillDef.skillName} #{v.skillDef.skillIndex}")));
+            var skins = body.GetComponentInChildren<ModelSkinController>(true);
+            for (int i = 0; i < skins.skins.Length; i++)
+                Console.WriteLine($"    skin {i} {skins.skins[i].name}: " + (skins.skins[i].unlockableDef != null ? "needs " + skins.skins[i].unlockableDef.cachedName : "unlocked"));
+        }
+        foreach (GameObject master in pack.masterPrefabs) Console.WriteLine($"master {master.name} #{(int)MasterCatalog.FindMasterIndex(master)}");
+        foreach (SurvivorDef survivor in pack.survivorDefs) Console.WriteLine($"survivor {survivor.cachedName} #{(int)survivor.survivorIndex}");
+        Console.WriteLine("entity states: " + string.Join(", ", pack.entityStateTypes.Select(t => t.Name)));
+        Console.WriteLine("buffs: " + string.Join(", ", pack.buffDefs.Select(b => $"{b.name} #{(int)b.buffIndex}")));
+        Console.WriteLine("effects: " + string.Join(", ", pack.effectDefs.Select(e => $"{e.prefab.name} #{(int)e.index}")));
+        Console.WriteLine("sound events: " + string.Join(", ", pack.networkSoundEventDefs.Select(e => $"{e.eventName} #{(int)e.index}")));
+        Console.WriteLine("unlockables: " + string.Join(", ", pack.unlockableDefs.Select(u => $"{u.cachedName} #{(int)u.index}")));
+    }
+
+    // Each live object of the name: active, position, scale, and its children's active state.
+    static void Find(string name)
+    {
+        foreach (GameObject go in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == name && !g.StubIsAssetTree))
+        {
+            Console.WriteLine($"{go.name}: {(go.activeInHierarchy ? "active" : "inactive")} at {go.transform.position} scale {go.transform.lossyScale}");
+            for (int i = 0; i < go.transform.childCount; i++)
+                Console.WriteLine($"    {go.transform.GetChild(i).name}: {(go.transform.GetChild(i).gameObject.activeSelf ? "active" : "inactive")}");
+        }
     }
 
     static void Sounds()
