@@ -56,7 +56,6 @@ public static partial class AkSoundEngine
 
     public static void StopPlayingID(uint in_playingID, int in_uTransitionDuration, AkCurveInterpolation in_eFadeCurve) =>
         Stop(s => s.playingId == in_playingID, "StopPlayingID", in_uTransitionDuration);
-    public static void StopPlayingID(uint in_playingID) => StopPlayingID(in_playingID, 0, AkCurveInterpolation.AkCurveInterpolation_Linear);
 
     public static AKRESULT ExecuteActionOnEvent(uint in_eventID, AkActionOnEventType in_ActionType, GameObject in_gameObjectID, int in_uTransitionDuration, AkCurveInterpolation in_eFadeCurve)
     {
@@ -66,12 +65,6 @@ public static partial class AkSoundEngine
             StubStopped.Add(new AkStubSound { eventId = in_eventID, gameObject = in_gameObjectID, action = in_ActionType.ToString(), fadeMs = in_uTransitionDuration, time = Time.time });
         return AKRESULT.AK_Success;
     }
-
-    public static void StopAll() => Stop(s => true, "StopAll", 0);
-    public static void StopAll(GameObject in_gameObjectID) => Stop(s => s.gameObject == in_gameObjectID, "StopAll", 0);
-
-    public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value) { StubRTPC[in_pszRtpcName] = in_value; return AKRESULT.AK_Success; }
-    public static AKRESULT SetRTPCValue(string in_pszRtpcName, float in_value, GameObject in_gameObjectID) => SetRTPCValue(in_pszRtpcName, in_value);
 }
 
 // Wwise listener component: marks the object that hears global sounds.

@@ -62,19 +62,6 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable value range: From " + ConfigEntryBase.Write(MinValue) + " to " + ConfigEntryBase.Write(MaxValue);
     }
 
-    public partial class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-        {
-            if (acceptableValues == null || acceptableValues.Length == 0) throw new ArgumentException("At least one acceptable value is needed");
-            AcceptableValues = acceptableValues;
-        }
-        public T[] AcceptableValues { get; }
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
-        public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(a => ConfigEntryBase.Write(a)));
-    }
-
     public abstract partial class ConfigEntryBase
     {
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
@@ -177,8 +164,6 @@ namespace BepInEx.Configuration
         readonly List<ConfigDefinition> bindOrder = new List<ConfigDefinition>();
         readonly BepInPlugin owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -208,11 +193,6 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
-        public ICollection<ConfigDefinition> Keys => entries.Keys;
-        public int Count => entries.Count;
-        public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-        public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public event EventHandler ConfigReloaded;
@@ -244,15 +224,6 @@ namespace BepInEx.Configuration
             Save();
             return entry;
         }
-
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            entries.TryGetValue(configDefinition, out var found);
-            entry = found as ConfigEntry<T>;
-            return entry != null;
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) => TryGetEntry(new ConfigDefinition(section, key), out entry);
 
         // Reads the file: values of bound entries are set, the rest are kept for a later Bind.
         public void Reload()

@@ -4,7 +4,7 @@ using System;
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16 }
 
     // Writes "[Level:Source] text" lines to the console; StubLogged lets a host or test watch them.
     public partial class ManualLogSource

@@ -7,7 +7,7 @@ using RoR2;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Death }
 
     // A state type stored by name, as skill defs and state machines keep it.
     [Serializable]
@@ -15,8 +15,6 @@ namespace EntityStates
     {
         public string _typeName;
         public SerializableEntityStateType(Type stateType) { _typeName = stateType != null ? stateType.AssemblyQualifiedName : ""; }
-        public SerializableEntityStateType(string typeName) { _typeName = typeName; }
-        public string typeName { get => _typeName; set => _typeName = value; }
         static readonly Dictionary<string, Type> resolved = new Dictionary<string, Type>();
         public Type stateType
         {
@@ -52,16 +50,12 @@ namespace EntityStates
         public CharacterBody characterBody => common?.characterBody;
         public CharacterMotor characterMotor => common?.characterMotor;
         public CharacterDirection characterDirection => common?.characterDirection;
-        public HealthComponent healthComponent => common?.healthComponent;
         public InputBankTest inputBank => common?.inputBank;
         public SkillLocator skillLocator => common?.skillLocator;
         public ModelLocator modelLocator => common?.modelLocator;
         public TeamComponent teamComponent => common?.teamComponent;
-        public SfxLocator sfxLocator => common?.sfxLocator;
-        public Rigidbody rigidbody => common?.rigidbody;
         public CameraTargetParams cameraTargetParams => common?.cameraTargetParams;
         public bool isAuthority => outer != null && Util.HasEffectiveAuthority(outer.gameObject);
-        public bool isLocalPlayer => characterBody != null && characterBody.isPlayerControlled;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -72,7 +66,6 @@ namespace EntityStates
         public virtual void OnDeserialize(NetworkReader reader) { }
 
         public T GetComponent<T>() where T : Component => outer != null ? outer.GetComponent<T>() : null;
-        public Component GetComponent(Type type) => outer != null ? outer.GetComponent(type) : null;
         public static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
 
         public TeamIndex GetTeam() => teamComponent != null ? teamComponent.teamIndex : TeamIndex.None;
@@ -120,22 +113,6 @@ namespace EntityStates
             float length = modelAnimator.GetCurrentAnimatorStateInfo(layer).length;
             float time = Mathf.Max(duration, minAnimationTime);
             modelAnimator.SetFloat(playbackRateParam, time > 0f && length > 0f ? length / time : 1f);
-        }
-        public void PlayCrossfade(string layerName, string animationStateName, float crossfadeDuration)
-        {
-            var a = GetModelAnimator();
-            if (a == null) return;
-            int layer = a.GetLayerIndex(layerName);
-            if (layer >= 0) a.CrossFadeInFixedTime(animationStateName, crossfadeDuration, layer);
-        }
-        public void PlayCrossfade(string layerName, string animationStateName, string playbackRateParam, float duration, float crossfadeDuration)
-        {
-            var a = GetModelAnimator();
-            if (a == null) return;
-            int layer = a.GetLayerIndex(layerName);
-            if (layer < 0) return;
-            a.CrossFadeInFixedTime(animationStateName, crossfadeDuration, layer);
-            a.SetFloat(playbackRateParam, duration > 0f ? 1f / duration : 1f);
         }
     }
 

@@ -9,7 +9,6 @@ namespace HG.BlendableTypes
         public float value;
         public float alpha;
         public static implicit operator BlendableFloat(float value) => new BlendableFloat { value = value, alpha = 1f };
-        public static implicit operator float(BlendableFloat b) => b.value;
         public override string ToString() => value + " (" + alpha + ")";
     }
 
@@ -18,7 +17,6 @@ namespace HG.BlendableTypes
         public Vector3 value;
         public float alpha;
         public static implicit operator BlendableVector3(Vector3 value) => new BlendableVector3 { value = value, alpha = 1f };
-        public static implicit operator Vector3(BlendableVector3 b) => b.value;
         public override string ToString() => value + " (" + alpha + ")";
     }
 
@@ -27,7 +25,6 @@ namespace HG.BlendableTypes
         public bool value;
         public float alpha;
         public static implicit operator BlendableBool(bool value) => new BlendableBool { value = value, alpha = 1f };
-        public static implicit operator bool(BlendableBool b) => b.value;
         public override string ToString() => value + " (" + alpha + ")";
     }
 }

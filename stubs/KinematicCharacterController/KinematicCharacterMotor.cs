@@ -63,9 +63,6 @@ namespace KinematicCharacterController
             GroundingStatus.FoundAnyGround = false;
         }
 
-        public void SetPosition(Vector3 position, bool bypassInterpolation = true) { transform.position = position; }
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true) { transform.position = position; transform.rotation = rotation; }
-
         public Vector3 GetDirectionTangentToSurface(Vector3 direction, Vector3 surfaceNormal)
         {
             Vector3 right = Vector3.Cross(direction, CharacterUp);

@@ -26,8 +26,6 @@ namespace MonoMod.RuntimeDetour
             Apply();
         }
 
-        public Hook(MethodBase from, Delegate to) : this(from, to.Method, to.Target) { }
-
         public MethodBase Method { get; }
         public MethodInfo Target { get; }
         public object TargetObject { get; }

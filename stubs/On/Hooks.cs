@@ -13,7 +13,6 @@ namespace On
         public HookList(Func<THook, TOrig, TOrig> wrap) { this.wrap = wrap; }
         public void Add(THook h) { if (h != null) hooks.Add(h); }
         public void Remove(THook h) { hooks.Remove(h); }
-        public int Count => hooks.Count;
         // The callable chain ending in body.
         public TOrig Chain(TOrig body)
         {
@@ -65,7 +64,6 @@ namespace On.RoR2
         public delegate void hook_RecalculateStats(orig_RecalculateStats orig, global::RoR2.CharacterBody self);
         public static readonly HookList<hook_RecalculateStats, orig_RecalculateStats> recalculateStats =
             new HookList<hook_RecalculateStats, orig_RecalculateStats>((h, o) => s => h(o, s));
-        public static event hook_RecalculateStats RecalculateStats { add => recalculateStats.Add(value); remove => recalculateStats.Remove(value); }
     }
 }
 

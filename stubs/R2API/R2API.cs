@@ -75,18 +75,6 @@ namespace R2API
 
         public static bool AddProjectile(GameObject projectilePrefab) => Add(R2APIContentManager.StubPack.projectilePrefabs, projectilePrefab);
         public static bool AddNetworkedObject(GameObject prefab) => Add(R2APIContentManager.StubPack.networkedObjectPrefabs, prefab);
-        public static bool AddBuffDef(BuffDef buffDef) => Add(R2APIContentManager.StubPack.buffDefs, buffDef);
-        public static bool AddSkillDef(RoR2.Skills.SkillDef skillDef) => Add(R2APIContentManager.StubPack.skillDefs, skillDef);
-        public static bool AddSkillFamily(RoR2.Skills.SkillFamily skillFamily) => Add(R2APIContentManager.StubPack.skillFamilies, skillFamily);
-        public static bool AddSurvivorDef(SurvivorDef survivorDef) => Add(R2APIContentManager.StubPack.survivorDefs, survivorDef);
-        public static bool AddUnlockableDef(UnlockableDef unlockableDef) => Add(R2APIContentManager.StubPack.unlockableDefs, unlockableDef);
-        public static bool AddNetworkSoundEventDef(NetworkSoundEventDef networkSoundEventDef) => Add(R2APIContentManager.StubPack.networkSoundEventDefs, networkSoundEventDef);
-        public static bool AddEntityState(Type entityStateType, out bool wasAdded)
-        {
-            wasAdded = Add(R2APIContentManager.StubPack.entityStateTypes, entityStateType);
-            return wasAdded;
-        }
-        public static bool AddEntityState<T>(out bool wasAdded) => AddEntityState(typeof(T), out wasAdded);
     }
 
     public static partial class SoundAPI
@@ -104,8 +92,6 @@ namespace R2API
                 StubBanks.Add(bank);
                 return nextId++;
             }
-
-            public static uint Add(string path) => Add(System.IO.File.ReadAllBytes(path));
         }
     }
 }

@@ -43,9 +43,6 @@ namespace RiskOfOptions.OptionConfigs
 {
     public partial class BaseOptionConfig
     {
-        public string name = "";
-        public string description = "";
-        public bool restartRequired;
     }
 
     public partial class CheckBoxConfig : BaseOptionConfig { }
@@ -66,18 +63,13 @@ namespace RiskOfOptions.Options
         public string modGuid;
         public string modName;
         public abstract ConfigEntryBase Entry { get; }
-        public abstract BaseOptionConfig Config { get; }
         public string Name => Entry.Definition.Key;
         public object Value { get => Entry.BoxedValue; set => Entry.BoxedValue = value; }
-
-        // The menu setting the option: the value goes to the entry.
-        public virtual void StubSet(object value) => Value = value;
     }
 
     public partial class CheckBoxOption : BaseOption
     {
         public CheckBoxOption(ConfigEntry<bool> configEntry) : this(configEntry, new CheckBoxConfig()) { }
-        public CheckBoxOption(ConfigEntry<bool> configEntry, bool restartRequired) : this(configEntry, new CheckBoxConfig { restartRequired = restartRequired }) { }
         public CheckBoxOption(ConfigEntry<bool> configEntry, CheckBoxConfig config)
         {
             this.configEntry = configEntry;
@@ -87,12 +79,10 @@ namespace RiskOfOptions.Options
         public readonly ConfigEntry<bool> configEntry;
         public readonly CheckBoxConfig config;
         public override ConfigEntryBase Entry => configEntry;
-        public override BaseOptionConfig Config => config;
     }
 
     public partial class StepSliderOption : BaseOption
     {
-        public StepSliderOption(ConfigEntry<float> configEntry) : this(configEntry, new StepSliderConfig()) { }
         public StepSliderOption(ConfigEntry<float> configEntry, StepSliderConfig config)
         {
             this.configEntry = configEntry;
@@ -102,14 +92,5 @@ namespace RiskOfOptions.Options
         public readonly ConfigEntry<float> configEntry;
         public readonly StepSliderConfig config;
         public override ConfigEntryBase Entry => configEntry;
-        public override BaseOptionConfig Config => config;
-
-        // A slider moves in whole steps from min and stays inside [min, max].
-        public override void StubSet(object value)
-        {
-            float v = System.Convert.ToSingle(value, System.Globalization.CultureInfo.InvariantCulture);
-            float steps = (float)System.Math.Round((v - config.min) / config.increment);
-            Value = System.Math.Min(config.max, System.Math.Max(config.min, config.min + steps * config.increment));
-        }
     }
 }

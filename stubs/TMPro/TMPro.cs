@@ -4,7 +4,6 @@ namespace TMPro
     public abstract partial class TMP_Text : UnityEngine.UI.MaskableGraphic
     {
         public virtual string text { get; set; } = "";
-        public float fontSize { get; set; } = 36f;
     }
 
     public partial class TextMeshProUGUI : TMP_Text { }

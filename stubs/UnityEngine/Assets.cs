@@ -45,12 +45,7 @@ namespace UnityEngine
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             NullValueHandling = NullValueHandling.Ignore,
         };
-
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
-            => obj == null ? "" : JsonConvert.SerializeObject(obj, prettyPrint ? Formatting.Indented : Formatting.None, s_Settings);
         public static T FromJson<T>(string json) => string.IsNullOrWhiteSpace(json) ? default : JsonConvert.DeserializeObject<T>(json, s_Settings);
-        public static object FromJson(string json, Type type) => string.IsNullOrWhiteSpace(json) ? null : JsonConvert.DeserializeObject(json, type, s_Settings);
         public static void FromJsonOverwrite(string json, object objectToOverwrite)
         {
             if (string.IsNullOrWhiteSpace(json) || objectToOverwrite == null) return;
@@ -111,21 +106,11 @@ namespace UnityEngine
             var t = ResolveType(typeName, typeof(Object));
             return t != null && wanted.IsAssignableFrom(t);
         }
-
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public T LoadAsset<T>(string name) where T : Object => LoadAsset(name, typeof(T)) as T;
         public Object LoadAsset(string name, Type type)
         {
             var e = Find(name, type ?? typeof(Object));
             return e == null ? null : Load(e);
-        }
-        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
-        public T[] LoadAllAssets<T>() where T : Object => Array.ConvertAll(LoadAllAssets(typeof(T)), o => (T)o);
-        public Object[] LoadAllAssets(Type type)
-        {
-            var r = new List<Object>();
-            foreach (var e in m_Entries) if (TypeFits(e.type, type)) { var o = Load(e); if (o != null && type.IsInstanceOfType(o)) r.Add(o); }
-            return r.ToArray();
         }
 
         Object Load(Entry e)
@@ -331,9 +316,6 @@ namespace UnityEngine
     // Resources answer from the stock asset registry (StubEngine.Assets).
     public static partial class Resources
     {
-        public static Object Load(string path) => StubEngine.LoadAsset(path);
-        public static T Load<T>(string path) where T : Object => StubEngine.LoadAsset(path) as T;
-        public static Object Load(string path, Type systemTypeInstance) { var o = StubEngine.LoadAsset(path); return systemTypeInstance.IsInstanceOfType(o) ? o : null; }
         // A built-in resource: from the registry if registered, else a plain named instance.
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
@@ -350,12 +332,6 @@ namespace UnityEngine
             foreach (var o in new List<Object>(Object.s_Live.Values)) if (o is T t && !o.m_Destroyed) r.Add(t);
             return r.ToArray();
         }
-        public static Object[] FindObjectsOfTypeAll(Type type)
-        {
-            var r = new List<Object>();
-            foreach (var o in new List<Object>(Object.s_Live.Values)) if (type.IsInstanceOfType(o) && !o.m_Destroyed) r.Add(o);
-            return r.ToArray();
-        }
     }
 
     // ---- attributes ----
@@ -365,8 +341,6 @@ namespace UnityEngine
     {
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; m_Type2 = requiredComponent3; }
     }
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class DefaultExecutionOrder : Attribute
@@ -378,17 +352,12 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single = 0, Additive = 1 }
 
     public partial struct Scene : IEquatable<Scene>
     {
         internal int m_Handle;
         internal string m_Name;
         public string name { get => m_Name ?? ""; set => m_Name = value; }
-        public int handle => m_Handle;
-        public bool IsValid() => m_Handle != 0;
-        public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
-        public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
         public bool Equals(Scene other) => m_Handle == other.m_Handle;
         public override bool Equals(object other) => other is Scene s && Equals(s);
         public override int GetHashCode() => m_Handle;
@@ -398,22 +367,9 @@ namespace UnityEngine.SceneManagement
     public static partial class SceneManager
     {
         static Scene s_Active = new Scene { m_Handle = 1, m_Name = "StubScene" };
-        internal static readonly Scene s_DontDestroyScene = new Scene { m_Handle = -1, m_Name = "DontDestroyOnLoad" };
         static int s_NextHandle = 2;
 
         public static Scene GetActiveScene() => s_Active;
-
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            var old = s_Active;
-            if (mode == LoadSceneMode.Single)
-            {
-                foreach (var g in StubEngine.LiveGameObjects())
-                    if (g.transform.parent == null && !g.m_IsAsset && !g.m_DontDestroyOnLoad) Object.DestroyImmediate(g);
-            }
-            s_Active = new Scene { m_Handle = s_NextHandle++, m_Name = sceneName };
-        }
         internal static void StubReset()
         {
             s_Active = new Scene { m_Handle = 1, m_Name = "StubScene" };
@@ -424,15 +380,11 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None = 0, Succeeded = 1, Failed = 2 }
 
     public partial struct AsyncOperationHandle<TObject>
     {
         internal TObject m_Result;
         internal bool m_Valid;
-        public TObject Result => m_Result;
-        public AsyncOperationStatus Status => m_Result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
-        public bool IsValid() => m_Valid;
         public TObject WaitForCompletion() => m_Result;
     }
 }

@@ -44,8 +44,6 @@ namespace UnityEngine
         internal override void SetNameImpl(string value) { m_Name = value ?? ""; }
 
         public Transform transform => m_Transform;
-        public GameObject gameObject => this;
-        public Scene scene => m_DontDestroyOnLoad ? SceneManager.s_DontDestroyScene : SceneManager.GetActiveScene();
 
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
@@ -69,7 +67,6 @@ namespace UnityEngine
             m_ActiveSelf = value;
             Lifecycle.Sync(this);
         }
-        public bool CompareTag(string tag) => this.tag == tag;
 
         // ---- components ----
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -114,19 +111,11 @@ namespace UnityEngine
             foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() { var r = new List<T>(); GetComponents(r); return r.ToArray(); }
         public void GetComponents<T>(List<T> results)
         {
             results.Clear();
             foreach (var c in m_Components) if (c is T t && !c.m_Destroyed) results.Add(t);
-        }
-        public Component[] GetComponents(Type type)
-        {
-            var r = new List<Component>();
-            foreach (var c in m_Components) if (type.IsInstanceOfType(c) && !c.m_Destroyed) r.Add(c);
-            return r.ToArray();
         }
 
         // Depth-first over this object and its children; inactive children are skipped unless asked.
@@ -144,30 +133,14 @@ namespace UnityEngine
             foreach (var g in list) { var c = g.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            var list = new List<GameObject>();
-            Walk(this, includeInactive, true, list);
-            foreach (var g in list) { var c = g.GetComponent(type); if (c != null) return c; }
-            return null;
-        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) { var r = new List<T>(); GetComponentsInChildren(includeInactive, r); return r.ToArray(); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
             var list = new List<GameObject>();
             Walk(this, includeInactive, true, list);
             foreach (var g in list) foreach (var c in g.m_Components) if (c is T t && !c.m_Destroyed) results.Add(t);
-        }
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var r = new List<Component>();
-            var list = new List<GameObject>();
-            Walk(this, includeInactive, true, list);
-            foreach (var g in list) r.AddRange(g.GetComponents(type));
-            return r.ToArray();
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
@@ -180,45 +153,6 @@ namespace UnityEngine
             }
             return default;
         }
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
-        {
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (t != m_Transform && !includeInactive && !t.gameObject.m_ActiveSelf) continue;
-                var c = t.gameObject.GetComponent(type);
-                if (c != null) return c;
-            }
-            return null;
-        }
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var r = new List<T>();
-            for (var t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.gameObject.m_ActiveSelf) continue;
-                foreach (var c in t.gameObject.m_Components) if (c is T x && !c.m_Destroyed) r.Add(x);
-            }
-            return r.ToArray();
-        }
-
-        // ---- static lookups ----
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            string first = name.TrimStart('/');
-            int slash = first.IndexOf('/');
-            string head = slash < 0 ? first : first.Substring(0, slash);
-            foreach (var g in StubEngine.LiveGameObjects())
-            {
-                if (g.m_Transform.m_Parent != null && (slash >= 0 || name.StartsWith("/"))) continue;
-                if (g.name != head || !g.activeInHierarchy) continue;
-                if (slash < 0) return g;
-                var t = g.m_Transform.Find(first.Substring(slash + 1));
-                if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-            }
-            return null;
-        }
     }
 
     public partial class Component : Object
@@ -230,7 +164,6 @@ namespace UnityEngine
         public Transform transform => m_GameObject?.m_Transform;
         internal override string GetNameImpl() => m_GameObject != null ? m_GameObject.name : "";
         internal override void SetNameImpl(string value) { if (m_GameObject != null) m_GameObject.name = value; }
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public bool CompareTag(string tag) => m_GameObject.tag == tag;
 
         // Whether life-cycle messages (OnEnable, Update...) apply; Behaviour and Collider answer their enabled flag.
@@ -239,25 +172,12 @@ namespace UnityEngine
         protected internal virtual void StubOnInstantiated(Component original) { }
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t, bool includeInactive = false) => m_GameObject.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive = false) => m_GameObject.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t, bool includeInactive = false) => m_GameObject.GetComponentInParent(t, includeInactive);
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public partial class Behaviour : Component

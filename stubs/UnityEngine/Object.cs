@@ -7,7 +7,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public partial class Object
     {
@@ -58,7 +58,6 @@ namespace UnityEngine
             StubEngine.QueueDestroy(obj, t);
         }
         public static void Destroy(Object obj) => Destroy(obj, 0f);
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
         public static void DestroyImmediate(Object obj)
         {
             if (obj is null || obj.m_Destroyed) return;
@@ -91,40 +90,17 @@ namespace UnityEngine
             if (o is Component c) return c.gameObject != null && (includeInactive ? !c.gameObject.StubIsAssetTree : c.gameObject.activeInHierarchy);
             return true;
         }
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
         public static Object FindObjectOfType(Type type, bool includeInactive)
         {
             foreach (var o in new List<Object>(s_Live.Values)) if (type.IsInstanceOfType(o) && IsFindable(o, includeInactive)) return o;
             return null;
         }
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
-        {
-            var r = new List<Object>();
-            foreach (var o in new List<Object>(s_Live.Values)) if (type.IsInstanceOfType(o) && IsFindable(o, includeInactive)) r.Add(o);
-            return r.ToArray();
-        }
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-        {
-            var r = new List<T>();
-            foreach (var o in new List<Object>(s_Live.Values)) if (o is T t && IsFindable(o, includeInactive)) r.Add(t);
-            return r.ToArray();
-        }
 
         // ---- instantiate ----
-        public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, false, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, false, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Cloner.Clone(original, parent, worldPositionStays, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, position, rotation);
 
         internal Object StubShallowClone()
         {

@@ -110,11 +110,6 @@ namespace UnityEngine
             OnReset?.Invoke();
         }
 
-        internal static IEnumerable<GameObject> LiveGameObjects()
-        {
-            foreach (var g in s_GameObjects.ToArray()) if (!g.m_Destroyed) yield return g;
-        }
-
         // Objects made since the last frame that are live scene roots at its end count as created roots.
         static void NoteCreatedRoots()
         {
@@ -343,7 +338,6 @@ namespace UnityEngine
     public partial class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; set; } = true;
-        public float progress { get; set; } = 1f;
     }
 
     public sealed partial class Coroutine : YieldInstruction
@@ -461,7 +455,6 @@ namespace UnityEngine
         public TextAsset() { }
         public TextAsset(string text) { m_Text = text ?? ""; }
         public string text => m_Text;
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(m_Text);
         public override string ToString() => m_Text;
     }
 
@@ -502,17 +495,13 @@ namespace UnityEngine
     {
         static void Write(string level, object message) => Console.WriteLine("[" + level + ": Unity] " + (message?.ToString() ?? "Null"));
         public static void Log(object message) => Write("Info   ", message);
-        public static void Log(object message, Object context) => Write("Info   ", message);
         public static void LogWarning(object message) => Write("Warning", message);
-        public static void LogWarning(object message, Object context) => Write("Warning", message);
         public static void LogError(object message) => Write("Error  ", message);
-        public static void LogError(object message, Object context) => Write("Error  ", message);
         public static void LogException(Exception exception)
         {
             if (StubEngine.Exceptions.Count < 1000) StubEngine.Exceptions.Add(exception);
             Write("Error  ", exception);
         }
-        public static void LogException(Exception exception, Object context) => LogException(exception);
     }
 
     public static partial class Application

@@ -77,6 +77,9 @@ namespace ShivMod.Tests
 
         public static bool Posted(uint eventId) => AkSoundEngine.StubPosted.Any(p => p.eventId == eventId);
 
+        // The live components of a type on active objects.
+        public static T[] Live<T>() where T : Component => Resources.FindObjectsOfTypeAll<T>().Where(c => c.gameObject.activeInHierarchy).ToArray();
+
         public static bool Spawned(string effectName) => EffectManager.StubSpawned.Any(e => e.name == effectName);
 
         // Runs the example host as a new process (a fresh start of the game), returns what it printed.

@@ -102,7 +102,7 @@ namespace RoR2
     // Hitscan shots: each bullet a ray (or thick ray) from origin, stopping at what the stopper mask says.
     public partial class BulletAttack
     {
-        public enum FalloffModel { None, DefaultBullet, Buckshot }
+        public enum FalloffModel { DefaultBullet, Buckshot }
 
         public partial struct BulletHit
         {
@@ -251,9 +251,7 @@ namespace RoR2
     // Finds targets (their main hurt boxes) by team, distance, angle and line of sight.
     public partial class BullseyeSearch
     {
-        public enum SortMode { None, Distance, Angle, DistanceAndAngle }
-
-        public CharacterBody viewer;
+        public enum SortMode { Distance, Angle, DistanceAndAngle }
         public Vector3 searchOrigin;
         public Vector3 searchDirection;
         public float minDistanceFilter;
@@ -263,7 +261,6 @@ namespace RoR2
         public TeamMask teamMaskFilter = TeamMask.all;
         public bool filterByLoS = true;
         public bool filterByDistinctEntity;
-        public QueryTriggerInteraction queryTriggerInteraction;
         public SortMode sortMode = SortMode.Distance;
         List<(HurtBox hurtBox, float distance, float angle)> candidates = new List<(HurtBox, float, float)>();
 

@@ -18,7 +18,6 @@ namespace RoR2
         public static readonly LayerIndex ragdoll = new LayerIndex(8);
         public static readonly LayerIndex world = new LayerIndex(11);
         public static readonly LayerIndex projectile = new LayerIndex(14);
-        public static readonly LayerIndex pickups = new LayerIndex(15);
         public static readonly LayerIndex entityPrecise = new LayerIndex(17);
         public static readonly LayerIndex playerBody = new LayerIndex(19);
         public static readonly LayerIndex enemyBody = new LayerIndex(20);
@@ -26,7 +25,6 @@ namespace RoR2
         public static partial class CommonMasks
         {
             public static readonly LayerMask bullet = world.mask | entityPrecise.mask;
-            public static readonly LayerMask interactable = world.mask | pickups.mask | defaultLayer.mask;
         }
 
         public static LayerIndex GetAppropriateFakeLayerForTeam(TeamIndex teamIndex) => teamIndex == TeamIndex.Player ? fakeActor : defaultLayer;
@@ -45,10 +43,8 @@ namespace RoR2
         public partial struct NameTransformPair { public string name; public Transform transform; }
 
         public NameTransformPair[] transformPairs = new NameTransformPair[0];
-        public int Count => transformPairs.Length;
 
         public int FindChildIndex(string childName) => Array.FindIndex(transformPairs, p => p.name == childName);
-        public int FindChildIndex(Transform childTransform) => Array.FindIndex(transformPairs, p => p.transform == childTransform);
         public Transform FindChild(string childName) => FindChild(FindChildIndex(childName));
         public Transform FindChild(int childIndex) => childIndex >= 0 && childIndex < transformPairs.Length ? transformPairs[childIndex].transform : null;
     }
@@ -56,7 +52,7 @@ namespace RoR2
     // A collider on the entityPrecise layer that passes hits to its body's health.
     public partial class HurtBox : MonoBehaviour
     {
-        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
+        public enum DamageModifier { Normal, SniperTarget }
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
         public int indexInGroup = -1;
@@ -134,7 +130,6 @@ namespace RoR2
     public partial class SfxLocator : MonoBehaviour { }
     public partial class AimAnimator : MonoBehaviour
     {
-        public InputBankTest inputBank;
         public CharacterDirection directionComponent;
     }
     public partial class FootstepHandler : MonoBehaviour { }

@@ -70,7 +70,6 @@ namespace RoR2
 
         public GameObject masterObject;
         public CharacterMaster master => masterObject != null ? masterObject.GetComponent<CharacterMaster>() : null;
-        public Inventory inventory => master != null ? master.inventory : null;
 
         public HealthComponent healthComponent { get; private set; }
         public TeamComponent teamComponent { get; private set; }
@@ -214,7 +213,6 @@ namespace RoR2
         // Buffs: counts per buff index, timed ones expiring each fixed step.
         public int GetBuffCount(BuffIndex buffType) => (int)buffType >= 0 && (int)buffType < buffs.Length ? buffs[(int)buffType] : 0;
         public int GetBuffCount(BuffDef buffDef) => buffDef != null ? GetBuffCount(buffDef.buffIndex) : 0;
-        public bool HasBuff(BuffIndex buffType) => GetBuffCount(buffType) > 0;
         public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
 
         public void SetBuffCount(BuffIndex buffType, int newCount)
@@ -248,30 +246,9 @@ namespace RoR2
             if (buffDef.canStack || !HasBuff(buffDef)) AddBuff(buffDef);
         }
 
-        public void AddTimedBuff(BuffIndex buffIndex, float duration) => AddTimedBuff(BuffCatalog.GetBuffDef(buffIndex), duration);
-
-        // At maxStacks the oldest stack's timer is refreshed instead.
-        public void AddTimedBuff(BuffDef buffDef, float duration, int maxStacks)
-        {
-            if (buffDef == null) return;
-            if (GetBuffCount(buffDef) < maxStacks) { AddTimedBuff(buffDef, duration); return; }
-            TimedBuff oldest = null;
-            foreach (var t in timedBuffs) if (t.buffIndex == buffDef.buffIndex && (oldest == null || t.timer < oldest.timer)) oldest = t;
-            if (oldest != null) oldest.timer = duration;
-        }
-
-        public void ClearTimedBuffs(BuffIndex buffType)
-        {
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-                if (timedBuffs[i].buffIndex == buffType) { timedBuffs.RemoveAt(i); RemoveBuff(buffType); }
-        }
-        public void ClearTimedBuffs(BuffDef buffDef) { if (buffDef != null) ClearTimedBuffs(buffDef.buffIndex); }
-
         public void SetAimTimer(float duration) { aimTimer = duration; }
         public void AddSpreadBloom(float value) { spreadBloomAngle = Mathf.Min(spreadBloomAngle + value, 10f); }
         public void OnSkillActivated(GenericSkill skill) { if (skill != null && skill.isCombatSkill) lastCombatTime = Time.fixedTime; }
-
-        public string GetDisplayName() => Language.GetString(baseNameToken);
         public static void StubClear() { instancesList.Clear(); }
     }
 }

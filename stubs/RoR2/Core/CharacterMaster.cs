@@ -45,7 +45,6 @@ namespace RoR2
     public partial class CharacterMaster : NetworkBehaviour
     {
         static readonly List<CharacterMaster> instancesList = new List<CharacterMaster>();
-        public static readonly ReadOnlyCollection<CharacterMaster> readOnlyInstancesList = instancesList.AsReadOnly();
         public static event Action<CharacterMaster> onStartGlobal;
 
         public GameObject bodyPrefab;
@@ -128,9 +127,9 @@ namespace RoR2.CharacterAI
     // One rule of an AI master: when its conditions hold, press its skill and move/aim as it says.
     public partial class AISkillDriver : MonoBehaviour
     {
-        public enum TargetType { CurrentEnemy, NearestFriendlyInSkillRange, CurrentLeader, Custom }
-        public enum MovementType { Stop, ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
-        public enum AimType { None, AtMoveTarget, AtCurrentEnemy, AtCurrentLeader, MoveDirection }
+        public enum TargetType { CurrentEnemy }
+        public enum MovementType { ChaseMoveTarget, StrafeMovetarget, FleeMoveTarget }
+        public enum AimType { None, AtMoveTarget, AtCurrentEnemy, MoveDirection }
         public enum ButtonPressType { Hold, Abstain }
 
         public string customName;

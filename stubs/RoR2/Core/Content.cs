@@ -40,9 +40,6 @@ namespace RoR2.ContentManagement
     public partial class NamedAssetCollection<T> : IEnumerable<T>
     {
         readonly List<T> assets = new List<T>();
-        public int Length => assets.Count;
-        public int Count => assets.Count;
-        public T this[int i] => assets[i];
         public static string NameOf(T asset) =>
             asset is UnityEngine.Object o ? o.name : asset is Type t ? t.FullName : null;
         // Destroyed objects are left out; an asset named like one already here takes its place (a plug-in started anew).
@@ -57,10 +54,7 @@ namespace RoR2.ContentManagement
             }
         }
         public void Add(T asset) => Add(new[] { asset });
-        public T Find(string name) => assets.Find(a => name != null && NameOf(a) == name);
         public bool Contains(T asset) => assets.Contains(asset);
-        public void Clear() => assets.Clear();
-        public T[] ToArray() => assets.ToArray();
         public void CopyFrom(NamedAssetCollection<T> other) { assets.Clear(); assets.AddRange(other.assets); }
         public IEnumerator<T> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => assets.GetEnumerator();
@@ -78,7 +72,6 @@ namespace RoR2.ContentManagement
         public static GameObject[] bodyPrefabs => Gather(p => p.bodyPrefabs);
         public static GameObject[] masterPrefabs => Gather(p => p.masterPrefabs);
         public static GameObject[] projectilePrefabs => Gather(p => p.projectilePrefabs);
-        public static GameObject[] networkedObjectPrefabs => Gather(p => p.networkedObjectPrefabs);
         public static SurvivorDef[] survivorDefs => Gather(p => p.survivorDefs);
         public static UnlockableDef[] unlockableDefs => Gather(p => p.unlockableDefs);
         public static SkillDef[] skillDefs => Gather(p => p.skillDefs);
@@ -186,10 +179,9 @@ namespace RoR2
     }
 
     public enum BodyIndex { None = -1 }
-    public enum BuffIndex { None = -1, Count = int.MaxValue }
+    public enum BuffIndex { None = -1 }
     public enum SurvivorIndex { None = -1 }
     public enum UnlockableIndex { None = -1 }
-    public enum EntityStateIndex { Invalid = -1 }
 
     public static partial class BodyCatalog
     {
@@ -221,10 +213,7 @@ namespace RoR2
             public int i;
             public MasterIndex(int i) { this.i = i; }
             public static readonly MasterIndex none = new MasterIndex(-1);
-            public bool isValid => i >= 0;
             public static explicit operator int(MasterIndex m) => m.i;
-            public static bool operator ==(MasterIndex a, MasterIndex b) => a.i == b.i;
-            public static bool operator !=(MasterIndex a, MasterIndex b) => a.i != b.i;
             public override bool Equals(object o) => o is MasterIndex m && m.i == i;
             public override int GetHashCode() => i;
         }
@@ -238,10 +227,7 @@ namespace RoR2
                 if (master != null) master.masterIndex = new MasterIndex(i);
             }
         }
-        public static MasterIndex FindMasterIndex(string name) => new MasterIndex(Array.FindIndex(masterPrefabs, p => p.name == name));
         public static MasterIndex FindMasterIndex(GameObject prefab) => new MasterIndex(Array.IndexOf(masterPrefabs, prefab));
-        public static GameObject GetMasterPrefab(MasterIndex index) => index.i >= 0 && index.i < masterPrefabs.Length ? masterPrefabs[index.i] : null;
-        public static GameObject FindMasterPrefab(string name) => GetMasterPrefab(FindMasterIndex(name));
         // The first master whose bodyPrefab is the given body.
         public static GameObject FindAiMasterForBody(BodyIndex bodyIndex) =>
             Array.Find(masterPrefabs, p => { var m = p.GetComponent<CharacterMaster>(); return m != null && m.bodyPrefab != null && BodyCatalog.FindBodyIndex(m.bodyPrefab) == bodyIndex && p.GetComponent<RoR2.CharacterAI.BaseAI>() != null; });
@@ -279,16 +265,13 @@ namespace RoR2
             for (int i = 0; i < defs.Length; i++) defs[i].index = (UnlockableIndex)i;
         }
         public static UnlockableDef GetUnlockableDef(string name) => Array.Find(unlockableDefs, u => u.cachedName == name);
-        public static UnlockableDef GetUnlockableDef(UnlockableIndex index) => (int)index >= 0 && (int)index < unlockableDefs.Length ? unlockableDefs[(int)index] : null;
     }
 
     public static partial class EntityStateCatalog
     {
         public static Type[] stateTypes = new Type[0];
         public static void Init(Type[] types) { stateTypes = types; }
-        public static Type GetStateType(EntityStateIndex index) => (int)index >= 0 && (int)index < stateTypes.Length ? stateTypes[(int)index] : null;
         public static EntityStates.EntityState InstantiateState(Type type) => type != null ? (EntityStates.EntityState)Activator.CreateInstance(type) : null;
-        public static EntityStates.EntityState InstantiateState(EntityStateIndex index) => InstantiateState(GetStateType(index));
     }
 
     // A content definition: a buff.
@@ -304,8 +287,7 @@ namespace RoR2
         public bool isDOT;
         public EliteDef eliteDef;
         public Flags flags;
-        [System.Flags] public enum Flags { None = 0, DisabledForItemRoll = 1, ExcludeFromNoxiousThorns = 2 }
-        public string iconPath;
+        [System.Flags] public enum Flags { DisabledForItemRoll = 1, ExcludeFromNoxiousThorns = 2 }
     }
 
     public partial class EliteDef : ScriptableObject { }
@@ -323,7 +305,6 @@ namespace RoR2
         public string mainEndingEscapeFailureFlavorToken;
         public Color primaryColor;
         public float desiredSortPosition;
-        public bool hidden;
     }
 
     public partial class UnlockableDef : ScriptableObject
@@ -331,7 +312,6 @@ namespace RoR2
         public UnlockableIndex index = UnlockableIndex.None;
         public string cachedName;
         public string nameToken;
-        public bool hidden;
         public Sprite achievementIcon;
     }
 }

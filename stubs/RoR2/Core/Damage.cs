@@ -14,10 +14,10 @@ namespace RoR2
     }
 
     [Flags]
-    public enum DamageTypeExtended : uint { Generic = 0 }
+    public enum DamageTypeExtended : uint { }
 
     [Flags]
-    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8 }
+    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2 }
 
     // A damage type with its extended flags and the skill slot that caused it; ORs like the flags enum.
     public partial struct DamageTypeCombo : IEquatable<DamageTypeCombo>
@@ -30,19 +30,11 @@ namespace RoR2
         {
             this.damageType = damageType; this.damageTypeExtended = damageTypeExtended; this.damageSource = damageSource;
         }
-
-        public static DamageTypeCombo Generic => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.NoneSpecified);
         public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.Primary);
         public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.Secondary);
 
         public static implicit operator DamageTypeCombo(DamageType t) => new DamageTypeCombo(t, 0, DamageSource.NoneSpecified);
-        public static explicit operator DamageType(DamageTypeCombo c) => c.damageType;
-        public static DamageTypeCombo operator |(DamageTypeCombo a, DamageTypeCombo b) =>
-            new DamageTypeCombo(a.damageType | b.damageType, a.damageTypeExtended | b.damageTypeExtended, a.damageSource | b.damageSource);
         public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) => new DamageTypeCombo(a.damageType | b, a.damageTypeExtended, a.damageSource);
-        public static DamageTypeCombo operator &(DamageTypeCombo a, DamageType b) => new DamageTypeCombo(a.damageType & b, 0, 0);
-        public static bool operator ==(DamageTypeCombo a, DamageTypeCombo b) => a.Equals(b);
-        public static bool operator !=(DamageTypeCombo a, DamageTypeCombo b) => !a.Equals(b);
         public bool HasFlag(DamageType flag) => (damageType & flag) == flag;
         public bool Equals(DamageTypeCombo o) => damageType == o.damageType && damageTypeExtended == o.damageTypeExtended && damageSource == o.damageSource;
         public override bool Equals(object o) => o is DamageTypeCombo c && Equals(c);
@@ -52,20 +44,17 @@ namespace RoR2
 
     public enum DamageColorIndex : byte
     {
-        Default, Poison, Bleed, CritHeal, Heal, Item, WeakPoint, DeathMark, Fragile, Void, Sniper, Count
-    }
+        Default, Bleed, DeathMark    }
 
     public partial struct ProcChainMask
     {
-        public ulong mask;
     }
 
-    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4, Count = 5 }
+    public enum TeamIndex : sbyte { None = -1, Player = 1, Monster = 2, Count = 5 }
 
     public partial struct TeamMask
     {
         public byte a;
-        public static readonly TeamMask none = default;
         public static readonly TeamMask all = new TeamMask { a = 0x1F };
         public static readonly TeamMask allButNeutral = new TeamMask { a = 0x1E };
         public bool HasTeam(TeamIndex team) => team >= 0 && team < TeamIndex.Count && (a & (1 << (int)team)) != 0;

@@ -77,13 +77,12 @@ namespace RoR2
         public float damageMultiplier;
         public float? totalDamage;
         public uint? maxStacksFromAttacker;
-        public HurtBox hitHurtBox;
     }
 
     // Damage over time on one victim: stacks tick every interval until their time runs out.
     public partial class DotController : NetworkBehaviour
     {
-        public enum DotIndex { None = -1, Bleed, Burn, Helfire, PercentBurn, Poison, Blight, SuperBleed, Count }
+        public enum DotIndex { None = -1, Bleed, SuperBleed, Count }
 
         public partial class DotDef { public float interval; public float damageCoefficient; public DamageColorIndex damageColorIndex; public BuffDef associatedBuff; }
         public static DotDef GetDotDef(DotIndex dotIndex)
@@ -110,12 +109,6 @@ namespace RoR2
             var controller = info.victimObject.GetComponent<DotController>() ?? info.victimObject.AddComponent<DotController>();
             controller.victimObject = info.victimObject;
             controller.AddDot(info);
-        }
-
-        public static void InflictDot(GameObject victimObject, GameObject attackerObject, DotIndex dotIndex, float duration = 8f, float damageMultiplier = 1f, uint? maxStacksFromAttacker = null)
-        {
-            var info = new InflictDotInfo { victimObject = victimObject, attackerObject = attackerObject, dotIndex = dotIndex, duration = duration, damageMultiplier = damageMultiplier, maxStacksFromAttacker = maxStacksFromAttacker };
-            InflictDot(ref info);
         }
 
         void AddDot(InflictDotInfo info)
@@ -189,7 +182,6 @@ namespace RoR2
 
         public static uint PlaySound(string soundString, GameObject gameObject) =>
             string.IsNullOrEmpty(soundString) ? 0u : AkSoundEngine.PostEvent(soundString, gameObject);
-        public static uint PlaySound(string soundString, GameObject gameObject, string RTPCstring, float RTPCvalue) => PlaySound(soundString, gameObject);
 
         public static GameObject FindNetworkObject(NetworkInstanceId networkInstanceId) => NetworkIdentity.StubFind(networkInstanceId);
 
@@ -205,15 +197,6 @@ namespace RoR2
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward) => QuaternionSafeLookRotation(forward, Vector3.up);
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward, Vector3 upwards) =>
             forward.sqrMagnitude > 1e-12f ? Quaternion.LookRotation(forward, upwards) : Quaternion.identity;
-
-        public static Vector3 GetCorePosition(CharacterBody characterBody) => characterBody != null ? characterBody.corePosition : Vector3.zero;
-        public static Vector3 GetCorePosition(GameObject gameObject)
-        {
-            var body = gameObject != null ? gameObject.GetComponent<CharacterBody>() : null;
-            return body != null ? body.corePosition : gameObject != null ? gameObject.transform.position : Vector3.zero;
-        }
-
-        public static bool IsValid(UnityEngine.Object o) => o != null;
     }
 
     // The game's display strings by token; the language library adds its tokens here.
@@ -224,7 +207,6 @@ namespace RoR2
             ["DIFFICULTY_BAR_0"] = "Easy", ["DIFFICULTY_BAR_1"] = "Medium", ["DIFFICULTY_BAR_2"] = "Hard", ["DIFFICULTY_BAR_3"] = "Very Hard", ["DIFFICULTY_BAR_4"] = "Insane",
             ["DIFFICULTY_BAR_5"] = "Impossible", ["DIFFICULTY_BAR_6"] = "Extreme", ["DIFFICULTY_BAR_7"] = "Deadly", ["DIFFICULTY_BAR_8"] = "Endless" } };
         public static Language currentLanguage = english;
-        public static event Action onCurrentLanguageChanged;
         public readonly string name;
         readonly Dictionary<string, string> strings = new Dictionary<string, string>();
 
@@ -245,6 +227,5 @@ namespace RoR2
     public static partial class LegacyResourcesAPI
     {
         public static T Load<T>(string path) where T : UnityEngine.Object => StubEngine.LoadAsset(path) as T;
-        public static UnityEngine.Object Load(string path) => StubEngine.LoadAsset(path);
     }
 }

@@ -98,11 +98,6 @@ namespace RoR2
             return healed;
         }
 
-        public void AddBarrier(float value)
-        {
-            if (NetworkServer.active && alive) barrier = Mathf.Min(fullBarrier, barrier + value);
-        }
-
         // Dies at once without a hit: health to zero, then the death events.
         public void Suicide(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageType = default)
         {

@@ -70,14 +70,6 @@ namespace RoR2.Projectile
             return go;
         }
 
-        public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit,
-            DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f)
-        {
-            var info = new FireProjectileInfo { projectilePrefab = prefab, position = position, rotation = rotation, owner = owner, damage = damage, force = force, crit = crit, damageColorIndex = damageColorIndex, target = target };
-            if (speedOverride >= 0f) info.speedOverride = speedOverride;
-            FireProjectile(info);
-        }
-
         public static void StubClear() { instance = null; }
     }
 
@@ -270,7 +262,6 @@ namespace RoR2.Projectile
         public float overlapProcCoefficient = 1f;
         public float resetInterval = -1f;
         public float radius = 1f;
-        public GameObject impactEffect;
         readonly Dictionary<HealthComponent, float> hitAt = new Dictionary<HealthComponent, float>();
         void FixedUpdate()
         {

@@ -14,7 +14,6 @@ namespace RoR2
     {
         public string skillName;
         public SkillFamily _skillFamily;
-        public bool hideInCharacterSelect;
         public SkillFamily skillFamily => _skillFamily;
         public SkillDef defaultSkillDef => _skillFamily != null ? _skillFamily.defaultSkillDef : null;
         public SkillDef baseSkill { get; private set; }
@@ -46,13 +45,8 @@ namespace RoR2
         }
         public float cooldownRemaining => stock >= maxStock ? 0f : finalRechargeInterval - rechargeStopwatch;
         public int rechargeStock => skillDef != null ? skillDef.rechargeStock : 1;
-        public int requiredStock => skillDef != null ? skillDef.requiredStock : 1;
-        public int stockToConsume => skillDef != null ? skillDef.stockToConsume : 1;
         public bool mustKeyPress => skillDef != null && skillDef.mustKeyPress;
         public bool isCombatSkill => skillDef != null && skillDef.isCombatSkill;
-        public bool beginSkillCooldownOnSkillEnd => skillDef != null && skillDef.beginSkillCooldownOnSkillEnd;
-        public string skillNameToken => skillDef != null ? skillDef.skillNameToken : "";
-        public string skillDescriptionToken => skillDef != null ? skillDef.skillDescriptionToken : "";
         public Sprite icon => skillDef != null ? skillDef.icon : null;
 
         void Awake()
@@ -276,8 +270,6 @@ namespace RoR2.Skills
         public partial struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
-            public string unlockableName;
         }
 
         public Variant[] variants = new Variant[0];

@@ -174,7 +174,6 @@ namespace RoR2.Achievements
         public bool shouldGrant;
 
         public LocalUser localUser => owner != null ? owner.localUser : null;
-        public UserProfile userProfile => owner != null ? owner.userProfile : null;
 
         public virtual void OnInstall()
         {

@@ -174,7 +174,6 @@ namespace RoR2
                 _targetParams = value != null ? value.GetComponent<CameraTargetParams>() : null;
             }
         }
-        public CharacterBody targetBody => _target != null ? _targetBody : null;
         public Quaternion aimRotation => Quaternion.Euler(pitch, yaw, 0f);
         public Vector3 aimDirection => aimRotation * Vector3.forward;
 

@@ -38,8 +38,6 @@ namespace RoR2
         static readonly List<EffectDef> entries = new List<EffectDef>();
         static EffectCatalog() { StubEngine.OnReset += entries.Clear; }
 
-        public static int effectCount => entries.Count;
-
         public static void SetEntries(EffectDef[] defs)
         {
             entries.Clear();
@@ -83,8 +81,6 @@ namespace RoR2
         public int modelChildIndex = -1;
         public NetworkSoundEventIndex networkSoundEventIndex = NetworkSoundEventIndex.Invalid;
         GameObject _root;
-
-        public GameObject rootObject { get => _root; set => _root = value; }
 
         public void SetNetworkedObjectReference(GameObject networkedObject) { _root = networkedObject; }
         public GameObject ResolveNetworkedObjectReference() => _root;
@@ -141,7 +137,7 @@ namespace RoR2
 
     public partial class VFXAttributes : MonoBehaviour
     {
-        public enum VFXPriority { Low, Medium, Always }
+        public enum VFXPriority { Always }
         public VFXPriority vfxPriority;
     }
 

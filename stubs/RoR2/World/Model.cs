@@ -6,7 +6,7 @@ using UnityEngine.Rendering;
 
 namespace RoR2
 {
-    public enum VisibilityLevel { Invisible, Cloaked, Revealed, Visible }
+    public enum VisibilityLevel { Invisible, Visible }
 
     // A body's model: its renderers get their default material plus the active overlays each frame.
     public partial class CharacterModel : MonoBehaviour
@@ -42,7 +42,6 @@ namespace RoR2
         }
 
         public CharacterBody body;
-        public ItemDisplayRuleSet itemDisplayRuleSet;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public LightInfo[] baseLightInfos = new LightInfo[0];
         public bool autoPopulateLightInfos = true;
@@ -87,8 +86,6 @@ namespace RoR2
     {
         [Serializable]
         public partial struct KeyAssetRuleGroup { }
-
-        public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
     }
 
     // A timed material layered over a character model (the game's pooled overlay).
@@ -134,8 +131,6 @@ namespace RoR2
             }
         }
 
-        public void Destroy() { TemporaryOverlayManager.RemoveOverlay(managerIndex); }
-
         public void CleanupEffect()
         {
             RemoveFromCharacterModel();
@@ -149,8 +144,6 @@ namespace RoR2
         static readonly List<TemporaryOverlayInstance> overlays = new List<TemporaryOverlayInstance>();
         static Ticker ticker;
         static TemporaryOverlayManager() { StubEngine.OnReset += () => { overlays.Clear(); ticker = null; }; }
-
-        public static IReadOnlyList<TemporaryOverlayInstance> StubOverlays => overlays;
 
         public partial class Ticker : MonoBehaviour
         {

@@ -23,7 +23,6 @@ namespace RoR2
         public static void Add<T>(T instance) { var list = For<T>(); if (!list.Contains(instance)) list.Add(instance); }
         public static void Remove<T>(T instance) => For<T>().Remove(instance);
         public static List<T> GetInstancesList<T>() => For<T>();
-        public static bool Any<T>() => For<T>().Count > 0;
     }
 
     // A player's saved profile: unlockables and achievements.
@@ -56,14 +55,12 @@ namespace RoR2
     public partial class NetworkUser : UnityEngine.Networking.NetworkBehaviour
     {
         static readonly List<NetworkUser> instancesList = new List<NetworkUser>();
-        public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = instancesList.AsReadOnly();
         public static event Action<NetworkUser> onPostNetworkUserStart;
         static NetworkUser() { StubEngine.OnReset += () => instancesList.Clear(); }
 
         public string userName = "Player";
         public LocalUser localUser;
         public GameObject masterObject;
-        public new bool isLocalPlayer => localUser != null;
         public CharacterMaster master => masterObject != null ? masterObject.GetComponent<CharacterMaster>() : null;
 
         void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }

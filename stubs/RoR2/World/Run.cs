@@ -8,7 +8,7 @@ namespace RoR2
 {
     public enum DifficultyIndex
     {
-        Invalid = -1, Easy, Normal, Hard, Eclipse1, Eclipse2, Eclipse3, Eclipse4, Eclipse5, Eclipse6, Eclipse7, Eclipse8, Count,
+        Easy, Normal, Hard, Count,
         Drizzle = Easy, Rainstorm = Normal, Monsoon = Hard
     }
 
@@ -52,8 +52,6 @@ namespace RoR2
             list[0] = new DifficultyDef(1f, "DIFFICULTY_EASY_NAME", "Textures/DifficultyIcons/texDifficultyEasyIcon", "DIFFICULTY_EASY_DESCRIPTION", new Color(0.61f, 0.79f, 0.86f), "dz", false);
             list[1] = new DifficultyDef(2f, "DIFFICULTY_NORMAL_NAME", "Textures/DifficultyIcons/texDifficultyNormalIcon", "DIFFICULTY_NORMAL_DESCRIPTION", new Color(0.89f, 0.78f, 0.38f), "rs", false);
             list[2] = new DifficultyDef(3f, "DIFFICULTY_HARD_NAME", "Textures/DifficultyIcons/texDifficultyHardIcon", "DIFFICULTY_HARD_DESCRIPTION", new Color(0.84f, 0.36f, 0.35f), "mn", true);
-            for (int i = 1; i <= 8; i++)
-                list[2 + i] = new DifficultyDef(3f, "ECLIPSE_" + i + "_NAME", "Textures/DifficultyIcons/texDifficultyEclipse" + i + "Icon", "ECLIPSE_" + i + "_DESCRIPTION", new Color(0.45f, 0.19f, 0.55f), "e" + i, true);
             return list;
         }
 
@@ -72,7 +70,6 @@ namespace RoR2
         public bool isWin;
         public string endingTextToken;
         public bool showCredits;
-        public uint lunarCoinReward;
         public string cachedName;
     }
 
@@ -85,7 +82,6 @@ namespace RoR2
             public LocalUser localUser;
             public BodyIndex bodyIndex = BodyIndex.None;
             public string name;
-            public bool isLocalPlayer => localUser != null;
         }
 
         public GameEndingDef gameEnding;
@@ -203,7 +199,7 @@ namespace RoR2
         }
     }
 
-    public enum SceneType { Invalid = -1, Menu, Stage, Cutscene, Intermission }
+    public enum SceneType { Menu, Stage, Intermission }
 
     public partial class SceneDef : ScriptableObject
     {

@@ -22,8 +22,6 @@ namespace RoR2.Audio
         static readonly List<NetworkSoundEventDef> entries = new List<NetworkSoundEventDef>();
         static NetworkSoundEventCatalog() { StubEngine.OnReset += entries.Clear; }
 
-        public static int count => entries.Count;
-
         public static void SetNetworkSoundEvents(NetworkSoundEventDef[] defs)
         {
             entries.Clear();
@@ -53,8 +51,6 @@ namespace RoR2.Audio
             for (int i = 0; i < entries.Count; i++) if (entries[i].akId == akId) return (NetworkSoundEventIndex)i;
             return NetworkSoundEventIndex.Invalid;
         }
-
-        public static uint GetAkIdFromNetworkSoundEventIndex(NetworkSoundEventIndex index) => GetNetworkSoundEventDef(index)?.akId ?? 0;
     }
 
     public static partial class EntitySoundManager
@@ -63,17 +59,11 @@ namespace RoR2.Audio
         public static void EmitSoundServer(NetworkSoundEventIndex networkSoundEventIndex, GameObject gameObject) =>
             EmitSoundLocal(networkSoundEventIndex, gameObject);
 
-        public static void EmitSoundServer(uint akEventId, GameObject gameObject) =>
-            EmitSoundLocal(akEventId, gameObject);
-
         public static uint EmitSoundLocal(NetworkSoundEventIndex networkSoundEventIndex, GameObject gameObject)
         {
             var def = NetworkSoundEventCatalog.GetNetworkSoundEventDef(networkSoundEventIndex);
             if (def == null || gameObject == null) return 0;
             return def.akId != 0 ? AkSoundEngine.PostEvent(def.akId, gameObject) : AkSoundEngine.PostEvent(def.eventName, gameObject);
         }
-
-        public static uint EmitSoundLocal(uint akEventId, GameObject gameObject) =>
-            gameObject != null && akEventId != 0 ? AkSoundEngine.PostEvent(akEventId, gameObject) : 0;
     }
 }

@@ -38,8 +38,6 @@ namespace RoR2
                 return def;
             }
         }
-
-        public static Run run => Run.instance;
         public static LocalUser localUser => LocalUserManager.GetFirstLocalUser();
         public static CharacterBody localBody => localUser != null ? localUser.cachedBody : null;
         public static HUD localHud => localUser != null && localUser.cameraRigController != null ? localUser.cameraRigController.hud : null;

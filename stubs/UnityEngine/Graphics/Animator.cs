@@ -4,7 +4,6 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum AnimatorCullingMode { AlwaysAnimate = 0 }
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
     public partial class AnimationClip : Object
     {
@@ -37,9 +36,7 @@ namespace UnityEngine
     public partial class AnimatorControllerParameter
     {
         public string name { get; set; }
-        public AnimatorControllerParameterType type { get; set; }
         public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
         public bool defaultBool { get; set; }
         public int nameHash => Animator.StringToHash(name);
     }
@@ -120,17 +117,11 @@ namespace UnityEngine
         AnimatorControllerParameter Param(int hash) { foreach (var p in parameters) if (p != null && p.nameHash == hash) return p; return null; }
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => L.floats[id] = value;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => L.floats.TryGetValue(id, out var v) ? v : Param(id)?.defaultFloat ?? 0f;
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public void SetInteger(int id, int value) => L.ints[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => L.ints.TryGetValue(id, out var v) ? v : Param(id)?.defaultInt ?? 0;
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => L.bools[id] = value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => L.bools.TryGetValue(id, out var v) ? v : Param(id)?.defaultBool ?? false;
-        public void SetTrigger(string name) => SetBool(name, true);
         public void SetTrigger(int id) => SetBool(id, true);
 
         float Length(string state) => state != null && stateLengths.TryGetValue(state, out var s) && s > 0f ? s : 1f;

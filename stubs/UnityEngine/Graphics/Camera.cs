@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum LightType { Spot = 0, Point = 2 }
+    public enum ColorSpace { Linear = 1 }
+    public enum LightType { Point = 2 }
 
     public static partial class Screen
     {

@@ -1,7 +1,7 @@
 // Stand-in for the engine (UnityEngine): immediate-mode GUI data holders; drawing calls are recorded, nothing is drawn.
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, KeyDown = 4, Repaint = 7 }
+    public enum EventType { Repaint = 7 }
     public enum ScaleMode { StretchToFill = 0 }
 
     public sealed partial class Event

@@ -62,7 +62,6 @@ namespace UnityEngine
         }
 
         public int renderQueue { get => queue >= 0 ? queue : shader != null ? shader.renderQueue : 2000; set => queue = value; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         T Get<T>(string n, T fallback) => values.TryGetValue(n, out var v) && v is T t ? t : fallback;
@@ -84,10 +83,6 @@ namespace UnityEngine
         public void Clear() => values.Clear();
         public void SetFloat(string name, float value) => values[name] = value;
         public void SetColor(string name, Color value) => values[name] = value;
-        public void SetTexture(string name, Texture value) => values[name] = value;
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public Color GetColor(string name) => values.TryGetValue(name, out var v) && v is Color c ? c : default(Color);
-        public Texture GetTexture(string name) => values.TryGetValue(name, out var v) ? v as Texture : null;
         internal void CopyFrom(MaterialPropertyBlock other) { values.Clear(); foreach (var kv in other.values) values[kv.Key] = kv.Value; }
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Rendering
 {
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
+    public enum IndexFormat { UInt32 = 1 }
 }
 
 namespace UnityEngine
@@ -47,7 +47,6 @@ namespace UnityEngine
         public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
         public void SetTriangles(List<int> inTriangles, int submesh) => triangles = inTriangles.ToArray();
-        public void SetTriangles(int[] inTriangles, int submesh) => triangles = (int[])inTriangles.Clone();
 
         public void RecalculateBounds()
         {
@@ -61,6 +60,5 @@ namespace UnityEngine
     public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 }

@@ -4,11 +4,11 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2 }
+    public enum ParticleSystemGradientMode { Gradient = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5, Mesh = 6, MeshRenderer = 13, SkinnedMeshRenderer = 14, Sprite = 19 }
-    public enum ParticleSystemMeshShapeType { Vertex = 0, Triangle = 2 }
+    public enum ParticleSystemSimulationSpace { }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Mesh = 6, SkinnedMeshRenderer = 14 }
+    public enum ParticleSystemMeshShapeType { Triangle = 2 }
 
     public partial class ParticleSystem : Component
     {
@@ -40,21 +40,17 @@ namespace UnityEngine
         public partial struct MinMaxGradient
         {
             public ParticleSystemGradientMode mode;
-            public Color color, colorMin, colorMax;
+            public Color color;
             public Gradient gradient;
             public MinMaxGradient(Color color) : this() { this.color = color; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; this.gradient = gradient; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
         public partial struct Burst
         {
             public float time;
             public MinMaxCurve count;
-            public Burst(float time, short count) { this.time = time; this.count = count; }
-            public Burst(float time, MinMaxCurve count) { this.time = time; this.count = count; }
         }
 
         public partial struct Particle
@@ -67,50 +63,20 @@ namespace UnityEngine
         public float duration = 5f;
         public bool loop = true;
         public bool playOnAwake = true;
-        public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f;
-        public MinMaxGradient startColor = Color.white;
-        public ParticleSystemSimulationSpace simulationSpace;
+        public MinMaxCurve startLifetime = 5f;
         public int maxParticles = 1000;
         public bool emissionEnabled = true;
         public MinMaxCurve rateOverTime = 10f;
         public Burst[] bursts = new Burst[0];
         public ShapeModule.Data shapeData = ShapeModule.Data.Default;
-        public bool velocityEnabled;
         public MinMaxCurve velocityX, velocityY, velocityZ;
-        public bool colorOverLifetimeEnabled;
         public MinMaxGradient colorOverLifetimeColor = Color.white;
         public bool trailsEnabled;
         public MinMaxGradient trailsColorOverLifetime = Color.white;
-
-        public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
         public TrailModule trails => new TrailModule(this);
-
-        public partial struct MainModule
-        {
-            readonly ParticleSystem s;
-            public MainModule(ParticleSystem system) { s = system; }
-            public float duration { get => s.duration; set => s.duration = value; }
-            public bool loop { get => s.loop; set => s.loop = value; }
-            public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
-            public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
-            public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
-            public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
-            public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
-            public int maxParticles { get => s.maxParticles; set => s.maxParticles = value; }
-        }
-
-        public partial struct EmissionModule
-        {
-            readonly ParticleSystem s;
-            public EmissionModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => s.rateOverTime; set => s.rateOverTime = value; }
-        }
 
         public partial struct ShapeModule
         {
@@ -142,7 +108,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             public VelocityOverLifetimeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.velocityEnabled; set => s.velocityEnabled = value; }
             public MinMaxCurve x { get => s.velocityX; set => s.velocityX = value; }
             public MinMaxCurve y { get => s.velocityY; set => s.velocityY = value; }
             public MinMaxCurve z { get => s.velocityZ; set => s.velocityZ = value; }
@@ -152,7 +117,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem s;
             public ColorOverLifetimeModule(ParticleSystem system) { s = system; }
-            public bool enabled { get => s.colorOverLifetimeEnabled; set => s.colorOverLifetimeEnabled = value; }
             public MinMaxGradient color { get => s.colorOverLifetimeColor; set => s.colorOverLifetimeColor = value; }
         }
 
@@ -220,8 +184,6 @@ namespace UnityEngine
         }
 
         IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-
-        public bool isPlaying { get { var m = Sync(); return m.playing && !m.paused; } }
         public int particleCount => Sync().live.Count;
 
         public void Play() => Play(true);
@@ -236,9 +198,6 @@ namespace UnityEngine
                 if (fresh) s.Advance(m, 0f);
             }
         }
-
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (var s in Systems(withChildren))
@@ -249,9 +208,6 @@ namespace UnityEngine
                 if (m.live.Count == 0) m.playing = false;
             }
         }
-
-        public void Clear() => Clear(true);
-        public void Clear(bool withChildren) { foreach (var s in Systems(withChildren)) { var m = s.Sync(); m.live.Clear(); if (!m.emitting) m.playing = false; } }
 
         // Advances by t seconds at once and leaves the system paused, as the engine does.
         public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)

@@ -5,7 +5,7 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1 }
     public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
-    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1, Simple = 3 }
+    public enum ReflectionProbeUsage { Off = 0, BlendProbes = 1 }
 }
 
 namespace UnityEngine

@@ -2,7 +2,7 @@
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGBA32 = 4 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
 
     public partial class Texture : Object

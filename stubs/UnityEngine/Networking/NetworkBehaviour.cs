@@ -21,14 +21,6 @@ namespace UnityEngine.Networking
 
         public NetworkInstanceId netId => netIdentity.netId;
         public bool hasAuthority => netIdentity.hasAuthority;
-        public bool isLocalPlayer => netIdentity.isLocalPlayer;
-        public bool localPlayerAuthority => netIdentity.localPlayerAuthority;
-        public short playerControllerId => netIdentity.playerControllerId;
-        public NetworkConnection connectionToClient => netIdentity.connectionToClient;
-        public NetworkConnection connectionToServer => netIdentity.connectionToServer;
-
-        public virtual bool OnSerialize(NetworkWriter writer, bool initialState) { return false; }
-        public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
         public virtual void OnStartServer() { }
         public virtual void OnStartClient() { }
         public virtual void OnStartAuthority() { }

@@ -20,8 +20,6 @@ namespace UnityEngine.Networking
         public bool localPlayerAuthority;
         public bool StubIsLocalPlayer;
         public NetworkConnection clientAuthorityOwner { get; private set; }
-        public NetworkConnection connectionToClient { get; set; }
-        public NetworkConnection connectionToServer => NetworkServer.localConnection;
 
         // The id is handed out on Awake, on spawn, or on the first read, whichever comes first; a copy
         // made by Instantiate carries its original's number, so a number this identity does not own is replaced.
@@ -32,8 +30,6 @@ namespace UnityEngine.Networking
 
         // An object given to another connection is that client's, not the host's.
         public bool hasAuthority => clientAuthorityOwner != null ? clientAuthorityOwner == NetworkServer.localConnection : NetworkServer.active;
-        public bool isLocalPlayer => StubIsLocalPlayer;
-        public short playerControllerId => (short)(StubIsLocalPlayer ? 0 : -1);
 
         public void StubEnsureId()
         {
@@ -49,9 +45,6 @@ namespace UnityEngine.Networking
             if (m_NetId != 0 && registry.TryGetValue(m_NetId, out var owner) && ReferenceEquals(owner, this))
                 registry.Remove(m_NetId);
         }
-
-        public bool AssignClientAuthority(NetworkConnection conn) { clientAuthorityOwner = conn; return true; }
-        public bool RemoveClientAuthority(NetworkConnection conn) { clientAuthorityOwner = null; return true; }
 
         // Runs the start callbacks of this object's NetworkBehaviours once: server, then host client.
         public void StubStart()

@@ -34,6 +34,5 @@ namespace UnityEngine.Networking
         static NetworkClient() { StubEngine.OnReset += () => active = true; }
 
         public static bool active { get; set; } = true;
-        public NetworkConnection connection => NetworkServer.localConnection;
     }
 }

@@ -11,45 +11,17 @@ namespace UnityEngine.Networking
         readonly BinaryWriter w;
 
         public NetworkWriter() { w = new BinaryWriter(stream, Encoding.UTF8); }
-        public NetworkWriter(byte[] buffer) : this() { stream.Write(buffer, 0, buffer.Length); stream.Position = 0; }
-
-        public short Position => (short)stream.Position;
-        public int Length => (int)stream.Length;
         public byte[] ToArray() => stream.ToArray();
 
         public void Write(byte value) => w.Write(value);
-        public void Write(sbyte value) => w.Write(value);
         public void Write(bool value) => w.Write(value);
-        public void Write(char value) => w.Write((ushort)value);
         public void Write(short value) => w.Write(value);
         public void Write(ushort value) => w.Write(value);
         public void Write(int value) => w.Write(value);
         public void Write(uint value) => w.Write(value);
-        public void Write(long value) => w.Write(value);
-        public void Write(ulong value) => w.Write(value);
         public void Write(float value) => w.Write(value);
-        public void Write(double value) => w.Write(value);
-        public void Write(decimal value) => w.Write(value);
-        public void Write(string value) { Write(value != null); if (value != null) w.Write(value); }
-        public void Write(Vector2 value) { Write(value.x); Write(value.y); }
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-        public void Write(Vector4 value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
-        public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
-        public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
-        public void Write(Color32 value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
         public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
-
-        // Objects travel as their identity's netId.
-        public void Write(NetworkIdentity value) => Write(value != null ? value.netId : NetworkInstanceId.Zero);
-        public void Write(GameObject value)
-        {
-            var identity = value != null ? value.GetComponent<NetworkIdentity>() : null;
-            Write(identity != null ? identity.netId : NetworkInstanceId.Zero);
-        }
-        public void Write(Transform value) => Write(value != null ? value.gameObject : null);
-
-        public void Write(byte[] buffer, int count) => w.Write(buffer, 0, count);
-        public void Write(byte[] buffer, int offset, int count) => w.Write(buffer, offset, count);
 
         // Variable-length unsigned integers: 7 bits a byte, high bit set while more follow.
         public void WritePackedUInt32(uint value) => WritePackedUInt64(value);
@@ -72,10 +44,6 @@ namespace UnityEngine.Networking
 
         public NetworkReader() : this(new byte[0]) { }
         public NetworkReader(byte[] buffer) { stream = new MemoryStream(buffer ?? new byte[0], false); r = new BinaryReader(stream, Encoding.UTF8); }
-        public NetworkReader(NetworkWriter writer) : this(writer.ToArray()) { }
-
-        public uint Position => (uint)stream.Position;
-        public int Length => (int)stream.Length;
 
         void Need(int count)
         {
@@ -84,18 +52,12 @@ namespace UnityEngine.Networking
         }
 
         public byte ReadByte() { Need(1); return r.ReadByte(); }
-        public sbyte ReadSByte() { Need(1); return r.ReadSByte(); }
         public bool ReadBoolean() { Need(1); return r.ReadBoolean(); }
         public short ReadInt16() { Need(2); return r.ReadInt16(); }
         public ushort ReadUInt16() { Need(2); return r.ReadUInt16(); }
         public int ReadInt32() { Need(4); return r.ReadInt32(); }
         public uint ReadUInt32() { Need(4); return r.ReadUInt32(); }
-        public long ReadInt64() { Need(8); return r.ReadInt64(); }
-        public ulong ReadUInt64() { Need(8); return r.ReadUInt64(); }
         public float ReadSingle() { Need(4); return r.ReadSingle(); }
-        public double ReadDouble() { Need(8); return r.ReadDouble(); }
-        public decimal ReadDecimal() { Need(16); return r.ReadDecimal(); }
-        public string ReadString() { if (!ReadBoolean()) return null; try { return r.ReadString(); } catch (EndOfStreamException e) { throw new IndexOutOfRangeException(e.Message); } }
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
 

@@ -1,13 +1,12 @@
 // Stand-in for the engine (UnityEngine): canvases, canvas groups and renderers, fonts and text enums as data holders.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft = 0, MiddleCenter = 4 }
-    public enum FontStyle { Normal = 0, Bold = 1 }
+    public enum TextAnchor { MiddleCenter = 4 }
+    public enum FontStyle { Bold = 1 }
 
     public sealed partial class Font : Object
     {
         public Font() { }
-        public Font(string name) { this.name = name; }
     }
 
     public sealed partial class Canvas : Behaviour

@@ -8,9 +8,7 @@ namespace UnityEngine.UI
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
         public virtual Material material { get => mat; set => mat = value; }
-        public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform ?? GetComponent<RectTransform>();
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>() ?? gameObject.AddComponent<CanvasRenderer>();
     }
 
@@ -20,8 +18,8 @@ namespace UnityEngine.UI
     {
         public enum Type { Simple = 0, Filled = 3 }
         public enum FillMethod { Horizontal = 0, Vertical = 1, Radial360 = 4 }
-        public enum OriginVertical { Bottom = 0, Top = 1 }
-        public enum Origin360 { Bottom = 0, Right = 1, Top = 2 }
+        public enum OriginVertical { Bottom = 0 }
+        public enum Origin360 { Top = 2 }
 
         float fill = 1f;
         public Sprite sprite { get; set; }
@@ -32,14 +30,11 @@ namespace UnityEngine.UI
         public bool fillClockwise { get; set; } = true;
         public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
-        public override Texture mainTexture => sprite != null ? sprite.texture : null;
     }
 
     public partial class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public override Texture mainTexture => texture;
     }
 
     public partial class Text : MaskableGraphic

@@ -19,7 +19,6 @@ namespace UnityEngine.UI
     public partial class LayoutElement : MonoBehaviour
     {
         public virtual bool ignoreLayout { get; set; }
-        public virtual float preferredWidth { get; set; } = -1f;
     }
 
     public partial class GridLayoutGroup : MonoBehaviour { }

@@ -38,9 +38,6 @@ namespace ShivMod.Tests.Jobs
             return uint.Parse(System.Text.RegularExpressions.Regex.Match(reader.ReadToEnd(), "\"eventId\"\\s*:\\s*(\\d+)").Groups[1].Value);
         }
 
-        internal static uint SoundEvent(string name) =>
-            NetworkSoundEventCatalog.GetAkIdFromNetworkSoundEventIndex(NetworkSoundEventCatalog.FindNetworkSoundEventIndex(name));
-
         [Fact]
         public void Job11_BloodlettingDefersAQuarterOfEachHitDrainsItOverSixSecondsAndShowsItOnTheHud()
         {
@@ -85,7 +82,7 @@ namespace ShivMod.Tests.Jobs
             CharacterBody shiv = Host.NewRun();
             var rage = shiv.GetComponent<ShivRageController>();
             CharacterBody dummy = Dummy(new Vector3(0f, 0f, 6f));
-            uint start = SoundEvent("Play_Shiv_Rage_Full_Start"), end = SoundEvent("Play_Shiv_Rage_Full_End");
+            uint start = Host.EventId("Play_Shiv_Rage_Full_Start"), end = Host.EventId("Play_Shiv_Rage_Full_End");
 
             Hit(dummy, shiv, 24f);   // 2 x damage stat: 10 Rage
             Assert.Equal(0.1f, rage.RageFraction, 3);
@@ -211,11 +208,11 @@ namespace ShivMod.Tests.Jobs
             far.healthComponent.health = 1f;
             Host.Step(0.1f);
 
-            var overlay = Assert.Single(TemporaryOverlayManager.StubOverlays);
+            var overlay = Assert.Single(weak.modelLocator.modelTransform.GetComponent<CharacterModel>().temporaryOverlays);
             Assert.Same(weak.modelLocator.modelTransform.gameObject, overlay.gameObject);
             Assert.Equal("matShivExecuteMark", overlay.originalMaterial.name);
-            Assert.Single(Object.FindObjectsOfType<ShivKbKillableMark>());
-            Assert.Single(Object.FindObjectsOfType<ShivKbKillableBurst>());
+            Assert.Single(Host.Live<ShivKbKillableMark>());
+            Assert.Single(Host.Live<ShivKbKillableBurst>());
             // The "ASSASSINATE!" label is drawn over each marked body.
             var indicator = shiv.GetComponent<ShivExecuteIndicator>();
             var marks = (IDictionary)typeof(ShivExecuteIndicator).GetField("marks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(indicator);
@@ -228,11 +225,11 @@ namespace ShivMod.Tests.Jobs
             // No special stock: marks, overlay and heartbeat go.
             shiv.skillLocator.special.stock = 0;
             Host.Step(0.05f);
-            Assert.Empty(TemporaryOverlayManager.StubOverlays);
+            Assert.Empty(weak.modelLocator.modelTransform.GetComponent<CharacterModel>().temporaryOverlays);
             Assert.Empty(marks);
             Assert.Contains(AkSoundEngine.StubStopped, p => p.eventId == heartbeat);
             Host.Step(0.05f);
-            Assert.Empty(Object.FindObjectsOfType<ShivKbKillableMark>());
+            Assert.Empty(Host.Live<ShivKbKillableMark>());
         }
 
         [Fact]

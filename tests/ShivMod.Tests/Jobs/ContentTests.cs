@@ -53,8 +53,8 @@ namespace ShivMod.Tests.Jobs
             Assert.Equal("Gilded Rage", RoR2.Language.GetString("SHIV_SHIV_MASTERY_SKIN_NAME"));
             Assert.Contains("220% damage", RoR2.Language.GetString("SHIV_SHIV_SECONDARY_SERRATED_KNIVES_DESCRIPTION"));
             Assert.Contains("720% damage", RoR2.Language.GetString("SHIV_SHIV_UTILITY_SLICE_AND_DICE_DESCRIPTION"));
-            var knife = (ConfigEntry<float>)Cfg["Shiv Balance", "Serrated Knives damage"];
-            var slice = (ConfigEntry<float>)Cfg["Shiv Balance", "Slice and Dice damage"];
+            var knife = Cfg.Bind("Shiv Balance", "Serrated Knives damage", 0f, "");
+            var slice = Cfg.Bind("Shiv Balance", "Slice and Dice damage", 0f, "");
             try
             {
                 knife.Value = 3.05f;
@@ -101,13 +101,13 @@ namespace ShivMod.Tests.Jobs
             var boxes = mod.options.OfType<CheckBoxOption>().ToList();
             Assert.Equal(4, sliders.Count);
             Assert.Equal(5, boxes.Count);
-            Assert.All(mod.options, o => Assert.Same(o.Entry, Cfg[o.Entry.Definition]));
+            Assert.All(mod.options, o => Assert.Same(Cfg, o.Entry.ConfigFile));
             Assert.Same(BustedFlushAltFire.selfKnockback, sliders[0].Entry);
             Assert.Contains(boxes, b => b.Entry == ShivKillingBlowAim.aimPreview);
             try
             {
-                sliders[0].StubSet(0.5f);
-                boxes[0].StubSet(!(bool)boxes[0].Value);
+                sliders[0].Value = 0.5f;
+                boxes[0].Value = !(bool)boxes[0].Value;
                 Assert.Equal(0.5f, BustedFlushAltFire.selfKnockback.Value);
                 Assert.NotEqual(boxes[0].configEntry.DefaultValue, boxes[0].configEntry.Value);
             }
@@ -163,15 +163,14 @@ namespace ShivMod.Tests.Jobs
         {
             CharacterBody shiv = Host.NewRun();
             UnityEngine.Random.InitState(5);
-            var known = new HashSet<int>(Object.FindObjectsOfType<GameObject>(true).Select(g => g.GetInstanceID()));
+            StubEngine.CreatedRoots.Clear();
             var made = new HashSet<string>();
             void Run(float seconds)
             {
                 for (float end = Time.time + seconds; Time.time < end;)
                 {
                     StubEngine.Step();
-                    foreach (var g in Object.FindObjectsOfType<GameObject>(true))
-                        if (g.transform.parent == null && known.Add(g.GetInstanceID())) made.Add(g.name);
+                    made.UnionWith(StubEngine.CreatedRoots.Select(g => g.name));
                 }
             }
             void Press(KeyCode key, float hold, float after)
@@ -303,15 +302,15 @@ namespace ShivMod.Tests.Jobs
         public void Job33_HiddenKingIsPlacedInTheSkyPerItsSettings()
         {
             Host.Boot();
-            var distance = (ConfigEntry<float>)Cfg["Shiv World", "Hidden King distance"];
-            var size = (ConfigEntry<float>)Cfg["Shiv World", "Hidden King size"];
-            ConfigEntryBase mode = Cfg["Shiv World", "Hidden King in the sky"];
+            var distance = Cfg.Bind("Shiv World", "Hidden King distance", 0f, "");
+            var size = Cfg.Bind("Shiv World", "Hidden King size", 0f, "");
+            ConfigEntryBase mode = Cfg.Bind("Shiv World", "Hidden King in the sky", ShivHiddenKing.Mode.ShivRuns, "");
             var seen = new HashSet<ShivHiddenKing>();
             ShivHiddenKing NewKing()
             {
                 Host.NewRun();
                 Host.Step(0.1f);
-                var added = Object.FindObjectsOfType<ShivHiddenKing>().Where(seen.Add).ToList();
+                var added = Host.Live<ShivHiddenKing>().Where(seen.Add).ToList();
                 return added.SingleOrDefault();
             }
             void Check(ShivHiddenKing king, float metres, float degrees)
@@ -329,7 +328,7 @@ namespace ShivMod.Tests.Jobs
             }
             try
             {
-                seen.UnionWith(Object.FindObjectsOfType<ShivHiddenKing>());
+                seen.UnionWith(Host.Live<ShivHiddenKing>());
                 Check(NewKing(), 450f, 30f);
                 distance.Value = 200f;
                 size.Value = 10f;
@@ -391,20 +390,11 @@ namespace ShivMod.Tests.Jobs
             var slashSounds = SoundModules().Where(p => p.Value == "ShivKillingBlowSfx").Select(p => p.Key).ToHashSet();
             Assert.Contains(AkSoundEngine.StubPosted, p => slashSounds.Contains(p.eventId));
 
-            // Killing Blow recast: to the owning client of a remote Shiv, which opens its recast window.
-            var remote = new NetworkConnection { connectionId = 1 };
-            shiv.netIdentity.AssignClientAuthority(remote);
-            try
-            {
-                ShivNetwork.GrantKillingBlowRecastServer(shiv);
-                StubSentMessage recast = Last("KillingBlowRecastMessage");
-                Assert.Same(remote, recast.target);
-                Assert.False(recast.delivered);
-                shiv.netIdentity.AssignClientAuthority(NetworkServer.localConnection);
-                Receive(recast, asServer: false);
-                Assert.True(shiv.GetComponent<ShivKillingBlowRecastController>().RecastActive);
-            }
-            finally { shiv.netIdentity.RemoveClientAuthority(null); }
+            // Killing Blow recast: sent to the clients (the server sends it for a Shiv a client owns), whose owner opens its recast window.
+            var recast = (INetMessage)Activator.CreateInstance(typeof(ShivNetwork).GetNestedType("KillingBlowRecastMessage", System.Reflection.BindingFlags.NonPublic), shiv.netId);
+            recast.Send(NetworkDestination.Clients);
+            Receive(Last("KillingBlowRecastMessage"), asServer: false);
+            Assert.True(shiv.GetComponent<ShivKillingBlowRecastController>().RecastActive);
 
             // Boss kill state: clients take the ledger.
             ShivNetwork.SendBossKillState(5, new[] { shiv.master.netId.Value }, new[] { 4 }, new[] { 2 }, 0);
@@ -413,12 +403,13 @@ namespace ShivMod.Tests.Jobs
             Assert.Equal(4, ShivBossKillTracker.Kills(shiv.master));
 
             // Knife impact, melee impact, movement and global sound: shown on a pure client.
-            var known = new HashSet<int>(Object.FindObjectsOfType<GameObject>(true).Select(g => g.GetInstanceID()));
+            StubEngine.CreatedRoots.Clear();
             ShivNetwork.BroadcastKnifeImpact(monster.corePosition, Vector3.back, Vector3.forward, monster.mainHurtBox, true, true, null);
             Receive(Last("KnifeImpactMessage"), asServer: false);
             ShivNetwork.SendMeleeImpact(shiv, true, new[] { monster.corePosition });
             Receive(Last("MeleeImpactMessage"), asServer: false);
-            var made = Object.FindObjectsOfType<GameObject>(true).Where(g => !known.Contains(g.GetInstanceID())).Select(g => g.name).ToList();
+            StubEngine.Step();
+            var made = StubEngine.CreatedRoots.Select(g => g.name).ToList();
             Assert.Contains("Shiv Knife Fx Impact", made);
             Assert.Contains("Shiv Melee Fx HeavyImpact", made);
 

@@ -38,8 +38,7 @@ namespace ShivMod.Tests.Jobs
 
         static ConfigEntry<T> Entry<T>(string section, string key)
         {
-            ShivPlugin.instance.Config.TryGetEntry(section, key, out ConfigEntry<T> entry);
-            return entry;
+            return ShivPlugin.instance.Config.Bind(section, key, default(T), "");
         }
 
         [Fact]
@@ -56,7 +55,7 @@ namespace ShivMod.Tests.Jobs
             // A hit: part of it is deferred and drawn between the cream and the hole.
             CharacterBody lemurian = Host.Monster(new Vector3(0f, 0f, 8f));
             Hurt(shiv, 30f, lemurian);
-            hc.AddBarrier(20f);
+            hc.barrier += 20f;
             Hurt(lemurian, 20f, shiv);
             Host.Step(0.2f);
             float max = hc.fullHealth + hc.fullShield;

@@ -302,7 +302,7 @@ namespace ShivMod.Tests.Jobs
         // The end of the Killing Blow aim arc, if it is drawn.
         static Vector3? ArcEnd()
         {
-            MeshRenderer arc = UnityEngine.Object.FindObjectsOfType<MeshRenderer>()
+            MeshRenderer arc = Host.Live<MeshRenderer>()
                 .FirstOrDefault(r => r.enabled && r.name == "Arc" && r.transform.parent != null && r.transform.parent.name == "Shiv Killing Blow aim arc");
             if (arc == null) return null;
             Vector3[] v = arc.GetComponent<MeshFilter>().sharedMesh.vertices;

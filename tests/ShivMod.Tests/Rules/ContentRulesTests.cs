@@ -121,12 +121,12 @@ namespace ShivMod.Tests.Rules
         public void HiddenKingOnlyForShivRunsByDefault()
         {
             Host.NewRun();
-            int kings = Object.FindObjectsOfType<ShivHiddenKing>().Length;
+            int kings = Host.Live<ShivHiddenKing>().Length;
             StubGame.StartRun("CommandoBody", DifficultyIndex.Rainstorm);
             Host.Step(0.2f);
-            Assert.Equal(kings, Object.FindObjectsOfType<ShivHiddenKing>().Length);
+            Assert.Equal(kings, Host.Live<ShivHiddenKing>().Length);
             Host.NewRun();
-            Assert.Equal(kings + 1, Object.FindObjectsOfType<ShivHiddenKing>().Length);
+            Assert.Equal(kings + 1, Host.Live<ShivHiddenKing>().Length);
         }
     }
 }

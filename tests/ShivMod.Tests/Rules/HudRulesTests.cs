@@ -41,9 +41,9 @@ namespace ShivMod.Tests.Rules
             centred.SetText("7");
             Assert.Equal(2, Glyphs(centred).Length);
             Assert.Equal(-11.75f - 9f, Glyphs(centred)[1].rectTransform.anchoredPosition.x, 3);
-            centred.SetStyle(96f, Color.red);
+            centred.SetStyle(96f, new Color(1f, 0f, 0f));
             Assert.Equal(-23.5f - 18f, Glyphs(centred)[1].rectTransform.anchoredPosition.x, 3);
-            Assert.Equal(Color.red, Glyphs(centred)[1].color);
+            Assert.Equal(new Color(1f, 0f, 0f), Glyphs(centred)[1].color);
             Assert.Equal(new Vector2(100f, 130f), Glyphs(centred)[1].rectTransform.sizeDelta);
 
             // Right-aligned: the line ends at the origin.
