@@ -81,13 +81,6 @@ namespace RoR2
         }
     }
 
-    // Where items show on a model: one rule group per item or equipment.
-    public partial class ItemDisplayRuleSet : ScriptableObject
-    {
-        [Serializable]
-        public partial struct KeyAssetRuleGroup { }
-    }
-
     // A timed material layered over a character model (the game's pooled overlay).
     public partial class TemporaryOverlayInstance
     {

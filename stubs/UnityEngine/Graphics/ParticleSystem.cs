@@ -6,7 +6,6 @@ namespace UnityEngine
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Gradient = 1 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { }
     public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Mesh = 6, SkinnedMeshRenderer = 14 }
     public enum ParticleSystemMeshShapeType { Triangle = 2 }
 
