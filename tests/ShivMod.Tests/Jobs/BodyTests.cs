@@ -217,8 +217,7 @@ namespace ShivMod.Tests.Jobs
             var indicator = shiv.GetComponent<ShivExecuteIndicator>();
             var marks = (IDictionary)typeof(ShivExecuteIndicator).GetField("marks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(indicator);
             Assert.Equal(new object[] { weak }, marks.Keys.Cast<object>().ToArray());
-            var label = (GUIContent)typeof(ShivExecuteIndicator).GetField("assassinateText", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            Assert.Equal("ASSASSINATE!", label.text);
+            Assert.Contains(GUI.StubDrawn, d => d.text == "ASSASSINATE!");
             uint heartbeat = (uint)typeof(ShivKillingBlowHeartbeat).GetField("eventId", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             Assert.Contains(AkSoundEngine.StubPosted, p => p.eventId == heartbeat && p.gameObject == shiv.gameObject);
 
