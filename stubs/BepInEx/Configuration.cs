@@ -162,12 +162,11 @@ namespace BepInEx.Configuration
         readonly List<ConfigDefinition> bindOrder = new List<ConfigDefinition>();
         readonly BepInPlugin owner;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         static readonly Dictionary<string, ConfigFile> opened = new Dictionary<string, ConfigFile>();
@@ -178,7 +177,7 @@ namespace BepInEx.Configuration
         public static ConfigFile StubOpen(string configPath, BepInPlugin ownerMetadata)
         {
             string path = Path.GetFullPath(configPath);
-            if (!opened.TryGetValue(path, out var file)) return opened[path] = new ConfigFile(path, false, ownerMetadata);
+            if (!opened.TryGetValue(path, out var file)) return opened[path] = new ConfigFile(path, ownerMetadata);
             bool save = file.SaveOnConfigSet;
             file.SaveOnConfigSet = false;
             foreach (var entry in file.entries.Values) entry.BoxedValue = entry.DefaultValue;

@@ -83,24 +83,23 @@ namespace UnityEngine
         }
 
         // ---- find ----
-        static bool IsFindable(Object o, bool includeInactive)
+        static bool IsFindable(Object o)
         {
             if (o.m_Destroyed) return false;
-            if (o is GameObject g) return includeInactive ? !g.StubIsAssetTree : g.activeInHierarchy;
-            if (o is Component c) return c.gameObject != null && (includeInactive ? !c.gameObject.StubIsAssetTree : c.gameObject.activeInHierarchy);
+            if (o is GameObject g) return g.activeInHierarchy;
+            if (o is Component c) return c.gameObject != null && c.gameObject.activeInHierarchy;
             return true;
         }
-        public static Object FindObjectOfType(Type type, bool includeInactive)
+        public static T FindObjectOfType<T>() where T : Object
         {
-            foreach (var o in new List<Object>(s_Live.Values)) if (type.IsInstanceOfType(o) && IsFindable(o, includeInactive)) return o;
+            foreach (var o in new List<Object>(s_Live.Values)) if (o is T t && IsFindable(o)) return t;
             return null;
         }
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
 
         // ---- instantiate ----
-        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, false, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, null, null, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Cloner.Clone(original, parent, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Cloner.Clone(original, null, position, rotation);
 
         internal Object StubShallowClone()
         {
@@ -125,13 +124,13 @@ namespace UnityEngine
         static readonly Dictionary<Type, FieldInfo[]> s_Fields = new Dictionary<Type, FieldInfo[]>();
         static readonly Dictionary<Type, bool> s_Deep = new Dictionary<Type, bool>();
 
-        public static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation)
+        public static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
             if (original is null || original.m_Destroyed) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go) return CloneTree(go, parent, worldStays, position, rotation, out _);
+            if (original is GameObject go) return CloneTree(go, parent, position, rotation, out _);
             if (original is Component c)
             {
-                CloneTree(c.gameObject, parent, worldStays, position, rotation, out var map);
+                CloneTree(c.gameObject, parent, position, rotation, out var map);
                 return (Object)map[c];
             }
             var copy = original.StubShallowClone();
@@ -141,7 +140,7 @@ namespace UnityEngine
             return copy;
         }
 
-        static GameObject CloneTree(GameObject source, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation, out Dictionary<object, object> map, bool asAsset = false)
+        static GameObject CloneTree(GameObject source, Transform parent, Vector3? position, Quaternion? rotation, out Dictionary<object, object> map)
         {
             map = new Dictionary<object, object>(new RefEq());
             var pairs = new List<(Component, Component)>();
@@ -154,15 +153,10 @@ namespace UnityEngine
             foreach (var (s, d) in pairs)
                 if (!(s is Transform)) { try { d.StubOnInstantiated(s); } catch (Exception e) { Debug.LogException(e); } }
             root.name = source.name + "(Clone)";
-            Transform rt = root.transform, srcT = source.transform;
-            if (parent != null)
-            {
-                if (worldStays) { rt.SetParentRaw(parent); rt.position = srcT.position; rt.rotation = srcT.rotation; }
-                else rt.SetParentRaw(parent);
-            }
+            Transform rt = root.transform;
+            if (parent != null) rt.SetParentRaw(parent);
             if (position.HasValue) rt.position = position.Value;
             if (rotation.HasValue) rt.rotation = rotation.Value;
-            root.m_IsAsset = asAsset;
             root.m_Dormant = false;
             Lifecycle.Sync(root);
             return root;

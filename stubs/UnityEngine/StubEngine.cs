@@ -37,10 +37,10 @@ namespace UnityEngine
         }
 
         // Makes a GameObject a prefab template (inactive in the scene, not ticked) or a live object again.
-        public static void MarkAsset(GameObject go, bool isAsset = true)
+        public static void MarkAsset(GameObject go)
         {
-            if (go == null || go.m_IsAsset == isAsset) return;
-            go.m_IsAsset = isAsset;
+            if (go == null || go.m_IsAsset) return;
+            go.m_IsAsset = true;
             Lifecycle.Sync(go);
         }
 
@@ -76,9 +76,9 @@ namespace UnityEngine
             ProcessDestroys();
         }
 
-        public static void Run(float seconds, float deltaTime = 1f / 60f)
+        public static void Run(float seconds)
         {
-            if (deltaTime <= 0f) deltaTime = 1f / 60f;
+            const float deltaTime = 1f / 60f;
             int frames = Math.Max(1, (int)Math.Ceiling(seconds / deltaTime - 1e-4));
             for (int i = 0; i < frames; i++) Step(deltaTime);
         }
