@@ -19,24 +19,12 @@ namespace ShivMod.Survivors.Shiv
         private static int reports;
         public static bool Ready => primary != null;
 
-        [System.Serializable]
-        private sealed class Clip
-        {
-            public string name;
-            public uint eventId;
-            public int group;
-            public float duration;
-        }
-
-        [System.Serializable]
-        private sealed class Manifest { public Clip[] clips; }
-
         public static void Init()
         {
             if (Ready) return;
             try
             {
-                var manifest = ShivSoundResources.ReadManifest<Manifest>("ShivBustedFlushAudioManifest.json");
+                var manifest = ShivSoundResources.ReadManifest("ShivBustedFlushAudioManifest.json");
                 // Slots 0-2 are the primary shots (group 0), 3-4 the alt-fire shots (group 1).
                 if (manifest == null || manifest.clips == null || manifest.clips.Length != primaryCount + altCount)
                     throw new InvalidDataException("Expected three primary and two alt-fire shots.");
@@ -49,9 +37,7 @@ namespace ShivMod.Survivors.Shiv
                     var eventName = group == 0 ? "Play_Shiv_BustedFlush_Fire_" + optional : "Play_Shiv_BustedFlush_AltFire_" + optional;
                     var expected = group == 0 ? "shiv_shotgun_fire_" + optional : "shiv_shotgun_alt_fire_" + optional;
                     var clip = manifest.clips[i];
-                    if (clip == null || clip.name != expected || clip.group != group ||
-                        clip.duration <= 0f || float.IsNaN(clip.duration) || float.IsInfinity(clip.duration) ||
-                        clip.eventId != ShivVoiceEventId.FromName(eventName))
+                    if (!ShivSoundResources.Matches(clip, expected, eventName) || clip.group != group)
                         throw new InvalidDataException("Busted Flush sound identity mismatch at " + i);
                     ids[i] = clip.eventId;
                 }

@@ -17,24 +17,12 @@ namespace ShivMod.Survivors.Shiv
         private static NetworkSoundEventDef[] events;
         public static bool Ready => events != null;
 
-        [System.Serializable]
-        private sealed class Clip
-        {
-            public string name;
-            public uint eventId;
-            public int group;
-            public float duration;
-        }
-
-        [System.Serializable]
-        private sealed class Manifest { public Clip[] clips; }
-
         public static void Init()
         {
             if (Ready) return;
             try
             {
-                var manifest = ShivSoundResources.ReadManifest<Manifest>("ShivDashSfxManifest.json");
+                var manifest = ShivSoundResources.ReadManifest("ShivDashSfxManifest.json");
                 // Slot order is fixed: the dash in 0, enemy hits in 1-3, the echo in 4.
                 if (manifest == null || manifest.clips == null || manifest.clips.Length != 5)
                     throw new InvalidDataException("Expected one dash, three enemy-hit and one echo clip.");
@@ -53,9 +41,7 @@ namespace ShivMod.Survivors.Shiv
                     var clip = manifest.clips[i];
                     // Name, group, a finite positive duration and the id hashed from the event
                     // name must all match, or nothing is registered.
-                    if (clip == null || clip.name != expected || clip.group != group ||
-                        clip.duration <= 0f || float.IsNaN(clip.duration) || float.IsInfinity(clip.duration) ||
-                        clip.eventId != ShivVoiceEventId.FromName(names[i]))
+                    if (!ShivSoundResources.Matches(clip, expected, names[i]) || clip.group != group)
                         throw new InvalidDataException("Dash sound identity mismatch at " + i);
                 }
 

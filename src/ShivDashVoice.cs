@@ -20,23 +20,12 @@ namespace ShivMod.Survivors.Shiv
         public const float speakChance = 0.5f;
         public const float delay = 0.05f;
 
-        [System.Serializable]
-        private sealed class VoiceClip
-        {
-            public string name;
-            public float duration;
-            public uint eventId;
-        }
-
-        [System.Serializable]
-        private sealed class Manifest { public VoiceClip[] clips; }
-
         public static void Init()
         {
             if (Ready) return;
             try
             {
-                var manifest = ShivSoundResources.ReadManifest<Manifest>("ShivDashVoiceManifest.json");
+                var manifest = ShivSoundResources.ReadManifest("ShivDashVoiceManifest.json");
                 if (manifest == null || manifest.clips == null || manifest.clips.Length != lineCount)
                     throw new InvalidDataException("Expected the eight Slice and Dice responses.");
 
@@ -46,9 +35,7 @@ namespace ShivMod.Survivors.Shiv
                     var optional = (i + 1).ToString("00");
                     var clip = manifest.clips[i];
                     names[i] = "Play_Shiv_DashVoice_" + optional;
-                    if (clip == null || clip.name != "shiv_use_power2_" + optional || clip.duration <= 0f ||
-                        float.IsNaN(clip.duration) || float.IsInfinity(clip.duration) ||
-                        clip.eventId != ShivVoiceEventId.FromName(names[i]))
+                    if (!ShivSoundResources.Matches(clip, "shiv_use_power2_" + optional, names[i]))
                         throw new InvalidDataException("Dash voice identity mismatch at " + i);
                 }
 

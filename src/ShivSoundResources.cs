@@ -6,6 +6,22 @@ using UnityEngine;
 namespace ShivMod.Survivors.Shiv
 {
     /// <summary>
+    /// One clip of a sound manifest: its name, event id, group (where the module sorts its clips
+    /// into groups) and length in seconds.
+    /// </summary>
+    [System.Serializable]
+    internal sealed class ShivSoundClip
+    {
+        public string name;
+        public uint eventId;
+        public int group;
+        public float duration;
+    }
+
+    [System.Serializable]
+    internal sealed class ShivSoundManifest { public ShivSoundClip[] clips; }
+
+    /// <summary>
     /// Reads an embedded sound manifest and adds an embedded sound bank, for the dash, dash-jump,
     /// Busted Flush and Bloodletting sound modules. Each module checks its manifest before it adds
     /// its bank.
@@ -18,11 +34,19 @@ namespace ShivMod.Survivors.Shiv
             return assembly.GetManifestResourceStream(assembly.GetManifestResourceNames().Single(n => n.EndsWith(nameEnd)));
         }
 
-        public static T ReadManifest<T>(string nameEnd)
+        public static ShivSoundManifest ReadManifest(string nameEnd)
         {
             using var reader = new StreamReader(Open(nameEnd));
-            return JsonUtility.FromJson<T>(reader.ReadToEnd());
+            return JsonUtility.FromJson<ShivSoundManifest>(reader.ReadToEnd());
         }
+
+        /// <summary>
+        /// True when the clip has the expected name, a finite positive duration and the id hashed
+        /// from its event name.
+        /// </summary>
+        public static bool Matches(ShivSoundClip clip, string clipName, string eventName) =>
+            clip != null && clip.name == clipName && clip.duration > 0f && !float.IsInfinity(clip.duration) &&
+            clip.eventId == ShivVoiceEventId.FromName(eventName);
 
         public static void AddBank(string nameEnd)
         {
@@ -40,17 +64,6 @@ namespace ShivMod.Survivors.Shiv
     /// </summary>
     internal sealed class ShivSingleSound
     {
-        [System.Serializable]
-        private sealed class Clip
-        {
-            public string name;
-            public uint eventId;
-            public float duration;
-        }
-
-        [System.Serializable]
-        private sealed class Manifest { public Clip[] clips; }
-
         private readonly string tag, resource, clipName, eventName;
         private uint eventId;
         private int reports;
@@ -69,11 +82,9 @@ namespace ShivMod.Survivors.Shiv
             if (Ready) return;
             try
             {
-                var manifest = ShivSoundResources.ReadManifest<Manifest>(resource + "Manifest.json");
+                var manifest = ShivSoundResources.ReadManifest(resource + "Manifest.json");
                 if (manifest == null || manifest.clips == null || manifest.clips.Length != 1 ||
-                    manifest.clips[0] == null || manifest.clips[0].name != clipName ||
-                    manifest.clips[0].duration <= 0f || float.IsNaN(manifest.clips[0].duration) ||
-                    manifest.clips[0].eventId != ShivVoiceEventId.FromName(eventName))
+                    !ShivSoundResources.Matches(manifest.clips[0], clipName, eventName))
                     throw new InvalidDataException(eventName + " sound identity mismatch.");
                 ShivSoundResources.AddBank(resource + ".bnk");
                 eventId = manifest.clips[0].eventId;
