@@ -88,6 +88,10 @@ static class Program
             case "hit":
                 Hit(F(w[1]));
                 break;
+            case "item": // as a pickup would: the local master's inventory gets the item
+                StubGame.localBody.master.inventory.GiveItem((ItemIndex)int.Parse(w[1]), w.Length > 2 ? int.Parse(w[2]) : 1);
+                StubEngine.Step();
+                break;
             case "status": Status(); break;
             case "hud": Hud(); break;
             case "sounds": Sounds(); break;
@@ -105,10 +109,13 @@ static class Program
                     Console.WriteLine($"override priority {o.priority} alpha {o.alpha:0.##} fov {o.cameraParamsData.fov.value:0.#} position {o.cameraParamsData.idealLocalCameraPos.value}");
                 break;
             case "ragdoll":
-                foreach (Rigidbody r in StubGame.localBody.modelLocator.modelTransform.GetComponentsInChildren<Rigidbody>(true))
+                Rigidbody[] bones = StubGame.localBody.modelLocator.modelTransform.GetComponentsInChildren<Rigidbody>(true);
+                foreach (Rigidbody r in bones)
                 {
                     Joint joint = r.GetComponent<Joint>();
-                    Console.WriteLine($"{r.name}: collider {(r.GetComponent<Collider>().enabled ? "on" : "off")}, {(r.isKinematic ? "kinematic" : "dynamic")}, joint to {(joint != null && joint.connectedBody != null ? joint.connectedBody.name : "none")}");
+                    Collider collider = r.GetComponent<Collider>();
+                    int ignored = bones.Count(o => o != r && Physics.GetIgnoreCollision(collider, o.GetComponent<Collider>()));
+                    Console.WriteLine($"{r.name}: collider {(collider.enabled ? "on" : "off")}, {(r.isKinematic ? "kinematic" : "dynamic")}, joint to {(joint != null && joint.connectedBody != null ? joint.connectedBody.name : "none")}, ignores {ignored} of the other bones");
                 }
                 break;
             case "gui":
@@ -165,6 +172,9 @@ static class Program
             string buffs = string.Join(", ", BuffCatalog.buffDefs.Where(d => d != null && b.GetBuffCount(d) > 0).Select(d => $"{d.name} x{b.GetBuffCount(d)}"));
             if (buffs.Length > 0) sb.Append(" buffs: " + buffs);
             Console.WriteLine(sb);
+            CharacterModel model = b.modelLocator != null && b.modelLocator.modelTransform != null ? b.modelLocator.modelTransform.GetComponent<CharacterModel>() : null;
+            if (model != null && model.temporaryOverlays.Count > 0)
+                Console.WriteLine("    overlays: " + string.Join(", ", model.temporaryOverlays.Select(o => o.materialInstance != null ? o.materialInstance.name : "none")));
             if (b.skillLocator != null)
                 foreach (GenericSkill s in b.skillLocator.allSkills)
                     if (s != null && s.skillDef != null)
@@ -202,6 +212,8 @@ static class Program
         var tmp = t.GetComponent<TMPro.TextMeshProUGUI>();
         if (tmp != null && !string.IsNullOrEmpty(tmp.text)) parts.Add("text \"" + tmp.text + "\"");
         var image = t.GetComponent<UnityEngine.UI.Image>();
+        var item = t.GetComponent<ItemIcon>();
+        if (item != null) parts.Add($"item {(int)item.itemIndex} x{item.itemCount}");
         if (image != null && image.type == UnityEngine.UI.Image.Type.Filled) parts.Add($"fill {image.fillAmount:0.##}");
         // What the mod's HUDs change to show a value: glyph text, colour, group alpha, a bar's width or anchor span.
         Component glyphs = (Component)t.GetComponent<ShivMod.Survivors.Shiv.Components.ShivDeadlockDigits>() ?? t.GetComponent<ShivMod.Survivors.Shiv.TopBar.ShivTopBarText>();
@@ -267,15 +279,19 @@ static class Program
         }
     }
 
+    // Posted events, then stopped ones, since the last call.
     static void Sounds()
     {
-        foreach (var posted in AkSoundEngine.StubPosted)
+        foreach (var (prefix, list) in new[] { ("sound ", AkSoundEngine.StubPosted), ("stopped ", AkSoundEngine.StubStopped) })
         {
-            // Names the events the game knows (its network sound events); the rest show their id.
-            var known = RoR2.Audio.NetworkSoundEventCatalog.FindNetworkSoundEventIndex(posted.eventId);
-            string name = known != RoR2.Audio.NetworkSoundEventIndex.Invalid ? " " + RoR2.Audio.NetworkSoundEventCatalog.GetNetworkSoundEventDef(known).eventName : "";
-            Console.WriteLine("sound " + posted + name);
+            foreach (var sound in list)
+            {
+                // Names the events the game knows (its network sound events); the rest show their id.
+                var known = RoR2.Audio.NetworkSoundEventCatalog.FindNetworkSoundEventIndex(sound.eventId);
+                string name = known != RoR2.Audio.NetworkSoundEventIndex.Invalid ? " " + RoR2.Audio.NetworkSoundEventCatalog.GetNetworkSoundEventDef(known).eventName : "";
+                Console.WriteLine(prefix + sound + name);
+            }
+            list.Clear();
         }
-        AkSoundEngine.StubPosted.Clear();
     }
 }

@@ -192,6 +192,8 @@ namespace UnityEngine
             var key = Key(collider1.GetInstanceID(), collider2.GetInstanceID());
             if (ignore) s_Ignored.Add(key); else s_Ignored.Remove(key);
         }
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
+            collider1 != null && collider2 != null && s_Ignored.Contains(Key(collider1.GetInstanceID(), collider2.GetInstanceID()));
         static (int, int) Key(int a, int b) => a < b ? (a, b) : (b, a);
 
         // Colliders that queries see: alive, enabled, active in the scene, on a layer of the mask, triggers as asked.
