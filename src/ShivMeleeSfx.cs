@@ -56,14 +56,6 @@ public static class ShivMeleeSfx
                 if (c.eventId != ShivVoiceEventId.FromName(c.eventName))
                     throw new InvalidDataException("Melee event id mismatch " + c.eventName);
 
-            using (var bank = asm.GetManifestResourceStream(
-                names.Single(n => n.EndsWith("ShivMeleeSfx.bnk"))))
-            using (var mem = new MemoryStream())
-            {
-                bank.CopyTo(mem);
-                R2API.SoundAPI.SoundBanks.Add(mem.ToArray());
-            }
-
             swing = Pick("Play_Shiv_Melee_Swing");
             swingCharged = Pick("Play_Shiv_Melee_SwingCharged");
             impact = Pick("Play_Shiv_Melee_Impact");
@@ -74,14 +66,22 @@ public static class ShivMeleeSfx
             if (swing.Length != 5 || swingCharged.Length != 5 ||
                 impact.Length != 6 || impactHeavy.Length != 4)
                 throw new InvalidDataException("Melee clip set incomplete.");
+
+            using (var bank = asm.GetManifestResourceStream(
+                names.Single(n => n.EndsWith("ShivMeleeSfx.bnk"))))
+            using (var mem = new MemoryStream())
+            {
+                bank.CopyTo(mem);
+                R2API.SoundAPI.SoundBanks.Add(mem.ToArray());
+            }
             ShivDebug.Log("[Shiv Melee Sfx] Registered " + manifest.clips.Length + " events.");
         }
         catch (Exception e)
         {
             Debug.LogError("[Shiv Melee Sfx] Setup failed: " + e);
-            // Only hold is reset here, so arrays already picked before the failure stay filled and
-            // swings or impacts can still play.
+            // Every set is emptied with hold, so no melee sound plays after a failed setup.
             hold = 0;
+            swing = swingCharged = impact = impactHeavy = System.Array.Empty<uint>();
         }
     }
 

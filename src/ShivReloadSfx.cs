@@ -46,14 +46,6 @@ public static class ShivReloadSfx
                 if (c.eventId != ShivVoiceEventId.FromName(c.eventName))
                     throw new InvalidDataException("Reload event id mismatch " + c.eventName);
 
-            using (var bank = asm.GetManifestResourceStream(
-                names.Single(n => n.EndsWith("ShivReloadSfx.bnk"))))
-            using (var mem = new MemoryStream())
-            {
-                bank.CopyTo(mem);
-                R2API.SoundAPI.SoundBanks.Add(mem.ToArray());
-            }
-
             start = Pick("Play_Shiv_Reload_Start");
             mid = Pick("Play_Shiv_Reload_Mid");
             end = Pick("Play_Shiv_Reload_End");
@@ -61,6 +53,14 @@ public static class ShivReloadSfx
             // every Play call returns 0.
             if (start.Length != 3 || mid.Length != 3 || end.Length != 3)
                 throw new InvalidDataException("Reload clip set incomplete.");
+
+            using (var bank = asm.GetManifestResourceStream(
+                names.Single(n => n.EndsWith("ShivReloadSfx.bnk"))))
+            using (var mem = new MemoryStream())
+            {
+                bank.CopyTo(mem);
+                R2API.SoundAPI.SoundBanks.Add(mem.ToArray());
+            }
             ready = true;
             ShivDebug.Log("[Shiv Reload Sfx] Registered " + manifest.clips.Length + " events.");
         }

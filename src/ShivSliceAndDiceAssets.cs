@@ -91,8 +91,7 @@ namespace ShivMod.Survivors.Shiv
             foreach (int index in new [] { 0, 1 })
             {
                 // One beat a quarter of the way along the path, one three quarters.
-                Vector3 point = Vector3.Lerp(from, to, index == 0 ? .25f : .75f) +
-                    (prefab == meleePrefab ? bodyOffset : Vector3.zero);
+                Vector3 point = Vector3.Lerp(from, to, index == 0 ? .25f : .75f) + bodyOffset;
                 EffectManager.SpawnEffect(prefab, new EffectData {
                     origin = point, rotation = rotation, scale = 1f,
                     // Each beat waits its own delay from the visual settings.

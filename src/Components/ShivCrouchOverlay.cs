@@ -166,8 +166,8 @@ namespace ShivMod.Survivors.Shiv.Components {
             // Picks the pair down/level for pitch below 0.48, otherwise level/up.
             int lower = rowBlend < aimRowCycles[1] ? 0 : 1;
             float t = Mathf.InverseLerp(aimRowCycles[lower], aimRowCycles[lower + 1], rowBlend);
-            // Yaw is reversed: cycle 0 samples the row clip's end and 0.999 or more its start.
-            float cycle = 1f - Mathf.Clamp01(yawCycle / aimCycleEnd);
+            // Yaw picks the time in each row clip: cycle 0 samples its start and 0.999 or more its end.
+            float cycle = Mathf.Clamp01(yawCycle / aimCycleEnd);
             var rowA = aimRows[lower];
             var rowB = aimRows[lower + 1];
             // Skips sampling the upper row when it would carry no weight.

@@ -410,6 +410,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             }
             slideVelocity = dir * speed;
             slideAge = 0f;
+            slideAirTime = 0f;
             forcedSlide = false;
             sliding = true;
             SetSlideCamera(true);
@@ -1038,6 +1039,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             }
             slideVelocity = horizontalVelocity;
             slideAge = 0f;
+            slideAirTime = 0f;
             forcedSlide = true;
             // Re-forcing an active slide keeps the existing camera override instead of stacking a
             // second one.

@@ -286,7 +286,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             var threatened = alive && combined < 0.5f;
             var wobble = 1f;
             if (low) wobble = Vibrate(Time.unscaledTime % 0.7f / 0.7f, 1.1f, 1.05f);
-            else if (threatened) wobble = Vibrate(Time.unscaledTime % 0.8f / 0.8f, 1.03f, 1.05f);
+            else if (threatened) wobble = Vibrate(Time.unscaledTime % 0.8f / 0.8f, 1.05f, 1.03f);
             barGroup.localScale = Vector3.one * wobble;
             frame.color = low ? healthLowFrame : vivaciousGreen;
             current.SetStyle(low ? 36f : 32f, low ? lowHealthLabel : Color.white);

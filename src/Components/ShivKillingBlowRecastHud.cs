@@ -189,6 +189,8 @@ namespace ShivMod.Survivors.Shiv.Components
             // The root hangs under the HUD rather than this object, so it has to be destroyed
             // explicitly.
             if (root != null) Object.Destroy(root.gameObject);
+            // The per-letter sprites were made at runtime; the coloured copies share them.
+            if (letters != null) foreach (Image letter in letters) if (letter != null) Object.Destroy(letter.sprite);
         }
     }
 }

@@ -131,8 +131,8 @@ namespace ShivMod.Survivors.Shiv.Components
                 // is (1 - retain^(30*age)) / (30 * -ln retain), so it approaches 1/(30 * -ln
                 // retain) as age grows. With drag 0.1, retain is 0.9 and the limit is about 0.316
                 // s of initial velocity. The 0.0001 floor on retain keeps the logarithm finite
-                // when drag is 1 or more.
-                float activeTime = (1 - Mathf.Pow(retain, 30 * age)) / (30 * -Mathf.Log(retain)); var source = ringOffsets[i] + ringVelocities[i] * activeTime;
+                // when drag is 1 or more; with no drag (retain 1) the factor is the age itself.
+                float activeTime = retain == 1f ? age : (1 - Mathf.Pow(retain, 30 * age)) / (30 * -Mathf.Log(retain)); var source = ringOffsets[i] + ringVelocities[i] * activeTime;
                 // Bias curve: the exponent is ln(bias)/ln(0.5), so t = 0.5 maps to exactly
                 // radiusBias. A bias of 0.5 gives a linear mix, and a bias above 0.5 bends the
                 // curve upward early.

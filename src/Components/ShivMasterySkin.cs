@@ -48,6 +48,7 @@ namespace ShivMod.Survivors.Shiv.Components
             infos = null;
             originals = null;
             InitConfig();
+            List<GameObject> built = new List<GameObject>();
             try
             {
                 string manifestPath = Path.Combine(Folder, "manifest.json");
@@ -70,7 +71,6 @@ namespace ShivMod.Survivors.Shiv.Components
                 Matrix4x4[] bindposes = baseRenderer.sharedMesh.bindposes;
                 Transform[] bones = baseRenderer.bones;
                 Material baseMaterial = baseRenderer.sharedMaterials.Length > 0 ? baseRenderer.sharedMaterials[0] : null;
-                List<GameObject> built = new List<GameObject>();
                 List<CharacterModel.RendererInfo> builtInfos = new List<CharacterModel.RendererInfo>();
                 Dictionary<string, Material> materials = new Dictionary<string, Material>();
                 // Must run before any mesh is loaded. It may append cloth bones to bones and
@@ -108,8 +108,9 @@ namespace ShivMod.Survivors.Shiv.Components
                     built.Add(clone);
                     builtInfos.Add(new CharacterModel.RendererInfo { renderer = smr, defaultMaterial = material, defaultShadowCastingMode = baseRenderer.shadowCastingMode, ignoreOverlays = false });
                 }
-                // Having only the cloth holder and no loaded mesh parts counts as failure.
-                if (built.Count == (cloth != null ? 1 : 0)) return false;
+                // Having only the cloth holder and no loaded mesh parts counts as failure, and
+                // what was built is removed again.
+                if (built.Count == (cloth != null ? 1 : 0)) { foreach (GameObject o in built) UnityEngine.Object.Destroy(o); return false; }
                 List<GameObject> originalList = new List<GameObject>();
                 foreach (SkinnedMeshRenderer renderer in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                     if (renderer.transform.parent == baseRenderer.transform.parent && renderer.gameObject.activeSelf && renderer.name.StartsWith("models\\heroes_staging\\shiv\\shiv.vmdl_c.")) originalList.Add(renderer.gameObject);
@@ -123,6 +124,7 @@ namespace ShivMod.Survivors.Shiv.Components
             catch (Exception exception)
             {
                 UnityEngine.Debug.LogError("[Shiv Mastery] Gilded Rage build failed: " + exception);
+                foreach (GameObject o in built) UnityEngine.Object.Destroy(o);
                 return false;
             }
         }

@@ -160,12 +160,12 @@ namespace ShivMod.Survivors.Shiv.Components {
                 Vector3 side=Vector3.Cross(forward,viewDirection.normalized).normalized;
                 // The detail pass is five times wider than the main pass. With radius 0.0762 and
                 // curve and size values of 1, the main half-width is 0.1524.
-                float halfWidth=2f*slashRadius*Mathf.Max(0f,spatialSize.Evaluate(i))*size*(pass==0?1f:5f);
+                float halfWidth=2f*slashRadius*Mathf.Max(0f,spatialSize.Evaluate(fraction))*size*(pass==0?1f:5f);
                 Color color=slashColor.Evaluate(normalized);
                 // Alpha ramps in over the first tenth of the lifetime and falls linearly to zero
                 // at the end; at normalized 0.05 with full spatial alpha it is 0.5 times 0.95, or
                 // 0.475.
-                color.a=Mathf.Clamp01(spatialAlpha.Evaluate(i))*Mathf.Clamp01(normalized/.1f)*(1f-normalized);
+                color.a=Mathf.Clamp01(spatialAlpha.Evaluate(fraction))*Mathf.Clamp01(normalized/.1f)*(1f-normalized);
                 vertices[i*2]=transform.InverseTransformPoint(center-side*halfWidth*.5f);
                 vertices[i*2+1]=transform.InverseTransformPoint(center+side*halfWidth*.5f);
                 // V runs along the path in world distance divided by texture size, so the texture

@@ -667,10 +667,11 @@ namespace ShivMod.Survivors.Shiv.Components
                     runtimes[i].lifetimeOverride = Life;
                     runtimes[i].Begin(ShivSliceAndDiceAssets.settings, false);
                 }
-                // A copy not yet shown keeps the object alive while it waits.
+                // A copy not yet shown keeps the object alive while it waits, unless the body is
+                // gone before reaching its point, so it never shows.
                 if (shownAt[i] < 0f)
                 {
-                    anyAlive = true;
+                    anyAlive |= body != null || passed[i];
                     continue;
                 }
                 float localAge = age - shownAt[i];

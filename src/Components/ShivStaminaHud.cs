@@ -100,7 +100,7 @@ namespace ShivMod.Survivors.Shiv.Components
             image.raycastTarget = false;
             image.type = Image.Type.Filled;
             image.fillMethod = Image.FillMethod.Radial360;
-            image.fillOrigin = 0;
+            image.fillOrigin = (int)Image.Origin360.Top;
             image.fillClockwise = false;
             // A filled Radial360 image draws only this fraction of the sprite, 28/360 here, which
             // is what turns a full ring sprite into one short arc.

@@ -544,7 +544,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates
             attack.position = position;
             attack.force = force;
             attack.damageColorIndex = execute ? DamageColorIndex.DeathMark : DamageColorIndex.Default;
-            attack.damageType = DamageTypeCombo.GenericPrimary;
+            attack.damageType = DamageTypeCombo.GenericSpecial;
 
             target.TakeDamage(attack);
             // Death is judged right after TakeDamage, so only an execute that actually kills fills

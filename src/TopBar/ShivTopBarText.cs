@@ -66,10 +66,11 @@ namespace ShivMod.Survivors.Shiv.TopBar
 
         void ApplyOutline(Image image)
         {
-            if (outlineDistance <= 0f) return;
-
             var effect = image.GetComponent<Outline>();
+            if (outlineDistance <= 0f) { if (effect != null) effect.enabled = false; return; }
+
             if (effect == null) effect = image.gameObject.AddComponent<Outline>();
+            effect.enabled = true;
             effect.effectColor = outlineColor;
             effect.effectDistance = new Vector2(outlineDistance, -outlineDistance);
         }

@@ -17,7 +17,7 @@ namespace RoR2
     public enum DamageTypeExtended : uint { }
 
     [Flags]
-    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2 }
+    public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Special = 8 }
 
     // A damage type with its extended flags and the skill slot that caused it; ORs like the flags enum.
     public partial struct DamageTypeCombo : IEquatable<DamageTypeCombo>
@@ -32,6 +32,7 @@ namespace RoR2
         }
         public static DamageTypeCombo GenericPrimary => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.Primary);
         public static DamageTypeCombo GenericSecondary => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.Secondary);
+        public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, 0, DamageSource.Special);
 
         public static implicit operator DamageTypeCombo(DamageType t) => new DamageTypeCombo(t, 0, DamageSource.NoneSpecified);
         public static DamageTypeCombo operator |(DamageTypeCombo a, DamageType b) => new DamageTypeCombo(a.damageType | b, a.damageTypeExtended, a.damageSource);

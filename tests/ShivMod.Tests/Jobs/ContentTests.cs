@@ -240,6 +240,27 @@ namespace ShivMod.Tests.Jobs
                          "ShivKillingBlowCastGame1", "ShivKillingBlowTrail(Clone)", "ShivKillingBlowImpactGame1", "ShivKillingBlowSwingGame1", "Shiv Killing Blow miss",
                      })
                 Assert.Contains(effect, made);
+
+            // The Slice and Dice slash fades along its path: half way along it still shows.
+            ShivSliceAndDiceAssets.SpawnContact(null, new Vector3(0f, 0f, 100f), Vector3.forward, false);
+            Host.Step(0.1f);
+            var slash = Host.Live<ShivSliceAndDiceContactRuntime>().Single(c => c.transform.position.z > 90f);
+            Assert.True(slash.slashMain.GetComponent<MeshFilter>().sharedMesh.colors[10].a > 0.1f);
+
+            // With no drag the Killing Blow swing rope still lays out a finite mesh.
+            var swing = ShivKillingBlowSwingEffect.settings;
+            float drag = swing.drag;
+            swing.drag = 0f;
+            var rope = new GameObject("rope").AddComponent<ShivKillingBlowSwingRope>();
+            try
+            {
+                rope.Begin(null, swing, null, null);
+                rope.Sample(0.2f);
+                Vector3[] vertices = rope.GetComponentInChildren<MeshFilter>().sharedMesh.vertices;
+                Assert.NotEmpty(vertices);
+                Assert.All(vertices, v => Assert.False(float.IsNaN(v.x)));
+            }
+            finally { swing.drag = drag; Object.Destroy(rope.gameObject); }
         }
 
         [Fact]

@@ -99,6 +99,8 @@ namespace ShivMod.Tests.Jobs
             Host.Step(0.1f);
             float arc = 28f / 360f;
             for (int i = 0; i < 3; i++) Assert.Equal(arc, FillOf("Shiv stamina HUD/Charges/Charge " + i), 4);
+            // The arcs fill from the top of the ring, so the middle one straddles it.
+            Assert.Equal((int)Image.Origin360.Top, Ui("Shiv stamina HUD/Charges/Charge 1").GetComponent<Image>().fillOrigin);
 
             Host.Press(KeyCode.LeftShift);
             Host.Step(0.1f);

@@ -192,6 +192,7 @@ namespace ShivMod.Tests.Jobs
             Host.Step(1f);
             var hit = Assert.Single(log.Direct(healthy));
             Assert.Equal(damage * 10f, hit.damageInfo.damage, 3);
+            Assert.Equal(DamageSource.Special, hit.damageInfo.damageType.damageSource);
             var execute = Assert.Single(log.Direct(wounded));
             Assert.Equal(DamageColorIndex.DeathMark, execute.damageInfo.damageColorIndex);
             Assert.False(wounded.healthComponent.alive);
