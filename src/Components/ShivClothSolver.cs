@@ -136,13 +136,8 @@ namespace ShivMod.Survivors.Shiv.Components
                 g[o] = m0 * x + m1 * y + m2 * z + m3;
                 g[o + 1] = m4 * x + m5 * y + m6 * z + m7;
                 g[o + 2] = m8 * x + m9 * y + m10 * z + m11;
-                foreach (var s in new[] { stepPosition, stepPositionBefore })
-                {
-                    x = s[o]; y = s[o + 1]; z = s[o + 2];
-                    s[o] = m0 * x + m1 * y + m2 * z + m3;
-                    s[o + 1] = m4 * x + m5 * y + m6 * z + m7;
-                    s[o + 2] = m8 * x + m9 * y + m10 * z + m11;
-                }
+                Put(stepPosition, o, Mul(m, 0, Get(stepPosition, o)));
+                Put(stepPositionBefore, o, Mul(m, 0, Get(stepPositionBefore, o)));
             }
 
             for (int i = 0; i < count; i++)
@@ -154,11 +149,12 @@ namespace ShivMod.Survivors.Shiv.Components
                 // Only the 3x3 rotation part of the row-major 3x4 applies to frames and
                 // velocities; translation must not touch them.
                 for (int o = 0; o < 9; o++) scratchA[o] = m[(o / 3) * 4 + (o % 3)];
-                foreach (var frames in new[] { rot, stepRot, stepRotBefore })
-                {
-                    Mul3(scratchA, 0, frames, i * 9, scratchB);
-                    for (int o = 0; o < 9; o++) frames[i * 9 + o] = scratchB[o];
-                }
+                Mul3(scratchA, 0, rot, i * 9, scratchB);
+                for (int o = 0; o < 9; o++) rot[i * 9 + o] = scratchB[o];
+                Mul3(scratchA, 0, stepRot, i * 9, scratchB);
+                Array.Copy(scratchB, 0, stepRot, i * 9, 9);
+                Mul3(scratchA, 0, stepRotBefore, i * 9, scratchB);
+                Array.Copy(scratchB, 0, stepRotBefore, i * 9, 9);
             }
         }
 
