@@ -49,7 +49,7 @@ namespace ShivMod.Survivors.Shiv
             effect.applyScale = false; effect.effectIndex = EffectIndex.Invalid;
             effect.parentToReferencedTransform = false; effect.positionAtReferencedTransform = false;
             prefab.AddComponent<ShivBloodlettingFollowVisual>();
-            ShivPortTools.ShivBloodlettingCastVisual cast = prefab.AddComponent<ShivPortTools.ShivBloodlettingCastVisual>();
+            ShivBloodlettingCastVisual cast = prefab.AddComponent<ShivBloodlettingCastVisual>();
             cast.ropes = new LineRenderer[config.count];
             for (int index = 0; index < cast.ropes.Length; index++)
             {

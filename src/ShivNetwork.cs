@@ -346,7 +346,7 @@ namespace ShivMod.Survivors.Shiv
                 var owner = FindBody(shownBy);
                 if (owner != null && owner.hasEffectiveAuthority) return; // local prediction already drew it
                 HurtBox hurtBox = !root.IsEmpty() && hurtBoxIndex >= 0 ? FindHurtBox(root, hurtBoxIndex) : null;
-                ShivV69KnifeVisuals.ShowRemoteImpact(point, normal, incoming, hurtBox, hitBody, enemy);
+                ShivKnifeVisuals.ShowRemoteImpact(point, normal, incoming, hurtBox, hitBody, enemy);
             }
         }
 

@@ -26,7 +26,7 @@ namespace ShivMod.Survivors.Shiv
 
         private static void CreateKnifeGhost(AssetBundle assetBundle)
         {
-            GameObject ghostModel = ShivV69KnifeVisuals.LoadGhost(assetBundle);
+            GameObject ghostModel = ShivKnifeVisuals.LoadGhost(assetBundle);
 
             if (ghostModel == null)
             {
@@ -62,7 +62,7 @@ namespace ShivMod.Survivors.Shiv
             if (knifeGhostPrefab.GetComponent<ProjectileGhostController>() == null)
                 knifeGhostPrefab.AddComponent<ProjectileGhostController>();
 
-            ShivV69KnifeVisuals.PrepareGhost(knifeGhostPrefab);
+            ShivKnifeVisuals.PrepareGhost(knifeGhostPrefab);
         }
 
         private static void CreateKnifeProjectile()

@@ -153,7 +153,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             if (projectileController.isPrediction) {
                 landedPredictions.Add(projectileController.predictionId);
                 projectileController.DisconnectFromGhost();
-                ShivV69KnifeVisuals.ShowLocal(hit, hurtBox, incoming);
+                ShivKnifeVisuals.ShowLocal(hit, hurtBox, incoming);
                 // Report the hit to the host, which applies it.
                 ShivNetwork.SendKnifeHit(owner, projectileController.predictionId, hurtBox, hitEnemy, hit.point, normal, incoming, hitDamage, hitCrit);
             } else {
@@ -226,7 +226,7 @@ namespace ShivMod.Survivors.Shiv.Components {
                 }
             }
             ShivKnifeSfx.OnImpact(attacker, point, hitBody);
-            ShivV69KnifeVisuals.ShowImpact(point, normal, incoming, anchor, hurtBox, hitBody, shownBy);
+            ShivKnifeVisuals.ShowImpact(point, normal, incoming, anchor, hurtBox, hitBody, shownBy);
         }
 
         private void ApplyDirectDamage(HealthComponent victim, GameObject attacker, GameObject inflictor, Vector3 hitPosition, float damage, bool crit) {

@@ -315,7 +315,7 @@ namespace ShivMod.Survivors.Shiv.Components
     }
 
     [DefaultExecutionOrder(200)]
-    public sealed class ShivV69GameDetachedParticles : MonoBehaviour
+    public sealed class ShivDetachedParticles : MonoBehaviour
     {
         GameObject carrier;
         ParticleSystem[] emitters;
@@ -355,7 +355,7 @@ namespace ShivMod.Survivors.Shiv.Components
         }
     }
 
-    public static class ShivV69KnifeVisuals
+    public static class ShivKnifeVisuals
     {
         static GameObject impactTemplate, stuckTemplate;
         /// <summary>
@@ -375,22 +375,22 @@ namespace ShivMod.Survivors.Shiv.Components
                 var s  = bundle.LoadAsset<GameObject>("ShivV69GameStuckKnife");
                 if (g != null && i != null && s != null)
                 {
-                    impactTemplate = PrefabAPI.InstantiateClone(i, "ShivV69ImpactRuntimeTemplate", false);
-                    stuckTemplate  = PrefabAPI.InstantiateClone(s, "ShivV69StuckRuntimeTemplate", false);
+                    impactTemplate = PrefabAPI.InstantiateClone(i, "ShivKnifeImpactRuntimeTemplate", false);
+                    stuckTemplate  = PrefabAPI.InstantiateClone(s, "ShivStuckKnifeRuntimeTemplate", false);
                     impactTemplate.SetActive(false); stuckTemplate.SetActive(false);
                     PrepareMaterials(impactTemplate); PrepareMaterials(stuckTemplate);
                     SetVisualLayers(impactTemplate); SetVisualLayers(stuckTemplate);
-                    stuckTemplate.AddComponent<ShivV69GameKnifeAttachment>();
+                    stuckTemplate.AddComponent<ShivKnifeAttachment>();
                     ready = true;
-                    ShivDebug.Log("[ShivV69] GameTest1 visuals loaded from shivassets. Single-player/local host impact test ready.");
+                    ShivDebug.Log("[Shiv] Knife visuals loaded from shivassets.");
                     return g;
                 }
             }
-            catch (System.Exception e) { Debug.LogError("[ShivV69] Visual setup failed: " + e); }
+            catch (System.Exception e) { Debug.LogError("[Shiv] Visual setup failed: " + e); }
             // Any missing asset or exception leaves ready false, so PrepareGhost and Show do
             // nothing and the older KnifeGhost is returned.
             ready = false;
-            Debug.LogWarning("[ShivV69] GameTest1 assets missing/unavailable. Build and deploy the new shivassets bundle; the legacy KnifeGhost is retained.");
+            Debug.LogWarning("[Shiv] Knife visual assets missing/unavailable. Build and deploy the new shivassets bundle; the legacy KnifeGhost is retained.");
             return bundle.LoadAsset<GameObject>("KnifeGhost");
         }
 
@@ -399,8 +399,8 @@ namespace ShivMod.Survivors.Shiv.Components
             if (!ready || ghost == null) return;
             PrepareMaterials(ghost);
             ShivKnifeFx.ApplySpiral(ghost);
-            if (ghost.GetComponent<ShivV69GameKnifeGhost>() == null)
-                ghost.AddComponent<ShivV69GameKnifeGhost>();
+            if (ghost.GetComponent<ShivKnifeGhost>() == null)
+                ghost.AddComponent<ShivKnifeGhost>();
         }
 
         static void SetVisualLayers(GameObject root)
@@ -447,7 +447,7 @@ namespace ShivMod.Survivors.Shiv.Components
                             copy.renderQueue = 2000;
                         }
                         if (copy.shader == null || !copy.shader.isSupported)
-                            Debug.LogWarning("[ShivV69] Material shader unavailable: " + copy.name);
+                            Debug.LogWarning("[Shiv] Material shader unavailable: " + copy.name);
                         materials.Add(original, copy);
                     }
                     shared[i] = copy;
@@ -527,24 +527,24 @@ namespace ShivMod.Survivors.Shiv.Components
                 if ((!hitBody || enemy) && anchor != null)
                 {
                     var stuck = Object.Instantiate(stuckTemplate);
-                    stuck.GetComponent<ShivV69GameKnifeAttachment>().Initialize(anchor, point, normal, enemy);
+                    stuck.GetComponent<ShivKnifeAttachment>().Initialize(anchor, point, normal, enemy);
                     stuck.SetActive(true);
                 }
                 // The first enemy and the first world impact are logged once each.
                 if ((enemy && !loggedEnemy) || (!enemy && !loggedWorld))
                 {
-                    ShivDebug.Log("[ShivV69] GameTest1 real knife impact: " + (enemy ? "enemy; blood enabled" : "world/dead target"));
+                    ShivDebug.Log("[Shiv] Knife impact: " + (enemy ? "enemy; blood enabled" : "world/dead target"));
                     if (enemy) loggedEnemy = true; else loggedWorld = true;
                 }
             }
-            catch (System.Exception e) { Debug.LogError("[ShivV69] Visual impact failed; gameplay continues: " + e); }
+            catch (System.Exception e) { Debug.LogError("[Shiv] Visual impact failed; gameplay continues: " + e); }
         }
     }
 
     [DefaultExecutionOrder(100)]
-    public sealed class ShivV69GameKnifeGhost : MonoBehaviour
+    public sealed class ShivKnifeGhost : MonoBehaviour
     {
-        ShivV69GameDetachedParticles trail;
+        ShivDetachedParticles trail;
 
         /// <summary>
         /// Both OnEnable and Start call in, for pooled reuse and first spawn; once a trail is
@@ -559,8 +559,8 @@ namespace ShivMod.Survivors.Shiv.Components
             if (RoR2.Run.instance == null) return;
             var source = transform.Find("V69_FlyingRopes_SourceDATA");
             if (source == null) return;
-            if (trail == null) trail = GetComponent<ShivV69GameDetachedParticles>();
-            if (trail == null) trail = gameObject.AddComponent<ShivV69GameDetachedParticles>();
+            if (trail == null) trail = GetComponent<ShivDetachedParticles>();
+            if (trail == null) trail = gameObject.AddComponent<ShivDetachedParticles>();
             trail.Begin(source.gameObject);
         }
     }

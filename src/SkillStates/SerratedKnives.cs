@@ -152,7 +152,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates
                     animationState = stateInfo.shortNameHash + "; phase="
                         + stateInfo.normalizedTime.ToString("F4");
                 }
-                ShivDebug.Log("[ShivV69 Throw5] Release hand=" +
+                ShivDebug.Log("[Shiv] Release hand=" +
                     (throwingHand != null ? throwingHand.name : "MISSING; aim fallback") +
                     "; origin=" + origin.ToString("F4") +
                     "; age=" + fixedAge.ToString("F4") +

@@ -6,7 +6,7 @@ namespace ShivMod.Survivors.Shiv.Components
     /// Keeps a thrown knife stuck to the struck transform, holds it for two seconds, then shrinks
     /// it to nothing over 0.2 seconds and destroys it.
     /// </summary>
-    public sealed class ShivV69GameKnifeAttachment : MonoBehaviour
+    public sealed class ShivKnifeAttachment : MonoBehaviour
     {
         private Transform anchor;
         private Vector3 localPoint;
@@ -64,7 +64,7 @@ namespace ShivMod.Survivors.Shiv.Components
             {
                 // The detached blood runs only when blood is on; with blood off that carrier was
                 // already deactivated in Initialize.
-                gameObject.AddComponent<ShivV69GameDetachedParticles>().Begin(detachedCarrier.gameObject);
+                gameObject.AddComponent<ShivDetachedParticles>().Begin(detachedCarrier.gameObject);
             }
         }
 

@@ -1,6 +1,6 @@
 using UnityEngine;
 
-namespace ShivPortTools
+namespace ShivMod.Survivors.Shiv.Components
 {
     /// <summary>
     /// Draws a ring of ropes that stretch outward and rise over the lifetime. They fade by the
