@@ -342,7 +342,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates
                 teamIndex = GetTeam(),
                 position = attackOrigin,
                 baseDamage = damageStat * ShivSkillScaling.Slice(characterBody),
-                baseForce = 0f,
+                baseForce = hitForce,
                 bonusForce = Vector3.zero,
                 radius = hitRadius,
                 crit = RollCrit(),
@@ -372,8 +372,8 @@ namespace ShivMod.Survivors.Shiv.SkillStates
             }
 
             // Each connected hit refunds half a second of cooldown, capped at 2s.
-            float refundCount = Mathf.Min(hitCount * 0.5f, 2f);
-            utilitySlot.RunRecharge(refundCount);
+            float refundSeconds = Mathf.Min(hitCount * 0.5f, 2f);
+            utilitySlot.RunRecharge(refundSeconds);
         }
 
         /// <summary>
