@@ -21,7 +21,7 @@ namespace ShivMod.Survivors.Shiv
             TextAsset text = bundle.LoadAsset<TextAsset>("ShivSliceAndDiceGameSettings");
             if (text == null)
             {
-                Debug.LogWarning("[Shiv SliceGame1] Visual settings absent; retaining original effects.");
+                Debug.LogWarning("[Shiv Slice and Dice] Visual settings absent; retaining original effects.");
                 return;
             }
             settings = ShivSliceAndDiceVisualSettings.Parse(text.text);
@@ -31,7 +31,7 @@ namespace ShivMod.Survivors.Shiv
             shadowPrefab = Register(bundle, "ShivSliceAndDiceShadowGame1", ShivSliceAndDiceEffectReceiver.Kind.Shadow, 0.9f);
             meleePrefab = Register(bundle, "ShivSliceAndDiceMeleeGame1", ShivSliceAndDiceEffectReceiver.Kind.Melee, 0.9f);
             if (dashPrefab != null) SetLayers(dashPrefab);
-            ShivDebug.Log("[Shiv SliceGame1] Accepted dash, six-pass no-sparks contacts, two fixed shadow beats and smooth melee loaded.");
+            ShivDebug.Log("[Shiv Slice and Dice] Dash, six-pass no-sparks contacts, two fixed shadow beats and smooth melee loaded.");
         }
 
         private static void SetLayers(GameObject prefab)
@@ -42,7 +42,7 @@ namespace ShivMod.Survivors.Shiv
         private static GameObject Register(AssetBundle bundle, string name, ShivSliceAndDiceEffectReceiver.Kind kind, float lifetime)
         {
             GameObject prefab = bundle.LoadAsset<GameObject>(name);
-            if (prefab == null) { Debug.LogError("[Shiv SliceGame1] Missing " + name); return null; }
+            if (prefab == null) { Debug.LogError("[Shiv Slice and Dice] Missing " + name); return null; }
             SetLayers(prefab);
             // EffectManager needs a NetworkIdentity on effect prefabs to send them to clients.
             prefab.AddComponent<NetworkIdentity>();
