@@ -27,7 +27,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             fx.lifetime = 1.05f;
             var ring = fx.AddLayer(Kind.Sprite, "shiv_dash_flare_ring.png", true, 2f, true);
             var glow = fx.AddLayer(Kind.Sprite, "shiv_dash_flare_glow.png", true, 1f, true);
-            var glowScale = ShivKbFx.Rgb(135f, 170f, 201f, 1f);
+            var glowTint = ShivKbFx.Rgb(135f, 170f, 201f, 1f);
             for (int i = 0; i < 2; ++i) {
                 // Radius of 100-110 source units, converted to world size by U.
                 float r = Range(100f, 110f) * U;
@@ -36,20 +36,20 @@ namespace ShivMod.Survivors.Shiv.Components {
                     ring.particles.Add(new P { position = chest, life = 1f, radius = r, roll = roll, color = Start });
                 }
                 if (glow != null) {
-                    glow.particles.Add(new P { position = chest, life = 1f, radius = r * 2f, roll = roll, color = Start * glowScale });
+                    glow.particles.Add(new P { position = chest, life = 1f, radius = r * 2f, roll = roll, color = Start * glowTint });
                 }
             }
 
             System.Func<float, P, float> sizeFn = (t, p) => Curve(t, SizeX, SizeY);
             if (ring != null) { ring.locked = true; ring.size = sizeFn; ring.color = (t, p) => { var c = Color.Lerp(Start, End, t); c.a = Curve(t, AlphaX, AlphaY); return c; }; }
-            if (glow != null) { glow.locked = true; glow.size = sizeFn; glow.color = (t, p) => { var c = Color.Lerp(Start, End, t) * glowScale; c.a = Curve(t, AlphaX, AlphaY) * 0.3f; return c; }; }
+            if (glow != null) { glow.locked = true; glow.size = sizeFn; glow.color = (t, p) => { var c = Color.Lerp(Start, End, t) * glowTint; c.a = Curve(t, AlphaX, AlphaY) * 0.3f; return c; }; }
 
             var light = fx.gameObject.AddComponent<Light>();
             light.type = LightType.Point;
             float age = 0f;
             // The light follows the same size and alpha curves over one second, then turns off;
             // range never drops below 10% of 5.334.
-            fx.extras.Add(s => { age += Time.deltaTime; float t = Mathf.Clamp01(age); light.color = Color.Lerp(Start, End, t); light.range = 5.334f * Mathf.Max(0.1f, Curve(t, SizeX, SizeY)); light.intensity = 2f * Curve(t, AlphaX, AlphaY) * s; light.enabled = t < 1f; });
+            fx.extras.Add(stopFade => { age += Time.deltaTime; float t = Mathf.Clamp01(age); light.color = Color.Lerp(Start, End, t); light.range = 5.334f * Mathf.Max(0.1f, Curve(t, SizeX, SizeY)); light.intensity = 2f * Curve(t, AlphaX, AlphaY) * stopFade; light.enabled = t < 1f; });
         }
     }
 }
