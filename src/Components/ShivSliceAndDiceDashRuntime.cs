@@ -127,28 +127,28 @@ namespace ShivMod.Survivors.Shiv.Components {
         /// Child names come from the settings; a missing child makes Find return null and the
         /// GetComponent call throws.
         /// </summary>
-        public void Configure(ShivSliceAndDiceVisualSettings s) {
-            bodyBurst = transform.Find(s.bodyBurst).GetComponent<ParticleSystem>();
-            streaks = transform.Find(s.streaks).GetComponent<ParticleSystem>();
-            dust = Array.ConvertAll(s.dust, p => transform.Find(p).GetComponent<ParticleSystem>());
+        public void Configure(ShivSliceAndDiceVisualSettings settings) {
+            bodyBurst = transform.Find(settings.bodyBurst).GetComponent<ParticleSystem>();
+            streaks = transform.Find(settings.streaks).GetComponent<ParticleSystem>();
+            dust = Array.ConvertAll(settings.dust, p => transform.Find(p).GetComponent<ParticleSystem>());
             ribbonBase = transform.Find("Runtime gradient").GetComponent<MeshRenderer>().sharedMaterial;
             ribbonLight = transform.Find("Runtime lightning").GetComponent<MeshRenderer>().sharedMaterial;
             groundMaterial = transform.Find("Runtime ground").GetComponent<MeshRenderer>().sharedMaterial;
-            ribbonAlpha = s.ribbonAlpha.Build();
-            ribbonBirthAlpha = s.ribbonBirthAlpha.Build();
-            groundSize = s.groundSize.Build();
-            groundBirthSize = s.groundBirthSize.Build();
-            groundBirthAlpha = s.groundBirthAlpha.Build();
-            ribbonEndColor = s.ribbonEndColor;
-            ribbonLifetime = s.ribbonLifetime;
-            groundLifetime = s.groundLifetime;
-            sourceUnit = s.sourceUnit;
-            groundWidth = s.groundWidth;
-            groundTextureSize = s.groundTextureSize;
-            offsetMin = s.offsetMin;
-            offsetMax = s.offsetMax;
-            radiusMin = s.radiusMin;
-            radiusMax = s.radiusMax;
+            ribbonAlpha = settings.ribbonAlpha.Build();
+            ribbonBirthAlpha = settings.ribbonBirthAlpha.Build();
+            groundSize = settings.groundSize.Build();
+            groundBirthSize = settings.groundBirthSize.Build();
+            groundBirthAlpha = settings.groundBirthAlpha.Build();
+            ribbonEndColor = settings.ribbonEndColor;
+            ribbonLifetime = settings.ribbonLifetime;
+            groundLifetime = settings.groundLifetime;
+            sourceUnit = settings.sourceUnit;
+            groundWidth = settings.groundWidth;
+            groundTextureSize = settings.groundTextureSize;
+            offsetMin = settings.offsetMin;
+            offsetMax = settings.offsetMax;
+            radiusMin = settings.radiusMin;
+            radiusMax = settings.radiusMax;
             systems = GetComponentsInChildren<ParticleSystem>(true);
         }
         public void StopEmission(float stopAge) {
@@ -158,11 +158,11 @@ namespace ShivMod.Survivors.Shiv.Components {
             duration = Mathf.Min(duration, Mathf.Max(sampledAge, stopAge));
             stopped = true;
             foreach (var p in systems) p.Stop(false, ParticleSystemStopBehavior.StopEmitting);
-            var s = bodyBurst.shape;
+            var shape = bodyBurst.shape;
             // Drops the skinned mesh reference so the burst no longer emits from the actor's body
             // after the stop.
-            s.enabled = false;
-            s.skinnedMeshRenderer = null;
+            shape.enabled = false;
+            shape.skinnedMeshRenderer = null;
         }
 
         /// <summary>
@@ -188,11 +188,11 @@ namespace ShivMod.Survivors.Shiv.Components {
 
             // Prefers the animated body mesh and falls back to any skinned mesh; with none, the
             // burst keeps its authored shape.
-            var chestBone = actor == null ? null : ShivModelBones.FindAnimatedBodyMesh(actor.transform) ?? actor.GetComponentInChildren<SkinnedMeshRenderer>();
-            if (chestBone != null) {
+            var bodyMesh = actor == null ? null : ShivModelBones.FindAnimatedBodyMesh(actor.transform) ?? actor.GetComponentInChildren<SkinnedMeshRenderer>();
+            if (bodyMesh != null) {
                 burst.enabled = true;
                 burst.shapeType = ParticleSystemShapeType.SkinnedMeshRenderer;
-                burst.skinnedMeshRenderer = chestBone;
+                burst.skinnedMeshRenderer = bodyMesh;
                 burst.meshShapeType = ParticleSystemMeshShapeType.Triangle;
             }
             bodyBurst.gameObject.SetActive(showBody);
@@ -351,18 +351,18 @@ namespace ShivMod.Survivors.Shiv.Components {
             bool lightning = (glowPass || pass % 2 == 1) && deadlockTrails && deadlockLight != null;
             // Rescales ages so a shorter or longer dash plays the birth-alpha curve as if it
             // lasted 0.42 s; duration is floored at 0.05 to avoid huge ratios.
-            float renderT = deadlockTrails ? SourceDashDuration / Mathf.Max(0.05f, duration) : 1f;
-            Vector3 forward = pathHeading * new Vector3(Mathf.Cos(angle) * ring, 1.1f + Mathf.Sin(angle) * ring * 0.65f, 0f);
+            float birthTimeScale = deadlockTrails ? SourceDashDuration / Mathf.Max(0.05f, duration) : 1f;
+            Vector3 trailOffset = pathHeading * new Vector3(Mathf.Cos(angle) * ring, 1.1f + Mathf.Sin(angle) * ring * 0.65f, 0f);
             for (int i = 0; i < n; ++i) {
                 var point = live[i];
                 float t = Mathf.Clamp01((age - point.born) / lifetime);
-                var center = point.feet + (crack ? Vector3.up * 0.05f : forward);
+                var center = point.feet + (crack ? Vector3.up * 0.05f : trailOffset);
                 // Tangent from the neighbouring points; at both ends it falls back to a one-sided
                 // difference.
-                var curve = live[Mathf.Min(n - 1, i + 1)].feet - live[Mathf.Max(0, i - 1)].feet;
+                var tangent = live[Mathf.Min(n - 1, i + 1)].feet - live[Mathf.Max(0, i - 1)].feet;
                 // The crack lies flat and faces up; trails face the camera, or -Z with no camera.
                 var viewVector = crack ? Vector3.up : (viewCamera != null ? viewCamera.transform.position - center : Vector3.back).normalized;
-                var sideVector = Vector3.Cross(curve.normalized, viewVector).normalized;
+                var sideVector = Vector3.Cross(tangent.normalized, viewVector).normalized;
                 // Trail width multiples: gradient 2, lightning 5, glow 15. Example: radius 1, unit
                 // 0.0254 and lightning give 2*0.0254*1*5 = 0.254.
                 float width = crack ? groundWidth * Mathf.Max(0f, groundSize.Evaluate(t)) * Mathf.Clamp01(groundBirthSize.Evaluate(point.born)) : 2f * sourceUnit * trackRadius[row] * (glowPass ? 15f : pass % 2 == 0 ? 2f : 5f);
@@ -376,11 +376,11 @@ namespace ShivMod.Survivors.Shiv.Components {
                     color.r = Mathf.Min(1f, color.r);
                     color.a = keepA;
                 }
-                color.a *= Mathf.Clamp01(crack ? groundBirthAlpha.Evaluate(point.born) : ribbonBirthAlpha.Evaluate(point.born * renderT));
+                color.a *= Mathf.Clamp01(crack ? groundBirthAlpha.Evaluate(point.born) : ribbonBirthAlpha.Evaluate(point.born * birthTimeScale));
                 // Random-life trails hold full alpha until 35.6% of life, then smooth to zero.
-                float b = deadlockTrails && t > 0.356f ? 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.356f, 1f, t)) : Mathf.Clamp01(ribbonAlpha.Evaluate(t));
+                float lifeAlpha = deadlockTrails && t > 0.356f ? 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.356f, 1f, t)) : Mathf.Clamp01(ribbonAlpha.Evaluate(t));
                 // The first two points fade in (0, 0.5, 1) so the trail tail has no hard edge.
-                if (!crack) color.a *= b * Mathf.InverseLerp(0f, 2f, i);
+                if (!crack) color.a *= lifeAlpha * Mathf.InverseLerp(0f, 2f, i);
                 vertexBuffer.Add(transform.InverseTransformPoint(center - sideVector * width * 0.5f));
                 vertexBuffer.Add(transform.InverseTransformPoint(center + sideVector * width * 0.5f));
                 float v = point.distance / (crack ? groundTextureSize : 1000f * sourceUnit);
