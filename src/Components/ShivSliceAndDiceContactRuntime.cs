@@ -29,13 +29,13 @@ namespace ShivMod.Survivors.Shiv.Components {
         public int AliveParticles {get{int n=0;foreach(ParticleSystem ps in systems)n+=ps.particleCount;return n;}}
         public int SlashVertices{get{return meshes!=null?meshes[0].vertexCount+meshes[1].vertexCount:0;}}
 
-        public void Configure(ShivSliceAndDiceVisualSettings s) {
-            systems=Array.ConvertAll(s.contactSystems,delegate(string p){return transform.Find(p).GetComponent<ParticleSystem>();});
-            slashMain=transform.Find(s.slashMain).GetComponent<MeshRenderer>();
-            slashDetail=transform.Find(s.slashDetail).GetComponent<MeshRenderer>();
-            spatialAlpha=s.spatialAlpha.Build();spatialSize=s.spatialSize.Build();slashSize=s.slashSize.Build();
-            slashColor=s.BuildSlashColor();slashLifetime=s.slashLifetime;slashRadius=s.slashRadius;
-            mainTextureSize=s.mainTextureSize;detailTextureSize=s.detailTextureSize;
+        public void Configure(ShivSliceAndDiceVisualSettings settings) {
+            systems=Array.ConvertAll(settings.contactSystems,delegate(string p){return transform.Find(p).GetComponent<ParticleSystem>();});
+            slashMain=transform.Find(settings.slashMain).GetComponent<MeshRenderer>();
+            slashDetail=transform.Find(settings.slashDetail).GetComponent<MeshRenderer>();
+            spatialAlpha=settings.spatialAlpha.Build();spatialSize=settings.spatialSize.Build();slashSize=settings.slashSize.Build();
+            slashColor=settings.BuildSlashColor();slashLifetime=settings.slashLifetime;slashRadius=settings.slashRadius;
+            mainTextureSize=settings.mainTextureSize;detailTextureSize=settings.detailTextureSize;
         }
 
         public void Begin(GameObject target,Camera camera,Vector3 origin) {
