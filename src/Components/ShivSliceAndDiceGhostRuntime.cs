@@ -155,7 +155,7 @@ namespace ShivMod.Survivors.Shiv.Components
                 // pose, not the bind pose.
                 animator.Update(0f);
             }
-            else foreach (var animator2 in GetComponentsInChildren<Animator>(true)) animator2.enabled = false;
+            else foreach (var childAnimator in GetComponentsInChildren<Animator>(true)) childAnimator.enabled = false;
             Sample(0f);
         }
 
@@ -178,9 +178,9 @@ namespace ShivMod.Survivors.Shiv.Components
             // the tint is restored from the original value every sample.
             if (overlayInstance != null && overlayInstance.HasProperty("_TintColor"))
             {
-                var stacked = overlayTint;
-                stacked.a *= envelope;
-                overlayInstance.SetColor("_TintColor", stacked);
+                var tint = overlayTint;
+                tint.a *= envelope;
+                overlayInstance.SetColor("_TintColor", tint);
             }
             foreach (var renderer in renderers)
             {
@@ -370,20 +370,20 @@ namespace ShivMod.Survivors.Shiv.Components
             if (bundle == null) return null;
             try
             {
-                var g  = bundle.LoadAsset<GameObject>("ShivV69GameKnifeGhost");
-                var i  = bundle.LoadAsset<GameObject>("ShivV69GameKnifeImpact");
-                var s  = bundle.LoadAsset<GameObject>("ShivV69GameStuckKnife");
-                if (g != null && i != null && s != null)
+                var ghost  = bundle.LoadAsset<GameObject>("ShivV69GameKnifeGhost");
+                var impact = bundle.LoadAsset<GameObject>("ShivV69GameKnifeImpact");
+                var stuck  = bundle.LoadAsset<GameObject>("ShivV69GameStuckKnife");
+                if (ghost != null && impact != null && stuck != null)
                 {
-                    impactTemplate = PrefabAPI.InstantiateClone(i, "ShivKnifeImpactRuntimeTemplate", false);
-                    stuckTemplate  = PrefabAPI.InstantiateClone(s, "ShivStuckKnifeRuntimeTemplate", false);
+                    impactTemplate = PrefabAPI.InstantiateClone(impact, "ShivKnifeImpactRuntimeTemplate", false);
+                    stuckTemplate  = PrefabAPI.InstantiateClone(stuck, "ShivStuckKnifeRuntimeTemplate", false);
                     impactTemplate.SetActive(false); stuckTemplate.SetActive(false);
                     PrepareMaterials(impactTemplate); PrepareMaterials(stuckTemplate);
                     SetVisualLayers(impactTemplate); SetVisualLayers(stuckTemplate);
                     stuckTemplate.AddComponent<ShivKnifeAttachment>();
                     ready = true;
                     ShivDebug.Log("[Shiv] Knife visuals loaded from shivassets.");
-                    return g;
+                    return ghost;
                 }
             }
             catch (System.Exception e) { Debug.LogError("[Shiv] Visual setup failed: " + e); }
