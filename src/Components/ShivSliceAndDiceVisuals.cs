@@ -259,8 +259,8 @@ namespace ShivMod.Survivors.Shiv.Components
         // Settings > Shiv Visuals > Slice and Dice trail ghost pose time.
         public static ConfigEntry<float> poseTimeConfig;
         // How long after Shiv passes a path point the trail ghost there appears
-        // (0 = spawned at the same moment, the old behaviour, which reads as
-        // before-and-after at once rather than a trail).
+        // (0 = spawned at the same moment, which reads as before-and-after
+        // at once rather than a trail).
         public static ConfigEntry<float> delayConfig;
 
         Vector3 start;
@@ -713,10 +713,10 @@ namespace ShivMod.Survivors.Shiv.Components
             // A horizontal heading is used. A zero direction falls back to world forward.
             visual.pathHeading = Util.QuaternionSafeLookRotation(
                 direction.sqrMagnitude > 0.001f ? direction : Vector3.forward);
-            Transform character = body.modelLocator == null ?
+            Transform model = body.modelLocator == null ?
                 null : body.modelLocator.modelTransform;
-            visual.Begin(character == null ?
-                    body.gameObject : character.gameObject,
+            visual.Begin(model == null ?
+                    body.gameObject : model.gameObject,
                 ShivSliceAndDiceAssets.ViewCamera(),
                 feet,
                 Grounded());
@@ -764,7 +764,7 @@ namespace ShivMod.Survivors.Shiv.Components
             Vector3 target = !stopped && body != null ?
                 body.footPosition : feet;
             float previousAge = sampledAge;
-            Vector3 previousFeet = this.feet;
+            Vector3 previousFeet = feet;
             // Frame time is split into steps of at most 1/120 s, with feet interpolated from the
             // last sample to the current target. A 0.05 s frame gives 6 samples. Only the final
             // step passes true.
@@ -848,10 +848,10 @@ namespace ShivMod.Survivors.Shiv.Components
             // from genericFloat.
             if (!initialized)
             {
-                EffectComponent component = GetComponent<EffectComponent>();
+                EffectComponent effectComponent = GetComponent<EffectComponent>();
                 target =
-                    component.effectData.ResolveNetworkedObjectReference();
-                delay = component.effectData.genericFloat;
+                    effectComponent.effectData.ResolveNetworkedObjectReference();
+                delay = effectComponent.effectData.genericFloat;
                 startedAt = Time.time;
                 initialized = true;
                 if (kind == Kind.Contact)
