@@ -421,7 +421,7 @@ namespace ShivMod.Survivors.Shiv.Components
                     if (original == null) continue;
                     if (!materials.TryGetValue(original, out Material copy))
                     {
-                        copy = new Material(original) { name = original.name + "_GameTest1" };
+                        copy = new Material(original) { name = original.name };
                         // Particle renderers keep their materials, apart from the trail material
                         // remap further down.
                         bool convertKnife = !(renderer is ParticleSystemRenderer);
