@@ -12,16 +12,16 @@ namespace ShivMod.Survivors.Shiv.Components {
     public sealed class ShivHealthBarHud : MonoBehaviour {
         static readonly Vector2 rageCentre = new Vector2(-44f, 5f);
         static readonly Vector2 rageSize = new Vector2(10f, 180f);
-        static readonly Color vivaciousGreen = (Color)new Color32(20, 35, 4, 255);
-        static readonly Color healthLowFrame = (Color)new Color32(204, 52, 10, 255);
-        static readonly Color healthLost = (Color)new Color32(204, 52, 10, 255);
-        static readonly Color pendingDamage = (Color)new Color32(232, 127, 61, 255);
-        static readonly Color pendingHeal = (Color)new Color32(122, 165, 69, 255);
-        static readonly Color shieldColor = (Color)new Color32(156, 216, 224, 255);
+        static readonly Color vivaciousGreen = new Color32(20, 35, 4, 255);
+        static readonly Color healthLowFrame = new Color32(204, 52, 10, 255);
+        static readonly Color healthLost = new Color32(204, 52, 10, 255);
+        static readonly Color pendingDamage = new Color32(232, 127, 61, 255);
+        static readonly Color pendingHeal = new Color32(122, 165, 69, 255);
+        static readonly Color shieldColor = new Color32(156, 216, 224, 255);
         static readonly Color barrierColor = new Color(200f / 255f, 161f / 255f, 101f / 255f, 0.6f);
-        static readonly Color offWhite = (Color)new Color32(255, 239, 215, 255);
-        static readonly Color lowHealthLabel = (Color)new Color32(255, 86, 86, 255);
-        static readonly Color shivColor = (Color)new Color32(229, 42, 104, 255);
+        static readonly Color offWhite = new Color32(255, 239, 215, 255);
+        static readonly Color lowHealthLabel = new Color32(255, 86, 86, 255);
+        static readonly Color shivColor = new Color32(229, 42, 104, 255);
         static readonly float[] letterAdvance = { 59f, 57f, 54f, 51f };
 
         const float scale = 1.177f, barX = -467f, barY = 282f, barTilt = 20f, frameW = 68f, frameH = 220f;
@@ -45,20 +45,20 @@ namespace ShivMod.Survivors.Shiv.Components {
             var rect = host.GetComponent<RectTransform>();
             rect.SetParent(target.mainContainer.transform, false);
             Stretch(rect);
-            var component = host.AddComponent<ShivHealthBarHud>();
-            component.body = body;
-            component.bloodletting = body.GetComponent<ShivBloodlettingController>();
-            component.rage = body.GetComponent<ShivRageController>();
-            component.Build(target.mainContainer.transform);
+            var barHud = host.AddComponent<ShivHealthBarHud>();
+            barHud.body = body;
+            barHud.bloodletting = body.GetComponent<ShivBloodlettingController>();
+            barHud.rage = body.GetComponent<ShivRageController>();
+            barHud.Build(target.mainContainer.transform);
             if (target.healthBar) {
                 // The stock bar is hidden through a CanvasGroup alpha instead of being
                 // deactivated. Its own updates keep running, and OnDestroy brings it back by
                 // setting the alpha to 1.
-                component.hiddenVanilla = target.healthBar.GetComponent<CanvasGroup>() ?? target.healthBar.gameObject.AddComponent<CanvasGroup>();
-                component.hiddenVanilla.alpha = 0f;
+                barHud.hiddenVanilla = target.healthBar.GetComponent<CanvasGroup>() ?? target.healthBar.gameObject.AddComponent<CanvasGroup>();
+                barHud.hiddenVanilla.alpha = 0f;
             }
-            component.FindChat(target);
-            return component;
+            barHud.FindChat(target);
+            return barHud;
         }
 
         static void Stretch(RectTransform rect) {
@@ -133,7 +133,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             var fillSprite = Sprite.Create(tex, new Rect(400, tex.height - 342, 25, 342), new Vector2(0.5f, 0.5f));
 
             rageGlow = MakeImage(rageGroup, "Glow", glow, new Color(shivColor.r, shivColor.g, shivColor.b, 0f), new Vector2(34f, 210f), rageCentre, 0f);
-            MakeImage(rageGroup, "Border", null, (Color)new Color32(16, 19, 13, 255), rageSize + new Vector2(3f, 3f), rageCentre, 0f);
+            MakeImage(rageGroup, "Border", null, new Color32(16, 19, 13, 255), rageSize + new Vector2(3f, 3f), rageCentre, 0f);
             MakeImage(rageGroup, "Empty", null, new Color(0f, 0f, 0f, 0.53f), rageSize, rageCentre, 0f);
             rageFill = MakeImage(rageGroup, "Fill", fillSprite, Color.white, rageSize, rageCentre, 0f);
             rageFlash = MakeImage(rageGroup, "Gain flash", fillSprite, new Color(1f, 1f, 1f, 0f), rageSize, rageCentre, 0f);
@@ -144,7 +144,7 @@ namespace ShivMod.Survivors.Shiv.Components {
                 image.fillAmount = 0f;
             }
             for (var i = 1; i < 4; i++) {
-                MakeImage(rageGroup, "Tick", null, (Color)new Color32(16, 19, 13, 255), new Vector2(rageSize.x, 1.5f), rageCentre + new Vector2(0f, -rageSize.y / 2f + rageSize.y * i / 4f), 0f);
+                MakeImage(rageGroup, "Tick", null, new Color32(16, 19, 13, 255), new Vector2(rageSize.x, 1.5f), rageCentre + new Vector2(0f, -rageSize.y / 2f + rageSize.y * i / 4f), 0f);
             }
 
             // The four letters, laid out by their advances and centred under the meter.
@@ -226,14 +226,14 @@ namespace ShivMod.Survivors.Shiv.Components {
             // Keeps the dark slice pinned on the cream's left edge instead of trailing
             // behind it for a beat, without losing what the frame shows the rest of the
             // time: lost damage still holds on the frame, then settles away.
-            var damageSinceLastFrame = Mathf.Max(0f, lastDeferred - deferredFraction);
-            var maximumDamage = Mathf.Max(0f, lastCombined - combined);
+            var pendingDrop = Mathf.Max(0f, lastDeferred - deferredFraction);
+            var combinedDrop = Mathf.Max(0f, lastCombined - combined);
             lastDeferred = deferredFraction;
             lastCombined = combined;
             // Damage taken since the last frame comes off the lost-health trail at once, by the
             // smaller of the drop in pending damage and the drop in combined health. This keeps
             // the trail level with the cream's edge when pending damage turns into real damage.
-            if (trail > combined) trail = Mathf.Max(combined, trail - Mathf.Min(damageSinceLastFrame, maximumDamage));
+            if (trail > combined) trail = Mathf.Max(combined, trail - Mathf.Min(pendingDrop, combinedDrop));
             // Any drop snaps the shown value down at once, and the first frame (shown below zero)
             // starts it at the current value. A rise eases up at no less than 0.25 per second,
             // faster when the gap is wide: a 0.4 gap climbs at 1.6 per second.
@@ -266,10 +266,10 @@ namespace ShivMod.Survivors.Shiv.Components {
             // Regen is held in tenths as an integer, so a rate that moves only in its second
             // decimal place does not rebuild the label. A regen of 2.34 is held as 23 and shown as
             // "2.3".
-            var shownRegen10 = Mathf.RoundToInt(body.regen * 10f);
+            var regenTenths = Mathf.RoundToInt(body.regen * 10f);
             if (shownHealth != shownCurrent) { shownCurrent = shownHealth; current.SetText(shownHealth.ToString()); }
             if (shownMaximum != shownMax) { shownMax = shownMaximum; total.SetText("/ " + shownMaximum.ToString()); }
-            if (shownRegen10 != shownRegen) { shownRegen = shownRegen10; regen.SetText((shownRegen10 / 10f).ToString("0.0")); }
+            if (regenTenths != shownRegen) { shownRegen = regenTenths; regen.SetText((regenTenths / 10f).ToString("0.0")); }
 
             UpdateLowHealth(hc, combined, dt);
             UpdateRage(dt);
@@ -282,8 +282,8 @@ namespace ShivMod.Survivors.Shiv.Components {
         // light up and a warning plays once; below 50% the bar beats softly.
         void UpdateLowHealth(HealthComponent hc, float combined, float dt) {
             var alive = hc.alive;
-            var low = alive && combined < 0.3f;
-            var threatened = alive && combined < 0.5f;
+            var low = alive && combined < lowHealth;
+            var threatened = alive && combined < midHealth;
             var wobble = 1f;
             if (low) wobble = Vibrate(Time.unscaledTime % 0.7f / 0.7f, 1.1f, 1.05f);
             else if (threatened) wobble = Vibrate(Time.unscaledTime % 0.8f / 0.8f, 1.05f, 1.03f);
@@ -298,7 +298,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             // 35% or more; the gap to the 30% trigger keeps it from replaying while health jitters
             // around the threshold. Death disarms it until the body is alive again.
             if (low && alertArmed) { alertArmed = false; ShivLowHealthSfx.Play(body.gameObject); }
-            if (!alive || combined >= 0.35f) alertArmed = alive;
+            if (!alive || combined >= alertRearm) alertArmed = alive;
         }
 
         // Rage meter: flashes on every gain and pulses while enraged.
@@ -387,23 +387,23 @@ namespace ShivMod.Survivors.Shiv.Components {
                 var chat = chatRects[i];
                 if (chat == null) continue;
                 var parent = chat.parent;
-                var scale = parent != null ? parent.lossyScale.x : 1f;
-                if (scale <= 0f) continue;
+                var parentScale = parent != null ? parent.lossyScale.x : 1f;
+                if (parentScale <= 0f) continue;
                 chat.GetWorldCorners(corners);
                 // The width already taken off, converted to world units, is added back to the
                 // right edge. The overlap is then measured against the box's unshrunk width, so
                 // fitting again does not shrink it further.
-                var rightShift = (chatOffsetMax[i].x - chat.offsetMax.x) * scale;
+                var rightShift = (chatOffsetMax[i].x - chat.offsetMax.x) * parentScale;
                 var chatLeft = corners[0].x;
                 var chatRight = corners[2].x + rightShift;
                 // Only when the bar actually occupies this strip (its bottom inside the
                 // box's height), by exactly the overlap with the bar's left edge.
                 var overlap = corners[0].y < barTop && corners[1].y > barBottom
-                    ? chatRight - (barLeft - chatGap * scale)
+                    ? chatRight - (barLeft - chatGap * parentScale)
                     : 0f;
                 // The box is never narrowed below 200 units wide, scaled.
-                overlap = Mathf.Clamp(overlap, 0f, Mathf.Max(0f, chatRight - chatLeft - chatMinWidth * scale));
-                var target = chatOffsetMax[i] - new Vector2(overlap / scale, 0f);
+                overlap = Mathf.Clamp(overlap, 0f, Mathf.Max(0f, chatRight - chatLeft - chatMinWidth * parentScale));
+                var target = chatOffsetMax[i] - new Vector2(overlap / parentScale, 0f);
                 // Small differences are skipped so the layout is not marked dirty on every fit.
                 if ((chat.offsetMax - target).sqrMagnitude > 0.25f) chat.offsetMax = target;
             }
