@@ -31,11 +31,11 @@ namespace ShivMod.Survivors.Shiv.Components {
         }
 
         private static void Toggle<T>(HealthBar bar, bool shiv) where T : MonoBehaviour {
-            var component = bar.GetComponent<T>();
-            if (shiv && component == null) component = bar.gameObject.AddComponent<T>();
+            var overlay = bar.GetComponent<T>();
+            if (shiv && overlay == null) overlay = bar.gameObject.AddComponent<T>();
             // Components that already exist are kept when the source is not a Shiv body and are
             // only disabled, so switching back just enables them again.
-            if (component != null) component.enabled = shiv;
+            if (overlay != null) overlay.enabled = shiv;
         }
     }
 }
