@@ -13,7 +13,7 @@ namespace ShivMod.Survivors.Shiv.Components {
         private const string glyphs = "0123456789/.+-";
         private const float atlasFont = 96f;
         /// <summary>
-        /// Cell size in sheet pixels; the pad is not used by the code shown here.
+        /// Cell size in sheet pixels, and the padding inside each cell before the glyph.
         /// </summary>
         private const float cellW = 100f, cellH = 130f, cellPad = 18f;
         private const float spaceAdvance = 24f;
