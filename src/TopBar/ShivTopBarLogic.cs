@@ -129,32 +129,32 @@ namespace ShivMod.Survivors.Shiv.TopBar
             return value < 0f ? 0f : (value > 1f ? 1f : value);
         }
 
-        public static EnemyTier Classify(EnemySample s)
+        public static EnemyTier Classify(EnemySample sample)
         {
             // Boss-group members, champions and horde groups are Boss tier whatever their elite status.
-            if (s.inBossGroup || s.isChampion || s.hordeGroupId != 0) return EnemyTier.Boss;
+            if (sample.inBossGroup || sample.isChampion || sample.hordeGroupId != 0) return EnemyTier.Boss;
 
             // Elite status only matters here; it never lifts an enemy to Boss.
-            return s.isElite || s.baseMaxHealth >= MidTierBaseHealth ? EnemyTier.Mid : EnemyTier.Normal;
+            return sample.isElite || sample.baseMaxHealth >= MidTierBaseHealth ? EnemyTier.Mid : EnemyTier.Normal;
         }
 
         // Groups with the same slot key share one icon. Each horde group gets its own key, so two
         // packs still count as two warnings; Mithrix's final body shares Mithrix's key.
-        public static string SlotKey(EnemySample s)
+        public static string SlotKey(EnemySample sample)
         {
-            if (s.hordeGroupId != 0)
+            if (sample.hordeGroupId != 0)
             {
                 // Keys are cached per horde id so the per-frame path does not build a new string
                 // each time. The cache is never cleared.
-                if (!hordeKeys.TryGetValue(s.hordeGroupId, out string key))
+                if (!hordeKeys.TryGetValue(sample.hordeGroupId, out string key))
                 {
-                    key = "horde:" + s.hordeGroupId;
-                    hordeKeys[s.hordeGroupId] = key;
+                    key = "horde:" + sample.hordeGroupId;
+                    hordeKeys[sample.hordeGroupId] = key;
                 }
                 return key;
             }
 
-            return s.bodyKey == mithrixFinalBody ? mithrixKey : s.bodyKey;
+            return sample.bodyKey == mithrixFinalBody ? mithrixKey : sample.bodyKey;
         }
 
         /// <summary>
