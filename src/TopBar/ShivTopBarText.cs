@@ -171,16 +171,16 @@ namespace ShivMod.Survivors.Shiv.TopBar
         {
             if (pulpGlyphs != null) return true;
 
-            var loaded = ShivHudSprites.Load("shiv_topbar_glyphs.png");
+            var sheet = ShivHudSprites.Load("shiv_topbar_glyphs.png");
             var json = ReadResource("shiv_topbar_glyphs.json");
-            if (loaded == null || json == null) return false;
+            if (sheet == null || json == null) return false;
 
             // Read before ParseSet, because every sprite rect uses cellHeight.
             cellHeight = ShivTopBarLogic.ParseJsonNumber(json, "cellHeight", cellHeight);
 
-            pulpGlyphs = ParseSet(json, "pulp",   loaded.texture);
-            oracleGlyphs = ParseSet(json, "oracle", loaded.texture);
-            symbolGlyphs = ParseSet(json, "symbol", loaded.texture);
+            pulpGlyphs = ParseSet(json, "pulp",   sheet.texture);
+            oracleGlyphs = ParseSet(json, "oracle", sheet.texture);
+            symbolGlyphs = ParseSet(json, "symbol", sheet.texture);
 
             // Empty sets are logged but still count as loaded, so Load is never retried.
             if (pulpGlyphs.Count == 0 || oracleGlyphs.Count == 0)
@@ -194,18 +194,18 @@ namespace ShivMod.Survivors.Shiv.TopBar
             var glyphs = new Dictionary<char, Glyph>();
             foreach (var entry in ShivTopBarLogic.ParseGlyphSet(json, set))
             {
-                var f = entry.Value;
+                var cell = entry.Value;
                 // Y flips: the description puts the origin at the sheet's top-left,
                 // Rect at the bottom-left; every cell is the same height.
                 var sprite = entry.Key == ' '
                     ? null
                     : Sprite.Create(
                         texture,
-                        new Rect(f[0], texture.height - f[1] - cellHeight, f[2], cellHeight),
+                        new Rect(cell[0], texture.height - cell[1] - cellHeight, cell[2], cellHeight),
                         // Pivot: left edge, vertically centred.
                         new Vector2(0f, 0.5f));
 
-                glyphs[entry.Key] = new Glyph { sprite = sprite, width = f[2], advance = f[3] };
+                glyphs[entry.Key] = new Glyph { sprite = sprite, width = cell[2], advance = cell[3] };
             }
             return glyphs;
         }
