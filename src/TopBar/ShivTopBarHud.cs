@@ -238,9 +238,9 @@ namespace ShivMod.Survivors.Shiv.TopBar
             rect.anchorMax = Vector2.one;
             rect.offsetMin = rect.offsetMax = Vector2.zero;
 
-            ShivTopBarHud component = go.AddComponent<ShivTopBarHud>();
-            component.hud = hud;
-            component.Build();
+            ShivTopBarHud bar = go.AddComponent<ShivTopBarHud>();
+            bar.hud = hud;
+            bar.Build();
         }
 
         private static CharacterMaster LocalMaster(HUD hud)
@@ -507,27 +507,27 @@ namespace ShivMod.Survivors.Shiv.TopBar
 
             // Everything in the run panel except the objective panel is hidden.
             List<string> removed = new List<string>();
-            List<Transform> kept_chain = new List<Transform>();
+            List<Transform> keptChain = new List<Transform>();
             // Collects every ancestor from the objective panel's parent up to the run panel
             // instance itself.
             for (Transform walk = kept.transform.parent; walk != null; walk = walk.parent)
             {
-                kept_chain.Add(walk);
+                keptChain.Add(walk);
                 if (walk == instance.transform) break;
             }
             // If the walk never reaches the instance, the objective panel lives elsewhere and
             // nothing is hidden.
-            if (kept_chain.Count == 0 || kept_chain[kept_chain.Count - 1] != instance.transform)
+            if (keptChain.Count == 0 || keptChain[keptChain.Count - 1] != instance.transform)
                 return;   // not in this instance: never guess at another hierarchy
 
-            foreach (Transform step in kept_chain)
+            foreach (Transform step in keptChain)
             {
             foreach (Transform child in step)
             {
                 if (child == kept.transform) continue;
                 // An ancestor on the chain is kept, or the objective panel would be hidden along
                 // with it.
-                if (kept_chain.Contains(child)) continue;   // still the way down to the kept panel
+                if (keptChain.Contains(child)) continue;   // still the way down to the kept panel
                 Hide(child);
                 removed.Add(child.name);
 
@@ -909,15 +909,15 @@ namespace ShivMod.Survivors.Shiv.TopBar
                 }
             }
 
-            int occupied;
-            // occupied is the number of players that do not fit; when it is above zero the slot at
-            // index `visible` shows "+occupied" in place of a portrait.
-            int visible = ShivTopBarLogic.VisibleTeamCount(teamMasters.Count, sideCapacity, out occupied);
+            int hidden;
+            // hidden is the number of players that do not fit; when it is above zero the slot at
+            // index `visible` shows "+hidden" in place of a portrait.
+            int visible = ShivTopBarLogic.VisibleTeamCount(teamMasters.Count, sideCapacity, out hidden);
 
             for (int i = 0; i < sideCapacity; i++)
             {
                 Slot slot = teamSlots[i];
-                bool show = i < visible || (occupied > 0 && i == visible);
+                bool show = i < visible || (hidden > 0 && i == visible);
                 slot.rect.gameObject.SetActive(show);
                 if (!show) continue;
 
@@ -925,7 +925,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
                 {
                     slot.isLocal = false;
                     if (slot.ult != null) slot.ult.gameObject.SetActive(false);
-                    ShowMore(slot, occupied, true);
+                    ShowMore(slot, hidden, true);
                 }
                 else
                 {
@@ -1000,9 +1000,9 @@ namespace ShivMod.Survivors.Shiv.TopBar
 
                 UpdateUlt(slot, body, alive);
 
-                float roster = alive ? 1f : 0.3f;
+                float tagAlpha = alive ? 1f : 0.3f;
                 // Only writes the alpha when it changes; dead players' tags fade to 0.3.
-                if (slot.tag.canvasRenderer.GetAlpha() != roster) slot.tag.canvasRenderer.SetAlpha(roster);
+                if (slot.tag.canvasRenderer.GetAlpha() != tagAlpha) slot.tag.canvasRenderer.SetAlpha(tagAlpha);
                 slot.tagText.gameObject.SetActive(true);
 
                 slot.glow.enabled = false;
@@ -1167,8 +1167,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
                 }
             }
 
-            int total = samples.Count;
-            enemiesText.SetText(Number(total));
+            enemiesText.SetText(Number(samples.Count));
             // Fills slotData with at most sideCapacity entries; any overflow is expected to come
             // back as an isMore entry.
             ShivTopBarLogic.BuildEnemySlots(samples, sideCapacity, slotData);
