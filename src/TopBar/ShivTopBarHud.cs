@@ -33,7 +33,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
         // — the special skill badge
         private const float ultSize = 22f;
         // Where the badge rests when it is not popping.
-        private static readonly Vector2 UltRest = new Vector2(heroTop, -152f);
+        private static readonly Vector2 UltRest = new Vector2(44f, -152f);
         private const float ultRowH = 26f;
 
         private const int sideCapacity = 6;
@@ -358,7 +358,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
 
             slot.hero = MakeRect(slot.rect, "Hero", 8f, heroTop, heroW, heroH);
             slot.hero.pivot = new Vector2(0.5f, 0f);
-            slot.hero.anchoredPosition = new Vector2(heroTop, -120f);
+            slot.hero.anchoredPosition = new Vector2(44f, -120f);
             slot.hero.localScale = Vector3.one * heroScale;
 
             // Glow sits behind the coin; the pill backs the local player's portrait.
@@ -427,7 +427,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
             Color clockColor = new Color(1f, 0.937f, 0.843f, 0.9f);
 
             RectTransform upper = MakeImage(centre, "Clock row", null, 0f, 0f, centreWidth, 24f, new Color(0f, 0f, 0f, 0.565f)).rectTransform;
-            stageText = Text(upper, "Stage", true, 13f, clockColor, 0f, centreGap, 12f);
+            stageText = Text(upper, "Stage", true, 13f, clockColor, 0f, 10f, 12f);
             levelText = Text(upper, "Level", false, 15f, clockColor, 0.5f, 116f, 12f);
             clockText = Text(upper, "Clock", false, 15f, clockColor, 1f, 222f, 12f);
 
@@ -453,8 +453,8 @@ namespace ShivMod.Survivors.Shiv.TopBar
             fillImage.type = Image.Type.Filled;
             fillImage.fillMethod = Image.FillMethod.Horizontal;
             MakeImage(strip, "Dust", dust, 0f, 0f, centreWidth, 20f, new Color(0f, 0f, 0f, 0.12f));
-            tierText = Text(strip, "Tier", true, 13f, stripText, 0f, 8f, centreGap);
-            nextText = Text(strip, "Next", false, 13f, stripText, 1f, 224f, centreGap);
+            tierText = Text(strip, "Tier", true, 13f, stripText, 0f, 8f, 10f);
+            nextText = Text(strip, "Next", false, 13f, stripText, 1f, 224f, 10f);
         }
 
         private static ShivTopBarText Text(RectTransform parent, string name, bool pulp, float size, Color color, float alignment, float x, float y)
@@ -1226,7 +1226,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
                 ShowMore(slot, data.count, false);
                 // ShowMore forces the group alpha to 1, so the enemy "+" slot's dimmer alpha has
                 // to be set after it.
-                slot.group.alpha = streakFireAlpha;   // ShowMore resets the whole group
+                slot.group.alpha = 0.85f;   // ShowMore resets the whole group
                 return;
             }
 
@@ -1260,7 +1260,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
             slot.tag.rectTransform.anchoredPosition = new Vector2((slotPitch - tagWidth) / 2f, -117f);
             slot.tagText.SetStyle(boss ? 13f : 15f, offWhite);
             slot.tagText.SetText(boss ? (horde ? HordeLabel(data.count) : "BOSS") : Number(data.count));
-            slot.group.alpha = boss ? 1f : streakFireAlpha;
+            slot.group.alpha = boss ? 1f : 0.85f;
         }
 
         private string HordeLabel(int count)
@@ -1551,15 +1551,15 @@ namespace ShivMod.Survivors.Shiv.TopBar
             // First sibling inside the hero, so the fire draws behind the coin and portrait.
             slot.fx.SetAsFirstSibling();   // behind the portrait
             slot.fx.pivot = new Vector2(0.5f, 0.5f);
-            slot.fx.anchoredPosition = new Vector2(itemIconMax, -11f);   // only the scale pivot moves
+            slot.fx.anchoredPosition = new Vector2(36f, -11f);   // only the scale pivot moves
             slot.fxGroup = slot.fx.gameObject.AddComponent<CanvasGroup>();
 
             slot.glowDisc = MakeImage(slot.fx, "Glow", ShivHudSprites.Load("shiv_topbar_coin.png"), 4f, 30f, 80f, 96f,
                 new Color(fireGlow.r, fireGlow.g, fireGlow.b, 0.55f));
             slot.flames = new[]
             {
-                MakeImage(slot.fx, "Flame left", null, 5f, 38f, itemLabelWidth, 68f, new Color(1f, 1f, 1f, streakFireAlpha)),
-                MakeImage(slot.fx, "Flame right", null, 37f, 38f, itemLabelWidth, 68f, new Color(1f, 1f, 1f, streakFireAlpha)),
+                MakeImage(slot.fx, "Flame left", null, 5f, 38f, 46f, 68f, new Color(1f, 1f, 1f, streakFireAlpha)),
+                MakeImage(slot.fx, "Flame right", null, 37f, 38f, 46f, 68f, new Color(1f, 1f, 1f, streakFireAlpha)),
                 MakeImage(slot.fx, "Flame", null, 2f, -4f, 84f, 124f, Color.white)
             };
             // the left flame is the right one mirrored
@@ -1577,7 +1577,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
             }
 
             // The streak text under the bar: the number beside a two-line label.
-            slot.streakRoot = MakeRect(root, "Kill streak text", slot.baseX + heroTop, spreeY, 0f, 0f);
+            slot.streakRoot = MakeRect(root, "Kill streak text", slot.baseX + 44f, spreeY, 0f, 0f);
             slot.streakGroup = slot.streakRoot.gameObject.AddComponent<CanvasGroup>();
             slot.streakNumber = ShivTopBarText.Create(slot.streakRoot, "Count", false, spreeNumberSize, streakText, 0f);
             slot.streakBoss = ShivTopBarText.Create(slot.streakRoot, "Boss", true, spreeLabelSize, streakText, 0f);
@@ -1739,7 +1739,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
                     slot.flecks[fleck].rectTransform.anchoredPosition = new Vector2(fleckX[fleck], -106f + 70f * phase);
                     slot.flecks[fleck].rectTransform.localEulerAngles = new Vector3(0f, 0f, -180f * phase);
                     slot.flecks[fleck].color = new Color(fleckColor.r, fleckColor.g, fleckColor.b,
-                        phase < dropLength ? phase / dropLength : 1f - (phase - dropLength) / (1f - dropLength));
+                        phase < 0.2f ? phase / 0.2f : 1f - (phase - 0.2f) / (1f - 0.2f));
                 }
 
                 float rootAlpha = 1f, rootScale = 1f, rootRoll = -10f, slideBold = 1f;
@@ -1756,7 +1756,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
                         rootRoll = Mathf.Lerp(-30f, -5f, unit);
                         rootAlpha = Mathf.Lerp(0f, 0.5f, unit);
                         slideBold = Mathf.Lerp(1f, 3f, unit);
-                        textShift = new Vector2(0f, centreGap * unit);
+                        textShift = new Vector2(0f, 10f * unit);
                     }
                     else
                     {
@@ -1765,10 +1765,10 @@ namespace ShivMod.Survivors.Shiv.TopBar
                         rootRoll = Mathf.Lerp(-5f, -10f, unit);
                         rootAlpha = Mathf.Lerp(0.5f, 1f, unit);
                         slideBold = Mathf.Lerp(3f, 1f, unit);
-                        textShift = new Vector2(0f, centreGap * (1f - unit));
+                        textShift = new Vector2(0f, 10f * (1f - unit));
                     }
                 }
-                slot.streakRoot.anchoredPosition = new Vector2(slot.baseX + heroTop, -(spreeY + drop)) + textShift;
+                slot.streakRoot.anchoredPosition = new Vector2(slot.baseX + 44f, -(spreeY + drop)) + textShift;
                 slot.streakRoot.localScale = new Vector3(rootScale, rootScale, 1f);
                 slot.streakRoot.localEulerAngles = new Vector3(0f, 0f, -rootRoll);
                 slot.streakGroup.alpha = rootAlpha;
