@@ -973,7 +973,7 @@ namespace ShivMod.Survivors.Shiv.TopBar
                     ? ShivTopBarLogic.PendingFraction(slot.bloodletting.CurrentDeferredDamage, health.health, health.fullHealth, health.fullShield)
                     : 0f;
                 // Critical means alive and under 30% of the combined health and shield.
-                bool critical = alive && fraction < 0.3f;
+                bool critical = alive && fraction < ShivTopBarLogic.LowHealthFraction;
                 bool shivSlot = slot.isShiv;
                 bool streak = shivSlot && ShivTopBarLogic.OnStreak(ShivBossKillTracker.Streak(slot.master));
 
