@@ -17,7 +17,7 @@ public sealed class ShivHiddenKing : MonoBehaviour
 	public enum Mode { ShivRuns, Always, Off }
 	private static ConfigEntry<Mode> mode;
 	private static ConfigEntry<float> distanceConfig;
-	private static ConfigEntry<float> heightConfig;
+	private static ConfigEntry<float> sizeConfig;
 
 	private static Mesh mesh;
 	private static Material material;
@@ -50,7 +50,7 @@ public sealed class ShivHiddenKing : MonoBehaviour
 		distanceConfig = MyConfig.Bind(
 			"Shiv World", "Hidden King distance", 450f,
 			"How far away he is drawn, in metres (kept inside the camera's view distance).");
-		heightConfig = MyConfig.Bind(
+		sizeConfig = MyConfig.Bind(
 			"Shiv World", "Hidden King size", 30f,
 			"How tall he looks, as the angle he covers in degrees (30 = from the horizon to near the top of the screen when you aim level; bigger values cut off his head unless you look up).");
 
@@ -79,17 +79,17 @@ public sealed class ShivHiddenKing : MonoBehaviour
 			var go = new GameObject("Shiv Hidden King") { layer = RoR2.LayerIndex.noCollision.intVal };
 			var filter = go.AddComponent<MeshFilter>();
 			filter.sharedMesh = mesh;
-			var r = go.AddComponent<MeshRenderer>();
-			r.sharedMaterial = material;
-			r.shadowCastingMode = ShadowCastingMode.Off;
-			r.receiveShadows = false;
-			r.lightProbeUsage = LightProbeUsage.Off;
-			r.reflectionProbeUsage = ReflectionProbeUsage.Off;
-			r.allowOcclusionWhenDynamic = false;
-			var comp = go.AddComponent<ShivHiddenKing>();
+			var meshRenderer = go.AddComponent<MeshRenderer>();
+			meshRenderer.sharedMaterial = material;
+			meshRenderer.shadowCastingMode = ShadowCastingMode.Off;
+			meshRenderer.receiveShadows = false;
+			meshRenderer.lightProbeUsage = LightProbeUsage.Off;
+			meshRenderer.reflectionProbeUsage = ReflectionProbeUsage.Off;
+			meshRenderer.allowOcclusionWhenDynamic = false;
+			var king = go.AddComponent<ShivHiddenKing>();
 			// A random starting phase, 0 to 10 radians, so the bob does not start at the same pose
 			// on every stage.
-			comp.bobPhase = UnityEngine.Random.value * 10f;
+			king.bobPhase = UnityEngine.Random.value * 10f;
 			go.SetActive(true);
 			Debug.Log($"[Shiv Hidden King] Watching over {sceneName}.");
 		}
@@ -133,19 +133,19 @@ public sealed class ShivHiddenKing : MonoBehaviour
 		}
 		// Counts are read in the machine's byte order and not checked against the file length, so
 		// a truncated file throws from BlockCopy.
-		int vc = BitConverter.ToInt32(bytes, 8), ic = BitConverter.ToInt32(bytes, 12);
+		int vertexCount = BitConverter.ToInt32(bytes, 8), indexCount = BitConverter.ToInt32(bytes, 12);
 		int o = 16;
-		var floats = new float[vc * 3];
-		// Layout after the header: vc×12 bytes of positions, vc×4 bytes of RGBA colours, ic×4
-		// bytes of indices. With vc = 1000 the colours start at 12016.
-		Buffer.BlockCopy(bytes, o, floats, 0, vc * 12);
-		o += vc * 12;
-		var verts = new Vector3[vc];
-		var cols = new Color32[vc];
+		var floats = new float[vertexCount * 3];
+		// Layout after the header: vertexCount×12 bytes of positions, vertexCount×4 bytes of RGBA
+		// colours, indexCount×4 bytes of indices. With vertexCount = 1000 the colours start at 12016.
+		Buffer.BlockCopy(bytes, o, floats, 0, vertexCount * 12);
+		o += vertexCount * 12;
+		var verts = new Vector3[vertexCount];
+		var cols = new Color32[vertexCount];
 		// The baked colours are sRGB; in linear colour space they are converted first.
 		bool linear = QualitySettings.activeColorSpace == ColorSpace.Linear;
 		float minY = float.MaxValue, maxY = float.MinValue;
-		for (int i = 0; i < vc; i++)
+		for (int i = 0; i < vertexCount; i++)
 		{
 			verts[i] = new Vector3(floats[i * 3], floats[i * 3 + 1], floats[i * 3 + 2]);
 			minY = Mathf.Min(minY, verts[i].y);
@@ -159,9 +159,9 @@ public sealed class ShivHiddenKing : MonoBehaviour
 					bytes[q + 3] / 255f)
 				: new Color32(bytes[q], bytes[q + 1], bytes[q + 2], bytes[q + 3]);
 		}
-		o += vc * 4;
-		var tris = new int[ic];
-		Buffer.BlockCopy(bytes, o, tris, 0, ic * 4);
+		o += vertexCount * 4;
+		var tris = new int[indexCount];
+		Buffer.BlockCopy(bytes, o, tris, 0, indexCount * 4);
 
 		// 32-bit indices let the mesh exceed 65535 vertices.
 		mesh = new Mesh { name = "Shiv Hidden King", indexFormat = IndexFormat.UInt32 };
@@ -187,7 +187,7 @@ public sealed class ShivHiddenKing : MonoBehaviour
 		if (material.HasProperty("_TintColor"))
 			material.SetColor("_TintColor", new Color(0.5f, 0.5f, 0.5f, 0.5f));
 
-		Debug.Log($"[Shiv Hidden King] Loaded: {vc} vertices, {ic / 3} triangles, linear colours {linear}.");
+		Debug.Log($"[Shiv Hidden King] Loaded: {vertexCount} vertices, {indexCount / 3} triangles, linear colours {linear}.");
 		return true;
 	}
 
@@ -241,7 +241,7 @@ public sealed class ShivHiddenKing : MonoBehaviour
 		// bound, so he is never clipped away.
 		float distance = Mathf.Clamp(distanceConfig.Value, 50f, Mathf.Max(60f, cam.farClipPlane * 0.7f));
 		// Scale from the angle he covers instead of a fixed height.
-		float coverDegrees = Mathf.Clamp(heightConfig.Value, 5f, 80f);
+		float coverDegrees = Mathf.Clamp(sizeConfig.Value, 5f, 80f);
 		// Height that covers the chosen angle at that distance: at 450 m and 30°, 2 × 450 × tan
 		// 15° ≈ 241 m.
 		float height = 2f * distance * Mathf.Tan(coverDegrees * 0.5f * Mathf.Deg2Rad);
