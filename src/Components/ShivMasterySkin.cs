@@ -88,13 +88,13 @@ namespace ShivMod.Survivors.Shiv.Components
                     // Materials are cached by name, so parts naming the same material share one
                     // instance and load its textures once.
                     if (!materials.TryGetValue(part.material, out Material material)) { material = MakeMaterial(baseMaterial, part.material, materialFiles); materials[part.material] = material; }
-                    GameObject clone = new GameObject("Gilded Rage " + part.name);
-                    clone.layer = baseRenderer.gameObject.layer;
-                    clone.transform.SetParent(baseRenderer.transform.parent, false);
-                    clone.transform.localPosition = baseRenderer.transform.localPosition;
-                    clone.transform.localRotation = baseRenderer.transform.localRotation;
-                    clone.transform.localScale = baseRenderer.transform.localScale;
-                    SkinnedMeshRenderer smr = clone.AddComponent<SkinnedMeshRenderer>();
+                    GameObject partObject = new GameObject("Gilded Rage " + part.name);
+                    partObject.layer = baseRenderer.gameObject.layer;
+                    partObject.transform.SetParent(baseRenderer.transform.parent, false);
+                    partObject.transform.localPosition = baseRenderer.transform.localPosition;
+                    partObject.transform.localRotation = baseRenderer.transform.localRotation;
+                    partObject.transform.localScale = baseRenderer.transform.localScale;
+                    SkinnedMeshRenderer smr = partObject.AddComponent<SkinnedMeshRenderer>();
                     smr.sharedMesh = mesh;
                     smr.bones = bones;
                     smr.rootBone = baseRenderer.rootBone;
@@ -104,8 +104,8 @@ namespace ShivMod.Survivors.Shiv.Components
                     smr.updateWhenOffscreen = baseRenderer.updateWhenOffscreen;
                     // Parts start inactive, and the caller gets them back to show while the skin
                     // is worn.
-                    clone.SetActive(false);
-                    built.Add(clone);
+                    partObject.SetActive(false);
+                    built.Add(partObject);
                     builtInfos.Add(new CharacterModel.RendererInfo { renderer = smr, defaultMaterial = material, defaultShadowCastingMode = baseRenderer.shadowCastingMode, ignoreOverlays = false });
                 }
                 // Having only the cloth holder and no loaded mesh parts counts as failure, and
@@ -152,7 +152,6 @@ namespace ShivMod.Survivors.Shiv.Components
             holder.transform.localScale = body.transform.localScale;
             List<Transform> solvedBones = new List<Transform>(bones);
             List<Matrix4x4> solvedBindposes = new List<Matrix4x4>(bindposes);
-            Transform[] nodeBonesExport = new Transform[data.nodes.Length];
             int[] staticAnchors = new int[data.nodes.Length];
             for (int i = 0; i < data.nodes.Length; i++)
             {
@@ -169,7 +168,6 @@ namespace ShivMod.Survivors.Shiv.Components
                     transform.SetParent(holder.transform, false);
                     Vector3 rest = new Vector3(node.rest[0], node.rest[1], node.rest[2]);
                     transform.localPosition = rest;
-                    nodeBonesExport[i] = transform;
                     int extra = node.bone - bones.Length;
                     // Gaps are padded with null bones and identity bindposes so node.bone is a
                     // valid index. With 50 rig bones and node.bone 52, slots 50, 51 and 52 are
@@ -200,11 +198,11 @@ namespace ShivMod.Survivors.Shiv.Components
             if (manifest.relicFx == null || manifest.relicFx.Length != 3 || string.IsNullOrEmpty(manifest.relicFxBone)) return;
             Transform bone = clothRoot.Find(manifest.relicFxBone);
             if (bone == null) { UnityEngine.Debug.LogWarning("[Shiv Mastery] relic fx bone " + manifest.relicFxBone + " not found; relic glow stays on the hip."); return; }
-            Transform light = new GameObject("Gilded Rage relic fx").transform;
-            light.SetParent(bone, false);
+            Transform marker = new GameObject("Gilded Rage relic fx").transform;
+            marker.SetParent(bone, false);
             // relicFx is in holder space. The bone was just created unrotated and unscaled under
             // the holder, so subtracting its rest position gives the offset from the bone.
-            light.localPosition = new Vector3(manifest.relicFx[0], manifest.relicFx[1], manifest.relicFx[2]) - bone.localPosition;
+            marker.localPosition = new Vector3(manifest.relicFx[0], manifest.relicFx[1], manifest.relicFx[2]) - bone.localPosition;
         }
         /// <summary>
         /// A specularStrength of -1 means the manifest gave none, and the base material's values
@@ -343,19 +341,19 @@ namespace ShivMod.Survivors.Shiv.Components
             if (rimRamps.TryGetValue(color, out Texture2D cached) && cached != null) return cached;
             // Ramp brightness rises along x: x=0 is black, x=255 is the full colour, and x=128 is
             // about half.
-            const int width = 256, coverRows = 4;
-            Texture2D ramp = new Texture2D(width, coverRows, TextureFormat.RGBA32, false, false) { name = "Gilded Rage rim ramp" }; cached = ramp;
+            const int width = 256, height = 4;
+            Texture2D ramp = new Texture2D(width, height, TextureFormat.RGBA32, false, false) { name = "Gilded Rage rim ramp" };
             ramp.wrapMode = TextureWrapMode.Clamp;
-            Color[] pixels = new Color[width * coverRows];
+            Color[] pixels = new Color[width * height];
             for (int x = 0; x < width; x++)
-                for (int row = 0; row < coverRows; row++)
+                for (int row = 0; row < height; row++)
                     pixels[row * width + x] = Color.Lerp(Color.black, color, (float)x / (width - 1));
-            cached.SetPixels(pixels);
+            ramp.SetPixels(pixels);
             // Passing true as the second argument drops the CPU copy after upload; the cache keeps
             // the texture itself.
-            cached.Apply(false, true);
-            rimRamps[color] = cached;
-            return cached;
+            ramp.Apply(false, true);
+            rimRamps[color] = ramp;
+            return ramp;
         }
 
         private static Texture2D LoadTexture(string file, bool linear)
