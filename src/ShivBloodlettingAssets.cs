@@ -24,16 +24,16 @@ namespace ShivMod.Survivors.Shiv
             if (bundle == null || castPrefab != null) return;
             fullRagePrefab = bundle.LoadAsset<GameObject>("ShivFullRageAuraGame1");
             fullRageRelicPrefab = bundle.LoadAsset<GameObject>("ShivFullRageRelicGame1");
-            GameObject legacyPrefab = bundle.LoadAsset<GameObject>("ShivBloodlettingPurgeGame2");
+            GameObject purgeVisual = bundle.LoadAsset<GameObject>("ShivBloodlettingPurgeGame2");
             // The purge visual prefers Game2 and falls back to Game1. With neither, purgePrefab
             // stays null.
-            if (legacyPrefab == null) legacyPrefab = bundle.LoadAsset<GameObject>("ShivBloodlettingPurgeGame1");
+            if (purgeVisual == null) purgeVisual = bundle.LoadAsset<GameObject>("ShivBloodlettingPurgeGame1");
             GameObject prefab = bundle.LoadAsset<GameObject>("ShivBloodlettingCastGame1");
             var settings = bundle.LoadAsset<TextAsset>("ShivBloodlettingCastGameSettings");
             // Missing cast assets skip all visual setup but don't stop Init with an error.
             if (prefab == null || settings == null)
             {
-                Debug.LogWarning("[Shiv Bloodletting CastGame1] Visual assets unavailable; Bloodletting gameplay remains active.");
+                Debug.LogWarning("[Shiv Bloodletting] Visual assets unavailable; Bloodletting gameplay remains active.");
                 return;
             }
             // Parse throws on incomplete settings, which ends Init before the prefab is modified.
@@ -74,20 +74,20 @@ namespace ShivMod.Survivors.Shiv
             // Assigned only after every step above succeeds, so the guard never treats a failed
             // setup as done.
             castPrefab = prefab;
-            if (legacyPrefab != null)
+            if (purgeVisual != null)
             {
-                foreach (Transform transform in legacyPrefab.GetComponentsInChildren<Transform>(true)) transform.gameObject.layer = LayerIndex.noCollision.intVal;
-                legacyPrefab.AddComponent<NetworkIdentity>();
+                foreach (Transform transform in purgeVisual.GetComponentsInChildren<Transform>(true)) transform.gameObject.layer = LayerIndex.noCollision.intVal;
+                purgeVisual.AddComponent<NetworkIdentity>();
                 // The purge effect lasts 2.15 s, against 1.05 s for the cast.
-                legacyPrefab.AddComponent<DestroyOnTimer>().duration = 2.15f;
-                legacyPrefab.AddComponent<VFXAttributes>().vfxPriority = VFXAttributes.VFXPriority.Always;
-                EffectComponent legacyEffect = legacyPrefab.AddComponent<EffectComponent>();
-                legacyEffect.applyScale = false; legacyEffect.effectIndex = EffectIndex.Invalid;
-                legacyEffect.parentToReferencedTransform = false; legacyEffect.positionAtReferencedTransform = false;
-                legacyPrefab.AddComponent<ShivBloodlettingFollowVisual>();
-                Content.CreateAndAddEffectDef(legacyPrefab); purgePrefab = legacyPrefab;
+                purgeVisual.AddComponent<DestroyOnTimer>().duration = 2.15f;
+                purgeVisual.AddComponent<VFXAttributes>().vfxPriority = VFXAttributes.VFXPriority.Always;
+                EffectComponent purgeEffect = purgeVisual.AddComponent<EffectComponent>();
+                purgeEffect.applyScale = false; purgeEffect.effectIndex = EffectIndex.Invalid;
+                purgeEffect.parentToReferencedTransform = false; purgeEffect.positionAtReferencedTransform = false;
+                purgeVisual.AddComponent<ShivBloodlettingFollowVisual>();
+                Content.CreateAndAddEffectDef(purgeVisual); purgePrefab = purgeVisual;
             }
-            ShivDebug.Log("[Shiv Bloodletting CastGame1] Accepted radial cast visual registered.");
+            ShivDebug.Log("[Shiv Bloodletting] Radial cast visual registered.");
         }
     }
 }

@@ -32,17 +32,17 @@ namespace ShivMod.Survivors.Shiv
 
         public static ShivBloodlettingCastSettings Parse(string json)
         {
-            var value = UnityEngine.JsonUtility.FromJson<ShivBloodlettingCastSettings>(json);
+            var settings = UnityEngine.JsonUtility.FromJson<ShivBloodlettingCastSettings>(json);
             // Only version 1 is accepted, with exactly 30 ropes, 12 particles per orbit, a
             // positive lifetime, at least 4 alpha keys and three 0-255 channels per color. count
             // sizes the rope array the prefab must fill.
-            if (value == null || value.version != 1 || value.count != 30 || value.particlesPerOrbit != 12
-                || value.lifetime <= 0f || value.alphaKeys == null || value.alphaKeys.Length < 4
-                || value.startColor == null || value.startColor.Length != 3 || value.endColor == null || value.endColor.Length != 3)
+            if (settings == null || settings.version != 1 || settings.count != 30 || settings.particlesPerOrbit != 12
+                || settings.lifetime <= 0f || settings.alphaKeys == null || settings.alphaKeys.Length < 4
+                || settings.startColor == null || settings.startColor.Length != 3 || settings.endColor == null || settings.endColor.Length != 3)
             {
                 throw new InvalidOperationException("Bloodletting cast settings are incomplete.");
             }
-            return value;
+            return settings;
         }
     }
 }
