@@ -18,8 +18,8 @@ namespace ShivMod.Survivors.Shiv.Components
         public const float baseDeferredFraction = 0.25f;
         public const float deferredDamageDuration = 6f;
         /// <summary>
-        /// The controller keeps this value but never reads it; callers pass their own fraction to
-        /// ClearDeferredDamage.
+        /// The controller never reads this value itself; Bloodletting starts its clear fraction from
+        /// it and passes that to ClearDeferredDamage.
         /// </summary>
         public const float baseClearFraction = 0.30f;
         public const float deferredTickInterval = 0.1f;

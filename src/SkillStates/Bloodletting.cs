@@ -10,7 +10,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates
     public class Bloodletting : BaseSkillState
     {
         public static float duration = 0.15f;
-        public static float clearFraction = 0.3f;
+        public static float clearFraction = ShivBloodlettingController.baseClearFraction;
 
         public override void OnEnter()
         {
