@@ -35,19 +35,19 @@ namespace ShivMod.Survivors.Shiv
                 foreach (var ri in model.baseRendererInfos)
                     if (ri.defaultMaterial != null) mats.Add(ri.defaultMaterial);
 
-            int n = 0;
+            int tuned = 0;
             foreach (var m in mats)
             {
                 string key = m.name.Replace(" (Instance)", "");
-                if (specular.TryGetValue(key, out var v) && m.HasProperty("_SpecularStrength"))
+                if (specular.TryGetValue(key, out var preset) && m.HasProperty("_SpecularStrength"))
                 {
-                    m.SetFloat("_SpecularStrength", v.x);
-                    m.SetFloat("_SpecularExponent", v.y);
+                    m.SetFloat("_SpecularStrength", preset.x);
+                    m.SetFloat("_SpecularExponent", preset.y);
                     m.SetFloat("_Smoothness", 0f); // keep gloss off
-                    n++;
+                    tuned++;
                 }
             }
-            return n;
+            return tuned;
         }
     }
 }

@@ -38,9 +38,9 @@ namespace ShivMod.Survivors.Shiv.Components
         {
             // The visual needs both the buff and the prefab; losing either hides it on the next
             // frame.
-            bool enabled = body != null && ShivBuffs.fullRageVisualBuff != null && body.HasBuff(ShivBuffs.fullRageVisualBuff)
+            bool shouldShow = body != null && ShivBuffs.fullRageVisualBuff != null && body.HasBuff(ShivBuffs.fullRageVisualBuff)
                 && ShivBloodlettingAssets.fullRagePrefab != null;
-            if (enabled && !shown)
+            if (shouldShow && !shown)
             {
                 shown = true;
                 Transform parent = body.modelLocator != null ? body.modelLocator.modelTransform : transform;
@@ -67,7 +67,7 @@ namespace ShivMod.Survivors.Shiv.Components
                 // Rage effect starts only if the relic bone was found, using the model's x scale.
                 if (relicBone != null) rageFx = ShivRageFx.Begin(relicBone, parent.localScale.x);
             }
-            else if (!enabled && shown)
+            else if (!shouldShow && shown)
             {
                 shown = false;
                 if (aura != null) Destroy(aura);

@@ -143,8 +143,8 @@ namespace ShivMod.Survivors.Shiv.Components
                 solver.TransformState(matrix);
                 // Gravity is taken into holder space and normalized, so a scaled holder does not
                 // change its strength.
-                Vector3 gravityOut = worldInverse.MultiplyVector(Vector3.down).normalized;
-                solver.Advance(Time.deltaTime, new ShivClothSolver.V(gravityOut.x, gravityOut.y, gravityOut.z));
+                Vector3 localGravity = worldInverse.MultiplyVector(Vector3.down).normalized;
+                solver.Advance(Time.deltaTime, new ShivClothSolver.V(localGravity.x, localGravity.y, localGravity.z));
                 // NaN or infinite results are thrown away by restarting rather than reaching the
                 // bones.
                 if (!solver.Finite()) solver.Reset();

@@ -16,18 +16,18 @@ namespace ShivMod.Survivors.Shiv.Components
             Collider root = bones[0].GetComponent<Collider>();
             if (root == null || !root.enabled) return;
             applied = true;
-            Collider[] set = new Collider[bones.Length];
+            Collider[] colliders = new Collider[bones.Length];
             for (int i = 0; i < bones.Length; i++)
             {
-                set[i] = bones[i] != null ? bones[i].GetComponent<Collider>() : null;
+                colliders[i] = bones[i] != null ? bones[i].GetComponent<Collider>() : null;
             }
-            for (int i = 0; i < set.Length; i++)
+            for (int i = 0; i < colliders.Length; i++)
             {
-                for (int j = i + 1; j < set.Length; j++)
+                for (int j = i + 1; j < colliders.Length; j++)
                 {
                     // Every pair is ignored once, n(n-1)/2 calls; bones without a collider are
                     // skipped.
-                    if (set[i] != null && set[j] != null) Physics.IgnoreCollision(set[i], set[j], true);
+                    if (colliders[i] != null && colliders[j] != null) Physics.IgnoreCollision(colliders[i], colliders[j], true);
                 }
             }
             enabled = false;
