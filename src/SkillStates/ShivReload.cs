@@ -23,9 +23,9 @@ namespace ShivMod.Survivors.Shiv.SkillStates
             base.OnEnter();
             // Attack speed is floored at 0.1, capping the reload at 28 s; at attack speed 1 it
             // takes 2.8 s.
-            duration = 2.8f / Mathf.Max(0.1f, attackSpeedStat);
-            midAt = ShivReloadTiming.RealTime(0.48f, duration);
-            endAt = ShivReloadTiming.RealTime(0.9f, duration);
+            duration = ShivWeaponClip.baseReloadDuration / Mathf.Max(0.1f, attackSpeedStat);
+            midAt = ShivReloadTiming.RealTime(ShivReloadTiming.midClipTime, duration);
+            endAt = ShivReloadTiming.RealTime(ShivReloadTiming.endClipTime, duration);
             overlay = ShivReloadOverlay.For(GetModelAnimator());
             if (overlay != null) overlay.Hold(0f);
             startId = ShivReloadSfx.PlayStart(gameObject);
