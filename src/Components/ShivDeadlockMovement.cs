@@ -363,7 +363,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             if (dashing && !dashCamera.isValid) {
                 dashCamera = AddCameraOverride(sliding ? slideCameraDrop : 0f, dashCameraFov, 0.08f, 4f);
             } else if (!dashing && dashCamera.isValid) {
-                RemoveCameraOverride(ref dashCamera, slideAirGrace);
+                RemoveCameraOverride(ref dashCamera, 0.35f);
             }
             SyncAnimator();
             SendAnimationIfChanged();
@@ -380,9 +380,9 @@ namespace ShivMod.Survivors.Shiv.Components {
             }
             crouching = key;
             if (key) {
-                crouchCamera = AddCameraOverride(crouchCameraDrop, 0f, slideSlopeFriction, 2f);
+                crouchCamera = AddCameraOverride(crouchCameraDrop, 0f, 0.15f, 2f);
             } else {
-                RemoveCameraOverride(ref crouchCamera, airDashEndVelocityScale);
+                RemoveCameraOverride(ref crouchCamera, 0.2f);
             }
         }
 
@@ -529,12 +529,12 @@ namespace ShivMod.Survivors.Shiv.Components {
             Vector3 wall = -new Vector3(hit.normal.x, 0f, hit.normal.z).normalized;
             // The probe point sits 0.05 m above the tallest mantle and just past the face. If that
             // point is inside geometry, the wall is taller than mantlable.
-            Vector3 probe = new Vector3(hit.point.x, foot.y + mantleMaxHeight + slideFlatGraceFriction, hit.point.z) + wall * (radius + slideSlopeFriction);
+            Vector3 probe = new Vector3(hit.point.x, foot.y + mantleMaxHeight + 0.05f, hit.point.z) + wall * (radius + 0.15f);
             if (Physics.CheckSphere(probe, 0.1f, mask, QueryTriggerInteraction.Ignore)) {
                 return false;
             }
             // The top must be walkable, with a normal y of at least 0.7, roughly 45° or less.
-            if (!Physics.Raycast(probe, Vector3.down, out hit, mantleMaxHeight + slideFlatGraceFriction - probeHeight, mask, QueryTriggerInteraction.Ignore) || hit.normal.y < 0.7f) {
+            if (!Physics.Raycast(probe, Vector3.down, out hit, mantleMaxHeight + 0.05f - probeHeight, mask, QueryTriggerInteraction.Ignore) || hit.normal.y < 0.7f) {
                 return false;
             }
             top = hit.point;
@@ -543,7 +543,7 @@ namespace ShivMod.Survivors.Shiv.Components {
                 return false;
             }
             // Room for the body's capsule, slightly narrowed, standing on the top.
-            if (Physics.CheckCapsule(top + Vector3.up * (radius + slideFlatGraceFriction), top + Vector3.up * (height - radius + slideFlatGraceFriction), radius * 0.95f, mask, QueryTriggerInteraction.Ignore)) {
+            if (Physics.CheckCapsule(top + Vector3.up * (radius + 0.05f), top + Vector3.up * (height - radius + 0.05f), radius * 0.95f, mask, QueryTriggerInteraction.Ignore)) {
                 return false;
             }
             // Head clearance straight up for the whole rise.
@@ -1219,7 +1219,7 @@ namespace ShivMod.Survivors.Shiv.Components {
 
         private void SetSlideCamera(bool on) {
             if (on) {
-                slideCamera = AddCameraOverride(slideCameraDrop, slideCameraFov, slideSlopeFriction, 3f);
+                slideCamera = AddCameraOverride(slideCameraDrop, slideCameraFov, 0.15f, 3f);
             } else {
                 RemoveCameraOverride(ref slideCamera, 0.3f);
             }
