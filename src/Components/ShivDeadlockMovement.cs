@@ -96,7 +96,7 @@ namespace ShivMod.Survivors.Shiv.Components {
         private InputBankTest inputBank;
         private EntityStateMachine bodyMachine;
 
-        private float stamina = 3f;
+        private float stamina = maxStamina;
         private bool dashQueued;
         private bool dashing;
         private bool dashGrounded;
@@ -250,7 +250,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             motor.stepOffset = Mathf.Max(motor.stepOffset, maxStepHeight);
             motor.stepHandlingMethod = KinematicCharacterController.StepHandlingMethod.Extra;
             motor.ledgeHandling = true;
-            var kcc = ((KinematicCharacterController.BaseCharacterController)motor).Motor;
+            var kcc = motor.Motor;
             if (kcc != null) {
                 kcc.MaxStableDenivelationAngle = Mathf.Max(kcc.MaxStableDenivelationAngle, maxStableDenivelationAngle);
             }
@@ -489,14 +489,14 @@ namespace ShivMod.Survivors.Shiv.Components {
                 horizontal = h.normalized * Mathf.Max(horizontal.magnitude, body.moveSpeed * Mathf.Min(1f, h.magnitude));
             }
             v = horizontal;
-            v.y = (body.jumpPower * 1.03f);
+            v.y = body.jumpPower * 1.03f;
             Launch(v);
             return true;
         }
 
         private void Launch(Vector3 velocity) {
             regenPenaltyUntil = Time.fixedTime + jumpRegenPenaltyDuration;
-            ((KinematicCharacterController.BaseCharacterController)motor).Motor.ForceUnground(0.1f);
+            motor.Motor.ForceUnground(0.1f);
             motor.velocity = velocity;
             Animator jumpAnimator = MovementAnimator();
             if (jumpAnimator != null) {
@@ -583,7 +583,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             mantling = true;
             dashing = false;
             EndSlide();
-            ((KinematicCharacterController.BaseCharacterController)motor).Motor.ForceUnground(0.1f);
+            motor.Motor.ForceUnground(0.1f);
             // Zeroed velocity is replaced every tick by MantleVelocity through the UpdateVelocity
             // hook.
             motor.velocity = Vector3.zero;
@@ -640,7 +640,7 @@ namespace ShivMod.Survivors.Shiv.Components {
                 return;
             }
             if (mantleRising) {
-                ((KinematicCharacterController.BaseCharacterController)motor).Motor.ForceUnground(0.1f);
+                motor.Motor.ForceUnground(0.1f);
             }
         }
 
@@ -842,7 +842,7 @@ namespace ShivMod.Survivors.Shiv.Components {
         }
 
         private void GroundStep(CharacterMotor self, Vector3 before, ref Vector3 currentVelocity, float deltaTime) {
-            Vector3 groundNormal = ((KinematicCharacterController.BaseCharacterController)self).Motor.GroundingStatus.GroundNormal;
+            Vector3 groundNormal = self.Motor.GroundingStatus.GroundNormal;
             Vector3 horiz = new Vector3(before.x, 0f, before.z);
             float speedBefore = horiz.magnitude;
             if (speedBefore > 0.0001f) {
@@ -868,7 +868,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             }
             float verticalBefore = currentVelocity.y;
             if (horiz.sqrMagnitude > 0.0001f) {
-                Vector3 slopeDir = ((KinematicCharacterController.BaseCharacterController)self).Motor.GetDirectionTangentToSurface(horiz.normalized, groundNormal).normalized;
+                Vector3 slopeDir = self.Motor.GetDirectionTangentToSurface(horiz.normalized, groundNormal).normalized;
                 float flatness = new Vector2(slopeDir.x, slopeDir.z).magnitude;
                 // The horizontal speed is laid back along the surface tangent. AlongSlopeSpeed
                 // corrects for how flat that tangent is, so the ground speed over the slope
@@ -1252,14 +1252,14 @@ namespace ShivMod.Survivors.Shiv.Components {
         }
 
         private void SlideStep(CharacterMotor self, ref Vector3 currentVelocity, float deltaTime) {
-            Vector3 groundNormal = ((KinematicCharacterController.BaseCharacterController)self).Motor.GroundingStatus.GroundNormal;
+            Vector3 groundNormal = self.Motor.GroundingStatus.GroundNormal;
             float slopeAngle = Vector3.Angle(groundNormal, Vector3.up);
             Vector3 v = slideVelocity;
             float speed = v.magnitude;
             Vector3 wish = self.moveDirection;
             // π/2 rad per second matches slideTurnDegreesPerSecond (90°). forcedSlide is passed
             // through so forced slides can steer differently.
-            ShivMovementMath.SteerSlide(ref v.x, ref v.z, wish.x, wish.z, 1.5707964f * deltaTime, forcedSlide);
+            ShivMovementMath.SteerSlide(ref v.x, ref v.z, wish.x, wish.z, slideTurnDegreesPerSecond * Mathf.Deg2Rad * deltaTime, forcedSlide);
             float ghostFriction = groundFriction != null ? groundFriction.Value : 5f;
             // For the first 0.6 s, flat friction is 0.05 × ground friction; after that it rises to
             // 0.8 ×. Slope branches below replace either value with 0.15.
@@ -1297,7 +1297,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             // along the surface, so the two differ on slopes.
             slideVelocity = v;
             currentVelocity = v.sqrMagnitude > 0.0001f
-                ? ((KinematicCharacterController.BaseCharacterController)self).Motor.GetDirectionTangentToSurface(v.normalized, groundNormal) * v.magnitude
+                ? self.Motor.GetDirectionTangentToSurface(v.normalized, groundNormal) * v.magnitude
                 : Vector3.zero;
         }
 
