@@ -374,12 +374,12 @@ namespace ShivMod.Survivors.Shiv.Components {
         private void UpdateCrouch(bool grounded) {
             // Crouch is the slide key held on the ground with no other movement action in
             // progress, so crouch, slide and dash never overlap.
-            bool key = slideHeld && grounded && !sliding && !dashing && !mantling && InNormalMovement();
-            if (key == crouching) {
+            bool crouch = slideHeld && grounded && !sliding && !dashing && !mantling && InNormalMovement();
+            if (crouch == crouching) {
                 return;
             }
-            crouching = key;
-            if (key) {
+            crouching = crouch;
+            if (crouch) {
                 crouchCamera = AddCameraOverride(crouchCameraDrop, 0f, 0.15f, 2f);
             } else {
                 RemoveCameraOverride(ref crouchCamera, 0.2f);
@@ -466,10 +466,10 @@ namespace ShivMod.Survivors.Shiv.Components {
             if (move.sqrMagnitude < 0.01f) {
                 return "nothing";
             }
-            Vector3 fwd = new Vector3(inputBank.aimDirection.x, 0f, inputBank.aimDirection.z).normalized;
-            float d = Vector3.Dot(move.normalized, fwd);
-            float right = Vector3.Dot(move.normalized, Vector3.Cross(Vector3.up, fwd));
-            return Mathf.Abs(d) >= Mathf.Abs(right) ? (d >= 0f ? "W" : "S") : (right >= 0f ? "D" : "A");
+            Vector3 facing = new Vector3(inputBank.aimDirection.x, 0f, inputBank.aimDirection.z).normalized;
+            float forward = Vector3.Dot(move.normalized, facing);
+            float right = Vector3.Dot(move.normalized, Vector3.Cross(Vector3.up, facing));
+            return Mathf.Abs(forward) >= Mathf.Abs(right) ? (forward >= 0f ? "W" : "S") : (right >= 0f ? "D" : "A");
         }
 
         // A midair jump that costs one stamina, applied directly to the motor.
@@ -480,13 +480,13 @@ namespace ShivMod.Survivors.Shiv.Components {
             airJumpsUsed++;
             stamina--;
             Vector3 v = motor.velocity;
-            Vector3 h = inputBank != null ? inputBank.moveVector : Vector3.zero;
-            h.y = 0f;
+            Vector3 input = inputBank != null ? inputBank.moveVector : Vector3.zero;
+            input.y = 0f;
             Vector3 horizontal = new Vector3(v.x, 0f, v.z);
-            if (h.sqrMagnitude > 0.01f) {
+            if (input.sqrMagnitude > 0.01f) {
                 // With input, the jump turns momentum toward the input and keeps at least the
                 // current horizontal speed, or run speed scaled by stick tilt if that is larger.
-                horizontal = h.normalized * Mathf.Max(horizontal.magnitude, body.moveSpeed * Mathf.Min(1f, h.magnitude));
+                horizontal = input.normalized * Mathf.Max(horizontal.magnitude, body.moveSpeed * Mathf.Min(1f, input.magnitude));
             }
             v = horizontal;
             v.y = body.jumpPower * 1.03f;
@@ -784,9 +784,9 @@ namespace ShivMod.Survivors.Shiv.Components {
                 return;
             }
             if (controller.dashing) {
-                Vector3 d = controller.dashDirection * controller.CurrentDashSpeed();
-                currentVelocity.x = d.x;
-                currentVelocity.z = d.z;
+                Vector3 dashVelocity = controller.dashDirection * controller.CurrentDashSpeed();
+                currentVelocity.x = dashVelocity.x;
+                currentVelocity.z = dashVelocity.z;
                 // A ground dash keeps the motor's vertical speed so it follows slopes and steps.
                 // An air dash zeroes it, so the body holds its height for the whole dash.
                 if (!controller.dashGrounded) {
@@ -932,8 +932,8 @@ namespace ShivMod.Survivors.Shiv.Components {
             // carries its own tracked velocity rather than the motor's.
             Vector3 carried = controller.sliding ? controller.slideVelocity : new Vector3(motor.velocity.x, 0f, motor.velocity.z);
             orig(motor, body, horizontalBonus, verticalBonus, vault);
-            Vector3 base0 = new Vector3(motor.velocity.x, 0f, motor.velocity.z);
-            if (carried.sqrMagnitude > base0.sqrMagnitude) {
+            Vector3 stockHorizontal = new Vector3(motor.velocity.x, 0f, motor.velocity.z);
+            if (carried.sqrMagnitude > stockHorizontal.sqrMagnitude) {
                 motor.velocity = new Vector3(carried.x, motor.velocity.y, carried.z);
             }
             controller.OnJumped();
@@ -1000,9 +1000,9 @@ namespace ShivMod.Survivors.Shiv.Components {
                 return;
             }
             dashJumpTracking = false;
-            Vector3 d = body.footPosition - dashJumpStartPosition;
+            Vector3 travel = body.footPosition - dashJumpStartPosition;
             if (ShivDebug.Enabled) {
-                Log.Info($"[ShivMove] dash-jump landed: {new Vector3(d.x, 0f, d.z).magnitude:0.0} m in {Time.fixedTime - dashJumpStartTime:0.00} s (height change {d.y:0.0} m; Deadlock 19 m)");
+                Log.Info($"[ShivMove] dash-jump landed: {new Vector3(travel.x, 0f, travel.z).magnitude:0.0} m in {Time.fixedTime - dashJumpStartTime:0.00} s (height change {travel.y:0.0} m; Deadlock 19 m)");
             }
         }
 
@@ -1260,7 +1260,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             // π/2 rad per second matches slideTurnDegreesPerSecond (90°). forcedSlide is passed
             // through so forced slides can steer differently.
             ShivMovementMath.SteerSlide(ref v.x, ref v.z, wish.x, wish.z, slideTurnDegreesPerSecond * Mathf.Deg2Rad * deltaTime, forcedSlide);
-            float ghostFriction = groundFriction != null ? groundFriction.Value : 5f;
+            float baseFriction = groundFriction != null ? groundFriction.Value : 5f;
             // For the first 0.6 s, flat friction is 0.05 × ground friction; after that it rises to
             // 0.8 ×. Slope branches below replace either value with 0.15.
             float friction = slideAge < slideFlatGraceTime ? slideFlatGraceFriction : slideFlatFriction;
@@ -1291,7 +1291,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             if (speed > 0.0001f) {
                 // Friction is proportional to speed, so speed decays exponentially. At 10 m/s with
                 // 0.8 × 5 × 0.02 = 0.08, the slide loses 0.8 m/s this tick.
-                v *= Mathf.Max(0f, speed - speed * friction * ghostFriction * deltaTime) / speed;
+                v *= Mathf.Max(0f, speed - speed * friction * baseFriction * deltaTime) / speed;
             }
             // slideVelocity is horizontal and persists across ticks. The motor receives it laid
             // along the surface, so the two differ on slopes.
@@ -1321,15 +1321,15 @@ namespace ShivMod.Survivors.Shiv.Components {
 
         // Applies the key map and the killing blow aim before the stock input gathering.
         private static void GenericCharacterMain_GatherInputs(On.EntityStates.GenericCharacterMain.orig_GatherInputs orig, EntityStates.GenericCharacterMain self) {
-            if (byObject.TryGetValue(self.outer.gameObject, out ShivDeadlockMovement targeting) && targeting.inputBank != null && targeting.IsLocalPlayer()) {
+            if (byObject.TryGetValue(self.outer.gameObject, out ShivDeadlockMovement move) && move.inputBank != null && move.IsLocalPlayer()) {
                 if (KeyMapActive()) {
-                    targeting.ApplyKeyMap();
+                    move.ApplyKeyMap();
                 }
-                if (targeting.killingBlowAim == null) {
-                    targeting.killingBlowAim = targeting.GetComponent<ShivKillingBlowAim>();
+                if (move.killingBlowAim == null) {
+                    move.killingBlowAim = move.GetComponent<ShivKillingBlowAim>();
                 }
-                if (targeting.killingBlowAim != null) {
-                    targeting.killingBlowAim.Process(targeting.inputBank);
+                if (move.killingBlowAim != null) {
+                    move.killingBlowAim.Process(move.inputBank);
                 }
             }
             orig(self);
@@ -1337,13 +1337,13 @@ namespace ShivMod.Survivors.Shiv.Components {
 
         // Equipment key: read the mapped key instead of the Equipment action, since RoR2's Q is Shiv's melee.
         private static void EquipmentSlot_FixedUpdate(On.RoR2.EquipmentSlot.orig_FixedUpdate orig, EquipmentSlot self) {
-            if (KeyMapActive() && self != null && byObject.TryGetValue(self.gameObject, out ShivDeadlockMovement body) && body.inputBank != null && body.IsLocalPlayer()) {
+            if (KeyMapActive() && self != null && byObject.TryGetValue(self.gameObject, out ShivDeadlockMovement move) && move.inputBank != null && move.IsLocalPlayer()) {
                 LocalUser user = LocalUserManager.GetFirstLocalUser();
                 bool inMenu = user == null || user.isUIFocused;
                 // Pushed every tick, so the button's down and held edges stay correct frame to
                 // frame.
-                body.equipmentButton.PushState(!inMenu && Input.GetKey(equipmentKey.Value));
-                body.inputBank.activateEquipment = body.equipmentButton;
+                move.equipmentButton.PushState(!inMenu && Input.GetKey(equipmentKey.Value));
+                move.inputBank.activateEquipment = move.equipmentButton;
             }
             orig(self);
         }
