@@ -34,10 +34,10 @@ namespace ShivMod.Survivors.Shiv.Components
             rt.SetParent(parent, false);
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = Vector2.zero;
-            var hud2 = go.AddComponent<ShivStaminaHud>();
-            hud2.movement = owner;
-            hud2.Build();
-            return hud2;
+            var staminaHud = go.AddComponent<ShivStaminaHud>();
+            staminaHud.movement = owner;
+            staminaHud.Build();
+            return staminaHud;
         }
 
         RectTransform shaker;          // parent of the arcs, whose anchoredPosition is the whole-HUD shake
@@ -83,10 +83,10 @@ namespace ShivMod.Survivors.Shiv.Components
         Image Arc(int index, Sprite sprite, Color color, string name)
         {
             const int count = 3;
-            // Centers the three arcs on the top of the ring: p is 1, 0, -1 for index 0, 1, 2, so
-            // with 33.5 degrees per step the centers sit at 33.5, 0 and -33.5 degrees.
-            float p = (count - 1) / 2f - index;
-            float center = (arcSpan + arcGap) * p;
+            // Centers the three arcs on the top of the ring: offset is 1, 0, -1 for index 0, 1,
+            // 2, so with 33.5 degrees per step the centers sit at 33.5, 0 and -33.5 degrees.
+            float offset = (count - 1) / 2f - index;
+            float center = (arcSpan + arcGap) * offset;
             var rt = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
             rt.SetParent(shaker, false);
             rt.sizeDelta = new Vector2(ringSize, ringSize);
@@ -192,7 +192,7 @@ namespace ShivMod.Survivors.Shiv.Components
         const float heartMinPixels = 34f;
         const float heartMaxPixels = 88f;
         // The prompt hangs this far above the body's EDGE, not its center (see DrawAssassinate).
-        const float heartGap = 0.6f;
+        const float promptGap = 0.6f;
         // Glow is one extra soft red heart behind the core; the ring reads as a heartbeat.
         const float glowScale = 1.9f;   // red halo size relative to the heart
         const float ringPeriod = 1.2f;
@@ -258,11 +258,11 @@ namespace ShivMod.Survivors.Shiv.Components
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
             {
                 if (body == null || body == ownerBody) continue;
-                HealthComponent target = body.healthComponent;
-                if (target == null || !target.alive) continue;
+                HealthComponent health = body.healthComponent;
+                if (health == null || !health.alive) continue;
                 if (body.teamComponent != null && body.teamComponent.teamIndex == shivTeam) continue;
                 if ((body.corePosition - ownerBody.corePosition).sqrMagnitude > rangeSq) continue;
-                if (target.combinedHealthFraction > ShivMod.Survivors.Shiv.SkillStates.KillingBlow.executeThreshold)
+                if (health.combinedHealthFraction > ShivMod.Survivors.Shiv.SkillStates.KillingBlow.executeThreshold)
                     continue;
                 stale.Remove(body);
                 if (!marks.ContainsKey(body))
@@ -290,9 +290,9 @@ namespace ShivMod.Survivors.Shiv.Components
             foreach (CharacterBody body in marks.Keys)
             {
                 if (body == null) continue;
-                float distance = (body.corePosition - ownerBody.corePosition).sqrMagnitude;
-                if (distance >= nearestSq) continue;
-                nearestSq = distance;
+                float distanceSq = (body.corePosition - ownerBody.corePosition).sqrMagnitude;
+                if (distanceSq >= nearestSq) continue;
+                nearestSq = distanceSq;
                 nearest = body;
             }
             return nearest != null ? nearest.gameObject : null;
@@ -385,24 +385,24 @@ namespace ShivMod.Survivors.Shiv.Components
                 // Points behind the camera are skipped; projecting them would mirror onto the
                 // screen.
                 if (screen.z <= 0f) continue;
-                float heart = Mathf.Clamp(heartWorldSize * screenScale / screen.z, heartMinPixels, heartMaxPixels);
+                float heartSize = Mathf.Clamp(heartWorldSize * screenScale / screen.z, heartMinPixels, heartMaxPixels);
                 float age = now - entry.Value.start;
                 if (age < popLength)
-                    heart *= Mathf.Lerp(0.4f, 1f, age / popLength);
+                    heartSize *= Mathf.Lerp(0.4f, 1f, age / popLength);
                 // GUI space has y down while screen space has y up, so y is flipped.
                 Vector2 centre = new Vector2(screen.x, Screen.height - screen.y);
                 if (glowTexture != null)
                     Draw(glowTexture, centre,
-                        heart * glowScale, new Color(heartRed.r, heartRed.g, heartRed.b, 0.55f));
+                        heartSize * glowScale, new Color(heartRed.r, heartRed.g, heartRed.b, 0.55f));
                 if (ringTexture != null)
                 {
                     // The ring grows from 1x to 3x the heart and fades out over each 1.2s cycle,
                     // then restarts.
                     float phase = Mathf.Repeat(age / ringPeriod, 1f);
-                    Draw(ringTexture, centre, heart * Mathf.Lerp(1f, ringMaxScale, phase),
+                    Draw(ringTexture, centre, heartSize * Mathf.Lerp(1f, ringMaxScale, phase),
                         new Color(ringPink.r, ringPink.g, ringPink.b, 0.8f * (1f - phase)));
                 }
-                Draw(heartTexture, centre, heart, Color.white);
+                Draw(heartTexture, centre, heartSize, Color.white);
                 DrawAssassinate(target);
             }
             GUI.color = oldColor;
@@ -411,11 +411,11 @@ namespace ShivMod.Survivors.Shiv.Components
         static readonly GUIContent assassinateText = new GUIContent("ASSASSINATE!");
         static GUIStyle assassinateStyle;
 
-        // Project a point heartGap above the body's top edge, so the prompt tracks the body's size
+        // Project a point promptGap above the body's top edge, so the prompt tracks the body's size
         // instead of a fixed screen offset.
         void DrawAssassinate(CharacterBody target)
         {
-            Vector3 screen = sceneCamera.WorldToScreenPoint(target.corePosition + Vector3.up * (target.bestFitRadius + heartGap));
+            Vector3 screen = sceneCamera.WorldToScreenPoint(target.corePosition + Vector3.up * (target.bestFitRadius + promptGap));
             if (screen.z <= 0f) return;
             if (assassinateStyle == null)
                 assassinateStyle = new GUIStyle(GUI.skin.label)
@@ -459,8 +459,8 @@ namespace ShivMod.Survivors.Shiv.Components
 
         static Texture TextureOf(string file)
         {
-            Sprite s = ShivHudSprites.Load(file);
-            return s != null ? s.texture : null;
+            Sprite sprite = ShivHudSprites.Load(file);
+            return sprite != null ? sprite.texture : null;
         }
     }
 }
