@@ -62,10 +62,10 @@ namespace ShivMod.Survivors.Shiv.Components
             root.anchorMin = root.anchorMax = new Vector2(0.5f, 0.5f);
             root.sizeDelta = new Vector2(120f, 30f);
             root.anchoredPosition = new Vector2(0f, below);
-            ShivAmmoHud hud2 = holder.AddComponent<ShivAmmoHud>();
-            hud2.clip = owner;
-            hud2.Build(root);
-            return hud2;
+            ShivAmmoHud ammoHud = holder.AddComponent<ShivAmmoHud>();
+            ammoHud.clip = owner;
+            ammoHud.Build(root);
+            return ammoHud;
         }
 
         void Build(RectTransform rect)
@@ -92,14 +92,14 @@ namespace ShivMod.Survivors.Shiv.Components
 
         void Centre(string current)
         {
-            float first = ShivDeadlockDigits.Measure(current, fontSize);
-            float second = ShivDeadlockDigits.Measure(MaxText, fontSize);
+            float countWidth = ShivDeadlockDigits.Measure(current, fontSize);
+            float maxWidth = ShivDeadlockDigits.Measure(MaxText, fontSize);
             // Centres count, gap and max text together. Example: a count 20 wide and a max 40 wide
             // give left = -(20+5+40)/2 = -32.5, so the count ends at -12.5 and the max starts at
             // -7.5.
-            float left = -(first + gap + second) * 0.5f;
-            count.transform.GetComponent<RectTransform>().anchoredPosition = new Vector2(left + first, 0f);
-            max.transform.GetComponent<RectTransform>().anchoredPosition = new Vector2(left + first + gap, 0f);
+            float left = -(countWidth + gap + maxWidth) * 0.5f;
+            count.transform.GetComponent<RectTransform>().anchoredPosition = new Vector2(left + countWidth, 0f);
+            max.transform.GetComponent<RectTransform>().anchoredPosition = new Vector2(left + countWidth + gap, 0f);
         }
 
         static Image MakeBar(RectTransform parent, Color color)
