@@ -269,12 +269,12 @@ namespace ShivMod.Survivors.Shiv.Components {
                 slot.canvas = slot.chargeBar.GetComponentInParent<Canvas>();
             }
             // Divider half-width in canvas units, about 0.75 screen pixels at any canvas scale.
-            float screenPixel = slot.canvas != null && slot.canvas.rootCanvas.scaleFactor > 0f
+            float scaleFactor = slot.canvas != null && slot.canvas.rootCanvas.scaleFactor > 0f
                 ? slot.canvas.rootCanvas.scaleFactor : 1f;
             // At scale factor 1.5 this gives 0.5 canvas units, or 1.5 screen pixels wide in total.
             // The floor of 0.5 keeps dividers at least one canvas unit wide at large scale
             // factors.
-            float halfWidthUi = Mathf.Max(0.5f, 0.75f / screenPixel);
+            float halfWidthUi = Mathf.Max(0.5f, 0.75f / scaleFactor);
             // Dividers are only ever added and never removed. Extras from a larger earlier
             // maxStock stay in the list and are hidden by the loop below.
             while (slot.dividers.Count < stages - 1) {
