@@ -207,15 +207,15 @@ namespace ShivMod.Survivors.Shiv.Components {
             // motion angle, then [phase] plays them in place.
             float step = angle / 45f;
             // Angle is in [0, 360), so the modulo only guards the 8 that rounding could give.
-            int a = Mathf.FloorToInt(step) % directions.Length;
-            // Fraction toward the next clockwise clip; for 100 degrees, a = 2 (E) and t = 0.22
-            // toward SE.
+            int direction = Mathf.FloorToInt(step) % directions.Length;
+            // Fraction toward the next clockwise clip; for 100 degrees, direction = 2 (E) and
+            // t = 0.22 toward SE.
             float t = step - Mathf.Floor(step);
             if (t > 0.001f) {
-                directions[(a + 1) % directions.Length].SampleAnimation(target, phase);
+                directions[(direction + 1) % directions.Length].SampleAnimation(target, phase);
                 Capture(bones, nextRotation, nextPosition);
             }
-            directions[a].SampleAnimation(target, phase);
+            directions[direction].SampleAnimation(target, phase);
             // Blend is a no-op at t near zero, so the stale nextRotation is never read then.
             Blend(bones, nextRotation, nextPosition, t);
             // Weights idle by 1 - moving, so half-eased movement is an even idle/walk mix.
