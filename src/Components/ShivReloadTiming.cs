@@ -63,11 +63,11 @@ namespace ShivMod.Survivors.Shiv.Components
             for (int i = 0; i < action.Length; i++)
             {
                 float rate = action[i] ? actionRate : calmRate;
-                float passageWall = (bounds[i + 1] - bounds[i]) * rate;
+                float segmentWall = (bounds[i + 1] - bounds[i]) * rate;
                 // Dividing by the rate turns the wall time spent inside this segment back into
                 // clip seconds.
-                if (realTime <= wall + passageWall) return bounds[i] + (realTime - wall) / rate;
-                wall += passageWall;
+                if (realTime <= wall + segmentWall) return bounds[i] + (realTime - wall) / rate;
+                wall += segmentWall;
             }
             return clipLength;
         }
