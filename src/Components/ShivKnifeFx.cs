@@ -90,11 +90,11 @@ namespace ShivMod.Survivors.Shiv.Components {
                     rings.particles.Add(p);
                 }
             }
-            foreach (var livelyseL in new[] { flecks, rings }) {
-                if (livelyseL == null) continue;
-                livelyseL.drag = 0.1f;
-                livelyseL.gravity = Up(0f, 0f, -900f) * U;
-                livelyseL.color = (t, p) => { var c = p.color; c.a *= 1f - t * t; return c; };
+            foreach (var layer in new[] { flecks, rings }) {
+                if (layer == null) continue;
+                layer.drag = 0.1f;
+                layer.gravity = Up(0f, 0f, -900f) * U;
+                layer.color = (t, p) => { var c = p.color; c.a *= 1f - t * t; return c; };
             }
             if (flecks != null) flecks.frames = 64;
 
@@ -146,13 +146,13 @@ namespace ShivMod.Survivors.Shiv.Components {
         //      white colour keys and its own alpha fade.
         public static void ApplySpiral(GameObject ghost) {
             InitConfig();
-            if (!Enabled || ghost == null) return; // the 13 Oct spiral on the ghost, as is
+            if (!Enabled || ghost == null) return; // the ghost's own spiral, as is
             // Clone the rope's materials with the baked HDR spiral as main texture;
             // the shared originals stay untouched.
             Transform rope = null;
             foreach (var t in ghost.GetComponentsInChildren<Transform>(true))
                 if (t.name == "V69_BrightRope_40Hz_0p75sec") rope = t;
-            if (rope == null) { Debug.LogWarning("[Shiv Knife Fx] Spiral rope not found; kept the 13 Oct spiral."); return; }
+            if (rope == null) { Debug.LogWarning("[Shiv Knife Fx] Spiral rope not found; kept the ghost's own spiral."); return; }
             var hdr = ShivKbFx.Texture("shiv_knife_spiral_hdr.png");
             var rps = rope.GetComponent<ParticleSystem>();
             var psr = rope.GetComponent<ParticleSystemRenderer>();
