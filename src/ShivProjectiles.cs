@@ -115,8 +115,8 @@ namespace ShivMod.Survivors.Shiv
             }
 
             // Shiv's knife must travel straight.
-            // v1.19.6 - No Directional Target Finder.
-            // v1.19.6 - No steering toward a hidden enemy.
+            // No Directional Target Finder.
+            // No steering toward a hidden enemy.
             ProjectileDirectionalTargetFinder directionalTargetFinder =
                 knifeProjectilePrefab
                     .GetComponent<ProjectileDirectionalTargetFinder>();
@@ -181,7 +181,7 @@ namespace ShivMod.Survivors.Shiv
             // No item procs from the projectile itself.
             controller.procCoefficient = 0f;
 
-            // v1.19.6 - Faster straight hit projectile.
+            // Faster straight hit projectile.
             simple.desiredForwardSpeed = 110f;
             simple.lifetime = 3f;
 
