@@ -83,8 +83,8 @@ namespace ShivMod.Survivors.Shiv.Components
             const float returnDuration = 0.2f;
             // Worked numbers: 2.1 seconds after sticking, (2.1 - 2 - 0) / 0.2 gives 0.5, so the
             // scale is 0.5; at 2.2 seconds the scale reaches 0 and the knife is destroyed.
-            float remaining = Mathf.Clamp01((Time.time - attachedAt - feedbackDuration) / returnDuration);
-            float scale = 1f - remaining;
+            float shrinkProgress = Mathf.Clamp01((Time.time - attachedAt - feedbackDuration) / returnDuration);
+            float scale = 1f - shrinkProgress;
             if (scale <= 0f)
             {
                 Destroy(gameObject);
