@@ -124,7 +124,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates {
             characterBody.AddSpreadBloom(1f);
             base.AddRecoil(-cameraRecoil, -2f * cameraRecoil, -0.5f * cameraRecoil, 0.5f * cameraRecoil);
 
-            bool shivGunFxFirstPersonOnly = ShivGunFx.Enabled;
+            bool useGunFx = ShivGunFx.Enabled;
             new BulletAttack {
                 owner = gameObject,
                 weapon = gameObject,
@@ -144,13 +144,13 @@ namespace ShivMod.Survivors.Shiv.SkillStates {
                 hitMask = LayerIndex.CommonMasks.bullet,
                 stopperMask = LayerIndex.CommonMasks.bullet,
                 smartCollision = true,
-                tracerEffectPrefab = shivGunFxFirstPersonOnly
+                tracerEffectPrefab = useGunFx
                     ? ShivGunFxAssets.tracerAlt
                     : tracerEffectPrefab,
-                hitEffectPrefab = shivGunFxFirstPersonOnly
+                hitEffectPrefab = useGunFx
                     ? ShivGunFxAssets.impact
                     : hitEffectPrefab,
-                hitCallback = shivGunFxFirstPersonOnly
+                hitCallback = useGunFx
                     ? new BulletAttack.HitCallback(BustedFlush.BloodOnFlesh)
                     : BulletAttack.defaultHitCallback,
                 muzzleName = "Muzzle",
