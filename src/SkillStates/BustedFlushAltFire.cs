@@ -195,8 +195,8 @@ namespace ShivMod.Survivors.Shiv.SkillStates {
             // both leave velocity untouched.
             if (recoilScale <= 0.001f) recoilDirection = Vector3.zero;
 
-            ShivDeadlockMovement dl = GetComponent<ShivDeadlockMovement>();
-            if (dl != null) dl.CancelDash();
+            ShivDeadlockMovement deadlock = GetComponent<ShivDeadlockMovement>();
+            if (deadlock != null) deadlock.CancelDash();
 
             // Captured before any push is applied. MaintainRecoil tracks this baseline plus a
             // decaying push, so momentum the player already had along the recoil line is kept
@@ -206,7 +206,6 @@ namespace ShivMod.Survivors.Shiv.SkillStates {
             // On the ground, a slide is tried first. If the movement component accepts it, the
             // direction is cleared so the launch and the per-tick recoil are both skipped.
             if (characterMotor.isGrounded && recoilDirection.sqrMagnitude > 0.001f) {
-                ShivDeadlockMovement deadlock = GetComponent<ShivDeadlockMovement>();
                 Vector3 horizVel = new Vector3(characterMotor.velocity.x, 0f, characterMotor.velocity.z);
                 Vector3 minSlideVel = horizVel +
                                       recoilDirection * (recoilSpeed * recoilScale * momentumPreservation);
