@@ -453,10 +453,10 @@ namespace ShivMod.Survivors.Shiv.SkillStates
             if (age < ShivMeleeTimeline.FadeIn)
                 return;
             // Scrubs 0.37 s of the wind-up clip over the 0.6 s charge, holding the final pose once
-            // locked reaches 1.
-            float locked = Mathf.Clamp01(age / ShivMeleeTimeline.HeavyWindup);
+            // progress reaches 1.
+            float progress = Mathf.Clamp01(age / ShivMeleeTimeline.HeavyWindup);
             ShivMeleeTimeline.Seek(GetModelAnimator(),
-                ShivMeleeTimeline.HeavyStart + locked * 0.37f);
+                ShivMeleeTimeline.HeavyStart + progress * 0.37f);
         }
 
         public override void FixedUpdate()
