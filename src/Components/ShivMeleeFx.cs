@@ -85,8 +85,8 @@ public sealed class ShivMeleeFx : ShivParticleFx
         {
             // Points span -50 to +40 degrees in 6 degree steps, rotated about world up; the
             // negation flips the sweep side.
-            var tSigned = -50f + i * 6f;
-            dirs[i] = Quaternion.AngleAxis(-tSigned, Vector3.up) * aim;
+            var sweepAngle = -50f + i * 6f;
+            dirs[i] = Quaternion.AngleAxis(-sweepAngle, Vector3.up) * aim;
             // Radius keys take a 0..1 position: point 0 gives 0.635 * 0.582, about 0.37.
             radius[i] = baseRadius * ShivKbFx.Curve(radiusCurve, i / (count - 1f));
             alpha[i] = ShivKbFx.Curve(alphaCurve, i);
