@@ -205,7 +205,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
             sparks.drag = 0.2f;
             sparks.gravity = Vector3.down * 2.54f;
             // Trails are capped at 50 u (1.27 m).
-            sparks.maxTrail = 0.0254f * 50;
+            sparks.maxTrail = U * 50;
             for (var i = 0; i < 20; i++)
             {
                 var dir = OnSphere();
