@@ -44,7 +44,7 @@ namespace ShivMod.Survivors.Shiv.Components
         {
             // Example: overbright 2 with strength 0.5 on an additive layer gives 2 × 0.6 × 0.5 =
             // 0.6.
-            float bright = overbright * 0.6f * (additive ? ParticleStrength : 1f);
+            float bright = overbright * ShivKbFx.brightnessScale * (additive ? ParticleStrength : 1f);
             Material material;
             // "R" keeps the brightness exact in the key, so slightly different values never share
             // a material.
