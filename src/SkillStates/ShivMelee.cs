@@ -240,7 +240,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates
                 if (fixedAge < LungeEnd && remaining > 0f)
                 {
                     // Cap the step by the remaining gap so the lunge stops at the target instead of overshooting.
-                    float speed = Mathf.Min(LungeSpeed(fixedAge) * 0.0254f * ShivMeleeTimeline.LungeScale,
+                    float speed = Mathf.Min(LungeSpeed(fixedAge) * ShivKbFx.Unit * ShivMeleeTimeline.LungeScale,
                         remaining / Time.fixedDeltaTime);
                     Vector3 v = characterMotor.velocity;
                     Vector3 lunge = direction * speed;
