@@ -42,9 +42,9 @@ namespace ShivMod.Survivors.Shiv.Components
             var timer = prefab.AddComponent<DestroyOnTimer>();
             timer.duration = 1f; // EffectManager fallback, ShivGunFxEffect.Update destroys first
 
-            var comp = prefab.AddComponent<ShivGunFxEffect>();
-            comp.tracer = isTracer;
-            comp.alt = alt;
+            var fxEffect = prefab.AddComponent<ShivGunFxEffect>();
+            fxEffect.tracer = isTracer;
+            fxEffect.alt = alt;
 
             // Registering an EffectDef lets EffectManager spawn the prefab by index on every
             // client.
