@@ -247,7 +247,7 @@ namespace ShivMod.Survivors.Shiv
             AddPassiveSkill();
             AddPrimarySkills();
             AddSecondarySkills();
-            AddUtiitySkills();
+            AddUtilitySkills();
             AddSpecialSkills();
 
             AddExtraSkills();
@@ -299,45 +299,45 @@ namespace ShivMod.Survivors.Shiv
             Modules.Skills.CreateGenericSkillWithSkillFamily(bodyPrefab, SkillSlot.Secondary);
             SkillDef secondarySkillDef;
 
-            SkillDefInfo skillCD = new SkillDefInfo();
-            skillCD.skillName = "ShivSerratedKnives";
-            skillCD.skillNameToken = "SHIV_SHIV_SECONDARY_SERRATED_KNIVES_NAME";
-            skillCD.skillDescriptionToken = "SHIV_SHIV_SECONDARY_SERRATED_KNIVES_DESCRIPTION";
-            skillCD.keywordTokens = new string[] { "KEYWORD_AGILE" };
-            skillCD.skillIcon = ShivIcon("texShivSerratedKnivesIcon", "texSecondaryIcon");
-            skillCD.activationState = new SerializableEntityStateType(typeof(SerratedKnives));
+            SkillDefInfo serratedKnivesInfo = new SkillDefInfo();
+            serratedKnivesInfo.skillName = "ShivSerratedKnives";
+            serratedKnivesInfo.skillNameToken = "SHIV_SHIV_SECONDARY_SERRATED_KNIVES_NAME";
+            serratedKnivesInfo.skillDescriptionToken = "SHIV_SHIV_SECONDARY_SERRATED_KNIVES_DESCRIPTION";
+            serratedKnivesInfo.keywordTokens = new string[] { "KEYWORD_AGILE" };
+            serratedKnivesInfo.skillIcon = ShivIcon("texShivSerratedKnivesIcon", "texSecondaryIcon");
+            serratedKnivesInfo.activationState = new SerializableEntityStateType(typeof(SerratedKnives));
             // Weapon2, not Weapon: Serrated Knives held the Weapon machine (isBusy) for the whole
             // channel, so every primary press during it stole that machine's state back to
             // BustedFlush and cancelled the knives. Primary stays on Weapon.
-            skillCD.activationStateMachineName = "Weapon2";
-            skillCD.interruptPriority = InterruptPriority.Skill;
+            serratedKnivesInfo.activationStateMachineName = "Weapon2";
+            serratedKnivesInfo.interruptPriority = InterruptPriority.Skill;
             // With 2 stocks, 1 per recharge and a 2 s interval, an empty secondary needs 4 s to
             // refill both charges.
-            skillCD.baseRechargeInterval = 2f; //recharge for 1 charge
-            skillCD.baseMaxStock = 2;
-            skillCD.rechargeStock = 1;
-            skillCD.requiredStock = 1;
-            skillCD.stockToConsume = 1;
-            skillCD.resetCooldownTimerOnUse = false;
-            skillCD.fullRestockOnAssign = true;
-            skillCD.dontAllowPastMaxStocks = false;
-            skillCD.mustKeyPress = false;
-            skillCD.beginSkillCooldownOnSkillEnd = false;
-            skillCD.isCombatSkill = true;
-            skillCD.canceledFromSprinting = false;
-            skillCD.cancelSprintingOnActivation = false;
-            skillCD.forceSprintDuringState = false;
+            serratedKnivesInfo.baseRechargeInterval = 2f; //recharge for 1 charge
+            serratedKnivesInfo.baseMaxStock = 2;
+            serratedKnivesInfo.rechargeStock = 1;
+            serratedKnivesInfo.requiredStock = 1;
+            serratedKnivesInfo.stockToConsume = 1;
+            serratedKnivesInfo.resetCooldownTimerOnUse = false;
+            serratedKnivesInfo.fullRestockOnAssign = true;
+            serratedKnivesInfo.dontAllowPastMaxStocks = false;
+            serratedKnivesInfo.mustKeyPress = false;
+            serratedKnivesInfo.beginSkillCooldownOnSkillEnd = false;
+            serratedKnivesInfo.isCombatSkill = true;
+            serratedKnivesInfo.canceledFromSprinting = false;
+            serratedKnivesInfo.cancelSprintingOnActivation = false;
+            serratedKnivesInfo.forceSprintDuringState = false;
 
-            secondarySkillDef = Modules.Skills.CreateSkillDef(skillCD);
+            secondarySkillDef = Modules.Skills.CreateSkillDef(serratedKnivesInfo);
 
             Modules.Skills.AddSecondarySkills(bodyPrefab, secondarySkillDef);
         }
 
-        void AddUtiitySkills()
+        void AddUtilitySkills()
         {
             Modules.Skills.CreateGenericSkillWithSkillFamily(bodyPrefab, SkillSlot.Utility);
 
-            SkillDef utility1Def = Modules.Skills.CreateSkillDef(new SkillDefInfo
+            SkillDef sliceAndDiceDef = Modules.Skills.CreateSkillDef(new SkillDefInfo
             {
                 skillName = "ShivSliceAndDice",
                 skillNameToken = "SHIV_SHIV_UTILITY_SLICE_AND_DICE_NAME",
@@ -362,14 +362,14 @@ namespace ShivMod.Survivors.Shiv
                 forceSprintDuringState = false
             });
 
-            Modules.Skills.AddUtilitySkills(bodyPrefab, utility1Def);
+            Modules.Skills.AddUtilitySkills(bodyPrefab, sliceAndDiceDef);
         }
 
         void AddSpecialSkills()
         {
             Modules.Skills.CreateGenericSkillWithSkillFamily(bodyPrefab, SkillSlot.Special);
 
-            SkillDef special1Def = Modules.Skills.CreateSkillDef(new SkillDefInfo
+            SkillDef killingBlowDef = Modules.Skills.CreateSkillDef(new SkillDefInfo
             {
                 skillName = "ShivKillingBlow",
                 skillNameToken = "SHIV_SHIV_SPECIAL_KILLING_BLOW_NAME",
@@ -394,7 +394,7 @@ namespace ShivMod.Survivors.Shiv
                 forceSprintDuringState = false
             });
 
-            Modules.Skills.AddSpecialSkills(bodyPrefab, special1Def);
+            Modules.Skills.AddSpecialSkills(bodyPrefab, killingBlowDef);
         }
 
         void AddExtraSkills()
@@ -546,15 +546,15 @@ namespace ShivMod.Survivors.Shiv
                 var gildedActivations = new System.Collections.Generic.List<SkinDef.GameObjectActivation>();
                 // Every part appears in both lists with opposite flags, so switching skins in
                 // either direction fully restores the other look.
-                foreach (GameObject r in regularPartsOff)
+                foreach (GameObject regularPart in regularPartsOff)
                 {
-                    defaultActivations.Add(new SkinDef.GameObjectActivation { gameObject = r, shouldActivate = true });
-                    gildedActivations.Add(new SkinDef.GameObjectActivation { gameObject = r, shouldActivate = false });
+                    defaultActivations.Add(new SkinDef.GameObjectActivation { gameObject = regularPart, shouldActivate = true });
+                    gildedActivations.Add(new SkinDef.GameObjectActivation { gameObject = regularPart, shouldActivate = false });
                 }
-                foreach (GameObject m in masteryParts)
+                foreach (GameObject masteryPart in masteryParts)
                 {
-                    defaultActivations.Add(new SkinDef.GameObjectActivation { gameObject = m, shouldActivate = false });
-                    gildedActivations.Add(new SkinDef.GameObjectActivation { gameObject = m, shouldActivate = true });
+                    defaultActivations.Add(new SkinDef.GameObjectActivation { gameObject = masteryPart, shouldActivate = false });
+                    gildedActivations.Add(new SkinDef.GameObjectActivation { gameObject = masteryPart, shouldActivate = true });
                 }
                 defaultSkin.gameObjectActivations = defaultActivations.ToArray();
                 // Mastery skin: same renderer set, gated by the mastery unlockable unless always unlocked.
