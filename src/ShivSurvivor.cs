@@ -117,7 +117,7 @@ namespace ShivMod.Survivors.Shiv
             // Only the body is scaled; the display prefab keeps its authored size for the select
             // screen.
             ShivModelLook.ScaleInGame(bodyPrefab);
-            Log.Info("[Shiv] Hid " + glassesHidden + " glasses mesh(es); in-game model scale " + 1.15f + ".");
+            Log.Info("[Shiv] Hid " + glassesHidden + " glasses mesh(es); in-game model scale " + ShivModelLook.InGameScale + ".");
 
             ShivHudSettings.Init();
             ShivStates.Init();
