@@ -19,7 +19,7 @@ namespace ShivMod.Survivors.Shiv
 		{
 			// Risk Of Options is an optional dependency, so without it no settings are added and
 			// nothing else changes.
-			if (!Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions"))
+			if (!Chainloader.PluginInfos.ContainsKey(riskOfOptionsGuid))
 				return;
 			// A failure while building the options is logged and swallowed, so setup problems in
 			// the options menu never stop the character from loading.
@@ -40,8 +40,8 @@ namespace ShivMod.Survivors.Shiv
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static void AddOptions()
 		{
-			string guid = "com.shiv.character";
-			string name = "Shiv";
+			string guid = ShivPlugin.MODUID;
+			string name = ShivPlugin.MODNAME;
 			ModSettingsManager.SetModDescription("Shiv (Deadlock port): balance and HUD options.", guid, name);
 
 			// Each InitConfig runs before its entries are wrapped in options, because the config
