@@ -27,9 +27,9 @@ namespace ShivMod.Survivors.Shiv
 			{
 				AddOptions();
 			}
-			catch (Exception value)
+			catch (Exception exception)
 			{
-				Debug.LogError((object)("[Shiv Options] Risk Of Options setup failed: " + value));
+				Debug.LogError("[Shiv Options] Risk Of Options setup failed: " + exception);
 			}
 		}
 
@@ -84,7 +84,7 @@ namespace ShivMod.Survivors.Shiv
 			ModSettingsManager.AddOption(new CheckBoxOption(ShivMeleeFx.enabledConfig), guid, name);
 
 			// The aim preview entry is added only if it has already been bound.
-			if ((object)ShivKillingBlowAim.aimPreview != null)
+			if (ShivKillingBlowAim.aimPreview != null)
 				ModSettingsManager.AddOption(new CheckBoxOption(ShivKillingBlowAim.aimPreview), guid, name);
 			ModSettingsManager.AddOption(new CheckBoxOption(ShivTopBarHud.BindItemConfig()), guid, name);
 
