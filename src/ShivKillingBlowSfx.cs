@@ -60,14 +60,14 @@ namespace ShivMod.Survivors.Shiv
                     var group = i <= 1 ? i : i <= 4 ? 2 : 3;
                     // Impact suffix is the slot minus one, so slots 2, 3 and 4 give "01", "02" and
                     // "03".
-                    var optional = (i - 1).ToString("00");
+                    var suffix = (i - 1).ToString("00");
                     names[i] = group == 0 ? "Play_Shiv_KillingBlow_Leap"
                         : group == 1 ? "Play_Shiv_KillingBlow_Slash"
-                        : group == 2 ? "Play_Shiv_KillingBlow_Impact_" + optional
+                        : group == 2 ? "Play_Shiv_KillingBlow_Impact_" + suffix
                         : "Play_Shiv_KillingBlow_Kill";
                     var expected = group == 0 ? "shiv_a4_killingblow_cast"
                         : group == 1 ? "shiv_a4_killingblow_hit"
-                        : group == 2 ? "shiv_dash_hit_" + optional
+                        : group == 2 ? "shiv_dash_hit_" + suffix
                         : "shiv_a4_killingblow_hit_kill";
                     var clip = manifest.clips[i];
                     // Each clip must match its expected source name, group, a finite positive

@@ -57,10 +57,10 @@ namespace ShivMod.Survivors.Shiv
                     var low = i >= 9;
                     // Normal slots 0-7 take suffixes 01-08 and slot 8 takes 10. Low-health slots
                     // 9-13 take 01-05.
-                    var optional = (low ? i - 8 : i == 8 ? 10 : i + 1).ToString("00");
+                    var suffix = (low ? i - 8 : i == 8 ? 10 : i + 1).ToString("00");
                     var clip = manifest.clips[i];
-                    names[i] = "Play_Shiv_KillingBlowVoice_" + (low ? "LowHealth_" : "Normal_") + optional;
-                    var expected = (low ? "shiv_desperation_power4_" : "shiv_use_power4_") + optional;
+                    names[i] = "Play_Shiv_KillingBlowVoice_" + (low ? "LowHealth_" : "Normal_") + suffix;
+                    var expected = (low ? "shiv_desperation_power4_" : "shiv_use_power4_") + suffix;
                     // Unlike the sound effect loader, a null clip entry is not checked here.
                     if (clip.lowHealth != low || clip.name != expected || clip.duration <= 0f ||
                         float.IsNaN(clip.duration) || float.IsInfinity(clip.duration) ||

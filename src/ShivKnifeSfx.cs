@@ -53,13 +53,13 @@ namespace ShivMod.Survivors.Shiv
                     var group = i == 0 ? 0 : i <= 3 ? 1 : 2;
                     // Wraps the suffix inside each group of three, so slot 1 gives "01" and slot 4
                     // also gives "01". The value for slot 0 is not used.
-                    var optional = ((i - 1) % 3 + 1).ToString("00");
+                    var suffix = ((i - 1) % 3 + 1).ToString("00");
                     names[i] = group == 0 ? "Play_Shiv_Knife_Cast"
-                        : group == 1 ? "Play_Shiv_Knife_Hit_" + optional
-                        : "Play_Shiv_Knife_Surface_" + optional;
+                        : group == 1 ? "Play_Shiv_Knife_Hit_" + suffix
+                        : "Play_Shiv_Knife_Surface_" + suffix;
                     var expected = group == 0 ? "shiv_a1_dagger_cast"
-                        : group == 1 ? "shiv_dagger_hit_" + optional
-                        : "surf_imp_pop_" + optional;
+                        : group == 1 ? "shiv_dagger_hit_" + suffix
+                        : "surf_imp_pop_" + suffix;
                     var clip = manifest.clips[i];
                     // Every clip is checked against its source name, group, a finite positive
                     // duration and the hashed event id before the bank is added.
