@@ -46,9 +46,9 @@ public static class ShivMeleeSfx
             // does not also collect the "Play_Shiv_Melee_SwingCharged_" clips, nor Impact the
             // ImpactHeavy ones.
             uint[] Pick(string prefix) => manifest.clips
-                .Where(p => p.eventName.StartsWith(prefix + "_") &&
-                            char.IsDigit(p.eventName[prefix.Length + 1]))
-                .Select(r => r.eventId).ToArray();
+                .Where(c => c.eventName.StartsWith(prefix + "_") &&
+                            char.IsDigit(c.eventName[prefix.Length + 1]))
+                .Select(c => c.eventId).ToArray();
 
             // Every manifest id must equal the id derived from its event name before the bank is
             // registered; any mismatch aborts setup.

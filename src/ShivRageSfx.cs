@@ -161,12 +161,12 @@ namespace ShivMod.Survivors.Shiv
             // With a previous line, one slot fewer is drawn and indices at or above last shift up,
             // so every other line is equally likely and last is never repeated. E.g. last = 3:
             // draws 0 to 8, and 3 to 8 become 4 to 9.
-            int n = UnityEngine.Random.Range(0, events.Length - (last >= 0 ? 1 : 0));
-            if (last >= 0 && n >= last) ++n;
-            last = n;
-            uint id = AkSoundEngine.PostEvent(events[n], source);
+            int selected = UnityEngine.Random.Range(0, events.Length - (last >= 0 ? 1 : 0));
+            if (last >= 0 && selected >= last) ++selected;
+            last = selected;
+            uint playingId = AkSoundEngine.PostEvent(events[selected], source);
             // Only the first six plays are logged, to keep the log short.
-            if (reports++ < 6) ShivDebug.Log("[Shiv Select Voice] Played shiv_select_" + (n + 1).ToString("00") + "; playing=" + id);
+            if (reports++ < 6) ShivDebug.Log("[Shiv Select Voice] Played shiv_select_" + (selected + 1).ToString("00") + "; playing=" + playingId);
         }
     }
 

@@ -36,9 +36,9 @@ public static class ShivReloadSfx
 
             // Matches any event beginning with the prefix and an underscore; unlike the melee
             // picker, no digit check is made, since these three prefixes do not nest.
-            uint[] Pick(string p) => manifest.clips
-                .Where(v => v.eventName.StartsWith(p + "_"))
-                .Select(v => v.eventId).ToArray();
+            uint[] Pick(string prefix) => manifest.clips
+                .Where(c => c.eventName.StartsWith(prefix + "_"))
+                .Select(c => c.eventId).ToArray();
 
             // Ids in the manifest must agree with the ids derived from their names, or nothing is
             // registered.
