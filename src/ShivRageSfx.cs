@@ -35,10 +35,6 @@ namespace ShivMod.Survivors.Shiv
             public Clip[] clips;
         }
 
-        /// <summary>
-        /// Not read by the shown code.
-        /// </summary>
-        private static int reports;
         public static bool Ready { get { return events != null; } }
 
         public static void Init()
