@@ -192,8 +192,8 @@ namespace ShivMod.Survivors.Shiv
             private static string Describe(Dictionary<string, long> perFrame)
             {
                 double total = 0;
-                string a = null, b = null, c = null;
-                double ta = 0, tb = 0, tc = 0;
+                string first = null, second = null, third = null;
+                double firstMs = 0, secondMs = 0, thirdMs = 0;
                 foreach (KeyValuePair<string, long> kv in perFrame)
                 {
                     // Converts ticks to ms; e.g. 30,000 ticks at a 10 MHz frequency is 3.0 ms.
@@ -201,16 +201,16 @@ namespace ShivMod.Survivors.Shiv
                     total += ms;
                     // Keeps the top three in one pass; a new leader shifts the old first and
                     // second down one place.
-                    if (ms > ta) { c = b; tc = tb; b = a; tb = ta; a = kv.Key; ta = ms; }
-                    else if (ms > tb) { c = b; tc = tb; b = kv.Key; tb = ms; }
-                    else if (ms > tc) { c = kv.Key; tc = ms; }
+                    if (ms > firstMs) { third = second; thirdMs = secondMs; second = first; secondMs = firstMs; first = kv.Key; firstMs = ms; }
+                    else if (ms > secondMs) { third = second; thirdMs = secondMs; second = kv.Key; secondMs = ms; }
+                    else if (ms > thirdMs) { third = kv.Key; thirdMs = ms; }
                 }
                 string s = "Shiv code " + total.ToString("0.0") + " ms";
-                if (a != null) s += " (" + a + " " + ta.ToString("0.0");
-                if (b != null) s += ", " + b + " " + tb.ToString("0.0");
-                if (c != null) s += ", " + c + " " + tc.ToString("0.0");
+                if (first != null) s += " (" + first + " " + firstMs.ToString("0.0");
+                if (second != null) s += ", " + second + " " + secondMs.ToString("0.0");
+                if (third != null) s += ", " + third + " " + thirdMs.ToString("0.0");
                 // The closing parenthesis is added only when at least one name opened it.
-                return a == null ? s : s + ")";
+                return first == null ? s : s + ")";
             }
 
             private void Update()
