@@ -2,7 +2,7 @@ using System;
 
 namespace ShivMod.Survivors.Shiv
 {
-    // Pure port of Shiv's damage scaling so it can be used without the game.
+    // Shiv's damage scaling as pure math, so it can be used without the game.
     public static class ShivScalingMath
     {
         public const float DefaultKnifeBase = 2.2f;
