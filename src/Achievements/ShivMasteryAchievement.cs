@@ -4,7 +4,7 @@ using ShivMod.Modules.Achievements;
 namespace ShivMod.Survivors.Shiv.Achievements
 {
     /// <summary>
-    /// The third argument, 10, is passed to RegisterAchievement as is.
+    /// The fourth argument, 10, is the lunar coin reward.
     /// </summary>
     [RegisterAchievement(identifier, unlockableIdentifier, null, 10, null)]
     public class ShivMasteryAchievement : BaseMasteryAchievement
