@@ -133,8 +133,8 @@ namespace ShivMod.Survivors.Shiv
 
         static HurtBox FindHurtBox(NetworkInstanceId root, short index)
         {
-            var body = Find(root);
-            var characterBody = body != null ? body.GetComponent<CharacterBody>() : null;
+            var bodyObject = Find(root);
+            var characterBody = bodyObject != null ? bodyObject.GetComponent<CharacterBody>() : null;
             if (characterBody == null) return null;
             var group = characterBody.modelLocator != null && characterBody.modelLocator.modelTransform != null
                 ? characterBody.modelLocator.modelTransform.GetComponent<HurtBoxGroup>() : null;
@@ -526,10 +526,10 @@ namespace ShivMod.Survivors.Shiv
 
             public void OnReceived()
             {
-                var body = Find(owner);
-                if (body == null) return;
-                var movement = body.GetComponent<ShivDeadlockMovement>();
-                var characterBody = body.GetComponent<CharacterBody>();
+                var bodyObject = Find(owner);
+                if (bodyObject == null) return;
+                var movement = bodyObject.GetComponent<ShivDeadlockMovement>();
+                var characterBody = bodyObject.GetComponent<CharacterBody>();
                 if (movement != null && characterBody != null && !characterBody.hasEffectiveAuthority)
                     movement.ApplyRemoteAnimation(snapshot);
             }
@@ -570,11 +570,11 @@ namespace ShivMod.Survivors.Shiv
 
             public void OnReceived()
             {
-                var body = Find(owner);
-                if (body == null) return;
-                var characterBody = body.GetComponent<CharacterBody>();
+                var bodyObject = Find(owner);
+                if (bodyObject == null) return;
+                var characterBody = bodyObject.GetComponent<CharacterBody>();
                 if (characterBody == null || characterBody.hasEffectiveAuthority) return;
-                ShivMeleeSwing.PlayImpact(body, heavy, points);
+                ShivMeleeSwing.PlayImpact(bodyObject, heavy, points);
             }
         }
     }
