@@ -69,13 +69,13 @@ namespace ShivMod.Survivors.Shiv.Components
                 // ahead.
                 var tip = fromPos + forward * Mathf.Min(radius * 4f, 2.032f); // spark fan stops at 80 inches
 
-                flash?.particles.Add(new P { position = tip, tail = fromPos, life = life, radius = radius, color = amber * hot });
-                sparks?.particles.Add(new P { position = tip, tail = fromPos, life = life, radius = radius * 0.15f, color = amber });
-                corona?.particles.Add(new P { position = fromPos, life = life, radius = radius * 2f, roll = Range(0f, 360f), color = amber });
+                flash?.particles.Add(new Particle { position = tip, tail = fromPos, life = life, radius = radius, color = amber * hot });
+                sparks?.particles.Add(new Particle { position = tip, tail = fromPos, life = life, radius = radius * 0.15f, color = amber });
+                corona?.particles.Add(new Particle { position = fromPos, life = life, radius = radius * 2f, roll = Range(0f, 360f), color = amber });
             }
 
             // fade in over the first quarter, out over the rest
-            Func<float, P, Color> pulse = (t, p) => { var c = p.color; c.a = Mathf.Clamp01(t / 0.25f) * Mathf.Clamp01((1f - t) / 0.75f); return c; };
+            Func<float, Particle, Color> pulse = (t, p) => { var c = p.color; c.a = Mathf.Clamp01(t / 0.25f) * Mathf.Clamp01((1f - t) / 0.75f); return c; };
             // AddLayer can return null, so each layer is checked before it is changed.
             foreach (var layer in new[] { flash, sparks, corona })
             {
@@ -97,7 +97,7 @@ namespace ShivMod.Survivors.Shiv.Components
                     // Halfway between the barrel direction and a random one, so smoke leans
                     // forward but spreads.
                     var drift = Vector3.Slerp(forward, OnSphere(), 0.5f).normalized;
-                    smoke.particles.Add(new P
+                    smoke.particles.Add(new Particle
                     {
                         position = fromPos + OnSphere() * Range(0.5f, 2f) * U,
                         velocity = drift * Range(20f, 100f) * U * scale,
@@ -170,13 +170,13 @@ namespace ShivMod.Survivors.Shiv.Components
             if (head != null)
             {
                 // The head's life equals the travel time, so it dies at the hit point.
-                head.particles.Add(new P { position = start + dir * headOffset, tail = start, velocity = dir * BulletSpeed, life = travel, radius = 0.127f, color = hot });
+                head.particles.Add(new Particle { position = start + dir * headOffset, tail = start, velocity = dir * BulletSpeed, life = travel, radius = 0.127f, color = hot });
                 head.color = (t, p) => p.color;
             }
             float trailLength = 0f;
             if (trail != null)
             {
-                trail.particles.Add(new P { position = start + dir * 0.05f, tail = start, velocity = dir * BulletSpeed, life = travel, radius = 0.0381f, color = ShivKbFx.Rgb(255f, 198f, 99f) });
+                trail.particles.Add(new Particle { position = start + dir * 0.05f, tail = start, velocity = dir * BulletSpeed, life = travel, radius = 0.0381f, color = ShivKbFx.Rgb(255f, 198f, 99f) });
                 trailLength = 3f;
                 trail.color = (t, p) => p.color;
                 // trailLength is captured here after being set to 3, so the tail trails at most 3
@@ -187,7 +187,7 @@ namespace ShivMod.Survivors.Shiv.Components
             {
                 smoke.drag = 0.08f;
                 // The negative age delays the smoke until the bullet is halfway along the beam.
-                smoke.particles.Add(new P { position = end, tail = start, velocity = Vector3.up * 0.15f, age = -travel * 0.5f, life = 1.5f, radius = 0.254f, color = ShivKbFx.Rgb(153f, 140f, 129f), alpha = 0.22f });
+                smoke.particles.Add(new Particle { position = end, tail = start, velocity = Vector3.up * 0.15f, age = -travel * 0.5f, life = 1.5f, radius = 0.254f, color = ShivKbFx.Rgb(153f, 140f, 129f), alpha = 0.22f });
                 smoke.color = (t, p) =>
                 {
                     var c = p.color;
@@ -236,7 +236,7 @@ namespace ShivMod.Survivors.Shiv.Components
             var flare = fx.AddLayer(Kind.Sprite, "shiv_gun_impact_flare.png", true, 10f);
             if (flare != null)
             {
-                flare.particles.Add(new P { position = at, life = life, radius = radius, roll = Range(0f, 360f), color = flareColor });
+                flare.particles.Add(new Particle { position = at, life = life, radius = radius, roll = Range(0f, 360f), color = flareColor });
                 flare.color = (t, p) =>
                 {
                     var c = Color.Lerp(p.color, fade, t);
@@ -249,7 +249,7 @@ namespace ShivMod.Survivors.Shiv.Components
             var ring = fx.AddLayer(Kind.Sprite, "shiv_melee_ring_wavy.png", true, 10f);
             if (ring != null)
             {
-                ring.particles.Add(new P { position = at, life = life, radius = radius * 3f, roll = Range(0f, 360f), color = ShivKbFx.Rgb(177f, 106f, 6f) });
+                ring.particles.Add(new Particle { position = at, life = life, radius = radius * 3f, roll = Range(0f, 360f), color = ShivKbFx.Rgb(177f, 106f, 6f) });
                 ring.color = (t, p) =>
                 {
                     var c = p.color;
@@ -269,7 +269,7 @@ namespace ShivMod.Survivors.Shiv.Components
                     // The normal plus a 0.8-weighted random offset throws the flecks mostly out of
                     // the surface.
                     var throwDir = (normal + OnSphere() * 0.8f).normalized;
-                    fleks.particles.Add(new P
+                    fleks.particles.Add(new Particle
                     {
                         position = at + OnSphere() * Range(0f, 5f) * U,
                         velocity = throwDir * Range(50f, 150f) * U,

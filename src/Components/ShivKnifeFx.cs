@@ -46,7 +46,7 @@ namespace ShivMod.Survivors.Shiv.Components {
                 for (int i = 0; i < 12; i++) {
                     Vector3 dir = OnSphere();
                     if (Vector3.Dot(dir, normal) < 0f) dir = Vector3.Reflect(dir, normal);
-                    streaks.particles.Add(new P {
+                    streaks.particles.Add(new Particle {
                         position = origin + dir * Range(1f, 5f) * U,
                         velocity = dir * Range(150f, 500f) * U,
                         life = Range(0.2f, 0.8f),
@@ -72,7 +72,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             for (int i = 0; i < 6; ++i) {
                 Vector3 dir = OnSphere();
                 if (Vector3.Dot(dir, normal) < 0f) dir = Vector3.Reflect(dir, normal);
-                var p = new P {
+                var p = new Particle {
                     position = origin + dir * Range(1f, 5f) * U,
                     velocity = dir * Range(150f, 450f) * U,
                     life = Range(0.4f, 1.0f),
@@ -110,7 +110,7 @@ namespace ShivMod.Survivors.Shiv.Components {
                 var rot = Quaternion.FromToRotation(Vector3.up, normal);
                 for (int i = 0; i < 10; i++) {
                     Vector3 v = rot * Up(Range(-100f, 100f), Range(-100f, 100f), Range(-50f, 200f));
-                    endcaps.particles.Add(new P {
+                    endcaps.particles.Add(new Particle {
                         position = origin + OnSphere() * Range(0f, 5f) * U,
                         velocity = v * U,
                         life = Range(0.5f, 1f),

@@ -175,7 +175,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
             // The ring is drawn at 70 percent size and half alpha under the flare.
             var scale = layer == ring ? 0.7f : 1f;
             var fade = layer == ring ? 0.5f : 1f;
-            layer.particles.Add(new P
+            layer.particles.Add(new Particle
             {
                 position = position, life = life, radius = radius * scale, roll = roll,
                 color = Color.white, alpha = fade
@@ -188,7 +188,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
         var white = fx.AddLayer(Kind.Sprite, "shiv_melee_flash.png", true, 1, false);
         if (white != null)
         {
-            white.particles.Add(new P
+            white.particles.Add(new Particle
             {
                 position = position, life = Range(0.1f, 0.125f),
                 radius = 1.27f, roll = Range(0f, 360f), color = Color.white
@@ -209,7 +209,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
             for (var i = 0; i < 20; i++)
             {
                 var dir = OnSphere();
-                sparks.particles.Add(new P
+                sparks.particles.Add(new Particle
                 {
                     position = position + dir * Range(5f, 10f) * U,
                     velocity = dir * Range(150f, 300f) * U + Vector3.up * Range(50f, 100f) * U,
@@ -243,7 +243,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
         if (glow != null)
         {
             glow.locked = true;
-            glow.particles.Add(new P { position = origin, life = 0.8f, radius = 0.761999965f, color = ShivKbFx.Rgb(240, 200, 150, 0.85f) });
+            glow.particles.Add(new Particle { position = origin, life = 0.8f, radius = 0.761999965f, color = ShivKbFx.Rgb(240, 200, 150, 0.85f) });
             glow.color = (t, p) =>
             {
                 var col = p.color;
@@ -257,7 +257,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
         if (sphere != null)
         {
             sphere.locked = true;
-            sphere.particles.Add(new P
+            sphere.particles.Add(new Particle
             {
                 position = origin, life = 1f, radius = 0.380999982f, roll = Range(0f, 360f),
                 color = new Color(Orange.r, Orange.g, Orange.b, 0.25f)
@@ -281,7 +281,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
             for (var i = 0; i < 15; i++)
             {
                 var dir = OnSphere();
-                spikes.particles.Add(new P
+                spikes.particles.Add(new Particle
                 {
                     position = origin + dir * 30f * U,
                     velocity = -dir * Range(80f, 100f) * U,
@@ -411,7 +411,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
             var ringCenter = footPosition + aim * 2.54f + Vector3.up * (0.254f * 6f);
             for (var i = 0; i < 2; i++)
             {
-                ring.particles.Add(new P
+                ring.particles.Add(new Particle
                 {
                     position = ringCenter, life = 0.12f, radius = 0.254f * 4f, roll = Range(0f, 360f),
                     color = Gold0, alpha = 0.05f
@@ -444,7 +444,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
                 // direction.
                 var direction = Quaternion.AngleAxis(-(-90f + i * 360f / 30f), Vector3.up) * aim;
                 var dustColor = Color.Lerp(ShivKbFx.Rgb(190, 186, 181), ShivKbFx.Rgb(158, 140, 118), Range(0f, 1f));
-                dust.particles.Add(new P
+                dust.particles.Add(new Particle
                 {
                     position = footPosition + direction * 0.254f * 5f / 2f + Vector3.up * (height * Range(0.5f, 0.7f)),
                     velocity = direction * Range(50f, 120f) * U + aim * Range(100f, 300f) * U,
@@ -479,8 +479,8 @@ public sealed class ShivMeleeFx : ShivParticleFx
         fx.lifetime = 0.05f;
         var roll = Range(0f, 360f);
         // Ring, glow and burst share this growth from 0.5x to 2.7x.
-        System.Func<float, P, float> sizeFn = (t, p) => Mathf.Lerp(0.5f, 2.7f, ShivParticleFx.Bias(t, 0.6f));
-        System.Func<float, P, Color> colorFn = (t, p) =>
+        System.Func<float, Particle, float> sizeFn = (t, p) => Mathf.Lerp(0.5f, 2.7f, ShivParticleFx.Bias(t, 0.6f));
+        System.Func<float, Particle, Color> colorFn = (t, p) =>
         {
             var col = ShivParticleFx.Gradient(t, 0.07f, Gold0, 0.47f, Gold1);
             col.a = Mathf.Clamp01((1 - t) / 0.5f);
@@ -496,7 +496,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
                 continue;
             }
 
-            layer.particles.Add(new P
+            layer.particles.Add(new Particle
             {
                 position = position, life = 0.125f,
                 radius = 0.254f * 4f * (layer == ring ? 0.6f : 1f), roll = roll
@@ -510,7 +510,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
         {
             for (var i = 0; i < 2; i++)
             {
-                burst.particles.Add(new P
+                burst.particles.Add(new Particle
                 {
                     position = position + OnSphere() * Range(0f, 2f * 2f * 2f) * U,
                     velocity = OnSphere() * Range(0f, 10f * 2f) * U,
@@ -537,7 +537,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
             for (var i = 0; i < 30; i++)
             {
                 var dir = OnSphere();
-                sparks.particles.Add(new P
+                sparks.particles.Add(new Particle
                 {
                     position = position + dir * U,
                     velocity = dir * Range(100f, 500f) * U + Vector3.up * Range(50f, 100f) * U,
@@ -564,7 +564,7 @@ public sealed class ShivMeleeFx : ShivParticleFx
             for (var i = 0; i < 4; i++)
             {
                 var dir = OnSphere();
-                dust.particles.Add(new P
+                dust.particles.Add(new Particle
                 {
                     position = position + dir * Range(1f, 2f) * U,
                     velocity = dir * Range(40f, 60f) * U,

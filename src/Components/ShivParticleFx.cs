@@ -20,15 +20,15 @@ namespace ShivMod.Survivors.Shiv.Components
             public Vector3 gravity;
             public bool locked;       // offset every frame by the anchor's movement: the particle travels with its host
             public bool sharedMaterial;   // the material belongs to other layers and must not be destroyed with this one
-            public readonly List<P> particles = new List<P>();
+            public readonly List<Particle> particles = new List<Particle>();
             public float frames = 1f;
             public float endFade = 1f;
             public float opacity = 1f;                                   // whole-layer alpha multiplier
-            public Func<float, P, float> size = (float t, P p) => 1f;    // t: normalized age
-            public Func<float, P, Color> color = (float t, P p) => p.color;
+            public Func<float, Particle, float> size = (float t, Particle p) => 1f;    // t: normalized age
+            public Func<float, Particle, Color> color = (float t, Particle p) => p.color;
         }
 
-        protected struct P
+        protected struct Particle
         {
             public Vector3 position, velocity, tail;
             public float age, life, radius, roll, spin, alpha, trail;
@@ -152,7 +152,7 @@ namespace ShivMod.Survivors.Shiv.Components
                 if (layer.sprites != null) layer.sprites.Begin(); else layer.streaks.Begin();
                 for (int i = 0; i < layer.particles.Count; i++)
                 {
-                    P p = layer.particles[i];
+                    Particle p = layer.particles[i];
                     p.age += dt;
                     // A negative age is a delay; such a particle isn't drawn but still counts as
                     // alive.

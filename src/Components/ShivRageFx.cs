@@ -54,7 +54,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             if (waves != null) {
                 waves.locked = true;
                 for (int i = 0; i < 2; i++) {
-                    waves.particles.Add(new P { position = at, life = 0.75f, radius = 0.635f, roll = i * 90f, spin = 20f, color = ShivKbFx.Rgb(255, 96, 112) });
+                    waves.particles.Add(new Particle { position = at, life = 0.75f, radius = 0.635f, roll = i * 90f, spin = 20f, color = ShivKbFx.Rgb(255, 96, 112) });
                 }
                 waves.size = (t, p) => Mathf.Lerp(1f, 2f, t);
                 waves.color = (t, p) => { var color = p.color; color.a = 1f - t; return color; };
@@ -62,7 +62,7 @@ namespace ShivMod.Survivors.Shiv.Components {
             var plasma = AddLayer(Kind.Sprite, "shiv_rage_plasma.png", true, 16f, true);
             if (plasma != null) {
                 plasma.locked = true;
-                plasma.particles.Add(new P { position = at, life = 0.1f, radius = Range(8f, 10f) * U, roll = Range(0f, 360f), color = ShivKbFx.Rgb(252, 79, 79) });
+                plasma.particles.Add(new Particle { position = at, life = 0.1f, radius = Range(8f, 10f) * U, roll = Range(0f, 360f), color = ShivKbFx.Rgb(252, 79, 79) });
                 plasma.size = (t, p) => Mathf.Lerp(1f, 2f, t);
                 plasma.color = (t, p) => { var color = p.color; color.a = 1f - t; return color; };
             }
@@ -110,12 +110,12 @@ namespace ShivMod.Survivors.Shiv.Components {
                     if (comet.started && emit >= 1f) {
                         // Each streak runs from the comet's previous emitted point to its current
                         // one. The alpha fades to zero across the 0.6 s spiral.
-                        var streak = new P { position = point, tail = comet.last, life = 0.75f, radius = 0.0635f, color = Rope, alpha = Mathf.Clamp01(1f - age / 0.6f) };
+                        var streak = new Particle { position = point, tail = comet.last, life = 0.75f, radius = 0.0635f, color = Rope, alpha = Mathf.Clamp01(1f - age / 0.6f) };
                         if (soft != null) {
                             soft.particles.Add(streak);
                         }
                         if (jagged != null) {
-                            // P is a struct, and it was already added to the soft layer, so
+                            // Particle is a struct, and it was already added to the soft layer, so
                             // halving the radius here affects only the jagged copy.
                             streak.radius *= 0.5f; // thinner core
                             jagged.particles.Add(streak);
@@ -181,7 +181,7 @@ namespace ShivMod.Survivors.Shiv.Components {
                     }
                     var point = transform.position + Quaternion.AngleAxis(comet.angle, comet.axis) * tangent.normalized * comet.radius * scale;
                     if (comet.started && emit >= 1f) {
-                        loop.particles.Add(new P { position = point, tail = comet.last, life = 0.75f, radius = 0.0381f, color = Rope });
+                        loop.particles.Add(new Particle { position = point, tail = comet.last, life = 0.75f, radius = 0.0381f, color = Rope });
                     }
                     if (!comet.started || emit >= 1f) {
                         comet.last = point;

@@ -33,14 +33,14 @@ namespace ShivMod.Survivors.Shiv.Components {
                 float r = Range(100f, 110f) * U;
                 float roll = Range(0f, 360f);
                 if (ring != null) {
-                    ring.particles.Add(new P { position = chest, life = 1f, radius = r, roll = roll, color = Start });
+                    ring.particles.Add(new Particle { position = chest, life = 1f, radius = r, roll = roll, color = Start });
                 }
                 if (glow != null) {
-                    glow.particles.Add(new P { position = chest, life = 1f, radius = r * 2f, roll = roll, color = Start * glowTint });
+                    glow.particles.Add(new Particle { position = chest, life = 1f, radius = r * 2f, roll = roll, color = Start * glowTint });
                 }
             }
 
-            System.Func<float, P, float> sizeFn = (t, p) => Curve(t, SizeX, SizeY);
+            System.Func<float, Particle, float> sizeFn = (t, p) => Curve(t, SizeX, SizeY);
             if (ring != null) { ring.locked = true; ring.size = sizeFn; ring.color = (t, p) => { var c = Color.Lerp(Start, End, t); c.a = Curve(t, AlphaX, AlphaY); return c; }; }
             if (glow != null) { glow.locked = true; glow.size = sizeFn; glow.color = (t, p) => { var c = Color.Lerp(Start, End, t) * glowTint; c.a = Curve(t, AlphaX, AlphaY) * 0.3f; return c; }; }
 
