@@ -33,9 +33,9 @@ namespace ShivMod.Survivors.Shiv
                 for (var i = 0; i < ids.Length; i++)
                 {
                     var group = i < primaryCount ? 0 : 1;
-                    var optional = (group == 0 ? i + 1 : i - primaryCount + 1).ToString("00");
-                    var eventName = group == 0 ? "Play_Shiv_BustedFlush_Fire_" + optional : "Play_Shiv_BustedFlush_AltFire_" + optional;
-                    var expected = group == 0 ? "shiv_shotgun_fire_" + optional : "shiv_shotgun_alt_fire_" + optional;
+                    var suffix = (group == 0 ? i + 1 : i - primaryCount + 1).ToString("00");
+                    var eventName = group == 0 ? "Play_Shiv_BustedFlush_Fire_" + suffix : "Play_Shiv_BustedFlush_AltFire_" + suffix;
+                    var expected = group == 0 ? "shiv_shotgun_fire_" + suffix : "shiv_shotgun_alt_fire_" + suffix;
                     var clip = manifest.clips[i];
                     if (!ShivSoundResources.Matches(clip, expected, eventName) || clip.group != group)
                         throw new InvalidDataException("Busted Flush sound identity mismatch at " + i);

@@ -31,12 +31,12 @@ namespace ShivMod.Survivors.Shiv
                 for (var i = 0; i < 5; i++)
                 {
                     var group = i == 0 ? 0 : i <= 3 ? 1 : 2;
-                    var optional = i.ToString("00");
+                    var suffix = i.ToString("00");
                     names[i] = group == 0 ? "Play_Shiv_Dash_Cast"
-                        : group == 1 ? "Play_Shiv_Dash_Hit_" + optional
+                        : group == 1 ? "Play_Shiv_Dash_Hit_" + suffix
                         : "Play_Shiv_Dash_Echo";
                     var expected = group == 0 ? "shiv_a2_slice_cast"
-                        : group == 1 ? "shiv_dash_hit_" + optional
+                        : group == 1 ? "shiv_dash_hit_" + suffix
                         : "shiv_a2_slice_echo";
                     var clip = manifest.clips[i];
                     // Name, group, a finite positive duration and the id hashed from the event

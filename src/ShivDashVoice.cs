@@ -32,10 +32,10 @@ namespace ShivMod.Survivors.Shiv
                 var names = new string[lineCount];
                 for (var i = 0; i < lineCount; i++)
                 {
-                    var optional = (i + 1).ToString("00");
+                    var suffix = (i + 1).ToString("00");
                     var clip = manifest.clips[i];
-                    names[i] = "Play_Shiv_DashVoice_" + optional;
-                    if (!ShivSoundResources.Matches(clip, "shiv_use_power2_" + optional, names[i]))
+                    names[i] = "Play_Shiv_DashVoice_" + suffix;
+                    if (!ShivSoundResources.Matches(clip, "shiv_use_power2_" + suffix, names[i]))
                         throw new InvalidDataException("Dash voice identity mismatch at " + i);
                 }
 

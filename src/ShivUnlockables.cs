@@ -13,7 +13,7 @@ namespace ShivMod.Survivors.Shiv
         public static void Init()
         {
             // Needs ShivSurvivor's instance and its loaded asset bundle before this runs.
-            ShivUnlockables.masterySkinUnlockableDef = Modules.Content.CreateAndAddUnlockbleDef(Achievements.ShivMasteryAchievement.unlockableIdentifier, ShivMod.Modules.Tokens.GetAchievementNameToken(Achievements.ShivMasteryAchievement.identifier), Modules.Characters.CharacterBase<ShivSurvivor>.instance.assetBundle.LoadAsset<Sprite>("texMasteryAchievement"));
+            ShivUnlockables.masterySkinUnlockableDef = Modules.Content.CreateAndAddUnlockableDef(Achievements.ShivMasteryAchievement.unlockableIdentifier, ShivMod.Modules.Tokens.GetAchievementNameToken(Achievements.ShivMasteryAchievement.identifier), Modules.Characters.CharacterBase<ShivSurvivor>.instance.assetBundle.LoadAsset<Sprite>("texMasteryAchievement"));
         }
     }
 }
