@@ -733,7 +733,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates
                 TriggerSlash(blendFromLeap: true);
             // The static counter limits these messages to six per session across all casts.
             if (sequenceReports++ < 6)
-                ShivDebug.Log("[ShivKillingBlow Sequence1] Outcome=" + (executed ? "execute" : (hitVictims.Count > 0 ? "normal hit" : "miss")) + "; slash=" + slashTriggered + "; blend=" + (executed ? 0f : normalSlashBlendDuration) + "; controlLock=" + controlLockDuration + "; age=" + fixedAge);
+                ShivDebug.Log("[ShivKillingBlow Sequence] Outcome=" + (executed ? "execute" : (hitVictims.Count > 0 ? "normal hit" : "miss")) + "; slash=" + slashTriggered + "; blend=" + (executed ? 0f : normalSlashBlendDuration) + "; controlLock=" + controlLockDuration + "; age=" + fixedAge);
         }
 
         private void FinishState()
@@ -843,7 +843,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates
                 animator.CrossFadeInFixedTime("Empty", locomotionBlendDuration, layerIndex, 0f);
                 // Logging is limited to six messages per session.
                 if (releaseReports++ < 6)
-                    ShivDebug.Log("[ShivKillingBlow Return2] Blend=" + locomotionBlendDuration + "; phase=" + stateInfo.normalizedTime + "; moving=" + animator.GetBool("isMoving") + "; sprinting=" + animator.GetBool("isSprinting") + "; baseState=" + animator.GetCurrentAnimatorStateInfo(0).shortNameHash);
+                    ShivDebug.Log("[ShivKillingBlow Return] Blend=" + locomotionBlendDuration + "; phase=" + stateInfo.normalizedTime + "; moving=" + animator.GetBool("isMoving") + "; sprinting=" + animator.GetBool("isSprinting") + "; baseState=" + animator.GetCurrentAnimatorStateInfo(0).shortNameHash);
             }
             Destroy(this);
         }
