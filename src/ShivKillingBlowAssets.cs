@@ -32,7 +32,7 @@ namespace ShivMod.Survivors.Shiv
             TextAsset asset = assetBundle.LoadAsset<TextAsset>("ShivKillingBlowImpactSettings");
             if (impactPrefab == null || asset == null)
             {
-                Debug.LogWarning("[ShivKillingBlow ImpactGame1] Impact assets missing; using the existing hit effect.");
+                Debug.LogWarning("[ShivKillingBlow Impact] Impact assets missing; using the existing hit effect.");
                 return;
             }
 
@@ -61,7 +61,7 @@ namespace ShivMod.Survivors.Shiv
             // unregistered effect.
             Content.CreateAndAddEffectDef(impactPrefab);
             killingBlowImpactPrefab = impactPrefab;
-            ShivDebug.Log("[ShivKillingBlow ImpactGame1] Accepted impact burst loaded and registered from shivassets.");
+            ShivDebug.Log("[ShivKillingBlow Impact] Impact burst loaded and registered from shivassets.");
         }
 
         private static void InitCastEffect(AssetBundle assetBundle)
@@ -70,7 +70,7 @@ namespace ShivMod.Survivors.Shiv
             TextAsset asset = assetBundle.LoadAsset<TextAsset>("ShivKillingBlowCastGameSettings");
             if (castPrefab == null || asset == null)
             {
-                Debug.LogWarning("[ShivKillingBlow CastGame1] Cast assets missing; existing lunge remains available.");
+                Debug.LogWarning("[ShivKillingBlow Cast] Cast assets missing; existing lunge remains available.");
                 return;
             }
 
@@ -93,7 +93,7 @@ namespace ShivMod.Survivors.Shiv
 
             Content.CreateAndAddEffectDef(castPrefab);
             killingBlowCastPrefab = castPrefab;
-            ShivDebug.Log("[ShivKillingBlow CastGame1] Accepted cast rings and red light loaded and registered from shivassets.");
+            ShivDebug.Log("[ShivKillingBlow Cast] Cast rings and red light loaded and registered from shivassets.");
         }
 
         private static void InitSwingEffect(AssetBundle assetBundle)
@@ -105,7 +105,7 @@ namespace ShivMod.Survivors.Shiv
             Material glow = assetBundle.LoadAsset<Material>("ShivKillingBlowSwingGlow");
             if (swingPrefab == null || asset == null || dark == null || bright == null || glow == null)
             {
-                Debug.LogWarning("[ShivKillingBlow SwingGame1] Execute swing assets missing; execute Slash plays without it.");
+                Debug.LogWarning("[ShivKillingBlow Swing] Execute swing assets missing; execute Slash plays without it.");
                 return;
             }
 
@@ -127,7 +127,7 @@ namespace ShivMod.Survivors.Shiv
 
             Content.CreateAndAddEffectDef(swingPrefab);
             killingBlowSwingPrefab = swingPrefab;
-            ShivDebug.Log("[ShivKillingBlow SwingGame1] Accepted execute swing loaded and registered from shivassets.");
+            ShivDebug.Log("[ShivKillingBlow Swing] Execute swing loaded and registered from shivassets.");
         }
     }
 }

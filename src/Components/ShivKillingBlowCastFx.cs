@@ -65,7 +65,7 @@ public sealed class ShivKillingBlowCastRuntime : MonoBehaviour
 		if (reports < 6)
 		{
 			reports++;
-			ShivDebug.Log("[ShivKillingBlow CastGame1] departure=" + transform.position.ToString("F3") + "; ringAnchor=" + origin.ToString("F3") + "; ground=" + hitGround + "; ringLife=0.50; lightLife=" + lightLifetime.ToString("F2"));
+			ShivDebug.Log("[ShivKillingBlow Cast] departure=" + transform.position.ToString("F3") + "; ringAnchor=" + origin.ToString("F3") + "; ground=" + hitGround + "; ringLife=0.50; lightLife=" + lightLifetime.ToString("F2"));
 		}
 	}
 	public void Sample(float age)

@@ -170,7 +170,7 @@ namespace ShivMod.Survivors.Shiv.Components
             if (reports < 6)
             {
                 reports++;
-                ShivDebug.Log($"[ShivKillingBlow ImpactGame{settings.appearanceRevision}] " +
+                ShivDebug.Log("[ShivKillingBlow Impact] " +
                     $"contact={transform.position.ToString("F3")}; scale={transform.lossyScale.x.ToString("F2")}; " +
                     $"ground={grounded}" + (grounded ? $"; groundPoint={ground.point.ToString("F3")}" : "; ground layers suppressed"));
             }

@@ -30,7 +30,7 @@ namespace ShivMod.Survivors.Shiv.Components
             var rig = new GameObject("ShivKillingBlowSwing"); rig.layer = LayerIndex.noCollision.intVal;
             rope = rig.AddComponent<ShivKillingBlowSwingRope>(); rope.viewer = GameCamera(); rope.Begin(model, settings, darkMaterial, brightMaterial, glowMaterial);
             // Logs only the first four starts across all instances.
-            if (reports++ < 4) ShivDebug.Log($"[ShivKillingBlow SwingGame1] Execute swing started on {body.name}; camera={rope.viewer != null}; duration={rope.Duration:F2}s");
+            if (reports++ < 4) ShivDebug.Log($"[ShivKillingBlow Swing] Execute swing started on {body.name}; camera={rope.viewer != null}; duration={rope.Duration:F2}s");
         }
 
         static Camera GameCamera()
