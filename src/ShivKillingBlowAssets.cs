@@ -55,7 +55,7 @@ namespace ShivMod.Survivors.Shiv
 
             ShivKillingBlowImpactRuntime runtime = impactPrefab.AddComponent<ShivKillingBlowImpactRuntime>();
             runtime.settingsAsset = asset;
-            runtime.groundMask = (int)LayerIndex.world.mask;
+            runtime.groundMask = LayerIndex.world.mask;
 
             // The prefab is exposed only after registration, so other code never sees an
             // unregistered effect.
@@ -89,7 +89,7 @@ namespace ShivMod.Survivors.Shiv
 
             ShivKillingBlowCastRuntime runtime = castPrefab.AddComponent<ShivKillingBlowCastRuntime>();
             runtime.settingsAsset = asset;
-            runtime.groundMask = (int)LayerIndex.world.mask;
+            runtime.groundMask = LayerIndex.world.mask;
 
             Content.CreateAndAddEffectDef(castPrefab);
             killingBlowCastPrefab = castPrefab;
