@@ -56,10 +56,10 @@ namespace ShivMod.Survivors.Shiv.SkillStates
             base.OnEnter();
             ShivKillingBlowVoice.OnCastStarted(characterBody);
             ShivKillingBlowSfx.OnLeap(characterBody);
-            Shiv.Components.ShivKbChargeFx.Spawn(characterBody, castDelay);
+            ShivKbChargeFx.Spawn(characterBody, castDelay);
             if (isAuthority)
             {
-                var aim = GetComponent<ShivMod.Survivors.Shiv.Components.ShivKillingBlowAim>();
+                var aim = GetComponent<ShivKillingBlowAim>();
                 if (aim != null) aim.OnLeapStarted();
             }
             PlayAnimation("FullBody, Override", "KillingBlowLeap");
@@ -384,8 +384,8 @@ namespace ShivMod.Survivors.Shiv.SkillStates
 
         public static HurtBox FindLockTarget(CharacterBody owner, Vector3 aimOrigin, Vector3 aimDirection)
         {
-            float coneDegrees = Components.ShivKillingBlowAim.lockConeDegrees != null
-                ? Components.ShivKillingBlowAim.lockConeDegrees.Value
+            float coneDegrees = ShivKillingBlowAim.lockConeDegrees != null
+                ? ShivKillingBlowAim.lockConeDegrees.Value
                 : 20f;
             // Lock-on is turned off by a zero cone, a missing owner, or an aim direction too short
             // to normalize.
@@ -412,7 +412,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates
                 Vector3 point = LockPoint(body.mainHurtBox);
                 float angle = Vector3.Angle(aimDirection, point - aimOrigin);
                 float distance = ContactDistance(body.mainHurtBox, owner.corePosition);
-                float score = Components.ShivKillingBlowLock.Score(
+                float score = ShivKillingBlowLock.Score(
                     angle,
                     distance,
                     health.combinedHealthFraction <= executeThreshold,
@@ -725,7 +725,7 @@ namespace ShivMod.Survivors.Shiv.SkillStates
             // Spawn miss effects only on the casting owner's authority, and
             // only for a genuine miss.
             if (!executed && hitVictims.Count == 0 && isAuthority && characterBody != null)
-                Shiv.Components.ShivKbMissFx.Spawn(launchPosition, characterBody.corePosition);
+                ShivKbMissFx.Spawn(launchPosition, characterBody.corePosition);
 
             // Misses and normal hits get a blended slash here, so every cast ends with a slash
             // animation.
