@@ -171,7 +171,7 @@ namespace ShivMod.Survivors.Shiv.Components
             // here.
             int count = Mathf.CeilToInt(emitRate * emitTime);
             // 16 to 18 is turned into metres by 0.0254, giving about 0.41 to 0.46.
-            for (int i = 0; i < count; i++) ringWidth.Add(Random.Range(16f, 18f) * 0.5f * 2f * 0.0254f);
+            for (int i = 0; i < count; i++) ringWidth.Add(Random.Range(16f, 18f) * 0.5f * 2f * ShivKbFx.Unit);
         }
 
         private void StartDust()
@@ -185,9 +185,9 @@ namespace ShivMod.Survivors.Shiv.Components
                 dusts[i] = new Dust
                 {
                     position = this.centre + ring * 0.762f,
-                    velocity = ring * (Random.Range(20f, 50f) * 0.0254f),
+                    velocity = ring * (Random.Range(20f, 50f) * ShivKbFx.Unit),
                     life = Random.Range(3f, 3.5f),
-                    radius = Random.Range(20f, 30f) * 0.0254f,
+                    radius = Random.Range(20f, 30f) * ShivKbFx.Unit,
                     alpha = Random.Range(75f, 150f) / 255f,
                     roll = Random.Range(0f, 360f),
                     spin = Random.Range(5f, 35f) * (Random.value < 0.5f ? -1f : 1f),

@@ -128,7 +128,7 @@ namespace ShivMod.Survivors.Shiv.Components
                 {
                     offset = Random.insideUnitSphere * (bodyRadius * 0.6f),
                     life = Random.Range(0.5f, 0.75f),
-                    radius = Mathf.Min(Random.Range(15f, 20f) * 0.5f * 2f * 0.0254f * scale, bodyRadius / 3f),
+                    radius = Mathf.Min(Random.Range(15f, 20f) * 0.5f * 2f * ShivKbFx.Unit * scale, bodyRadius / 3f),
                     alpha = Random.Range(127.5f, 255f) / 255f,
                     roll = Random.Range(0f, 360f),
                     color = ShivKbFx.Rgb(Random.Range(242f, 250f), Random.Range(37f, 70f), Random.Range(37f, 70f), 1f)
@@ -188,8 +188,8 @@ namespace ShivMod.Survivors.Shiv.Components
                 return;
             }
             // The tube narrows to a point at age 0.875 and stays clamped at zero after that.
-            float radius = Mathf.Max(0f, 35f - 40f * age) * 0.0254f * scale;
-            float height = (60f + 25f * age * age) * 0.0254f * scale;
+            float radius = Mathf.Max(0f, 35f - 40f * age) * ShivKbFx.Unit * scale;
+            float height = (60f + 25f * age * age) * ShivKbFx.Unit * scale;
             float thickness = 1.27f * scale * ShivKbFx.Curve(tubeWidth, life);
             thickness = Mathf.Min(thickness, bodyHeight);
             // The ring's top edge is kept within 1.1 times body height, so it stays near the body.

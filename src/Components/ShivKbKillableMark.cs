@@ -52,7 +52,7 @@ namespace ShivMod.Survivors.Shiv.Components
             if (haze != null) beamHaze = new ShivKbRibbon(transform, "Beam haze", haze);
             ringWidth = new float[ringPoints];
             for (int i = 0; i < ringPoints; i++)
-                ringWidth[i] = Random.Range(5f, 7f) * 2f * 0.0254f * scale;
+                ringWidth[i] = Random.Range(5f, 7f) * 2f * ShivKbFx.Unit * scale;
         }
 
         private void LateUpdate()
@@ -71,8 +71,8 @@ namespace ShivMod.Survivors.Shiv.Components
 
         private void Ring()
         {
-            Vector3 center = target.footPosition + Vector3.up * (4f * 0.0254f);
-            float radius = 25f * 0.0254f * scale;
+            Vector3 center = target.footPosition + Vector3.up * (4f * ShivKbFx.Unit);
+            float radius = 25f * ShivKbFx.Unit * scale;
             points.Clear(); widths.Clear(); colors.Clear(); sides.Clear();
             // Runs to ringPoints inclusive so the last vertex repeats point 0 and closes the loop.
             for (int i = 0; i <= ringPoints; i++)
@@ -99,7 +99,7 @@ namespace ShivMod.Survivors.Shiv.Components
             {
                 for (int i = 0; i <= ringPoints; i++)
                     colors.Add(ShivKbFx.Rgb(173f, 30f, 17f, alphas[i]));
-                ringBase.Build(points, widths, colors, 150f * 0.0254f * scale, 0f, sides);
+                ringBase.Build(points, widths, colors, 150f * ShivKbFx.Unit * scale, 0f, sides);
             }
             if (ringGlow != null)
             {
@@ -111,7 +111,7 @@ namespace ShivMod.Survivors.Shiv.Components
                     widths[i] *= 5f / 12f;
                     colors.Add(ShivKbFx.Rgb(255f, 30f, 30f, alphas[i]));
                 }
-                ringGlow.Build(points, widths, colors, 150f * 0.0254f * scale, 0f, sides);
+                ringGlow.Build(points, widths, colors, 150f * ShivKbFx.Unit * scale, 0f, sides);
             }
         }
 
@@ -120,10 +120,10 @@ namespace ShivMod.Survivors.Shiv.Components
             Vector3 bottom = target.corePosition + Vector3.up * (target.bestFitRadius * 0.5f);
             // The beam grows to full length over its first 0.05 seconds and never exceeds twice
             // the target's fit radius.
-            float length = Mathf.Min(250f * 0.0254f * scale, 2f * target.bestFitRadius) * Mathf.Clamp01(age / 0.05f);
+            float length = Mathf.Min(250f * ShivKbFx.Unit * scale, 2f * target.bestFitRadius) * Mathf.Clamp01(age / 0.05f);
             // Width is capped at half the length, so a short beam never comes out wider than it is
             // tall.
-            float width = Mathf.Min(45f * 0.0254f * scale, length * 0.5f) * 2f;
+            float width = Mathf.Min(45f * ShivKbFx.Unit * scale, length * 0.5f) * 2f;
             if (beam != null)
             {
                 Trail(bottom, length, width, ShivKbFx.Rgb(172f, 7f, 7f, 1f), alpha: 1f, tailAlpha: 1f, 8);

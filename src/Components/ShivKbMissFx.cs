@@ -97,7 +97,7 @@ namespace ShivMod.Survivors.Shiv.Components
                 colors.Add(color);
             }
             // worldSize is scaled from inches to metres.
-            ribbon.Build(points, widths, colors, worldSize * 0.0254f, 0f, null);
+            ribbon.Build(points, widths, colors, worldSize * ShivKbFx.Unit, 0f, null);
         }
 
         private void Ground()
