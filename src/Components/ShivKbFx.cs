@@ -192,9 +192,9 @@ public sealed class ShivKbRibbon
 			colors.Add(pointColors[i]);
 			if (i > 0)
 			{
-				int v2 = i * 2;
-				triangles.Add(v2 - 2); triangles.Add(v2 - 1); triangles.Add(v2);
-				triangles.Add(v2 - 1); triangles.Add(v2 + 1); triangles.Add(v2);
+				int vertex = i * 2;
+				triangles.Add(vertex - 2); triangles.Add(vertex - 1); triangles.Add(vertex);
+				triangles.Add(vertex - 1); triangles.Add(vertex + 1); triangles.Add(vertex);
 			}
 		}
 		mesh.Clear();
