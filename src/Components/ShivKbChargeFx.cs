@@ -180,18 +180,18 @@ namespace ShivMod.Survivors.Shiv.Components
             for (int i = 0; i < dusts.Length; i++)
             {
                 float angle = Random.Range(0f, Mathf.PI * 2f);
-                Vector3 ring = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-                float value = Random.Range(163f, 189f);
+                Vector3 outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+                float grey = Random.Range(163f, 189f);
                 dusts[i] = new Dust
                 {
-                    position = this.centre + ring * 0.762f,
-                    velocity = ring * (Random.Range(20f, 50f) * ShivKbFx.Unit),
+                    position = centre + outward * 0.762f,
+                    velocity = outward * (Random.Range(20f, 50f) * ShivKbFx.Unit),
                     life = Random.Range(3f, 3.5f),
                     radius = Random.Range(20f, 30f) * ShivKbFx.Unit,
                     alpha = Random.Range(75f, 150f) / 255f,
                     roll = Random.Range(0f, 360f),
                     spin = Random.Range(5f, 35f) * (Random.value < 0.5f ? -1f : 1f),
-                    color = ShivKbFx.Rgb(value, value, value, 1f),
+                    color = ShivKbFx.Rgb(grey, grey, grey, 1f),
                     frame = Random.Range(0, 5)
                 };
             }
@@ -254,7 +254,7 @@ namespace ShivMod.Survivors.Shiv.Components
             dustAge += dt;
             dust.Begin();
             bool any = false;
-            Color gold = ShivKbFx.Rgb(159f, 243f, 171f, 1f);
+            Color green = ShivKbFx.Rgb(159f, 243f, 171f, 1f);
             for (int i = 0; i < dusts.Length; i++)
             {
                 Dust d = dusts[i];
@@ -271,7 +271,7 @@ namespace ShivMod.Survivors.Shiv.Components
                 // The power 0.074 makes the sprite almost full size straight away: life 0.01
                 // already gives about 0.71.
                 float size = 1.7f * Mathf.Pow(Mathf.Clamp01(life), 0.074f);
-                Color c = Color.Lerp(d.color, gold, Mathf.Clamp01((life - 0.5f) / 0.5f));
+                Color c = Color.Lerp(d.color, green, Mathf.Clamp01((life - 0.5f) / 0.5f));
                 // Alpha fades in over 0.1 s and fades out over the last half of each particle's
                 // life.
                 c.a = d.alpha * ShivKbFx.Fade(dustAge, 0.1f, 0f) * Mathf.Clamp01((1f - life) / 0.5f);
