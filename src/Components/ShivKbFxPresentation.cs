@@ -67,7 +67,7 @@ namespace ShivMod.Survivors.Shiv.Components
     public sealed class ShivKbKillableBurst : MonoBehaviour
     {
         private static readonly float[] flareSize = { 0f, 0f, 0.132f, 1.875f, 0.448f, 2f, 1f, 0f };
-        private static readonly float[] flareAlpha2 = { 0f, 1f, 0.118f, 1f, 0.459f, 0f, 1f, 0f };
+        private static readonly float[] flareAlpha = { 0f, 1f, 0.118f, 1f, 0.459f, 0f, 1f, 0f };
 
         private static readonly float[] tubeAlongAlpha = { 0f, 0f, 0.107f, 1f, 0.895f, 1f, 1f, 0f };
         private static readonly float[] tubeAgeAlpha = { 0f, 0f, 0.036f, 1f, 0.264f, 1f, 0.75f, 0.186f, 1f, 0f };
@@ -152,30 +152,29 @@ namespace ShivMod.Survivors.Shiv.Components
             Color blood = ShivKbFx.Rgb(97f, 85f, 68f, 1f);
             for (int i = 0; i < flares.Length; i++)
             {
-                Flare flare = flares[i];
-                float life = age / flare.life;
+                Flare particle = flares[i];
+                float life = age / particle.life;
                 if (life >= 1f) continue;
                 // Flares rise more quickly over time: age 0.5 at scale 1 lifts them about 0.016.
-                Vector3 position = center + flare.offset + Vector3.up * (0.0635f * scale * age * age);
-                float size = flare.radius * 2f * ShivKbFx.Curve(flareSize, life);
-                Color color = Color.Lerp(flare.color, blood, Mathf.Clamp01((life - 0.5f) / 0.5f));
-                color.a = flare.alpha * Mathf.Clamp01((1f - life) / 0.5f);
+                Vector3 position = center + particle.offset + Vector3.up * (0.0635f * scale * age * age);
+                float size = particle.radius * 2f * ShivKbFx.Curve(flareSize, life);
+                Color color = Color.Lerp(particle.color, blood, Mathf.Clamp01((life - 0.5f) / 0.5f));
+                color.a = particle.alpha * Mathf.Clamp01((1f - life) / 0.5f);
                 if (glow != null)
                 {
                     var background = color;
                     background.a *= 0.2f;
-                    glow.Add(position, size, flare.roll, background, new Rect(0f, 0f, 1f, 1f));
+                    glow.Add(position, size, particle.roll, background, new Rect(0f, 0f, 1f, 1f));
                 }
-                var target = this.flare;
-                if (target != null)
+                if (flare != null)
                 {
                     var front = color;
-                    front.a *= ShivKbFx.Curve(flareAlpha2, life);
-                    target.Add(position, size, flare.roll, front, new Rect(0f, 0f, 1f, 1f));
+                    front.a *= ShivKbFx.Curve(flareAlpha, life);
+                    flare.Add(position, size, particle.roll, front, new Rect(0f, 0f, 1f, 1f));
                 }
             }
             if (glow != null) glow.End();
-            if (this.flare != null) this.flare.End();
+            if (flare != null) flare.End();
             if (tube != null) UpdateTube(center);
         }
 
