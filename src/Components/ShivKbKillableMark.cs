@@ -86,11 +86,11 @@ namespace ShivMod.Survivors.Shiv.Components
                 sides.Add(outward);
                 // Each point is offset in time by its index, so the pulse travels around the ring;
                 // point 15 lags half a second behind point 0.
-                float accepted = Mathf.Repeat(age - point / ringRate, 1f);
+                float pulseAge = Mathf.Repeat(age - point / ringRate, 1f);
                 float sum = 0f;
                 // Sums the pulse started each second that is still within ringLife, so two
                 // overlapping pulses can add, and the result is clamped to 1.
-                for (float t = accepted; t < ringLife; t += 1f)
+                for (float t = pulseAge; t < ringLife; t += 1f)
                     if (t <= age) sum += ShivKbFx.Curve(ringAlpha, t / ringLife);
                 alphas[i] = Mathf.Clamp01(sum);
                 widths.Add(ringWidth[point] * 1.2f);
@@ -120,7 +120,7 @@ namespace ShivMod.Survivors.Shiv.Components
             Vector3 bottom = target.corePosition + Vector3.up * (target.bestFitRadius * 0.5f);
             // The beam grows to full length over its first 0.05 seconds and never exceeds twice
             // the target's fit radius.
-            float length = Mathf.Min(250f * ShivKbFx.Unit * scale, 2f * target.bestFitRadius) * Mathf.Clamp01(age / 0.05f);
+            float length = Mathf.Min(beamLength * ShivKbFx.Unit * scale, 2f * target.bestFitRadius) * Mathf.Clamp01(age / 0.05f);
             // Width is capped at half the length, so a short beam never comes out wider than it is
             // tall.
             float width = Mathf.Min(45f * ShivKbFx.Unit * scale, length * 0.5f) * 2f;
@@ -143,13 +143,13 @@ namespace ShivMod.Survivors.Shiv.Components
             points.Clear(); widths.Clear(); colors.Clear();
             for (int i = 0; i <= segments; i++)
             {
-                float distance = i / (float)segments;
-                points.Add(bottom + Vector3.up * (length * distance));
-                widths.Add(width * Mathf.Lerp(0.6f, 1f, distance));
+                float fraction = i / (float)segments;
+                points.Add(bottom + Vector3.up * (length * fraction));
+                widths.Add(width * Mathf.Lerp(0.6f, 1f, fraction));
                 Color c = color;
                 // Alpha ramps up from zero over the bottom quarter, so the beam base never shows a
                 // hard edge.
-                c.a = alpha * Mathf.Lerp(1f, tailAlpha, distance) * Mathf.Clamp01(distance * 4f);
+                c.a = alpha * Mathf.Lerp(1f, tailAlpha, fraction) * Mathf.Clamp01(fraction * 4f);
                 colors.Add(c);
             }
         }
