@@ -47,16 +47,16 @@ namespace ShivMod.Survivors.Shiv.Components
         private void Build()
         {
             var white = ShivKbFx.Material("shiv_kb_beam_hotwhite.png", true, 1f);
-            var white2 = ShivKbFx.Material("shiv_kb_beam_hotwhite.png", true, 4.8f);
-            var g = ShivKbFx.Material("shiv_kb_ground_ring.png", true, 1f);
+            var brightWhite = ShivKbFx.Material("shiv_kb_beam_hotwhite.png", true, 4.8f);
+            var groundMat = ShivKbFx.Material("shiv_kb_ground_ring.png", true, 1f);
             if (white != null)
             {
                 beam = new ShivKbRibbon(transform, "Beam", white);
                 // The glow shares the beam's material; only the thin line uses the brighter copy.
                 glow = new ShivKbRibbon(transform, "Thin glow", white);
             }
-            if (white2 != null) thin = new ShivKbRibbon(transform, "Thin", white2);
-            if (g != null) ground = new ShivKbRibbon(transform, "Ground ring", g);
+            if (brightWhite != null) thin = new ShivKbRibbon(transform, "Thin", brightWhite);
+            if (groundMat != null) ground = new ShivKbRibbon(transform, "Ground ring", groundMat);
         }
 
         private void LateUpdate()
