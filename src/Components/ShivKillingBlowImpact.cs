@@ -180,7 +180,7 @@ namespace ShivMod.Survivors.Shiv.Components
         {
             // Shock and light curves are sampled over the first 0.5 seconds; after that both are
             // switched off.
-            float lifetime = Mathf.Clamp01(age / 0.5f);
+            float life = Mathf.Clamp01(age / 0.5f);
             shockRibbon.enabled = grounded && age < 0.5f;
             if (shockRibbon.enabled)
             {
@@ -196,10 +196,10 @@ namespace ShivMod.Survivors.Shiv.Components
                         Mathf.Sin(angle) * radius));
                 }
                 shockRibbon.widthMultiplier = 70f * sourceUnit * Mathf.Abs(transform.lossyScale.x)
-                    * shockWidthScale * Mathf.Max(0f, shockWidth.Evaluate(lifetime));
+                    * shockWidthScale * Mathf.Max(0f, shockWidth.Evaluate(life));
                 Color shockColor = Color.Lerp(new Color(0.9607843f, 0.3529412f, 0.40392157f),
-                    new Color(0.29803923f, 0.02745098f, 0.043137256f), Mathf.Clamp01((lifetime - 0.25f) / 0.75f));
-                shockColor.a = Mathf.Clamp01(shockAlpha.Evaluate(lifetime));
+                    new Color(0.29803923f, 0.02745098f, 0.043137256f), Mathf.Clamp01((life - 0.25f) / 0.75f));
+                shockColor.a = Mathf.Clamp01(shockAlpha.Evaluate(life));
                 for (int i = 0; i < shockAlphaKeys.Length; i++)
                 {
                     // Eight keys spaced evenly from 0 to 1 along the ribbon, each scaled by the
@@ -213,7 +213,7 @@ namespace ShivMod.Survivors.Shiv.Components
                 shockRibbon.colorGradient = shockGradient;
             }
             impactLight.enabled = age < 0.5f;
-            impactLight.intensity = lightIntensity * Mathf.Max(0f, lightAlpha.Evaluate(lifetime));
+            impactLight.intensity = lightIntensity * Mathf.Max(0f, lightAlpha.Evaluate(life));
             ApplyProperties(new[] { shockRibbon }, age, 0f);
             // Erode is the inverse of the erosion curve, sampled over ringDuration for the ring
             // and over 1.75 seconds for dust.
