@@ -102,7 +102,7 @@ namespace ShivMod.Survivors.Shiv.Components
             root.anchoredPosition = new Vector2(0, rowY);
 
             // Source glyph cells are 96 pixels per 34 UI units.
-            float scale = 34f / 96f;
+            float scale = letterSize / 96f;
 
             // ----- measure the row ------------------------------------------------
             labelWidth = 0f;
@@ -145,10 +145,10 @@ namespace ShivMod.Survivors.Shiv.Components
             {
                 char c = text[i];
                 if (c == ' ') { x += spaceAdvance * scale + spacing; continue; }
-                int g = glyphs.IndexOf(c);
+                int glyph = glyphs.IndexOf(c);
                 // Glyph cells are 100 by 130 pixels, laid out left to right along the top row of
                 // the sheet.
-                var rect = new Rect(g * 100f, texture.height - 130f, 100f, 130f);
+                var rect = new Rect(glyph * 100f, texture.height - 130f, 100f, 130f);
                 Sprite sprite = Sprite.Create(texture, rect, new Vector2(0, 0.5f));
                 // Shifted left by 6 source pixels to trim the padding in each cell.
                 letterHome[i] = new Vector2(x - 6f * scale, 0);
@@ -156,7 +156,7 @@ namespace ShivMod.Survivors.Shiv.Components
                 // The coloured copy sits under the RectMask2D, so shrinking the mask's width
                 // uncovers the grey row from the right.
                 washed[i] = MakeLetter(fillMask, "Letter " + c, sprite, washColor, scale, letterHome[i]);
-                x += advance[g] * scale + spacing;
+                x += advance[glyph] * scale + spacing;
             }
             return true;
         }
