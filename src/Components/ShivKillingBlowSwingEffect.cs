@@ -86,9 +86,9 @@ namespace ShivMod.Survivors.Shiv.Components
         {
             follow = target; hadFollow = target != null; settings = source;
             radiusCurve = Curve(source.radiusCurve); alphaCurve = Curve(source.alphaCurve);
-            colors = new Gradient(); var ckeys = new GradientColorKey[source.colorStops.Length];
-            for (int i = 0; i < ckeys.Length; i++) { var s = source.colorStops[i]; ckeys[i] = new GradientColorKey(new Color(s.r / 255f, s.g / 255f, s.b / 255f), s.position); }
-            colors.SetKeys(ckeys, new[] { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) });
+            colors = new Gradient(); var colorKeys = new GradientColorKey[source.colorStops.Length];
+            for (int i = 0; i < colorKeys.Length; i++) { var stop = source.colorStops[i]; colorKeys[i] = new GradientColorKey(new Color(stop.r / 255f, stop.g / 255f, stop.b / 255f), stop.position); }
+            colors.SetKeys(colorKeys, new[] { new GradientAlphaKey(1, 0), new GradientAlphaKey(1, 1) });
             darkMesh = Layer("Swing dark rope", dark); if (glow != null) glowMesh = Layer("Swing glow", glow); brightMesh = Layer("Swing bright rope", bright);
             // The particle count is the emission window times the rate, rounded, and capped at
             // maxParticles.
@@ -119,14 +119,14 @@ namespace ShivMod.Survivors.Shiv.Components
 
         public void Sample(float time)
         {
-            // age0 is the rope's own clock. The rope starts ropeDelay - swingLead seconds after
-            // Sample(0), and age0 is negative before that.
-            elapsed = time; alive.Clear(); float age0 = time + swingLead - settings.ropeDelay; var rot = follow != null ? follow.rotation : Quaternion.identity; var pos = follow != null ? follow.position : Vector3.zero; float retain = Mathf.Max(0.0001f, 1 - settings.drag);
+            // ropeTime is the rope's own clock. The rope starts ropeDelay - swingLead seconds after
+            // Sample(0), and ropeTime is negative before that.
+            elapsed = time; alive.Clear(); float ropeTime = time + swingLead - settings.ropeDelay; var rot = follow != null ? follow.rotation : Quaternion.identity; var pos = follow != null ? follow.position : Vector3.zero; float retain = Mathf.Max(0.0001f, 1 - settings.drag);
             for (int i = 0; i < count; i++)
             {
                 // Particle i is emitted i/emissionRate seconds after the rope starts. It is
                 // skipped before emission and from lifetime onward, so t stays in [0, 1).
-                float age = age0 - i / settings.emissionRate; if (age < 0 || age >= settings.lifetime) continue; float t = age / settings.lifetime;
+                float age = ropeTime - i / settings.emissionRate; if (age < 0 || age >= settings.lifetime) continue; float t = age / settings.lifetime;
                 // Closed form of velocity decaying by retain per 1/30 s tick: the distance factor
                 // is (1 - retain^(30*age)) / (30 * -ln retain), so it approaches 1/(30 * -ln
                 // retain) as age grows. With drag 0.1, retain is 0.9 and the limit is about 0.316
@@ -147,11 +147,11 @@ namespace ShivMod.Survivors.Shiv.Components
             // Falls back to a point 10 units behind the follow position when no camera exists, so
             // the ribbons still get a facing direction.
             var eye = viewer != null ? viewer.transform.position : Camera.main != null ? Camera.main.transform.position : pos + Vector3.back * 10;
-            Build(darkMesh, eye, 2, settings.darkRadiusScale * darkWidthScale, settings.darkTextureWorldSize, settings.darkTextureScroll, 0, true, age0);
+            Build(darkMesh, eye, 2, settings.darkRadiusScale * darkWidthScale, settings.darkTextureWorldSize, settings.darkTextureScroll, 0, true, ropeTime);
             // The glow reuses the dark texture size and scroll with a wider bright radius. It is
             // built only when a glow material was supplied.
-            if (glowMesh != null) Build(glowMesh, eye, 3, settings.brightRadiusScale * glowWidthScale, settings.darkTextureWorldSize, settings.darkTextureScroll, 0, false, age0);
-            Build(brightMesh, eye, 3, settings.brightRadiusScale, settings.brightTextureWorldSize, settings.brightTextureScroll, settings.brightTextureOffset, false, age0);
+            if (glowMesh != null) Build(glowMesh, eye, 3, settings.brightRadiusScale * glowWidthScale, settings.darkTextureWorldSize, settings.darkTextureScroll, 0, false, ropeTime);
+            Build(brightMesh, eye, 3, settings.brightRadiusScale, settings.brightTextureWorldSize, settings.brightTextureScroll, settings.brightTextureOffset, false, ropeTime);
         }
 
         void Build(Mesh mesh, Vector3 eye, int tesselation, float radiusScale, float worldSize, float scroll, float offset, bool dark, float ropeTime)
@@ -208,9 +208,9 @@ namespace ShivMod.Survivors.Shiv.Components
 
         Mesh Layer(string name, Material material)
         {
-            var obj = new GameObject(name); obj.transform.SetParent(transform, false); obj.layer = gameObject.layer;
-            var mesh = new Mesh { name = name }; mesh.MarkDynamic(); obj.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var renderer = obj.AddComponent<MeshRenderer>(); renderer.sharedMaterial = material;
+            var go = new GameObject(name); go.transform.SetParent(transform, false); go.layer = gameObject.layer;
+            var mesh = new Mesh { name = name }; mesh.MarkDynamic(); go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var renderer = go.AddComponent<MeshRenderer>(); renderer.sharedMaterial = material;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; renderer.receiveShadows = false;
             return mesh;
         }
@@ -220,7 +220,7 @@ namespace ShivMod.Survivors.Shiv.Components
         /// destroyed here.
         /// </summary>
         void OnDestroy() { if (darkMesh != null) Destroy(darkMesh); if (brightMesh != null) Destroy(brightMesh); if (glowMesh != null) Destroy(glowMesh); }
-        static AnimationCurve Curve(ShivKillingBlowSwingKey[] keys) { var k = new Keyframe[keys.Length]; for (int i = 0; i < keys.Length; i++) k[i] = new Keyframe(keys[i].time, keys[i].value, keys[i].inSlope, keys[i].outSlope); return new AnimationCurve(k); }
+        static AnimationCurve Curve(ShivKillingBlowSwingKey[] keys) { var frames = new Keyframe[keys.Length]; for (int i = 0; i < keys.Length; i++) frames[i] = new Keyframe(keys[i].time, keys[i].value, keys[i].inSlope, keys[i].outSlope); return new AnimationCurve(frames); }
         static float Spline(float x) { x = Mathf.Clamp01(x); return x * x * (3 - 2 * x); }
         static Vector3 SourceVector(float[] v) => new Vector3(v[0], v[1], v[2]);
         /// <summary>
