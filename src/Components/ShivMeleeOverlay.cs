@@ -19,7 +19,7 @@ public sealed class ShivMeleeOverlay : ShivBoneOverlay
         return ShivSliceAndDiceAnim.MeleeClip;
     }
 
-    public new static ShivMeleeOverlay For(Animator animator)
+    public static ShivMeleeOverlay For(Animator animator)
     {
         return ShivBoneOverlay.For<ShivMeleeOverlay>(animator);
     }
